@@ -1,0 +1,6 @@
+using UnityEngine;
+
+/// <summary>
+/// Returns true while the camera should keep waiting.
+/// </summary>
+public delegate bool IgCameraWaitFn();

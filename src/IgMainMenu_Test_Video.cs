@@ -1,0 +1,8 @@
+using UnityEngine;
+
+public class IgMainMenu_Test_Video : MonoBehaviour {
+
+	// Use this for initialization
+	void Start () {
+	}
+}

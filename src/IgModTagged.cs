@@ -1,0 +1,9 @@
+using UnityEngine;
+
+
+public interface IgModTagged {
+    /// <summary>
+    /// Returns the modifier tag of the surface or object.
+    /// </summary>
+    IgModTag ModTag();
+}

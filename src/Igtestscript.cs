@@ -1,0 +1,8 @@
+using UnityEngine;
+
+public class Igtestscript : MonoBehaviour {
+
+	// Use this for initialization
+	void Start () {
+	}
+}
