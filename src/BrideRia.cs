@@ -1445,7 +1445,7 @@ public class BrideRia : IgSingletonMonoBehaviour<BrideRia>
 
     public bool CanAttack(IgUnit attacker, IgUnit attackee)
     {
-        return combat.CanUseSkill( attacker.parms.primary, attackee, IgCoord.invalid ) == IgCombat.CantUseSkill.NONE;
+        return combat.CanUseSkill( attacker.parms.primary, attackee, IgCoord.invalid ) == IgCombat.CantUseSkill.Ok;
     }
     
     [DoNotSerialize]
@@ -2238,7 +2238,7 @@ public class BrideRia : IgSingletonMonoBehaviour<BrideRia>
     /// The trace flag is cleared after every check, so each watchdog tick logs the reasons of one
     /// check only.
     /// </summary>
-    public bool IsIdle(bool canSaveMission, bool ignoreCamera)
+    public bool IsIdle(bool canSaveMission = false, bool ignoreCamera = false)
     {
         bool res = _IsIdle(canSaveMission, ignoreCamera);
         traceIsIdle = false;

@@ -780,7 +780,7 @@ class BrideRiaTipsManager : IgSingletonClassic<BrideRiaTipsManager>
                         && outer.Value.pack == inner.Value.pack
                         && (outer.Value.diff & inner.Value.diff) != 0
                         && (outer.Value.action & inner.Value.action) != 0)
-                    Debug.LogError("intersecting MDA : '" + outer.Key + "' and '" + inner.Key + "'");
+                    UnityEngine.Debug.LogError("intersecting MDA : '" + outer.Key + "' and '" + inner.Key + "'");
             }
 
         foreach (var tip in tips)
@@ -790,11 +790,11 @@ class BrideRiaTipsManager : IgSingletonClassic<BrideRiaTipsManager>
                     if (tip == otherTip)
                         break;
                     if (tip.id == otherTip.id)
-                        Debug.LogError("duplicate tips id '" + tip.id.ToString() + "'");
+                        UnityEngine.Debug.LogError("duplicate tips id '" + tip.id.ToString() + "'");
                 }
                 foreach (KeyValuePair<string, Condition> cond in tip.conds)
                     if (!mda.ContainsKey(cond.Key))
-                        Debug.LogError("undefined MDA '" + cond.Key + "' for tip '" + tip.id.ToString() + "'");
+                        UnityEngine.Debug.LogError("undefined MDA '" + cond.Key + "' for tip '" + tip.id.ToString() + "'");
             }
 #endif // ENABLE_LOG
     }

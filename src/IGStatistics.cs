@@ -225,11 +225,11 @@ internal static class IgStatistics
 	}
 
 	/// <summary>
-	/// Only credits and gems are reported; any other currency skips the spending event.
+	/// Only money and gems are reported; any other currency skips the spending event.
 	/// </summary>
 	private static bool MakePriceIds(IgCurrencyConverter.Price price, out string suffix, out string currency)
 	{
-		if (price.curr == IgCurrency.Credits)
+		if (price.curr == IgCurrency.Money)
 		{
 			currency = "Money";
 			suffix = " Money spent";

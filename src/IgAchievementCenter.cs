@@ -812,35 +812,27 @@ public class IgAchievementCenter : IgSingletonMonoBehaviour<IgAchievementCenter>
 	}
 
 	/// <summary>
-	/// Lists every localization key this screen can use: achievement names, unlock texts and
-	/// descriptions, every challenge string, and the two status tags.
+	/// Lists every localization key this screen can use: achievement and challenge names and
+	/// descriptions, and the two status tags.
 	/// </summary>
 	[LocalizationTag]
 	private IEnumerator LocalizationTags()
 	{
 		AchievementButton ach = new AchievementButton();
-		for (int i = 0; i < IgAchievementsManager.AchievementsCount; i++)
+		for (int i = 0; i < IgSingletonClassic<IgAchievementsManager>.i.allAchievementsCount; i++)
 		{
 			IgAchievementInfo info = IgSingletonClassic<IgAchievementsManager>.i.GetAchievement(i);
 			yield return info.name;
-			yield return info.unlock;
 			yield return IgAchievementInfo.Desc(info.id);
 		}
 		
-		IgChallengeInfo[] sortedChallenges = IgSingletonClassic<IgChallengesManager>.i.GetSortedChallenges();
 		List<IgChallengeInfo> infos = new List<IgChallengeInfo>();
-		Array.ForEach(sortedChallenges, (IgChallengeInfo c) => infos.Add(c));
+		IgSingletonClassic<IgChallengesManager>.i.ForeachChallenge(infos.Add);
 
 		foreach (IgChallengeInfo info2 in infos)
 		{
 			yield return info2.name;
-			yield return info2.unlock;
-			yield return info2.badname;
-			yield return info2.due;
-			yield return info2.failed;
-			yield return info2.description;
-			yield return info2.stamp;
-			yield return info2.GiveInfo();
+			yield return info2.desc;
 		}
 
 		yield return IgLocTag.GUI_CHALLENGE_GIVEN;

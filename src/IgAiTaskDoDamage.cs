@@ -402,7 +402,7 @@ public class IgAiTaskDoDamage : IgAiTask
         target.visualHealth = val;
         if (oldVisualAlive && !target.visualAlive)
         {
-            target.OnDie(skill, thisIsReturnFire ? IgUnit.DieReason.ReturnFire : IgUnit.DieReason.Victim, false);
+            target.OnDie(skill, thisIsReturnFire ? IgUnit.DieReason.ReturnFire : IgUnit.DieReason.Attack, false);
 
             if (skill.onKill != null)
             {

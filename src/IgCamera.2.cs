@@ -1,6 +1,6 @@
 using UnityEngine;
 
 /// <summary>
-/// Returns true while the camera should keep waiting.
+/// Returns true once the camera may stop waiting.
 /// </summary>
 public delegate bool IgCameraWaitFn();

@@ -8,7 +8,7 @@ public class IgCameraZoom : IgCameraChangeState
 	/// <summary>
 	/// 現在の値から、指定したズーム値へ遷移
 	/// </summary>
-	public IgCameraZoom(float zoom) : base()
+	public IgCameraZoom(float zoom = 0f) : base()
 	{
 		// Only zoom is marked as affected, so yaw and the other camera values are left alone.
 		endState.zoom = zoom;

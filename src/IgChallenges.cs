@@ -1105,7 +1105,7 @@ public static class IgChallenges
 		public int OnGameEvent(BrideRiaEvent.ReturnFire evnt)
 		{
 			// Switching return fire off for any player unit fails at once.
-			return evnt.mode == IgSwitch.Mode.Off && IsPlayerUnit(evnt.unit) ? Fail : 0;
+			return evnt.mode == BrideRiaEvent.ReturnFire.Mode.Cant && IsPlayerUnit(evnt.unit) ? Fail : 0;
 		}
 		
 		public int OnGameEvent(BrideRiaEvent.MissionEnd evnt)

@@ -239,7 +239,7 @@ public class IgChestStorage : MonoBehaviour
                 IgGUIManager.SetStatePanels(noMoneyPanels, true, false);
             });
         }
-        else if (currentChestState == ChestState.STORAGE && price.curr != IgCurrency.Coins)
+        else if (currentChestState == ChestState.STORAGE && price.curr != IgCurrency.Money)
         {
             currentChestState = ChestState.OPENCONF;
 

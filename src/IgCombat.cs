@@ -677,7 +677,7 @@ public class IgCombat : IgSingletonMonoBehaviour<IgCombat> {
         if (skill != null) {
             major = skill.raw.major_hp;
         }
-        SendChangeUnitPointsEvent(unit, amount, major ? IgUnit.ChangePoints.HealthMajor : IgUnit.ChangePoints.HealthMinor);
+        SendChangeUnitPointsEvent(unit, amount, major ? IgUnit.ChangePoints.HealthMajor : IgUnit.ChangePoints.Health);
         BrideRiaEvent.Fire(new BrideRiaEvent.Damage { attacker = skill != null ? skill.owner : null, target = unit, hp = -amount, returnFire = thisIsReturnFire });
     }
 
@@ -699,7 +699,7 @@ public class IgCombat : IgSingletonMonoBehaviour<IgCombat> {
         var addAp = Mathf.Clamp(unit.ap + amount, 0, unit.maxAp) - unit.ap;
         if (addAp != 0) {
             unit.ChangeActionPoints(unit.ap + addAp, period, delay, () => {
-                SendChangeUnitPointsEvent(unit, addAp, major ? IgUnit.ChangePoints.ActionPointsMajor : IgUnit.ChangePoints.ActionPointsMinor);
+                SendChangeUnitPointsEvent(unit, addAp, major ? IgUnit.ChangePoints.ActionMajor : IgUnit.ChangePoints.Action);
             });
         }
     }
@@ -754,11 +754,19 @@ public class IgCombat : IgSingletonMonoBehaviour<IgCombat> {
         unit.side = newSide;
     }
 
+    // Turn numbers (values of turn) on which the guide's hints come: the task panel on the first
+    // turn, the unit sign on the next one.
+    public static class Turn {
+        public const int Plan = 0;
+        public const int User = 1;
+    }
+
     /// <summary>
     /// Flag values: CanUseSkill ORs together every failing reason, so callers can tell "only short
     /// of AP" (used for return fire) from other failures.
     /// </summary>
     public enum CantUseSkill {
+        Ok = 0,
         WrongTarget = 1 << 0,
         NotEnoughAP = 1 << 1,
         Cooldown = 1 << 2,
@@ -775,7 +783,7 @@ public class IgCombat : IgSingletonMonoBehaviour<IgCombat> {
 
     /// <summary>
     /// Returns 0 when the skill may be used. Otherwise it returns every reason that applies, except
-    /// for a gunlayer using a heal or gunlayer skill, which stops early with Other alone. Branches:
+    /// for a gunlayer using its primary or a gunlayer skill, which stops early with Other alone. Branches:
     /// Custom zones skip target checks; Custom_Single needs a unit standing on the cell inside the
     /// custom zone; no target means a cell skill; otherwise the target is checked as self, ally or
     /// enemy.
@@ -785,7 +793,7 @@ public class IgCombat : IgSingletonMonoBehaviour<IgCombat> {
             throw new ArgumentNullException("skill");
         }
 
-        if (_skill.owner.IsGunlayer() && (_skill.type == IgSkill.Type.Heal || _skill.isGunlayer)) {
+        if (_skill.owner.IsGunlayer() && (_skill.type == IgSkill.Type.Primary || _skill.isGunlayer)) {
             return CantUseSkill.Other;
         }
 
@@ -1278,7 +1286,7 @@ public class IgCombat : IgSingletonMonoBehaviour<IgCombat> {
                 if (!skill.owner.CheckAdditionalReturnFire(out useGs)) {
                     return false;
                 }
-                mode = useGs ? BrideRiaEvent.ReturnFire.Mode.AdditionalGs : BrideRiaEvent.ReturnFire.Mode.Additional;
+                mode = useGs ? BrideRiaEvent.ReturnFire.Mode.AdditionalByItem : BrideRiaEvent.ReturnFire.Mode.Additional;
                 skill.owner.SpendAdditionalReturnFire();
             } else if (skill.type != IgSkill.Type.Mortal) {
                 // skill used in ai task
@@ -1909,7 +1917,7 @@ public class IgCombat : IgSingletonMonoBehaviour<IgCombat> {
         }
     }
 
-    public void OnPathGoalReach(IgUnit unit, int nodesPassed, bool special) {
+    public void OnPathGoalReach(IgUnit unit, int nodesPassed, bool special = false) {
         if (unit == null) {
             return;
         }
@@ -2661,7 +2669,7 @@ public class IgCombat : IgSingletonMonoBehaviour<IgCombat> {
 
         if (skill != null) {
             if (!skill.raw.singleton || !CheckSkillEffect(unit, skill.raw)) {
-                if (skill.raw.bonus != IgDatabase.Skill.Bonus.None) {
+                if (skill.raw.bonus != IgDatabase.Skill.BonusType.NONE) {
                     if (unit.side == IgUnit.Side.Team1) {
                         if (IgGuideDialog.NeedShowPickupBonusDialog(skill)) {
                             IgGuideDialog.ShowPickupBonusDialog(skill);
@@ -2675,7 +2683,7 @@ public class IgCombat : IgSingletonMonoBehaviour<IgCombat> {
 
                 if (skill.IsTargetSide(unit.side)) {
                     var useSkill = true;
-                    if (skill.raw.bonus != IgDatabase.Skill.Bonus.None) {
+                    if (skill.raw.bonus != IgDatabase.Skill.BonusType.NONE) {
                         if (skill.useOnAlly == true && skill.owner.IsAlly(unit) == false) {
                             useSkill = false;
                         } else if (skill.useOnEnemy == true && skill.owner.IsEnemy(unit) == false) {

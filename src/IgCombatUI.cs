@@ -342,7 +342,7 @@ public class IgCombatUI : IgSingletonMonoBehaviour<IgCombatUI>
         if (taskPanelDisabled.Lock(disabler))
             TaskPanel.Show(false);
     }
-    public void SetNewCounterText(string txt, Action onTap)
+    public void SetNewCounterText(string txt, Action onTap = null)
     {
         CounterPanel.BringInText(txt, null);
     }
@@ -390,11 +390,11 @@ public class IgCombatUI : IgSingletonMonoBehaviour<IgCombatUI>
             return;
         if (unit.parms.raw.no_tooltips)
             return;
-        // The balloon follows a living unit and stays fixed once the unit is completely dead.
+        // The balloon follows the unit's anchor point in the world.
         IgTooltipManager.AnchorFn anchorFn = delegate (out Vector3 pt)
         {
             pt = unit.GetAnchorPosition(IgUnitResources.Anchor.Balloon);
-            return unit.completelyDead ? IgTooltipManager.AnchorType.Static : IgTooltipManager.AnchorType.Dynamic;
+            return IgTooltipManager.AnchorType.WORLD;
         };
         IgSingletonMonoBehaviour<IgTooltipManager>.i.Show(anchorFn, text);
     }
@@ -914,7 +914,7 @@ public class IgCombatUI : IgSingletonMonoBehaviour<IgCombatUI>
         CreateUnitActionPointsAt(unit.GetAnchorPosition(IgUnitResources.Anchor.Interceptors), text, color, major);
     }
 
-    public void CreateUnitActionPointsAt(Vector3 pt, string text, Color color, bool major)
+    public void CreateUnitActionPointsAt(Vector3 pt, string text, Color color, bool major = false)
     {
         var parent = major ? MajorUnitActionPoints.transform : UnitActionPoints.transform;
         var ui = Radical.AddChild(gameObject, parent).GetComponent<IgUnitActionPointsUI>();
@@ -1185,7 +1185,7 @@ public class IgCombatUI : IgSingletonMonoBehaviour<IgCombatUI>
                     if (!onRelease && !IgTutorialHacks.IsUnitAttackBlocked(combat.targetEnemy) && combat.activeAlly.parms.primary != null)
                     {
                         var cus = combat.CanUseSkill(combat.activeAlly.parms.primary, unit, IgCoord.invalid);
-                        if (cus == IgCombat.CantUseSkill.Success)
+                        if (cus == IgCombat.CantUseSkill.Ok)
                             combat.TryUseSkill(combat.activeAlly.parms.primary, unit);
                         else
                         {
@@ -1239,7 +1239,7 @@ public class IgCombatUI : IgSingletonMonoBehaviour<IgCombatUI>
                     }
                     // Non-normal tiles and tiles whose graph node is disabled for walking are
                     // refused with the sign, after first trying to interrupt a running path.
-                    if (grid[idx].type != IgGrid.Cell.Type.Normal 
+                    if (grid[idx].type != IgGrid.Cell.Type.Walkable 
                         || combat.IsDisabledWalkableNode(IgSingletonMonoBehaviour<BrideRia>.i.graph
                             .FindNodeIndexAt(grid[idx].coord))
                         )
@@ -1413,7 +1413,7 @@ public class IgCombatUI : IgSingletonMonoBehaviour<IgCombatUI>
         if (Input.GetButtonDown("End Turn"))
             NextTurnButton.Tap();
 
-        if (NextTurnButton.CurrentState == IgNextTurnUI.State.DefaultState_Disable)
+        if (NextTurnButton.CurrentState == IgNextTurnUI.State.Normal)
         {
             var IsShow = !IgSingletonMonoBehaviour<IgUnitInfoLong>.isInstantiated || !IgSingletonMonoBehaviour<IgUnitInfoLong>.i.IsShow;
 
@@ -1682,7 +1682,7 @@ public class IgCombatUI : IgSingletonMonoBehaviour<IgCombatUI>
     /// together when the ally can aim at it, otherwise just the unit. The new-enemy hook fires only
     /// on a real change, before the target is assigned.
     /// </summary>
-    public bool SelectEnemy(IgUnit _unit, bool changeCamera)
+    public bool SelectEnemy(IgUnit _unit, bool changeCamera = false)
     {
         if (_unit != null && !_unit.alive)
             _unit = null;

@@ -29,7 +29,7 @@ public class IgCombatUIRedirector : MonoBehaviour {
 			if (p.pressObject != p.targetObj) return;
 	        if (p.evt == POINTER_INFO.INPUT_EVENT.TAP ||
 				p.evt == POINTER_INFO.INPUT_EVENT.RELEASE) {
-				if (r.sound != IgGUIManager.CLICKS.None && IgGUIManager.isInstantiated) {
+				if (r.sound != IgGUIManager.CLICKS.NONE && IgGUIManager.isInstantiated) {
 					IgGUIManager.instance.PlaySoundClick(r.sound);
 				}
 				IgCombatUI.instance.SendMessage(r.method);

@@ -1,5 +1,5 @@
 using System.Collections;
-using IgAchievements;
+using static IgAchievements;
 using UnityEngine;
 
 public class IgCredits : IgSingletonMonoBehaviour<IgCredits>

@@ -6,4 +6,5 @@ public enum IgCurrency {
     /// </summary>
     Money,
     Gems,
+    None,	// no charge
 }

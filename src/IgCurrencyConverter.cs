@@ -307,9 +307,9 @@ public class IgCurrencyConverter
 		return price;
 	}
 
-	public static void ConvertLootVariants(IgDatabase.Loot loot, ActionR<IgDatabase.LootChestType, string> lct)
+	public static void ConvertLootVariants(IgDatabase.Loot loot, System.ActionR<IgDatabase.LootChestType, string> lct)
 	{
-		if (loot == null || loot.type == IgDatabase.LootChestType.NONE || loot.items == null || loot.items.Count == 0)
+		if (loot == null || loot.type == IgDatabase.LootType.Money || loot.items == null || loot.items.Count == 0)
 		{
 			return;
 		}

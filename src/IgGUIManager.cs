@@ -172,7 +172,7 @@ public class IgGUIManager : IgSingletonMonoBehaviour<IgGUIManager>
 		}
 	}
 
-	public static void SetStatePanels(UIPanel[] panels, bool bringin, bool immediate)
+	public static void SetStatePanels(UIPanel[] panels, bool bringin, bool immediate = true)
 	{
 		if (panels == null || panels.Length == 0)
 		{
@@ -705,7 +705,7 @@ public class IgGUIManager : IgSingletonMonoBehaviour<IgGUIManager>
 	/// The result lines up by index with cnames. An unmatched name stays null. If several objects
 	/// share a name, the last one found wins.
 	/// </summary>
-	public static T[] GetComponent<T>(GameObject parent, string[] cnames) where T : Component
+	public static T[] GetComponent<T>(GameObject parent, params string[] cnames) where T : Component
 	{
 		if (cnames == null || parent == null)
 		{

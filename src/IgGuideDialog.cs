@@ -1820,7 +1820,7 @@ public static class IgGuideDialog {
     [LocalizationTag]
     private static IEnumerator LocalizationTags() {
         foreach (var skill in IgDatabase.i.Skills()) {
-            if (skill.bonus != IgDatabase.Skill.BonusType.None) {
+            if (skill.bonus != IgDatabase.Skill.BonusType.NONE) {
                 yield return GetBonusTipTag(skill.bonus);
             }
         }

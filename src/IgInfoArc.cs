@@ -594,7 +594,7 @@ public class IgInfoArc : MonoBehaviour {
 					
 					if( currentState == GUImenu.SHOP ) {
 						ShowEquipPanel( false, true, immediate );
-						if( shopInfo.transportInfo != null && shopInfo.transportInfo.currentState != IgShopItemTransportInfo.TransportState.NONE )
+						if( shopInfo.transportInfo != null && shopInfo.transportInfo.currentState != IgTransportItem.State.HIDE )
 							shopInfo.StandartShow( unit, trying, shopList.currentState, shopList.IsFreeList( shopList.currentState ));
 					}
 					else 
@@ -630,7 +630,7 @@ public class IgInfoArc : MonoBehaviour {
 	{
 		// Only allied units on the player's original side count as team characters; others show
 		// the enemy name panel and cannot equip.
-		return (unit.originalSide == Side.SIDE_0) && IgDatabase.IsUnitAlly( unit.statId );
+		return (unit.originalSide == IgUnit.Side.Team1) && IgDatabase.IsUnitAlly( unit.statId );
 	}
 
 	public void StandartHide()
@@ -1273,7 +1273,7 @@ public class IgInfoArc : MonoBehaviour {
 
 				StandartShow( unit, true, true, true, isGame, false, IgInfoArc.GUImenu.NONE );
 			}
-			else if( shopInfo.transportInfo != null && shopInfo.transportInfo.currentState != IgShopItemTransportInfo.TransportState.NONE ) {
+			else if( shopInfo.transportInfo != null && shopInfo.transportInfo.currentState != IgTransportItem.State.HIDE ) {
 				shopInfo.StandartShow( unit, shopList.currentState, shopList.IsFreeList( shopList.currentState ) );
 			}
 			else {

@@ -291,7 +291,7 @@ public class IgListText : MonoBehaviour
 	{
 		// No scroll sound plays while the object is inactive.
 		if(!gameObject.IsActiveSafe()) return;
-		if(soundScroll != IgGUIManager.CLICKS.NULL)
+		if(soundScroll != IgGUIManager.CLICKS.NONE)
 			IgSingletonMonoBehaviour<IgGUIManager>.instance.PlaySoundClick(soundScroll, false);
 	}
 	

@@ -124,7 +124,7 @@ public class IgLoadingUI : IgSingletonMonoBehaviour<IgLoadingUI>
 		}
 	}
 
-	public void BringIn(BrideRiaTips[] _tips)
+	public void BringIn(BrideRiaTips[] _tips = null)
 	{
 		if (isActive)
 		{
@@ -410,7 +410,7 @@ public class IgLoadingUI : IgSingletonMonoBehaviour<IgLoadingUI>
 		{
 			ident = missionParams.mission.ident;
 			for (int i = 0; i < avlblDiffs.Length; i++)
-				avlblDiffs[i] = IgSingletonClassic<IgPlayerProfile>.i.IsDifficultyAvailable(ident, new IgMissionDifficultyIndex(i));
+				avlblDiffs[i] = IgSingletonClassic<IgPlayerProfile>.i.IsDifficultyAvailable(ident, (IgMissionDifficulty)new IgMissionDifficultyIndex(i));
 		}
 		else
 		{
@@ -428,7 +428,7 @@ public class IgLoadingUI : IgSingletonMonoBehaviour<IgLoadingUI>
 			diffBtns[i].SetControlState(avlblDiffs[i] ? UIButton.CONTROL_STATE.NORMAL : UIButton.CONTROL_STATE.DISABLED);
 
 			if (completeIcons[i] != null)
-				completeIcons[i].SetupIcon(IgSingletonClassic<IgPlayerProfile>.i.IsMissionDifficultyVictoried(ident, new IgMissionDifficultyIndex(i)) ?
+				completeIcons[i].SetupIcon(IgSingletonClassic<IgPlayerProfile>.i.IsMissionDifficultyVictoried(ident, (IgMissionDifficulty)new IgMissionDifficultyIndex(i)) ?
 					"CHALLENGE_COMPLETE" :
 					"CHALLENGE_UNCOMPLETE");
 		}

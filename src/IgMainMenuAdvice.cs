@@ -136,6 +136,22 @@ public partial class IgMainMenuAdvice : MonoBehaviour
 		}
 	}
 	
+	// A tap on the shown tip marks it as tapped, pays the advice money once for it and moves on.
+	private void Tap()
+	{
+		if(!isShow || adviceTap[numberTag]) return;
+		
+		adviceTap[numberTag] = true;
+		IgGUIManager.PlayGUIAudioSource(soundTap);
+		IgPlayerProfile.i.AddMoney(amountMoney);
+		IgPlayerProfile.i.Save();
+		IgGUIManager.PlayGUIAudioSource(soundMoney);
+		moneyPanel.BringIn();
+		moneyFly.BringIn();
+		particle.Play();
+		Change();
+	}
+	
 	private void Sound()
 	{
 		IgGUIManager.PlayGUIAudioSource(soundBallon);

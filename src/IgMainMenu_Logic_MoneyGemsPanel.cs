@@ -39,9 +39,9 @@ public class IgMainMenu_Logic_MoneyGemsPanel : IgSingletonMonoBehaviour<IgMainMe
 		btn_gems.ControlToSprite ();
 		btn_coins.gameObject.transform.localPosition = btn_gems.gameObject.transform.localPosition;
 
-		btn_gems.gameObject.SetEnableEZGUI (false);
+		IgGUIManager.SetEnableEZGUI (btn_gems.gameObject, false);
 
-		panel_coins.SetEnableEZGUI (true);
+		IgGUIManager.SetEnableEZGUI (panel_coins, true);
 		btn_coins.SetEnableEZGUI (false);
 
 		parentPanel.DismissImmediate ();

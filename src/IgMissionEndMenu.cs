@@ -287,9 +287,9 @@ public class IgMissionEndMenu : MonoBehaviour
         {
             yield return mission.GetNameTag();
             var challengesInfo = new List<IgChallengeInfo>();
-            foreach (var c in mission.availableChallenges)
+            foreach (var c in Array.ConvertAll(IgPlayerProfile.i.currentChallenges, IgChallengesManager.instance.GetChallengeInfo))
             {
-                challengesInfo.Add(c);
+                if (c != null) challengesInfo.Add(c);
             }
             challengesInfo.Sort(delegate(IgChallengeInfo a, IgChallengeInfo b)
                                 {
@@ -297,8 +297,8 @@ public class IgMissionEndMenu : MonoBehaviour
                                 });
             foreach (var c in challengesInfo)
             {
-                yield return c.GetNameTag();
-                yield return c.GetDescTag();
+                yield return c.name;
+                yield return c.desc;
             }
         }
     }
@@ -355,7 +355,7 @@ public class IgMissionEndMenu : MonoBehaviour
         // no gaps. The rest are blanked below.
         for (int i = 0, j = Mathf.Min(challBtns.Length, chals.Length); i < j; ++i)
         {
-            var cinf = IgChallengesManager.Instance.GetChallengeInfo(chals[i]);
+            var cinf = IgChallengesManager.instance.GetChallengeInfo(chals[i]);
             if (cinf != null) challBtns[c_btns++].SetInfo(cinf.id, cinf.score, cinf.complete);
         }
 
@@ -368,7 +368,7 @@ public class IgMissionEndMenu : MonoBehaviour
         // description. At least one challenge button must exist.
         ClickFunction(ClickType.CHALLENGE, challBtns[0].Id);
 
-        var missionChanges = IgChallengesManager.Instance.GetMissionChanges();
+        var missionChanges = IgChallengesManager.instance.GetMissionChanges();
 
 
 
@@ -1144,7 +1144,7 @@ public class IgMissionEndMenu : MonoBehaviour
         {
             wasShowProgressAnimation = true;
 
-            var missionChanges = IgChallengesManager.Instance.GetMissionChanges();
+            var missionChanges = IgChallengesManager.instance.GetMissionChanges();
 
             int oldpoints = 0;
             int newpoints = 0;

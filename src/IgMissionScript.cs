@@ -4,7 +4,6 @@ using System.Linq;
 using System;
 using System.Collections;
 using System.Collections.Generic;
-using Radical;
 
 /// <summary>
 /// Abstract base for scripted missions; coroutine state is kept across saves, and members marked
@@ -317,7 +316,7 @@ public abstract class IgMissionScript : MonoBehaviour
 
     #region MISSION QUESTS
 
-    protected IEnumerator SimpleVictoryFinal(string dialog, string art)
+    protected IEnumerator SimpleVictoryFinal(string dialog, string art = null)
     {
         // The Cutscene scope covers the whole victory sequence; StopMission runs after it is
         // disposed so input and UI are restored first.
@@ -655,7 +654,7 @@ public abstract class IgMissionScript : MonoBehaviour
             deserialized = true;
         }
 
-        public Cutscene(bool dummy)
+        public Cutscene(bool ignoresTargetUnits)
         {
             CutsceneImpl(CutsceneMode.Default);
         }
@@ -1090,7 +1089,7 @@ public abstract class IgMissionScript : MonoBehaviour
     /// Skills are indexed by difficulty value; a null array, a missing entry, or an empty name
     /// means no upgrade for that difficulty.
     /// </summary>
-    public static void UpgradeBoss(IgUnit unit, string[] difficultySkills)
+    public static void UpgradeBoss(IgUnit unit, params string[] difficultySkills)
     {
         // check difficulty
         if (difficultySkills == null)

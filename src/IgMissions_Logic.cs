@@ -937,7 +937,7 @@ public class IgMissions_Logic: MonoBehaviour
 		int iLeft= 0;
 		int iRight= 0;
 		var difLeft= IgSingletonClassic<IgPlayerProfile>.instance.GetMissionDifficulty ( pack.missions[0].ident );
-		for (var i= 1; i < pack.missions.Length && difLeft > IgMissionDifficulty.LITE; i++) {
+		for (var i= 1; i < pack.missions.Length && difLeft > IgMissionDifficulty.CASUAL; i++) {
 			var dif= IgSingletonClassic<IgPlayerProfile>.instance.GetMissionDifficulty ( pack.missions[i].ident );
 			// Only missions with pack_progress above zero take part. Index 0 is always the
 			// starting candidate for both the left and right picks.
@@ -949,7 +949,7 @@ public class IgMissions_Logic: MonoBehaviour
 				iRight= i;
 		}
 		// good
-		if (difLeft >= IgMissionDifficulty.STD)
+		if (difLeft >= IgMissionDifficulty.NORMAL)
 			return pack.missions[iRight].ident;
 		// normal
 		return pack.missions[iLeft].ident;

@@ -123,6 +123,13 @@ public partial class IgNoMoneyMessage : MonoBehaviour
 		Hide();
 	}
 
+	public void Hide()
+	{
+		isShow = false;
+		blockPanel.DismissImmediate();
+		parentPanel.Dismiss();
+	}
+
 	[LocalizationTag]
 	IEnumerator LocalizationTags()
 	{

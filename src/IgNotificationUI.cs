@@ -273,7 +273,7 @@ public class IgNotificationUI: IgSingletonMonoBehaviour<IgNotificationUI> {
     }
 
     /// <summary>
-    /// Yields every achievement and challenge name tag the popups can show for the current profile.
+    /// Yields the current profile's achievement name tags and every challenge name tag the popups can show.
     /// </summary>
     [LocalizationTag]
     IEnumerator LocalizationTags() {
@@ -281,9 +281,7 @@ public class IgNotificationUI: IgSingletonMonoBehaviour<IgNotificationUI> {
             yield return IgAchievementInfo.Name(a);
         }
         var allUserChallenges = new List<IgChallengeInfo>();
-        allUserChallenges.AddRange(IgChallengeInfo.GetCurrentPersonalChallanges());
-        allUserChallenges.AddRange(IgChallengeInfo.GetDailyChallengesOfCurrentUser());
-        allUserChallenges.AddRange(IgChallengeInfo.GetMonthlyChallengesOfCurrentUser());
+        IgChallengesManager.i.ForeachChallenge(allUserChallenges.Add);
         foreach (var c in allUserChallenges) {
             yield return IgChallengeInfo.IdToName(c.id);
         }

@@ -323,6 +323,17 @@ public partial class IgPrefs : IgSingletonMonoBehaviourAuto<IgPrefs>
     }
 
     /// <summary>
+    /// Reads the stored local time; false when none has been recorded.
+    /// </summary>
+    static bool LocalDataTimestamp(out DateTime timestamp)
+    {
+        long ticks;
+        bool found = long.TryParse(GetString(storedTimeKey, string.Empty), out ticks);
+        timestamp = new DateTime(ticks);
+        return found;
+    }
+
+    /// <summary>
     /// True only when readable, compatible cloud data is newer than the local stored time, or when
     /// no local time has been recorded. It also refreshes the public timestamps used by the dialog.
     /// </summary>

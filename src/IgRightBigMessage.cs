@@ -79,4 +79,11 @@ public partial class IgRightBigMessage : MonoBehaviour
             this.parentPanel.onDismissed += () =>{ onNo(); onNo = null;};
         Hide();
     }
+
+    public void Hide()
+    {
+        isShow = false;
+        this.blockPanel.DismissImmediate();
+        this.parentPanel.Dismiss();
+    }
 }

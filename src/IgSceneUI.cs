@@ -1351,7 +1351,7 @@ public class IgSceneUI : IgSingletonMonoBehaviour< IgSceneUI >
 	void OnChangeWorld()
 	{
 		needUpdate = true;
-		if( IgSingletonMonoBehaviour< BrideRia >.i.gameState >= BrideRia.State.Play )
+		if( IgSingletonMonoBehaviour< BrideRia >.i.gameState >= BrideRiaState.COMBAT )
 			UpdateCanAnyEnemySeeAlly( null, true, true );
 	}
 

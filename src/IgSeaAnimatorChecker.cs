@@ -24,7 +24,7 @@ public class IgSeaAnimatorChecker : MonoBehaviour {
 	
 	void ChangeForUnit(IgUnit unit) {
 		// Enemy turns leave the effect as it is.
-		if(unit == null || unit.side != IgParams.Side.Ally) {
+		if(unit == null || unit.side != IgUnit.Side.Team1) {
 			return;
 		}
 		

@@ -180,10 +180,10 @@ public partial class IgShopInfo : MonoBehaviour
 		hideElementsPanel.Dismiss();
 		hidePackButtonsPanel.Dismiss();
 		
-		if (chestInfo != null && chestInfo.currentState != IgOpenChestInfo.State.NONE)
+		if (chestInfo != null && chestInfo.currentState != IgOpenChestInfo.State.HIDE)
 			chestInfo.HideChestInfo();
 		
-		if (transportInfo != null && transportInfo.currentState != IgTransportItem.State.NONE)
+		if (transportInfo != null && transportInfo.currentState != IgTransportItem.State.HIDE)
 			transportInfo.HideTransportInfo(false);		
 		
 		downPanel.Dismiss();
@@ -210,8 +210,8 @@ public partial class IgShopInfo : MonoBehaviour
 	[LocalizationTag]
 	IEnumerator LocalizationTags()
 	{
-		foreach(IgDatabase.ShopItem si in IgDatabase.instance.consumeOrUnits.FindAll(delegate(IgDatabase.ShopItem obj) {
-			return obj.GetBool("Visible");
+		foreach(IgDatabase.ShopItem si in IgDatabase.instance.AllShopItems.FindAll(delegate(IgDatabase.ShopItem obj) {
+			return obj.buy;
 		}))
 		{
 			yield return IgGoogleSheetsTags.AddTag(si.id);
@@ -223,27 +223,19 @@ public partial class IgShopInfo : MonoBehaviour
 			{
 				foreach(IgDatabase.ShopItemPack sip in si.packs)
 				{
-					yield return IgGoogleSheetsTags.AddTag(IgDatabase.GetPromoTag(id:sip.id));
+					yield return IgGoogleSheetsTags.AddTag(sip.promo);
 				}
 			}
 		}
 		
-		foreach(IgDatabase.Ammunition a in IgDatabase.instance.ammoUnits.FindAll(delegate(IgDatabase.Ammunition obj) {
-			return obj.GetBool("Visible");
+		foreach(IgDatabase.Ammunition a in IgDatabase.instance.ammunitions.ArraySlice(delegate(IgDatabase.Ammunition obj) {
+			return obj.IsAvailable();
 		}))
 		{
 			yield return IgGoogleSheetsTags.AddTag(a.id);
 			yield return IgGoogleSheetsTags.AddTag(IgDatabase.GetItemNameTag(a.id));
 			yield return IgGoogleSheetsTags.AddTag(IgDatabase.GetItemDescTag(a.id));
 			yield return IgGoogleSheetsTags.AddTag(ObjFilenameContainer.GetIconFilenameTag(a.id));
-			
-			if (a.packs != null)
-			{
-				foreach(IgDatabase.ShopItemPack sip in a.packs)
-				{
-					yield return IgGoogleSheetsTags.AddTag(IgDatabase.GetPromoTag(id:sip.id));
-				}
-			}
 		}
 	}
 	
@@ -270,10 +262,10 @@ public partial class IgShopInfo : MonoBehaviour
 
 		_unit = unit;
 		
-		if (chestInfo != null && chestInfo.currentState != IgOpenChestInfo.State.NONE)
+		if (chestInfo != null && chestInfo.currentState != IgOpenChestInfo.State.HIDE)
 			chestInfo.HideChestInfo();
 		
-		if (transportInfo != null && transportInfo.currentState != IgTransportItem.State.NONE)
+		if (transportInfo != null && transportInfo.currentState != IgTransportItem.State.HIDE)
 			transportInfo.HideTransportInfo(trasheffect);
 		
 		item = null;
@@ -321,6 +313,40 @@ public partial class IgShopInfo : MonoBehaviour
 		
 		hideElementsPanel.BringIn();
 		SetButtons();
+	}
+	
+	// Shows the buy controls of the shown item: its packs for a shop item, the price button for
+	// ammunition not bought yet, the empty down panel for anything else.
+	void SetButtons()
+	{
+		IgDatabase.ShopItem shop = item as IgDatabase.ShopItem;
+		IgDatabase.Ammunition ammo = item as IgDatabase.Ammunition;
+		if (ammo != null && IgPlayerProfile.instance.AmmunitionWasBuyed(ammo.id)) ammo = null;
+		for (int i = 0; i < packs.Length; i++)
+		{
+			packs[i].SetInfo(shop != null && i < shop.packs.Count ? shop.packs[i] : null);
+		}
+		if (shop != null) hidePackButtonsPanel.BringIn(); else hidePackButtonsPanel.Dismiss();
+		if (ammo != null)
+		{
+			IgCurrencyConverter.Price price = IgCurrencyConverter.GetAmmunitionSalePrice(ammo);
+			bigPrice.Text = price.price.ToString();
+			bigPrice.renderer.enabled = true;
+			moneyIcon.SetupCurrencyIcon(price.curr);
+			Util.SetActiveSafe(saleObject, price.price < IgCurrencyConverter.GetAmmunitionBasePrice(ammo).price);
+			ammoText.Localize(ammo.type == IgDatabase.Ammunition.AmmunitionType.BODY ? IgLocTag.GUI_BUY_BODY : IgLocTag.GUI_BUY_WEAPON);
+			bigButtonPanel.BringIn();
+		}
+		else bigButtonPanel.Dismiss();
+		if (shop != null || ammo != null)
+		{
+			SetDownState(0);
+		}
+		else
+		{
+			downPanel.Dismiss();
+			downNonePanel.BringIn();
+		}
 	}
 	
 	void SetupBonus(IgDatabase.Ammunition amd)
@@ -438,7 +464,7 @@ public partial class IgShopInfo : MonoBehaviour
 		hidePackButtonsPanel.Dismiss();
 		bigButtonPanel.Dismiss();
 		
-		if (chestInfo.currentState == IgOpenChestInfo.State.NONE)
+		if (chestInfo.currentState == IgOpenChestInfo.State.HIDE)
 		{
 			ShowChestInfo();
 			hideElementsPanel.Dismiss();
@@ -448,7 +474,7 @@ public partial class IgShopInfo : MonoBehaviour
 			ShowChestInfo();
 		}
 		
-		if (transportInfo != null && transportInfo.currentState != IgTransportItem.State.NONE)
+		if (transportInfo != null && transportInfo.currentState != IgTransportItem.State.HIDE)
 			transportInfo.HideTransportInfo(true);
 		
 		IgGUIManager.SetStatePanels(onlyShopPanels, false, false);
@@ -615,7 +641,7 @@ public partial class IgShopInfo : MonoBehaviour
 			}
 		}
 		
-		if (chestInfo.currentState != IgOpenChestInfo.State.NONE)
+		if (chestInfo.currentState != IgOpenChestInfo.State.HIDE)
 			chestInfo.HideChestInfo();
 	}
 	

@@ -167,7 +167,7 @@ public class IgSliderClickHelper : MonoBehaviour
 
     void SoundFunction(IUIObject obj)
     {
-        if (soundOnDrag == IgGUIManager.CLICKS.NOSOUND)
+        if (soundOnDrag == IgGUIManager.CLICKS.NONE)
         {
             return;
         }

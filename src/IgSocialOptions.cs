@@ -63,8 +63,8 @@ public class IgSocialOptions : MonoBehaviour
 
         public override void UpdateState(ChangeStateReason reason)
         {
-            // Google Plus is only shown with its button disabled.
-            if (socialType == SocialType.GOOGLEPLUS)
+            // A network with no manager here (Google Plus) is only shown with its button disabled.
+            if (social == null)
             {
                 base.UpdateState(reason);
                 IgGUIManager.SetEnableEZGUI(button.gameObject, false);

@@ -164,7 +164,7 @@ public class IgSpawn : MonoBehaviour
 
 	public float angle { get { return transform.eulerAngles.y; } }
 	public Vector3 position { get { return transform.position; } }
-	[DoNotSerialize] public IgUnit.Side side { get { return player ? IgUnit.Side.Player : IgUnit.Side.Enemy; } }
+	[DoNotSerialize] public IgUnit.Side side { get { return player ? IgUnit.Side.Team1 : IgUnit.Side.Team2; } }
 
 	public SpawnParameters GetSpawnParameters()
 	{

@@ -130,8 +130,8 @@ public class IgStats : IgSingletonClassic<IgStats> {
 
 		public MissionEntry( BrideRiaEvent.MissionEnd e ) {
 			mission = (e.mission == null ? 0 : IgSingletonClassic<IgStats>.i.AddId( e.mission.ident ));
-			// Without a pack, the mission is filed under the Core pack.
-			pack = (int)((e.mission != null && e.mission.pack != null) ? e.mission.pack.ident : IgDatabase.MissionPack.Ident.Core);
+			// Without a pack, the mission is filed under pack NONE.
+			pack = (int)((e.mission != null && e.mission.pack != null) ? e.mission.pack.ident : IgDatabase.MissionPack.Ident.NONE);
 			difficulty = (int)e.difficulty;
 			team = e.team;
 			victory = e.victory;
@@ -583,7 +583,7 @@ public class IgStats : IgSingletonClassic<IgStats> {
 
 	public void OnGameEvent( BrideRiaEvent.MissionEnd e ) {
 		onMission = false;
-		IgStatistics.MissionStartEnd( e.mission, e.difficulty, e.surrender ? IgStatistics.MissionEvent.Fail : e.victory ? IgStatistics.MissionEvent.Complete : IgStatistics.MissionEvent.Fail );
+		IgStatistics.MissionStartEnd( e.mission, e.difficulty, e.surrender ? IgStatistics.MissionEvent.Surrender : e.victory ? IgStatistics.MissionEvent.Win : IgStatistics.MissionEvent.Lost );
 		IgStatistics.MissionUsedItems( e.mission );
 		Add( ref data.stats.missions, new MissionEntry( e ) );
 		// A surrender leaves both streaks unchanged, although analytics above report it as Fail.

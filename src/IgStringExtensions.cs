@@ -83,7 +83,7 @@ public static class IgStringExtensions
 		return bytes;
 	}
 
-	public static string FromBytesArray(byte[] bytes)
+	public static string FromBytesArray(this byte[] bytes)
 	{
 		if (bytes == null)
 		{

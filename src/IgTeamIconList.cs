@@ -241,7 +241,7 @@ public class IgTeamIconList : MonoBehaviour
 			IgIconDesc unitIcon = IgSingletonMonoBehaviour<IgIconsManager>.instance.GetIcon(stringId.ToUpper()+"_FULL");
 			// Units not first on the player side use a mirrored icon and never show the gray dead
 			// look.
-			if(unit.originalSide == IgSide.Player)
+			if(unit.originalSide == IgUnit.Side.Team1)
 			{
 				if(unit.dead)
 				{

@@ -172,7 +172,7 @@ public class IgTransportItem : MonoBehaviour
 
             SaveGameAfterTransport();
 
-            BrideRiaEvent.Fire<BrideRiaEvent.ItemTransfer>(new BrideRiaEvent.ItemTransfer() { item = this.item_id, unit = this.uInfo.id });
+            BrideRiaEvent.Fire(new BrideRiaEvent.ItemTransfer() { item = this.item_id, unit = this.uInfo.id });
 
             return;
         }
@@ -302,7 +302,7 @@ public class IgTransportItem : MonoBehaviour
     [LocalizationTag]
     IEnumerator LocalizationTags()
     {
-        foreach (var item in IgSingletonClassic<IgDatabase>.i.shopItems)
+        foreach (var item in IgSingletonClassic<IgDatabase>.i.AllShopItems)
             yield return new IgLocalizationTag(IgDatabase.GetItemNameTag(item.id));
     }
 

@@ -38,7 +38,7 @@ public abstract class IgTutorialScript : IgMissionScript
     [Serialize]
     bool enabledSkipButton = false;
 
-    protected GameObject CreateTutorialPrefab(string name, IntantiatedPrefab.Parent parent, string animationName, Vector3? position, float? angle, Vector3? worldPosition, Vector3? moveFromPosition)
+    protected GameObject CreateTutorialPrefab(string name, IntantiatedPrefab.Parent parent, string animationName, Vector3? position = null, float? angle = null, Vector3? worldPosition = null, Vector3? moveFromPosition = null)
     {
         var pref = IgUtils.InstantiatePrefab("Prefabs/Tutorial/" + name, name);
 
@@ -201,7 +201,7 @@ public abstract class IgTutorialScript : IgMissionScript
         return TutorialPrefab(name, parent, string.Empty, null, null, null, null);
     }
 
-    protected IntantiatedPrefab TutorialPrefab(string name, IntantiatedPrefab.Parent parent, string animationName, Vector3? position, float? angle, Vector3? worldPosition, Vector3? moveFromPosition)
+    protected IntantiatedPrefab TutorialPrefab(string name, IntantiatedPrefab.Parent parent, string animationName, Vector3? position = null, float? angle = null, Vector3? worldPosition = null, Vector3? moveFromPosition = null)
     {
         var res = new IntantiatedPrefab
         {
@@ -375,7 +375,7 @@ public abstract class IgTutorialScript : IgMissionScript
         }
 
         IgTutorialHacks.blockNextTurn = false;
-        while (IgCombat.i.side == IgUnit.Side.ALLY)
+        while (IgCombat.i.side == IgUnit.Side.Team1)
         {
             yield return null;
         }
@@ -401,7 +401,7 @@ public abstract class IgTutorialScript : IgMissionScript
             button.transform.position + new Vector3(0, 0, -0.1f), null, null, new Vector3(0, 0, 11));
     }
 
-    protected IEnumerator WaitUserEnterUnitInfo(bool _ally, bool finger, System.Func<IEnumerator> otherClickDialog)
+    protected IEnumerator WaitUserEnterUnitInfo(bool _ally, bool finger, System.Func<IEnumerator> otherClickDialog = null)
     {
         var oldBlockUnitDoubltTapButton =
             _ally ? IgTutorialHacks.blockAllyUnitDoubleTapButton : IgTutorialHacks.blockEnemyUnitDoubleTapButton;
@@ -464,7 +464,7 @@ public abstract class IgTutorialScript : IgMissionScript
         yield return Wait(1);
     }
 
-    protected IEnumerator WaitUserExitFromUnitInfo(bool arrow, bool enterToMoneyShop)
+    protected IEnumerator WaitUserExitFromUnitInfo(bool arrow = false, bool enterToMoneyShop = false)
     {
         IntantiatedPrefab pref = null;
         if (arrow)
@@ -512,8 +512,8 @@ public abstract class IgTutorialScript : IgMissionScript
     }
 
 
-    protected IEnumerator WaitUserTapOnUnitInfoElement(GameObject _element, Func<bool> _condition, string _finger, Vector3 offset, float? angle,
-        string otherTapDialogUnit, IgLocalizationTag otherTapMessage, bool enterToMoneyShop)
+    protected IEnumerator WaitUserTapOnUnitInfoElement(GameObject _element, Func<bool> _condition, string _finger = null, Vector3 offset = default(Vector3), float? angle = null,
+        string otherTapDialogUnit = null, IgLocalizationTag otherTapMessage = default(IgLocalizationTag), bool enterToMoneyShop = false)
     {
         IntantiatedPrefab pref = null;
         if (string.IsNullOrEmpty(_finger))
@@ -691,7 +691,7 @@ public abstract class IgTutorialScript : IgMissionScript
         ShowTutorialPrefabs(!p);
     }
 
-    protected static IEnumerator ShowSkillInfo(bool left, int id, float delay)
+    protected static IEnumerator ShowSkillInfo(bool left, int id, float delay = 0f)
     {
         yield return null;
         if (!IgUnitInfoLong.isInstantiated)
@@ -747,7 +747,7 @@ public abstract class IgTutorialScript : IgMissionScript
         UIManager.instance.SetInputFilter(backupFilter);
     }
 
-    protected Vector3 MakeSkillButtonPointerPosition(bool left, int id, Vector3 offset)
+    protected Vector3 MakeSkillButtonPointerPosition(bool left, int id, Vector3 offset = default(Vector3))
     {
         var buttons = left ? IgCombatUI.i.UnitActions.leftSkillButtons : IgCombatUI.i.UnitActions.rightSkillButtons;
         var pos = buttons[id].transform.position + offset;

@@ -900,8 +900,8 @@ public class IgUnit : MonoBehaviour,
 	public void SetDescAmmunition(string id, IgDatabase.Ammunition.AmmunitionType at)
 	{
 		IgUtils.ArraySetAt(ref desc.ammunitions, id, (int)at);
-		IgSingletonClassic<IgPlayerProfile>.instance.SeeEquipShopItem(id);
-        IgSingletonClassic<IgPlayerProfile>.instance.SeeViewShopItem(id);
+		IgSingletonClassic<IgPlayerProfile>.instance.SeeEquipShopItem(id, true);
+        IgSingletonClassic<IgPlayerProfile>.instance.SeeViewShopItem(id, true);
 	}
 
 	public string GetDescAmmunition(IgDatabase.Ammunition.AmmunitionType at)
@@ -2193,7 +2193,7 @@ public class IgUnit : MonoBehaviour,
 	[Serialize]
 	private bool deadBodyFaded;
 
-	public bool BuryDeadBody(IgUnit gravedigger, bool forceForResurrectable)
+	public bool BuryDeadBody(IgUnit gravedigger = null, bool forceForResurrectable = false)
 	{
 		if (isBuried)
 			return false;
@@ -2620,10 +2620,10 @@ public class IgUnit : MonoBehaviour,
 			case IgSkill.Type.Primary:
 			default:
 			{
-				// Primary damage takes every effect that is not tied to ammunition, plus WEAPON_P
+				// Primary damage takes every effect that is not tied to ammunition, plus WEAPON
 				// ammunition effects when withAmm is set. Other types also land here.
 				return CalculateExpressionChangeByEffects(val, "target_damage", skillEffectChanges.Select(e => 
-					e.skillEffect != null && (!e.skillEffect.skill.ammoSkill.HasValue || (withAmm && e.skillEffect.skill.ammoSkill.Value == IgDatabase.Ammunition.AmmunitionType.WEAPON_P)) ? e.skillEffect.skill.targetDamageChange : IgExpression.zero).Where(e => e != IgExpression.zero));
+					e.skillEffect != null && (!e.skillEffect.skill.ammoSkill.HasValue || (withAmm && e.skillEffect.skill.ammoSkill.Value == IgDatabase.Ammunition.AmmunitionType.WEAPON)) ? e.skillEffect.skill.targetDamageChange : IgExpression.zero).Where(e => e != IgExpression.zero));
 			}
 		}
 	}

@@ -99,7 +99,7 @@ public class IgUnitActionsUI : MonoBehaviour {
 		
 		var game = IgSingletonMonoBehaviour<BrideRia>.i;
 
-		if (!game || game.gameState < BrideRia.GameState.AfterGame)
+		if (!game || game.gameState < BrideRiaState.COMBAT)
 			return;
 
 		if (!show)
@@ -236,7 +236,7 @@ public class IgUnitActionsUI : MonoBehaviour {
 				allyArmorValue.Text = activeAlly.actualArmor.ToString();
 
 				int i = 0;
-				if (game.combat.side == IgCombat.Side.Player && !IgTutorialHacks.hideButtonTeamUnits)
+				if (game.combat.side == IgUnit.Side.Team1 && !IgTutorialHacks.hideButtonTeamUnits)
 				{
 					var team = game.combat.playerTeam;
 					int selfIndex = Array.IndexOf(team, activeAlly);
@@ -591,7 +591,7 @@ public class IgUnitActionsUI : MonoBehaviour {
 			btn.Show(true);
 
 			string icon;
-			if (ssp.skill.type == IgSkill.Type.Attack)
+			if (ssp.skill.type == IgSkill.Type.Primary)
 			{
 				bool extra;
 				// Bit 2 marks extra damage without ammo and bit 1 marks extra return fire. Both

@@ -56,7 +56,7 @@ public class IgUnitInfoLong : IgSingletonMonoBehaviour<IgUnitInfoLong>
 
         // Only base, secondary, mortal and resurrect skills get the stat rows; every skill still
         // gets its name and description rows below.
-        if (sk.type == IgSkill.Type.Base || sk.type == IgSkill.Type.SecondaryA || sk.type == IgSkill.Type.SecondaryB || sk.type == IgSkill.Type.Mortal || sk.isResurrect)
+        if (sk.type == IgSkill.Type.Primary || sk.type == IgSkill.Type.SecondaryA || sk.type == IgSkill.Type.SecondaryB || sk.type == IgSkill.Type.Mortal || sk.isResurrect)
             AddButtonSkill(sk);
 
         AddDescriptionLogo(sk);
@@ -264,12 +264,12 @@ public class IgUnitInfoLong : IgSingletonMonoBehaviour<IgUnitInfoLong>
         yield return new IgLocalizationTag(IgDatabase.GetSkillNameTag("rage"));
         yield return new IgLocalizationTag(IgDatabase.GetSkillDescTag("rage"), 0);
 
-        for (int i = 0; i < (int)IgUnit.Type.Count; ++i)
-            yield return new IgLocalizationTag(IgUnit.GetDamageNameTag((IgUnit.Type)i), 0);
+        for (int i = 0; i < IgUtils.EnumValuesCount<IgUnit.DamageType>(); ++i)
+            yield return new IgLocalizationTag(IgUnit.GetDamageNameTag(((IgUnit.DamageType)i).ToString()), 0);
 
 
         // для всех способностей
-        foreach (var skill in IgSingletonClassic<IgDatabase>.i.skills)
+        foreach (var skill in IgSingletonClassic<IgDatabase>.i.Skills())
         {
             yield return new IgLocalizationTag(IgDatabase.GetSkillNameTag(skill.id), 0);
             yield return new IgLocalizationTag(IgDatabase.GetSkillDescTag(skill.id), 0);
@@ -334,7 +334,7 @@ public class IgUnitInfoLong : IgSingletonMonoBehaviour<IgUnitInfoLong>
         if (skill == null)
             return;
 
-        if (skill.type == IgSkill.Type.Base && skill.owner != null)
+        if (skill.type == IgSkill.Type.Primary && skill.owner != null)
         {
             AddButton(prDesc, IgUnit.GetDamageDescTag(skill.owner.statId), " ");
             AddButton(prLogo, IgUnit.GetDamageNameTag(skill.owner.statId), " ");

@@ -37,7 +37,7 @@ public class IgUnitMoveCostUI : MonoBehaviour
 		bool update = unitTag.Update(activeAlly);
 		update = pathTag.Update(path) || update;
 		
-		if (activeAlly != null && activeAlly.alive && activeAlly.side == IgCombat.Side.P1 && !activeAlly.IsBusy() && path.path != null 
+		if (activeAlly != null && activeAlly.alive && activeAlly.side == IgUnit.Side.Team1 && !activeAlly.IsBusy() && path.path != null 
 				&& path.path.Length > 1 && path.stepsAvailable > 0) {
 			if (update) {
 				// path[stepsAvailable] is the last reachable node; the guard above keeps the index

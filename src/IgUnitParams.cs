@@ -266,7 +266,7 @@ public class IgUnitParams
 	}
 
 	// обновить специфический скилл
-	public static void UpdateSkill(IgSkill skill, IgUnitUpgrades upgrades, IgUnitUpgrades.Skill[] specialUpgrades)
+	public static void UpdateSkill(IgSkill skill, IgUnitUpgrades upgrades = null, IgUnitUpgrades.Skill[] specialUpgrades = null)
 	{
 		if (skill == null)
 			return;

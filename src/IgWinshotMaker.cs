@@ -81,7 +81,7 @@ public class IgWinshotMaker : IgSingletonMonoBehaviour<IgWinshotMaker>
         // Yields every difficulty tag so the localization tooling can collect keys that are only
         // built at runtime.
         for (int i = 0; i < IgMissionDifficultyIndex.Count; ++i)
-            yield return GetDifficultyTag(new IgMissionDifficultyIndex(i));
+            yield return GetDifficultyTag((IgMissionDifficulty)new IgMissionDifficultyIndex(i));
     }
 
     //--------------------------------------------------------------------------

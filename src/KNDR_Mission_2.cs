@@ -18,10 +18,10 @@ using LORROTEC.FendeTia.Ai.Units;
 using LORROTEC.FendeTia.Ai.Units.StrategicActions;
 using LORROTEC.FendeTia.Ai.Formations;
 using IG.Content;
-using S7Graph = IG.Graph;
-using S7Grid = IG.Grid;
-using S7 = IG.Core.Unit;
-using S7Side = IG.Utils.Side;
+using S7Graph = IgGraph;
+using S7Grid = IgGrid;
+using S7 = IgUnit;
+using S7Side = IgUnit.Side;
 
 [SaveGameCoroutineSerialize]
 public class KNDR_Mission_2: IgMissionScript
@@ -123,7 +123,7 @@ public class KNDR_Mission_2: IgMissionScript
 		for (int i = 0; i < l.Length; i++)
 		{
 			IgUnit u = l[i];
-			if ((u == null) || (u.dead) || (u.originalSide == S7Side.Player)) continue;
+			if ((u == null) || (u.dead) || (u.originalSide == S7Side.Team1)) continue;
 
 			// An enemy is alerted if it belongs to one of the tank's squads or stands within
 			// Manhattan distance 3 of any tank cell, e.g. a unit two rows and one column from a
@@ -137,7 +137,7 @@ public class KNDR_Mission_2: IgMissionScript
 				uai.Perception.EscalateState(PerceptionState.ReadyToFight);
 				// On Hard and above the switch cell becomes a suspicious point, so alerted units
 				// also get a location to investigate.
-				if (IgSingletonMonoBehaviour<BrideRia>.i.missionParams.difficulty >= MissionDifficulty.Hard)
+				if (IgSingletonMonoBehaviour<BrideRia>.i.missionParams.difficulty >= IgMissionDifficulty.HARD)
 					uai.Perception.AddSuspiciousPoint(bang, 10);
 			}
 		}

@@ -2,6 +2,8 @@ using System.Linq;
 
 [SaveGameCoroutineSerialize]
 public class MEX_Mission_5 : IgMissionScript {
+	BrideRia ig { get { return BrideRia.i; } }
+
 	[DoNotSerialize]
 	public IgUnit desperado;
 	

@@ -161,7 +161,7 @@ public class MEX_Tutorial_2 : IgTutorialScript
         }
 
         IgSingletonClassic<IgPlayerProfile>.i.SwitchToTutorial();
-        IgSingletonClassic<IgPlayerProfile>.i.AddViewShopItem(itemForRose, false, true);
+        IgSingletonClassic<IgPlayerProfile>.i.AddViewShopItem(itemForRose, false, true, false);
         IgSingletonClassic<IgPlayerProfile>.i.AddShopItem(itemForSunny);
         rose = IgCombat.i.SpawnUnit(spawn_rose);
         sunny = IgCombat.i.SpawnUnit(spawn_sunny);
@@ -434,7 +434,7 @@ public class MEX_Tutorial_2 : IgTutorialScript
             // the concentration skill can still be used. Otherwise the hint ends.
             if (IgCombat.i.tick == tickForConcentration && IgCombat.i.side == IgUnit.Side.Team1)
             {
-                if (IgCombat.i.CanUseSkill(sunny.parms.secondaryB, sunny, sunny.coord) == IgCombat.SkillUseResult.Ok)
+                if (IgCombat.i.CanUseSkill(sunny.parms.secondaryB, sunny, sunny.coord) == IgCombat.CantUseSkill.Ok)
                     UpdateSkillArrow(IgCombat.i.activeAlly == sunny, ref pref);
                 else
                     showConcentrationSkillArrow = false;
@@ -517,7 +517,7 @@ public class MEX_Tutorial_2 : IgTutorialScript
                 // Done every frame, even on failed frames, so the markers follow the player's
                 // current selection.
                 var targetCoord = IgGrid.i.RemapToCoord(waypoint_1_b.position);
-                if (rose.alive && IgCombat.i.CanUseSkill(rose.parms.secondaryA, null, targetCoord) == IgCombat.SkillUseResult.Ok)
+                if (rose.alive && IgCombat.i.CanUseSkill(rose.parms.secondaryA, null, targetCoord) == IgCombat.CantUseSkill.Ok)
                 {
                     showAcidThrowPlaceArrow = false;
                     yield return IgCamera.instance.StopThreads().AddThread(new IgCameraLookAt(waypoint_1_b, 1f));
@@ -736,7 +736,7 @@ public class MEX_Tutorial_2 : IgTutorialScript
                 }
 
                 var targetCoord = IgGrid.i.RemapToCoord(waypoint_1_b.position);
-                if (sunny.alive && IgCombat.i.CanUseSkill(sunny.parms.secondaryA, null, targetCoord) == IgCombat.SkillUseResult.Ok)
+                if (sunny.alive && IgCombat.i.CanUseSkill(sunny.parms.secondaryA, null, targetCoord) == IgCombat.CantUseSkill.Ok)
                 {
                     IgUtils.SafeDestroy(ref arr1);
                     ShowTargetPoint(waypoint_1_b.position);
@@ -1320,7 +1320,7 @@ public class MEX_Tutorial_2 : IgTutorialScript
             yield return TutorialDialog(sunnyDlg, IgLocTag.DLG_TUTORIAL2_29);
             yield return WaitUserTapOnUnitInfoElement(IgUnitInfoScene.instance.InfoArc.equipButton.gameObject,
                 () => IgUnitInfoScene.instance.InfoArc.CurrentState == IgInfoArc.GUImenu.SHOP,
-                moveVectoreZ : new Vector3(30, 0, 0));
+                offset : new Vector3(30, 0, 0));
             yield return Wait(0.75f);
             IgShopListPanel_Logic.ListState ls =
                 Array.Find(IgUnitInfoScene.instance.ShopList.listStates,
@@ -1328,7 +1328,7 @@ public class MEX_Tutorial_2 : IgTutorialScript
             yield return WaitUserTapOnUnitInfoElement(ls.filterButton.gameObject,
                 () => IgUnitInfoScene.instance.ShopList.currentState ==
                       IgShopListPanel_Logic.ShopListState.ITEMS_IS,
-                moveVectoreZ: new Vector3(30, 0, 0));
+                offset: new Vector3(30, 0, 0));
             yield return Wait(0.75f);
             UIManager.instance.SetInputFilter(p => IgTutorialScript.CheckUIRayDialog(p));
             yield return TutorialDialog(sunnyDlg, IgLocTag.DLG_TUTORIAL2_30);
@@ -1339,7 +1339,7 @@ public class MEX_Tutorial_2 : IgTutorialScript
                     () => {
                         return IgUnitInfoScene.instance.TransportInfo.button.gameObject.IsActiveSafe();
                     },
-                    prefName:"Tutorial_Finger_Tap_single", talker: sunnyDlg, dialogID: IgLocTag.DLG_TUTORIAL2_30A);
+                    _finger:"Tutorial_Finger_Tap_single", otherTapDialogUnit: sunnyDlg, otherTapMessage: IgLocTag.DLG_TUTORIAL2_30A);
 
                 yield return Wait(0.75f);
                 var pref6 = TutorialPrefab("Tutorial2_03_2", IgTutorialScript.IntantiatedPrefab.Parent.UnitInfoUI);
@@ -1357,8 +1357,8 @@ public class MEX_Tutorial_2 : IgTutorialScript
                 // Rotates the pointer 180 degrees for the transport button.
                 transportAngle = 180;
                 yield return WaitUserTapOnUnitInfoElement(IgUnitInfoScene.instance.TransportInfo.button.gameObject,
-                    () => IgUnitInfoScene.instance.TransportInfo.currentState == IgTransportItem.State.HIDE, prefName: "Tutorial_Finger_Tap_single"
-                    , moveAngleZ :  transportAngle,talker: sunnyDlg, dialogID : IgLocTag.DLG_TUTORIAL2_31A);
+                    () => IgUnitInfoScene.instance.TransportInfo.currentState == IgTransportItem.State.HIDE, _finger: "Tutorial_Finger_Tap_single"
+                    , angle :  transportAngle,otherTapDialogUnit: sunnyDlg, otherTapMessage : IgLocTag.DLG_TUTORIAL2_31A);
             } while (!Array.Exists(sunny.parms.items, x => x.id == itemForSunny));
             UIManager.instance.SetInputFilter(p => IgTutorialScript.CheckUIRayDialog(p));
             IgTutorialHacks.blockShop = true;
@@ -1645,7 +1645,7 @@ public class MEX_Tutorial_2 : IgTutorialScript
         {
             if (enemy == null)
                 continue;
-            if (enemy.perceptionState != PerceptionState.Unaware)
+            if (enemy.perceptionState != PerceptionState.Calm)
             {
                 enemy.activeAIMode = true;
             }

@@ -4,7 +4,7 @@ using System.Collections;
 
 using UnityEngine;
 
-using TF = IgDatabase.Tag;
+using TF = IgDatabase;
 
 [SaveGameCoroutineSerialize]
 public class MEX_Tutorial_3 : IgTutorialScript

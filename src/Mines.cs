@@ -3,7 +3,7 @@ using System.Collections.Generic;
 
 using UnityEngine;
 
-using TF = IgDatabase.Tag;
+using TF = IgDatabase;
 
 public class Mines : IgMissionScript
 {

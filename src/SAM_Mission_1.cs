@@ -10,7 +10,7 @@ public class SAM_Mission_1 : IgMissionScript
 	/// Below Normal uses the easy limit, above Normal the hard one, otherwise the normal one; read
 	/// each time, so the limit follows the current difficulty.
 	/// </summary>
-	private int maxLoseCount { get { return IgSingletonMonoBehaviour<BrideRia>.i.missionParams.difficulty < IgDifficulty.Normal ? maxLoseCountEasy : IgSingletonMonoBehaviour<BrideRia>.i.missionParams.difficulty > IgDifficulty.Normal ? maxLoseCountHard : maxLoseCountNormal; } }
+	private int maxLoseCount { get { return IgSingletonMonoBehaviour<BrideRia>.i.missionParams.difficulty < IgMissionDifficulty.NORMAL ? maxLoseCountEasy : IgSingletonMonoBehaviour<BrideRia>.i.missionParams.difficulty > IgMissionDifficulty.NORMAL ? maxLoseCountHard : maxLoseCountNormal; } }
 	[DoNotSerialize] public int maxLoseCountEasy = 15;
 	[DoNotSerialize] public int maxLoseCountNormal = 12;
 	[DoNotSerialize] public int maxLoseCountHard = 10;

@@ -69,10 +69,10 @@ public class SAM_Mission_3 : IgMissionScript
     get
     {
       if (IgSingletonMonoBehaviour<BrideRia>.i.missionParams.difficulty <
-          BrideRia.Difficult.Normal)
+          IgMissionDifficulty.NORMAL)
         return this.consolesLimitEasy;
       if (IgSingletonMonoBehaviour<BrideRia>.i.missionParams.difficulty >
-          BrideRia.Difficult.Normal)
+          IgMissionDifficulty.NORMAL)
         return this.consolesLimitHard;
       return this.consolesLimitNormal;
     }

@@ -168,7 +168,7 @@ public class SAM_Mission_4 : IgMissionScript
     {
       if (unit.alive == false || unit.side != IgUnit.Side.Team2)
         continue;
-      if (unit.perceptionState == LORROTEC.FendeTia.Ai.Units.PerceptionState.Sleep)
+      if (unit.perceptionState == LORROTEC.FendeTia.Ai.Units.PerceptionState.Calm)
       {
         IgSingletonMonoBehaviour<IgAi>.i.SwitchUnitBehavior(unit,
           LORROTEC.FendeTia.Ai.Units.Behaviours.BehaviourType.Hunter);

@@ -122,7 +122,7 @@ namespace LORROTEC.FendeTia.Ai
         /// </summary>
         public static bool CheckNearSmokeByDifficulty(IgCoord pos)
         {
-            if (AiSettings.Instance.Difficulty == AiDifficulty.Easy)
+            if (AiSettings.Instance.Difficulty == IgMissionDifficulty.EASY)
             {
                 return IsInSmoke(pos);
             }

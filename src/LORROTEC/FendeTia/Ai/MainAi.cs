@@ -3,7 +3,7 @@ using LORROTEC.FendeTia.AI;
 using LORROTEC.FendeTia.AI.Units;
 using LORROTEC.FendeTia.Ai.Actions;
 using LORROTEC.FendeTia.Ai.Services;
-using LORROTEC.FendeTia.Ai.Squads;
+using LORROTEC.FendeTia.Ai.Squad;
 using LORROTEC.FendeTia.Ai.Units;
 using UnityEngine;
 

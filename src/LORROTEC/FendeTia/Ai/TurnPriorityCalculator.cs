@@ -17,18 +17,18 @@ namespace LORROTEC.FendeTia.Ai
         }
 
         /// <summary>
-        /// Hardest adds current HP to the class priority, so units of the same class are ordered by
-        /// health. Hard uses the class alone, and lower difficulties fall back to unit Id.
+        /// HARD adds current HP to the class priority, so units of the same class are ordered by
+        /// health. NORMAL uses the class alone, and lower difficulties fall back to unit Id.
         /// </summary>
         public int GetPriority(IUnit unit)
         {
             var diff = AiSettings.Instance.Difficulty;
-            if (diff >= IgMissionDifficulty.Hardest)
+            if (diff >= IgMissionDifficulty.HARD)
             {
                 var priority = GetPriorityByClass(unit);
                 return priority + unit.Hp;
             }
-            if (diff >= IgMissionDifficulty.Hard)
+            if (diff >= IgMissionDifficulty.NORMAL)
             {
                 return GetPriorityByClass(unit);
             }
@@ -36,7 +36,7 @@ namespace LORROTEC.FendeTia.Ai
         }
 
         /// <summary>
-        /// Spaced in steps of 1000 so that adding HP on Hardest normally keeps the class order, as
+        /// Spaced in steps of 1000 so that adding HP on HARD normally keeps the class order, as
         /// long as HP stays under the gap between classes.
         /// </summary>
         private int GetPriorityByClass(IUnit unit)

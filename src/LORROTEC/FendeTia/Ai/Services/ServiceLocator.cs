@@ -1,6 +1,6 @@
 using System;
 using System.Collections.Generic;
-using LORROTEC.FendeTia.Ai.Serialization;
+using Serialization;
 
 namespace LORROTEC.FendeTia.Ai.Services
 {

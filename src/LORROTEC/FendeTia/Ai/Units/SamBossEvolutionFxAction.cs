@@ -51,12 +51,12 @@ namespace LORROTEC.FendeTia.Ai.Units {
     }
 
     /// <summary>
-    /// True once State has left None and InProgress, so a failed or completed action counts as
+    /// True once State has left NotStarted and InProgress, so a failed or completed action counts as
     /// finished.
     /// </summary>
     public bool Finished {
       get {
-        return State != AiActionState.None && State != AiActionState.InProgress;
+        return State != AiActionState.NotStarted && State != AiActionState.InProgress;
       }
     }
 

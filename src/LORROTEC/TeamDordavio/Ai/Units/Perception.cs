@@ -3,13 +3,13 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Text;
 using LORROTEC;
-using LORROTEC.TeamDordavio.Ai.Services;
-using LORROTEC.TeamDordavio.AI.Units;
-using LORROTEC.TeamDordavio.Ai.Squad;
-using LORROTEC.TeamDordavio.Ai.Units.Roles;
+using LORROTEC.FendeTia.Ai.Services;
+using LORROTEC.FendeTia.AI.Units;
+using LORROTEC.FendeTia.Ai.Squad;
+using LORROTEC.FendeTia.Ai.Units.Roles;
 using UnityEngine;
 
-namespace LORROTEC.TeamDordavio.Ai.Units
+namespace LORROTEC.FendeTia.Ai.Units
 {
 	/// <summary>
 	/// Stores one unit's memory of enemies and suspicious spots plus the current beacon. Lists and
@@ -42,7 +42,7 @@ namespace LORROTEC.TeamDordavio.Ai.Units
 		class Target
 		{
 			[Serialize]
-			public LORROTEC.TeamDordavio.AI.Units.IUnit Unit { get; set; }
+			public LORROTEC.FendeTia.AI.Units.IUnit Unit { get; set; }
 			[Serialize]
 			public IgCoord LastCoord = IgCoord.invalid;
 			[Serialize]
@@ -73,7 +73,7 @@ namespace LORROTEC.TeamDordavio.Ai.Units
 		List<SuspiciousPoint> _suspiciousPoints = new List<SuspiciousPoint>();
 
 		[Serialize]
-		LORROTEC.TeamDordavio.AI.Units.IUnit _unit;
+		LORROTEC.FendeTia.AI.Units.IUnit _unit;
 		[Serialize]
 		Vector3? _beacon;
 
@@ -84,15 +84,15 @@ namespace LORROTEC.TeamDordavio.Ai.Units
 		[DoNotSerialize]
 		IDropObjectRegistry _dropObjectRegistry;
 		[DoNotSerialize]
-		LORROTEC.TeamDordavio.AI.Units.IUnit lastTarget = null;
+		LORROTEC.FendeTia.AI.Units.IUnit lastTarget = null;
 		[DoNotSerialize]
 		IgCoord lastFirepos = IgCoord.invalid;
 
 		[DoNotSerialize]
-		public event Action<LORROTEC.TeamDordavio.AI.Units.IUnit> NewEnemySpotted;
+		public event Action<LORROTEC.FendeTia.AI.Units.IUnit> NewEnemySpotted;
 
 		[DoNotSerialize]
-		public LORROTEC.TeamDordavio.AI.Units.IUnit Unit
+		public LORROTEC.FendeTia.AI.Units.IUnit Unit
 		{
 			// This can be set only once. A second assignment throws, so a perception never
 			// switches owners.
@@ -110,7 +110,7 @@ namespace LORROTEC.TeamDordavio.Ai.Units
 		/// Below Hard, a spotted enemy is kept for 2 turns, otherwise for 3. A counter equal to
 		/// this value marks a target refreshed this turn.
 		/// </summary>
-		static int TurnsToForget { get { return AiSettings.Instance.Difficulty < IgMissionDifficulty.Hard ? 2 : 3; } }
+		static int TurnsToForget { get { return AiSettings.Instance.Difficulty < IgMissionDifficulty.HARD ? 2 : 3; } }
 
 		public void Init(IServiceLocator locator)
 		{
@@ -127,7 +127,7 @@ namespace LORROTEC.TeamDordavio.Ai.Units
 			return _targets.Any();
 		}
 
-		public IEnumerable<LORROTEC.TeamDordavio.AI.Units.IUnit> GetKnownTargets()
+		public IEnumerable<LORROTEC.FendeTia.AI.Units.IUnit> GetKnownTargets()
 		{
 			// Refreshes TargetsChanged as a side effect, so any caller reading known targets also
 			// updates the moved-target flag.
@@ -157,12 +157,12 @@ namespace LORROTEC.TeamDordavio.Ai.Units
 			}
 		}
 
-		public LORROTEC.TeamDordavio.AI.Units.IUnit GetNearestKnownTarget(out IgCoord inval)
+		public LORROTEC.FendeTia.AI.Units.IUnit GetNearestKnownTarget(out IgCoord inval)
 		{
 			return GetNearestTargetFrom(out inval, GetKnownTargets());
 		}
 
-		public LORROTEC.TeamDordavio.AI.Units.IUnit GetNearestTargetFrom(out IgCoord inval, IEnumerable<LORROTEC.TeamDordavio.AI.Units.IUnit> targs)
+		public LORROTEC.FendeTia.AI.Units.IUnit GetNearestTargetFrom(out IgCoord inval, IEnumerable<LORROTEC.FendeTia.AI.Units.IUnit> targs)
 		{
 			inval = IgCoord.invalid;
 			// Empty or null input returns null with an invalid coordinate and does no smoke
@@ -180,7 +180,7 @@ namespace LORROTEC.TeamDordavio.Ai.Units
 			return AiUtils.SelectNearest(_unit, targs);
 		}
 
-		public IEnumerable<LORROTEC.TeamDordavio.AI.Units.IUnit> FindVisibleUnits(IEnumerable<LORROTEC.TeamDordavio.AI.Units.IUnit> allTargets) 
+		public IEnumerable<LORROTEC.FendeTia.AI.Units.IUnit> FindVisibleUnits(IEnumerable<LORROTEC.FendeTia.AI.Units.IUnit> allTargets) 
 		{
 			// A unit that ignores smoke sees every target, and the input sequence is returned as
 			// is.
@@ -190,12 +190,12 @@ namespace LORROTEC.TeamDordavio.Ai.Units
 			return allTargets.Where (t => !t.IsInSmoke ()).ToList ();
 		}
 
-		public LORROTEC.TeamDordavio.AI.Units.IUnit GetPriorityKnownTarget(out IgCoord firepos, IEnumerable<LORROTEC.TeamDordavio.AI.Units.IUnit> targets)
+		public LORROTEC.FendeTia.AI.Units.IUnit GetPriorityKnownTarget(out IgCoord firepos, IEnumerable<LORROTEC.FendeTia.AI.Units.IUnit> targets)
 		{
 			return GetPriorityKnownTarget (out firepos, targets, true);
 		}
 
-		public LORROTEC.TeamDordavio.AI.Units.IUnit GetPriorityKnownTarget(out IgCoord firepos, IEnumerable<LORROTEC.TeamDordavio.AI.Units.IUnit> targets, bool wasChanged)
+		public LORROTEC.FendeTia.AI.Units.IUnit GetPriorityKnownTarget(out IgCoord firepos, IEnumerable<LORROTEC.FendeTia.AI.Units.IUnit> targets, bool wasChanged)
 		{
 			if (targets == null || targets.Count() == 0)
 			{
@@ -283,7 +283,7 @@ namespace LORROTEC.TeamDordavio.Ai.Units
 		/// This overload scores only the unit's current cell and does not touch the lastTarget
 		/// cache. It returns null instead of falling back to the nearest target.
 		/// </summary>
-		public LORROTEC.TeamDordavio.AI.Units.IUnit GetPriorityKnownTarget()
+		public LORROTEC.FendeTia.AI.Units.IUnit GetPriorityKnownTarget()
 		{
 			if (!HasAnyTarget()) 
 			{
@@ -352,10 +352,10 @@ namespace LORROTEC.TeamDordavio.Ai.Units
 			return result;
 		}
 
-		private LORROTEC.TeamDordavio.AI.Units.IUnit CheckPriority(AttackPriority[] attackPriority, out IgCoord firepos)
+		private LORROTEC.FendeTia.AI.Units.IUnit CheckPriority(AttackPriority[] attackPriority, out IgCoord firepos)
 		{
 			var aiD = AiSettings.Instance.Difficulty;
-			if (aiD <= IgMissionDifficulty.Normal)
+			if (aiD <= IgMissionDifficulty.NORMAL)
 			{
 				// Comparisons are applied in order as tie-breakers. Lower ap is tried first, then
 				// fewer steps. One of the equally best entries is picked at random.
@@ -368,7 +368,7 @@ namespace LORROTEC.TeamDordavio.Ai.Units
 				firepos = attackPriority [fr].coord;
 				return _units.GetUnitByIgUnit (attackPriority [fr].target);
 
-			} else if (aiD <= IgMissionDifficulty.Easy)
+			} else if (aiD <= IgMissionDifficulty.EASY)
 			{
 				var minIndexes = attackPriority.ArrayMinIndexes (new  Comparison<AttackPriority>[] 
 					{
@@ -489,7 +489,7 @@ namespace LORROTEC.TeamDordavio.Ai.Units
 			TargetsChanged = true;
 		}
 
-		public void OnRemoveUnit(LORROTEC.TeamDordavio.AI.Units.IUnit removedUnit)
+		public void OnRemoveUnit(LORROTEC.FendeTia.AI.Units.IUnit removedUnit)
 		{
 			// Also clears the cache so GetPriorityKnownTarget never returns a removed unit.
 			_targets.RemoveAll(t => t.Unit == removedUnit);
@@ -560,7 +560,7 @@ namespace LORROTEC.TeamDordavio.Ai.Units
 			_targets.RemoveAll(t => t.Unit.IsDead || t.Unit.Side == ourTeam);
 		}
 
-		public bool EnemyJustAdded(LORROTEC.TeamDordavio.AI.Units.IUnit enemyUnit)
+		public bool EnemyJustAdded(LORROTEC.FendeTia.AI.Units.IUnit enemyUnit)
 		{
 			return _targets.FindIndex(t => t.Unit == enemyUnit && t.TurnCounter == TurnsToForget) != -1;
 		}
@@ -588,7 +588,7 @@ namespace LORROTEC.TeamDordavio.Ai.Units
 				{
 					// Above Normal, any attack on a squadmate alerts the unit even when the
 					// attacker is not revealed.
-					if (AiSettings.Instance.Difficulty > IgMissionDifficulty.Normal && InSameSquad(attackRecord.Target))
+					if (AiSettings.Instance.Difficulty > IgMissionDifficulty.NORMAL && InSameSquad(attackRecord.Target))
 					{
 						EscalateState(PerceptionState.ReadyToFight);
 					} 
@@ -610,7 +610,7 @@ namespace LORROTEC.TeamDordavio.Ai.Units
 					{
 						SetVisible(attackRecord.Attacker);
 					}
-					else if (AiSettings.Instance.Difficulty > IgMissionDifficulty.Normal && InSameSquad(attackRecord.Target) && _unit.CheckInAudibilityRange(attackRecord.Attacker))
+					else if (AiSettings.Instance.Difficulty > IgMissionDifficulty.NORMAL && InSameSquad(attackRecord.Target) && _unit.CheckInAudibilityRange(attackRecord.Attacker))
 					{
 						SetVisible(attackRecord.Attacker);
 					} 
@@ -618,7 +618,7 @@ namespace LORROTEC.TeamDordavio.Ai.Units
 			}
 		}
 
-		bool InSameSquad(LORROTEC.TeamDordavio.AI.Units.IUnit unit)
+		bool InSameSquad(LORROTEC.FendeTia.AI.Units.IUnit unit)
 		{
 			// An empty or missing squad name never matches, so unassigned units are not treated as
 			// one squad.
@@ -629,7 +629,7 @@ namespace LORROTEC.TeamDordavio.Ai.Units
 			return _unit.Squad == unit.Squad;
 		}
 
-		public bool SetVisible(LORROTEC.TeamDordavio.AI.Units.IUnit enemyUnit)
+		public bool SetVisible(LORROTEC.FendeTia.AI.Units.IUnit enemyUnit)
 		{
 			if (enemyUnit == null || enemyUnit.Side == AiSettings.Instance.AiTeam)
 			{
@@ -649,7 +649,7 @@ namespace LORROTEC.TeamDordavio.Ai.Units
 			return true;
 		}
 
-		void NotifyNewEnemySpotted(LORROTEC.TeamDordavio.AI.Units.IUnit enemyUnit)
+		void NotifyNewEnemySpotted(LORROTEC.FendeTia.AI.Units.IUnit enemyUnit)
 		{
 			if (NewEnemySpotted != null)
 			{

@@ -7,7 +7,7 @@ using LORROTEC.FendeTia.Ai.Actions;
 using LORROTEC.FendeTia.Ai.Services;
 using LORROTEC.FendeTia.Ai.Squad;
 using LORROTEC.FendeTia.Ai.Units.Roles;
-using LORROTEC.FendeTia.Ai.Serialize;
+using Serialization;
 
 namespace LORROTEC.FendeTia.Ai.Units.Behaviours
 {

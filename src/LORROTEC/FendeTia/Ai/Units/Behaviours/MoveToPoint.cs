@@ -1,7 +1,7 @@
 using UnityEngine;
 using LORROTEC.FendeTia.Ai.Actions;
 using LORROTEC.FendeTia.Ai.Units.Behaviours;
-using LORROTEC.FendeTia.Ai.Serialize;
+using Serialization;
 
 namespace LORROTEC.FendeTia.Ai.Units.Behaviours
 {

@@ -5,7 +5,7 @@ using LORROTEC.FendeTia.AI.Units;
 using UnityEngine;
 using LORROTEC.FendeTia.Ai.Actions;
 using LORROTEC.FendeTia.Ai.Units.Behaviours;
-using LORROTEC.FendeTia.Ai.Serialize;
+using Serialization;
 
 namespace LORROTEC.FendeTia.Ai.Units.Behaviours
 {

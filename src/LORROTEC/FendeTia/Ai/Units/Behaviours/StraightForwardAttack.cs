@@ -8,7 +8,7 @@ using LORROTEC.FendeTia.Ai.Squad;
 using LORROTEC.FendeTia.Ai.Units.Roles;
 using LORROTEC.FendeTia.AI;
 using LORROTEC.FendeTia.Ai.Units.Behaviours;
-using LORROTEC.FendeTia.Ai.Serialize;
+using Serialization;
 
 namespace LORROTEC.FendeTia.Ai.Units.Behaviours
 {
@@ -31,7 +31,7 @@ namespace LORROTEC.FendeTia.Ai.Units.Behaviours
         {
             // On easy or lower difficulty, a unit standing in smoke leaves it before doing
             // anything else.
-            if (AiSettings.Instance.Difficulty <= AiDifficulty.Easy && this.UnitAi.Unit.IsInSmoke() && !this.UnitAi.Unit.IgnoreSmoke())
+            if (AiSettings.Instance.Difficulty <= IgMissionDifficulty.EASY && this.UnitAi.Unit.IsInSmoke() && !this.UnitAi.Unit.IgnoreSmoke())
             {
                 return MoveOutOfSmoke(this.UnitAi.Unit);
             }
@@ -106,7 +106,7 @@ namespace LORROTEC.FendeTia.Ai.Units.Behaviours
             IgCoord lastCoord = pathDetails.GetLastAvailableNode().coord;
             // Above easy, the move is shortened if its end cell lies in the reach of a known
             // target whose range is no greater than the unit's.
-            if (AiSettings.Instance.Difficulty > AiDifficulty.Easy
+            if (AiSettings.Instance.Difficulty > IgMissionDifficulty.EASY
                 && knownTargets != null)
             {
                 bool skipMove = false;
@@ -196,7 +196,7 @@ namespace LORROTEC.FendeTia.Ai.Units.Behaviours
 
             // Above easy, when no node clear of the smoke margin is found, any node outside smoke
             // itself is accepted.
-            if (safeToMove == -1 && AiSettings.Instance.Difficulty > AiDifficulty.Easy)
+            if (safeToMove == -1 && AiSettings.Instance.Difficulty > IgMissionDifficulty.EASY)
             {
                 safeToMove = graph.FindNearestAcceptableNode(unitInd,
                                 n => !AiUtils.IsInSmoke(n.coord),

@@ -1,4 +1,4 @@
-namespace LORROTEC.TeamDordavio.Ai.Units.Roles
+namespace LORROTEC.FendeTia.Ai.Units.Roles
 {
 	/// <summary>
 	/// A role telling the unit to attack Target from Firepoint. The parameterless constructor is

@@ -1,6 +1,6 @@
-using LORROTEC.TeamDordavio.Ai.Squad;
+using LORROTEC.FendeTia.Ai.Squad;
 
-namespace LORROTEC.TeamDordavio.Ai.Units.Roles
+namespace LORROTEC.FendeTia.Ai.Units.Roles
 {
 	/// <summary>
 	/// A role for the unit leading a squad along a patrol route. The empty constructor serves save

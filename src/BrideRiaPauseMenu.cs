@@ -1,0 +1,156 @@
+using System;
+using UnityEngine;
+
+/// <summary>
+/// The in-game menu: resume, restart, back to the missions, surrender, options, challenges.
+/// The combat UI opens it and hears the way out through onBackToPlay and onExitGame.
+/// </summary>
+public class BrideRiaPauseMenu : IgSingletonMonoBehaviour<BrideRiaPauseMenu>
+{
+	public enum StateEnum
+	{
+		HIDE,
+		MAIN,
+		OPTIONS,
+		CHALLENGES
+	}
+
+	// Each way out clears these: the combat UI adds its handlers each time it opens the menu.
+	public event Action onBackToPlay;
+	public event Action onExitGame;
+	// The back button while a page of the menu is open; that page closes itself.
+	public event Action<StateEnum> BackClickCallBack;
+
+	public UIPanel panel;
+	public IgGUIInputHelper resumeButton;
+	public IgGUIInputHelper restartButton;
+	public IgGUIInputHelper missionsButton;
+	public IgGUIInputHelper surrenderButton;
+	public IgGUIInputHelper optionsButton;
+	public IgGUIInputHelper challengesButton;
+	public IgGUIInputHelper backButton;
+
+	StateEnum state = StateEnum.HIDE;
+	bool wasStarted;
+
+	public StateEnum CurrentState { get { return state; } }
+
+	void Start()
+	{
+		if (wasStarted)
+			return;
+		wasStarted = true;
+		Wire(resumeButton, OnResume);
+		Wire(restartButton, OnRestart);
+		Wire(missionsButton, OnMissions);
+		Wire(surrenderButton, OnSurrender);
+		Wire(optionsButton, OnOptions);
+		Wire(challengesButton, OnChallenges);
+		Wire(backButton, OnBack);
+		if (panel != null)
+			panel.DismissImmediate();
+	}
+
+	static void Wire(IgGUIInputHelper button, Action act)
+	{
+		if (button != null)
+			button.Clicked += act;
+	}
+
+	public void ShowPauseMenu()
+	{
+		Start();
+		if (state == StateEnum.HIDE)
+			IgSingletonMonoBehaviour<IgGUIManager>.i.OnPressBack += OnBack;
+		ShowElements();
+	}
+
+	/// <summary>
+	/// Back to the main page of the menu (a page that closes calls it).
+	/// </summary>
+	public void ShowElements()
+	{
+		state = StateEnum.MAIN;
+		if (panel != null)
+			panel.BringIn();
+	}
+
+	void HideElements(StateEnum next)
+	{
+		state = next;
+		if (panel != null)
+			panel.Dismiss();
+	}
+
+	void Close()
+	{
+		HideElements(StateEnum.HIDE);
+		IgSingletonMonoBehaviour<IgGUIManager>.i.OnPressBack -= OnBack;
+		onBackToPlay = null;
+		onExitGame = null;
+	}
+
+	void OnBack()
+	{
+		if (state == StateEnum.MAIN)
+			OnResume();
+		else if (state == StateEnum.OPTIONS)
+			IgSingletonMonoBehaviour<IgCombatUI>.i.Options.HideOptions();
+		else if (state != StateEnum.HIDE && BackClickCallBack != null)
+			BackClickCallBack(state);
+	}
+
+	void OnResume()
+	{
+		Action act = onBackToPlay;
+		Close();
+		if (act != null)
+			act();
+	}
+
+	void OnSurrender()
+	{
+		Action act = onExitGame;
+		Close();
+		if (act != null)
+			act();
+	}
+
+	// Both ask first; a "no" opens the menu again through the combat UI.
+	void OnRestart()
+	{
+		Close();
+		IgSingletonMonoBehaviour<IgCombatUI>.i.OnRestartMission();
+	}
+
+	void OnMissions()
+	{
+		Close();
+		IgSingletonMonoBehaviour<IgCombatUI>.i.OnSelectMission();
+	}
+
+	void OnOptions()
+	{
+		IgOptionsMenu options = IgSingletonMonoBehaviour<IgCombatUI>.i.Options;
+		if (options == null)
+			return;
+		HideElements(StateEnum.OPTIONS);
+		Action back = null;
+		back = () =>
+		{
+			options.onClose -= back;
+			ShowElements();
+		};
+		options.onClose += back;
+		options.ShowOptions();
+	}
+
+	void OnChallenges()
+	{
+		IgChallengeActiveList list = IgSingletonMonoBehaviour<IgCombatUI>.i.ChallengeActiveList;
+		if (list == null)
+			return;
+		HideElements(StateEnum.CHALLENGES);
+		list.ShowChallengeActiveList();
+	}
+}

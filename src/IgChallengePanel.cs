@@ -1,0 +1,80 @@
+using UnityEngine;
+
+/// <summary>
+/// The challenges button of the main menu and the challenge list it opens and closes.
+/// </summary>
+public class IgChallengePanel : IgSingletonMonoBehaviour<IgChallengePanel>
+{
+	public enum StateOther
+	{
+		HIDE,
+		SHOW
+	}
+
+	public delegate void ChangeStateDelegate(StateOther state);
+
+	// Told the state the list is leaving when the button is clicked.
+	public ChangeStateDelegate ChangeStateCallBack;
+
+	public IgGUIInputHelper button;
+	public IgChallengeList list;
+
+	StateOther currentState = StateOther.HIDE;
+	bool wasStarted;
+
+	public StateOther CurrentState { get { return currentState; } }
+
+	void Start()
+	{
+		if (wasStarted)
+			return;
+		wasStarted = true;
+		if (button != null)
+			button.Clicked += OnClick;
+	}
+
+	void OnClick()
+	{
+		if (ChangeStateCallBack != null)
+			ChangeStateCallBack(currentState);
+		if (currentState == StateOther.HIDE)
+		{
+			currentState = StateOther.SHOW;
+			if (button != null)
+				button.Tap = true;
+			if (list != null)
+				list.ShowChallengeList();
+		}
+		else
+		{
+			HideChallengePanel(false);
+		}
+	}
+
+	/// <summary>
+	/// Closes the list; with immediate it isn't told to the callback (the screen that calls it
+	/// is leaving anyway).
+	/// </summary>
+	public void HideChallengePanel(bool immediate)
+	{
+		if (currentState == StateOther.HIDE)
+			return;
+		currentState = StateOther.HIDE;
+		if (button != null)
+			button.Tap = false;
+		if (list != null)
+			list.HideChellengeList();
+	}
+
+	public void HideChallengeButton()
+	{
+		if (button != null)
+			IgGUIManager.SetEnableEZGUI(button.gameObject, false);
+	}
+
+	public void ShowChallengeButton()
+	{
+		if (button != null)
+			IgGUIManager.SetEnableEZGUI(button.gameObject, true);
+	}
+}

@@ -1,0 +1,4 @@
+// Named by the using line of IgOpenChestInfo; nothing is taken from it.
+namespace IgEventSystem
+{
+}

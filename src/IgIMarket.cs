@@ -1,0 +1,6 @@
+/// <summary>
+/// Marks the store classes of each platform.
+/// </summary>
+public interface IgIMarket
+{
+}

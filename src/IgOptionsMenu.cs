@@ -1,0 +1,115 @@
+using System;
+using UnityEngine;
+
+/// <summary>
+/// The options screen, from the main menu and from the in-game menu. Its pages (settings,
+/// social networks, the PIN pages) hold the option controls; closing it saves the options.
+/// </summary>
+public class IgOptionsMenu : IgSingletonMonoBehaviour<IgOptionsMenu>
+{
+	public enum OptionState
+	{
+		MAIN,
+		SOCIALS,
+		TWITTER,
+		FACEBOOK
+	}
+
+	[Serializable]
+	public class Page
+	{
+		public OptionState state;
+		public UIPanel panel;
+		// The tab that opens the page, if it has one.
+		public IgGUIInputHelper tab;
+	}
+
+	// Told once when the screen closes; the handlers are cleared then.
+	public event Action onClose;
+
+	public UIPanel panel;
+	public IgGUIInputHelper closeButton;
+	public Page[] pages;
+
+	OptionState state = OptionState.MAIN;
+	bool isShow;
+	bool wasStarted;
+
+	public OptionState currentState { get { return state; } }
+	public bool IsShow { get { return isShow; } }
+
+	void Start()
+	{
+		if (wasStarted)
+			return;
+		wasStarted = true;
+		if (closeButton != null)
+			closeButton.Clicked += HideOptions;
+		foreach (Page p in pages ?? new Page[0])
+		{
+			Page page = p;
+			if (page.tab != null)
+				page.tab.Clicked += () => ChangeState(page.state);
+			if (page.panel != null)
+				page.panel.DismissImmediate();
+		}
+		if (panel != null && !isShow)
+			panel.DismissImmediate();
+	}
+
+	public void ShowOptions()
+	{
+		Start();
+		if (isShow)
+			return;
+		isShow = true;
+		if (panel != null)
+			panel.BringIn();
+		ShowPage(OptionState.MAIN);
+	}
+
+	public void HideOptions()
+	{
+		if (!isShow)
+			return;
+		isShow = false;
+		Page cur = Find(state);
+		if (cur != null && cur.panel != null)
+			cur.panel.Dismiss();
+		if (panel != null)
+			panel.Dismiss();
+		IgSingletonClassic<BrideRiaOptions>.instance.Save();
+		Action act = onClose;
+		onClose = null;
+		if (act != null)
+			act();
+	}
+
+	public void ChangeState(OptionState s)
+	{
+		if (s == state)
+			return;
+		Page cur = Find(state);
+		if (cur != null && cur.panel != null)
+			cur.panel.Dismiss();
+		ShowPage(s);
+	}
+
+	void ShowPage(OptionState s)
+	{
+		state = s;
+		foreach (Page p in pages ?? new Page[0])
+		{
+			if (p.tab != null)
+				p.tab.Tap = p.state == s;
+		}
+		Page page = Find(s);
+		if (page != null && page.panel != null)
+			page.panel.BringIn();
+	}
+
+	Page Find(OptionState s)
+	{
+		return pages == null ? null : Array.Find(pages, p => p.state == s);
+	}
+}

@@ -1,0 +1,406 @@
+// Part of the replacement for the sprite GUI toolkit (EZ GUI): panels and the panel manager.
+// A panel's BringIn/Dismiss run its transition over frames and report its start and end.
+using System;
+using System.Collections.Generic;
+using UnityEngine;
+
+public class UIPanelBase : MonoBehaviour, IUIContainer
+{
+	// Length of the transitions a panel gets when none are set up for it.
+	public const float defaultTransitionDuration = 0.25f;
+
+	// The panel's object is deactivated when a dismissal ends.
+	public bool deactivateAllOnDismiss;
+	public MonoBehaviour scriptWithMethodToInvoke;
+	public string methodToInvoke = "";
+	public POINTER_INFO.INPUT_EVENT whenToInvoke = POINTER_INFO.INPUT_EVENT.TAP;
+	public float dragOffset;
+
+	protected bool m_controlIsEnabled = true;
+	protected EZInputDelegate inputDelegate;
+	protected EZTransitionList transitions;
+	protected EZTransition curTransition;
+	protected UIPanelManager.SHOW_MODE m_prevMode = UIPanelManager.SHOW_MODE.DismissForward;
+	protected readonly List<GameObject> subjects = new List<GameObject>();
+	protected bool checkActive = true;
+	protected bool dropHandled;
+	protected bool isDraggable;
+
+	public event Action onBringIn;
+	public event Action onBroughtIn;
+	public event Action onDismiss;
+	public event Action onDismissed;
+
+	public bool OnDismissedNull
+	{
+		get { return onDismissed == null; }
+	}
+
+	public void AllActionsToNull()
+	{
+		onBringIn = null;
+		onBroughtIn = null;
+		onDismiss = null;
+		onDismissed = null;
+	}
+
+	public EZTransitionList Transitions
+	{
+		get
+		{
+			if (transitions == null)
+				transitions = new EZTransitionList(new EZTransition[] {
+					DefaultTransition("Bring In Forward"),
+					DefaultTransition("Bring In Back"),
+					DefaultTransition("Dismiss Forward"),
+					DefaultTransition("Dismiss Back") });
+			return transitions;
+		}
+	}
+
+	static EZTransition DefaultTransition(string name)
+	{
+		var t = new EZTransition(name);
+		t.animationTypes = new EZAnimation.ANIM_TYPE[] { EZAnimation.ANIM_TYPE.Translate };
+		t.animParams = new AnimParams[] { new AnimParams { duration = defaultTransitionDuration } };
+		return t;
+	}
+
+	public EZTransition GetTransition(UIPanelManager.SHOW_MODE mode)
+	{
+		return Transitions.list[(int)mode];
+	}
+
+	public EZTransition GetTransition(string name)
+	{
+		return Transitions.Find(name);
+	}
+
+	// The mode of the last transition started.
+	public UIPanelManager.SHOW_MODE prevMode
+	{
+		get { return m_prevMode; }
+	}
+
+	public UIPanelManager.SHOW_MODE PrevTranzitionType
+	{
+		get { return m_prevMode; }
+	}
+
+	public bool IsTransitioning
+	{
+		get { return curTransition != null && curTransition.IsRunning(); }
+	}
+
+	// When set (the default), transitions manage the panel's active state: a bring-in activates the
+	// object and, with deactivateAllOnDismiss, the end of a dismissal deactivates it.
+	public bool CheckActive
+	{
+		get { return checkActive; }
+		set { checkActive = value; }
+	}
+
+	public virtual void Start()
+	{
+	}
+
+	public virtual void StartTransition(UIPanelManager.SHOW_MODE mode)
+	{
+		if (curTransition != null)
+			curTransition.StopSilently();
+		m_prevMode = mode;
+		bool bringIn = mode == UIPanelManager.SHOW_MODE.BringInForward || mode == UIPanelManager.SHOW_MODE.BringInBack;
+		if (bringIn)
+		{
+			if (checkActive && !gameObject.activeSelf)
+				gameObject.SetActive(true);
+			if (onBringIn != null)
+				onBringIn();
+		}
+		else if (onDismiss != null)
+			onDismiss();
+		curTransition = GetTransition(mode);
+		curTransition.Start(gameObject, TransitionEnded);
+	}
+
+	public void StartTransition(string name)
+	{
+		for (int i = 0; i < Transitions.list.Length; i++)
+		{
+			if (Transitions.list[i].name == name)
+			{
+				StartTransition((UIPanelManager.SHOW_MODE)i);
+				return;
+			}
+		}
+	}
+
+	void TransitionEnded(EZTransition t)
+	{
+		if (t != curTransition)
+			return;
+		curTransition = null;
+		if (m_prevMode == UIPanelManager.SHOW_MODE.BringInForward || m_prevMode == UIPanelManager.SHOW_MODE.BringInBack)
+		{
+			if (onBroughtIn != null)
+				onBroughtIn();
+		}
+		else
+		{
+			if (checkActive && deactivateAllOnDismiss)
+				gameObject.SetActive(false);
+			if (onDismissed != null)
+				onDismissed();
+		}
+	}
+
+	// Ends the running transition at once, reporting its end.
+	public void StopSafeTransition()
+	{
+		if (curTransition != null)
+			curTransition.End();
+	}
+
+	public virtual void BringIn()
+	{
+		StartTransition(UIPanelManager.SHOW_MODE.BringInForward);
+	}
+
+	public virtual void Dismiss()
+	{
+		StartTransition(UIPanelManager.SHOW_MODE.DismissForward);
+	}
+
+	public void BringInImmediate()
+	{
+		BringIn();
+		StopSafeTransition();
+	}
+
+	public void DismissImmediate()
+	{
+		Dismiss();
+		StopSafeTransition();
+	}
+
+	// Subjects are the objects whose sprites the transitions of this panel act on.
+	public void AddSubject(GameObject go)
+	{
+		if (go != null && !subjects.Contains(go))
+			subjects.Add(go);
+	}
+
+	public void RemoveSubject(GameObject go)
+	{
+		subjects.Remove(go);
+	}
+
+	// Adds the object and everything under it.
+	public void AddSubjects(GameObject go)
+	{
+		if (go == null)
+			return;
+		foreach (Transform t in go.GetComponentsInChildren<Transform>(true))
+			AddSubject(t.gameObject);
+	}
+
+	public void AddChild(GameObject go)
+	{
+		AddSubject(go);
+	}
+
+	public void RemoveChild(GameObject go)
+	{
+		RemoveSubject(go);
+	}
+
+	public virtual bool controlIsEnabled
+	{
+		get { return m_controlIsEnabled; }
+		set { m_controlIsEnabled = value; }
+	}
+
+	public bool IsDraggable
+	{
+		get { return isDraggable; }
+		set { isDraggable = value; }
+	}
+
+	public bool DropHandled
+	{
+		get { return dropHandled; }
+		set { dropHandled = value; }
+	}
+
+	public float DragOffset
+	{
+		get { return dragOffset; }
+		set { dragOffset = value; }
+	}
+
+	public void AddInputDelegate(EZInputDelegate del)
+	{
+		inputDelegate += del;
+	}
+
+	public void RemoveInputDelegate(EZInputDelegate del)
+	{
+		inputDelegate -= del;
+	}
+
+	public void SetInputDelegate(EZInputDelegate del)
+	{
+		inputDelegate = del;
+	}
+
+	public virtual void OnInput(POINTER_INFO ptr)
+	{
+		OnInput(ref ptr);
+	}
+
+	public virtual void OnInput(ref POINTER_INFO ptr)
+	{
+		if (!m_controlIsEnabled)
+			return;
+		if (inputDelegate != null)
+			inputDelegate(ref ptr);
+		if (ptr.evt == whenToInvoke)
+			EZControl.InvokeMethod(scriptWithMethodToInvoke, methodToInvoke, 0f);
+	}
+}
+
+public class UIPanel : UIPanelBase
+{
+}
+
+// Shows one panel of its list at a time.
+public class UIPanelManager : MonoBehaviour, IUIContainer
+{
+	public enum SHOW_MODE
+	{
+		BringInForward,
+		BringInBack,
+		DismissForward,
+		DismissBack
+	}
+
+	public List<UIPanelBase> panelsList = new List<UIPanelBase>();
+	protected UIPanelBase curPanel;
+	protected EZInputDelegate inputDelegate;
+	protected bool m_controlIsEnabled = true;
+
+	public UIPanelBase CurrentPanel
+	{
+		get { return curPanel; }
+	}
+
+	public void AddChild(GameObject go)
+	{
+		if (go == null)
+			return;
+		UIPanelBase p = go.GetComponent<UIPanelBase>();
+		if (p != null && !panelsList.Contains(p))
+			panelsList.Add(p);
+	}
+
+	public void RemoveChild(GameObject go)
+	{
+		if (go != null)
+			panelsList.Remove(go.GetComponent<UIPanelBase>());
+	}
+
+	public void AddSubject(GameObject go)
+	{
+		AddChild(go);
+	}
+
+	public void RemoveSubject(GameObject go)
+	{
+		RemoveChild(go);
+	}
+
+	public void BringIn(UIPanelBase panel)
+	{
+		BringIn(panel, SHOW_MODE.BringInForward, SHOW_MODE.DismissForward);
+	}
+
+	public void BringIn(string panelName)
+	{
+		foreach (UIPanelBase p in panelsList)
+		{
+			if (p != null && p.name == panelName)
+			{
+				BringIn(p);
+				return;
+			}
+		}
+	}
+
+	void BringIn(UIPanelBase panel, SHOW_MODE inMode, SHOW_MODE outMode)
+	{
+		if (panel == null)
+			return;
+		if (curPanel != null && curPanel != panel)
+			curPanel.StartTransition(outMode);
+		curPanel = panel;
+		panel.StartTransition(inMode);
+	}
+
+	public void MoveForward()
+	{
+		int i = curPanel == null ? -1 : panelsList.IndexOf(curPanel);
+		if (i + 1 < panelsList.Count)
+			BringIn(panelsList[i + 1], SHOW_MODE.BringInForward, SHOW_MODE.DismissForward);
+	}
+
+	public void MoveBack()
+	{
+		int i = curPanel == null ? panelsList.Count : panelsList.IndexOf(curPanel);
+		if (i - 1 >= 0)
+			BringIn(panelsList[i - 1], SHOW_MODE.BringInBack, SHOW_MODE.DismissBack);
+	}
+
+	public void Dismiss()
+	{
+		if (curPanel != null)
+			curPanel.Dismiss();
+		curPanel = null;
+	}
+
+	public void DismissImmediate()
+	{
+		if (curPanel != null)
+			curPanel.DismissImmediate();
+		curPanel = null;
+	}
+
+	public bool IsDraggable { get; set; }
+	public bool DropHandled { get; set; }
+	public float DragOffset { get; set; }
+
+	public void AddInputDelegate(EZInputDelegate del)
+	{
+		inputDelegate += del;
+	}
+
+	public void RemoveInputDelegate(EZInputDelegate del)
+	{
+		inputDelegate -= del;
+	}
+
+	public void SetInputDelegate(EZInputDelegate del)
+	{
+		inputDelegate = del;
+	}
+
+	public void OnInput(POINTER_INFO ptr)
+	{
+		OnInput(ref ptr);
+	}
+
+	public void OnInput(ref POINTER_INFO ptr)
+	{
+		if (m_controlIsEnabled && inputDelegate != null)
+			inputDelegate(ref ptr);
+	}
+}
