@@ -16,32 +16,10 @@ public class IgInvisibleControl : ControlBase
 
 	public override void OnInput(ref POINTER_INFO ptr)
 	{
+		// A drag moves the control with the pointer; the listeners hear its start, moves and end.
 		if (m_controlIsEnabled && isDraggable)
-			HandleDrag(ptr);
+			EZControl.Drag(transform, ref dragging, ref dragStartPos, ref dropHandled, ptr, RaiseDragDrop);
 		base.OnInput(ref ptr);
-	}
-
-	// A drag moves the control with the pointer; the listeners hear its start, moves and end.
-	void HandleDrag(POINTER_INFO ptr)
-	{
-		if (ptr.evt == POINTER_INFO.INPUT_EVENT.DRAG)
-		{
-			if (!dragging)
-			{
-				dragging = true;
-				dropHandled = false;
-				dragStartPos = transform.localPosition;
-				RaiseDragDrop(EZDragDropEvent.START_DRAG, ptr);
-			}
-			transform.localPosition += new Vector3(ptr.inputDelta.x, ptr.inputDelta.y, 0f);
-			RaiseDragDrop(EZDragDropEvent.DRAG, ptr);
-		}
-		else if (dragging && (ptr.evt == POINTER_INFO.INPUT_EVENT.RELEASE || ptr.evt == POINTER_INFO.INPUT_EVENT.RELEASE_OFF || ptr.evt == POINTER_INFO.INPUT_EVENT.TAP))
-		{
-			dragging = false;
-			RaiseDragDrop(EZDragDropEvent.DROP, ptr);
-			RaiseDragDrop(EZDragDropEvent.FINISH_DRAG, ptr);
-		}
 	}
 
 	void RaiseDragDrop(EZDragDropEvent evt, POINTER_INFO ptr)

@@ -3,22 +3,9 @@ using UnityEngine;
 /// <summary>
 /// The progress of a download.
 /// </summary>
-public class IgWWWProgress : IgProgress
+public class IgWWWProgress : IgAsyncOperationProgress
 {
-	readonly WWW www;
-
-	public IgWWWProgress(WWW www)
+	public IgWWWProgress(WWW www) : base(() => www.progress, () => www.isDone)
 	{
-		this.www = www;
-	}
-
-	public float progress
-	{
-		get { return www.isDone ? 1f : www.progress; }
-	}
-
-	public bool isDone
-	{
-		get { return www.isDone; }
 	}
 }

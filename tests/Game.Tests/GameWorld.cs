@@ -38,9 +38,11 @@ public sealed class GameWorld : IDisposable
 		try { Directory.Delete(dataPath, true); } catch (IOException) { } catch (UnauthorizedAccessException) { }
 	}
 
-	/// <summary>Clears the static instance of every singleton class of the game.</summary>
+	/// <summary>Clears the static instance of every singleton class of the game, the mission's parameters and the unit list.</summary>
 	public static void ResetSingletons()
 	{
+		SetStatic(typeof(IgMissionLoader), "parameters", null);
+		IgUnit.units = new IgUnit[0];
 		foreach (Type type in typeof(IgApp).Assembly.GetTypes())
 		{
 			for (Type t = type.BaseType; t != null; t = t.BaseType)

@@ -5,7 +5,7 @@ using System.Reflection;
 using UnityEngine;
 
 // The parts every control shares: delegates, the method to invoke by name, drag and drop.
-static class EZControl
+public static class EZControl
 {
 	// Calls the method by name on the script, as the toolkit does on the control's whenToInvoke event.
 	public static void InvokeMethod(MonoBehaviour script, string method, float delay)
@@ -35,6 +35,32 @@ static class EZControl
 			}
 		}
 		return null;
+	}
+
+	// A drag moves the control with the pointer and reports its start and moves, then its drop and
+	// finish on release; true when the drag has just ended.
+	public static bool Drag(Transform t, ref bool dragging, ref Vector3 startPos, ref bool dropHandled, POINTER_INFO ptr, Action<EZDragDropEvent, POINTER_INFO> raise)
+	{
+		if (ptr.evt == POINTER_INFO.INPUT_EVENT.DRAG)
+		{
+			if (!dragging)
+			{
+				dragging = true;
+				dropHandled = false;
+				startPos = t.localPosition;
+				raise(EZDragDropEvent.START_DRAG, ptr);
+			}
+			t.localPosition += new Vector3(ptr.inputDelta.x, ptr.inputDelta.y, 0f);
+			raise(EZDragDropEvent.DRAG, ptr);
+		}
+		else if (dragging && (ptr.evt == POINTER_INFO.INPUT_EVENT.RELEASE || ptr.evt == POINTER_INFO.INPUT_EVENT.RELEASE_OFF || ptr.evt == POINTER_INFO.INPUT_EVENT.TAP))
+		{
+			dragging = false;
+			raise(EZDragDropEvent.DROP, ptr);
+			raise(EZDragDropEvent.FINISH_DRAG, ptr);
+			return true;
+		}
+		return false;
 	}
 }
 
@@ -170,26 +196,8 @@ public class AutoSpriteControlBase : AutoSpriteBase, IUIObject
 	// A drag of a draggable control moves it with the pointer and reports start and finish.
 	protected void HandleDrag(ref POINTER_INFO ptr)
 	{
-		if (ptr.evt == POINTER_INFO.INPUT_EVENT.DRAG)
-		{
-			if (!dragging)
-			{
-				dragging = true;
-				dropHandled = false;
-				dragStartPos = transform.localPosition;
-				RaiseDragDrop(EZDragDropEvent.START_DRAG, ptr);
-			}
-			transform.localPosition += new Vector3(ptr.inputDelta.x, ptr.inputDelta.y, 0f);
-			RaiseDragDrop(EZDragDropEvent.DRAG, ptr);
-		}
-		else if (dragging && (ptr.evt == POINTER_INFO.INPUT_EVENT.RELEASE || ptr.evt == POINTER_INFO.INPUT_EVENT.RELEASE_OFF || ptr.evt == POINTER_INFO.INPUT_EVENT.TAP))
-		{
-			dragging = false;
-			RaiseDragDrop(EZDragDropEvent.DROP, ptr);
-			RaiseDragDrop(EZDragDropEvent.FINISH_DRAG, ptr);
-			if (!dropHandled)
-				CancelDrag();
-		}
+		if (EZControl.Drag(transform, ref dragging, ref dragStartPos, ref dropHandled, ptr, RaiseDragDrop) && !dropHandled)
+			CancelDrag();
 	}
 
 	void RaiseDragDrop(EZDragDropEvent evt, POINTER_INFO ptr)
@@ -545,37 +553,20 @@ public class UITextField : AutoSpriteControlBase
 	}
 }
 
-// A control without a sprite of its own.
-public class ControlBase : MonoBehaviour, IUIObject
+// What the behaviours that take input share: the enabled flag, the drag settings, the input delegate.
+public class EZInputBehaviour : MonoBehaviour
 {
-	public MonoBehaviour scriptWithMethodToInvoke;
-	public string methodToInvoke = "";
-	public POINTER_INFO.INPUT_EVENT whenToInvoke = POINTER_INFO.INPUT_EVENT.TAP;
-	public float delay;
 	public float dragOffset;
 	public bool isDraggable;
 
 	protected bool m_controlIsEnabled = true;
 	protected EZInputDelegate inputDelegate;
-	protected EZValueChangedDelegate changeDelegate;
-	protected IUIContainer container;
 	protected bool dropHandled;
 
 	public virtual bool controlIsEnabled
 	{
 		get { return m_controlIsEnabled; }
 		set { m_controlIsEnabled = value; }
-	}
-
-	public IUIContainer Container
-	{
-		get
-		{
-			if (container == null)
-				container = EZControl.FindContainer(transform);
-			return container;
-		}
-		set { container = value; }
 	}
 
 	public bool IsDraggable
@@ -611,6 +602,41 @@ public class ControlBase : MonoBehaviour, IUIObject
 		inputDelegate = del;
 	}
 
+	public virtual void OnInput(POINTER_INFO ptr)
+	{
+		OnInput(ref ptr);
+	}
+
+	// Passes the input on to the delegate while enabled.
+	public virtual void OnInput(ref POINTER_INFO ptr)
+	{
+		if (m_controlIsEnabled && inputDelegate != null)
+			inputDelegate(ref ptr);
+	}
+}
+
+// A control without a sprite of its own.
+public class ControlBase : EZInputBehaviour, IUIObject
+{
+	public MonoBehaviour scriptWithMethodToInvoke;
+	public string methodToInvoke = "";
+	public POINTER_INFO.INPUT_EVENT whenToInvoke = POINTER_INFO.INPUT_EVENT.TAP;
+	public float delay;
+
+	protected EZValueChangedDelegate changeDelegate;
+	protected IUIContainer container;
+
+	public IUIContainer Container
+	{
+		get
+		{
+			if (container == null)
+				container = EZControl.FindContainer(transform);
+			return container;
+		}
+		set { container = value; }
+	}
+
 	public void AddValueChangedDelegate(EZValueChangedDelegate del)
 	{
 		changeDelegate += del;
@@ -621,17 +647,11 @@ public class ControlBase : MonoBehaviour, IUIObject
 		changeDelegate -= del;
 	}
 
-	public virtual void OnInput(POINTER_INFO ptr)
-	{
-		OnInput(ref ptr);
-	}
-
-	public virtual void OnInput(ref POINTER_INFO ptr)
+	public override void OnInput(ref POINTER_INFO ptr)
 	{
 		if (!m_controlIsEnabled)
 			return;
-		if (inputDelegate != null)
-			inputDelegate(ref ptr);
+		base.OnInput(ref ptr);
 		if (ptr.evt == whenToInvoke)
 			EZControl.InvokeMethod(scriptWithMethodToInvoke, methodToInvoke, delay);
 	}

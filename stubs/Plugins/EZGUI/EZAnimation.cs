@@ -200,29 +200,81 @@ public abstract class EZAnimation
 		return t >= 1f ? 1f : interpolator(t, 0f, 1f, 1f);
 	}
 
-	protected Vector3 Lerp(Vector3 a, Vector3 b, float t)
-	{
-		float e = Ease(t);
-		return a + (b - a) * e;
-	}
-
-	protected Color Lerp(Color a, Color b, float t)
-	{
-		float e = Ease(t);
-		return new Color(a.r + (b.r - a.r) * e, a.g + (b.g - a.g) * e, a.b + (b.b - a.b) * e, a.a + (b.a - a.a) * e);
-	}
-
 	protected abstract bool TargetExists();
 	protected abstract void StartValue();
 	protected abstract void Apply(float t);
 }
 
-public class AnimatePosition : EZAnimation
+// A tween of one value: vec is the end (To, FromTo) or the offset (By) the caller gave.
+public abstract class EZValueAnimation<T> : EZAnimation
+{
+	protected T start;
+	protected T dest;
+	protected T vec;
+
+	protected void Begin(T from, T to, ANIM_MODE m, Interpolator interp, float dur, float del, CompletionDelegate startDel, CompletionDelegate del2)
+	{
+		start = from;
+		vec = to;
+		Begin(m, interp, dur, del, startDel, del2);
+	}
+
+	protected override void StartValue()
+	{
+		T cur = Current;
+		if (mode == ANIM_MODE.By)
+		{
+			start = cur;
+			dest = By(cur, vec);
+		}
+		else if (mode == ANIM_MODE.To)
+		{
+			start = cur;
+			dest = vec;
+		}
+		else
+			dest = vec;
+	}
+
+	protected override void Apply(float t)
+	{
+		Current = Mix(start, dest, Ease(t));
+	}
+
+	protected abstract T Current { get; set; }
+	protected abstract T By(T cur, T offset);
+	protected abstract T Mix(T a, T b, float e);
+}
+
+public abstract class EZVectorAnimation : EZValueAnimation<Vector3>
+{
+	protected override Vector3 By(Vector3 cur, Vector3 offset)
+	{
+		return cur + offset;
+	}
+
+	protected override Vector3 Mix(Vector3 a, Vector3 b, float e)
+	{
+		return a + (b - a) * e;
+	}
+}
+
+public abstract class EZColorAnimation : EZValueAnimation<Color>
+{
+	protected override Color By(Color cur, Color offset)
+	{
+		return cur + offset;
+	}
+
+	protected override Color Mix(Color a, Color b, float e)
+	{
+		return new Color(a.r + (b.r - a.r) * e, a.g + (b.g - a.g) * e, a.b + (b.b - a.b) * e, a.a + (b.a - a.a) * e);
+	}
+}
+
+public class AnimatePosition : EZVectorAnimation
 {
 	GameObject subject;
-	Vector3 start;
-	Vector3 dest;
-	Vector3 vec;
 
 	public static AnimatePosition Do(GameObject sub, ANIM_MODE mode, Vector3 dest, Interpolator interp, float dur, float delay, CompletionDelegate startDel, CompletionDelegate del)
 	{
@@ -233,9 +285,7 @@ public class AnimatePosition : EZAnimation
 	{
 		var a = new AnimatePosition();
 		a.subject = sub;
-		a.start = start;
-		a.vec = dest;
-		a.Begin(mode, interp, dur, delay, startDel, del);
+		a.Begin(start, dest, mode, interp, dur, delay, startDel, del);
 		return a;
 	}
 
@@ -244,35 +294,16 @@ public class AnimatePosition : EZAnimation
 		return subject != null;
 	}
 
-	protected override void StartValue()
+	protected override Vector3 Current
 	{
-		Vector3 cur = subject.transform.localPosition;
-		if (mode == ANIM_MODE.By)
-		{
-			start = cur;
-			dest = cur + vec;
-		}
-		else if (mode == ANIM_MODE.To)
-		{
-			start = cur;
-			dest = vec;
-		}
-		else
-			dest = vec;
-	}
-
-	protected override void Apply(float t)
-	{
-		subject.transform.localPosition = Lerp(start, dest, t);
+		get { return subject.transform.localPosition; }
+		set { subject.transform.localPosition = value; }
 	}
 }
 
-public class AnimateScale : EZAnimation
+public class AnimateScale : EZVectorAnimation
 {
 	GameObject subject;
-	Vector3 start;
-	Vector3 dest;
-	Vector3 vec;
 
 	public static AnimateScale Do(GameObject sub, ANIM_MODE mode, Vector3 dest, Interpolator interp, float dur, float delay, CompletionDelegate startDel, CompletionDelegate del)
 	{
@@ -283,9 +314,7 @@ public class AnimateScale : EZAnimation
 	{
 		var a = new AnimateScale();
 		a.subject = sub;
-		a.start = start;
-		a.vec = dest;
-		a.Begin(mode, interp, dur, delay, startDel, del);
+		a.Begin(start, dest, mode, interp, dur, delay, startDel, del);
 		return a;
 	}
 
@@ -294,35 +323,21 @@ public class AnimateScale : EZAnimation
 		return subject != null;
 	}
 
-	protected override void StartValue()
+	protected override Vector3 Current
 	{
-		Vector3 cur = subject.transform.localScale;
-		if (mode == ANIM_MODE.By)
-		{
-			start = cur;
-			dest = Vector3.Scale(cur, vec);
-		}
-		else if (mode == ANIM_MODE.To)
-		{
-			start = cur;
-			dest = vec;
-		}
-		else
-			dest = vec;
+		get { return subject.transform.localScale; }
+		set { subject.transform.localScale = value; }
 	}
 
-	protected override void Apply(float t)
+	protected override Vector3 By(Vector3 cur, Vector3 offset)
 	{
-		subject.transform.localScale = Lerp(start, dest, t);
+		return Vector3.Scale(cur, offset);
 	}
 }
 
-public class FadeSprite : EZAnimation
+public class FadeSprite : EZColorAnimation
 {
 	SpriteRoot sprite;
-	Color start;
-	Color dest;
-	Color vec;
 
 	public static FadeSprite Do(SpriteRoot sprite, ANIM_MODE mode, Color dest, Interpolator interp, float dur, float delay, CompletionDelegate startDel, CompletionDelegate del)
 	{
@@ -333,9 +348,7 @@ public class FadeSprite : EZAnimation
 	{
 		var a = new FadeSprite();
 		a.sprite = sprite;
-		a.start = start;
-		a.vec = dest;
-		a.Begin(mode, interp, dur, delay, startDel, del);
+		a.Begin(start, dest, mode, interp, dur, delay, startDel, del);
 		return a;
 	}
 
@@ -344,35 +357,16 @@ public class FadeSprite : EZAnimation
 		return sprite != null;
 	}
 
-	protected override void StartValue()
+	protected override Color Current
 	{
-		Color cur = sprite.color;
-		if (mode == ANIM_MODE.By)
-		{
-			start = cur;
-			dest = cur + vec;
-		}
-		else if (mode == ANIM_MODE.To)
-		{
-			start = cur;
-			dest = vec;
-		}
-		else
-			dest = vec;
-	}
-
-	protected override void Apply(float t)
-	{
-		sprite.SetColor(Lerp(start, dest, t));
+		get { return sprite.color; }
+		set { sprite.SetColor(value); }
 	}
 }
 
-public class FadeText : EZAnimation
+public class FadeText : EZColorAnimation
 {
 	SpriteText text;
-	Color start;
-	Color dest;
-	Color vec;
 
 	public static FadeText Do(SpriteText text, ANIM_MODE mode, Color dest, Interpolator interp, float dur, float delay, CompletionDelegate startDel, CompletionDelegate del)
 	{
@@ -383,9 +377,7 @@ public class FadeText : EZAnimation
 	{
 		var a = new FadeText();
 		a.text = text;
-		a.start = start;
-		a.vec = dest;
-		a.Begin(mode, interp, dur, delay, startDel, del);
+		a.Begin(start, dest, mode, interp, dur, delay, startDel, del);
 		return a;
 	}
 
@@ -394,26 +386,10 @@ public class FadeText : EZAnimation
 		return text != null;
 	}
 
-	protected override void StartValue()
+	protected override Color Current
 	{
-		Color cur = text.color;
-		if (mode == ANIM_MODE.By)
-		{
-			start = cur;
-			dest = cur + vec;
-		}
-		else if (mode == ANIM_MODE.To)
-		{
-			start = cur;
-			dest = vec;
-		}
-		else
-			dest = vec;
-	}
-
-	protected override void Apply(float t)
-	{
-		text.SetColor(Lerp(start, dest, t));
+		get { return text.color; }
+		set { text.SetColor(value); }
 	}
 }
 

@@ -4,7 +4,7 @@ using System;
 using System.Collections.Generic;
 using UnityEngine;
 
-public class UIPanelBase : MonoBehaviour, IUIContainer
+public class UIPanelBase : EZInputBehaviour, IUIContainer
 {
 	// Length of the transitions a panel gets when none are set up for it.
 	public const float defaultTransitionDuration = 0.25f;
@@ -14,17 +14,12 @@ public class UIPanelBase : MonoBehaviour, IUIContainer
 	public MonoBehaviour scriptWithMethodToInvoke;
 	public string methodToInvoke = "";
 	public POINTER_INFO.INPUT_EVENT whenToInvoke = POINTER_INFO.INPUT_EVENT.TAP;
-	public float dragOffset;
 
-	protected bool m_controlIsEnabled = true;
-	protected EZInputDelegate inputDelegate;
 	protected EZTransitionList transitions;
 	protected EZTransition curTransition;
 	protected UIPanelManager.SHOW_MODE m_prevMode = UIPanelManager.SHOW_MODE.DismissForward;
 	protected readonly List<GameObject> subjects = new List<GameObject>();
 	protected bool checkActive = true;
-	protected bool dropHandled;
-	protected bool isDraggable;
 
 	public event Action onBringIn;
 	public event Action onBroughtIn;
@@ -214,56 +209,11 @@ public class UIPanelBase : MonoBehaviour, IUIContainer
 		RemoveSubject(go);
 	}
 
-	public virtual bool controlIsEnabled
-	{
-		get { return m_controlIsEnabled; }
-		set { m_controlIsEnabled = value; }
-	}
-
-	public bool IsDraggable
-	{
-		get { return isDraggable; }
-		set { isDraggable = value; }
-	}
-
-	public bool DropHandled
-	{
-		get { return dropHandled; }
-		set { dropHandled = value; }
-	}
-
-	public float DragOffset
-	{
-		get { return dragOffset; }
-		set { dragOffset = value; }
-	}
-
-	public void AddInputDelegate(EZInputDelegate del)
-	{
-		inputDelegate += del;
-	}
-
-	public void RemoveInputDelegate(EZInputDelegate del)
-	{
-		inputDelegate -= del;
-	}
-
-	public void SetInputDelegate(EZInputDelegate del)
-	{
-		inputDelegate = del;
-	}
-
-	public virtual void OnInput(POINTER_INFO ptr)
-	{
-		OnInput(ref ptr);
-	}
-
-	public virtual void OnInput(ref POINTER_INFO ptr)
+	public override void OnInput(ref POINTER_INFO ptr)
 	{
 		if (!m_controlIsEnabled)
 			return;
-		if (inputDelegate != null)
-			inputDelegate(ref ptr);
+		base.OnInput(ref ptr);
 		if (ptr.evt == whenToInvoke)
 			EZControl.InvokeMethod(scriptWithMethodToInvoke, methodToInvoke, 0f);
 	}
@@ -274,7 +224,7 @@ public class UIPanel : UIPanelBase
 }
 
 // Shows one panel of its list at a time.
-public class UIPanelManager : MonoBehaviour, IUIContainer
+public class UIPanelManager : EZInputBehaviour, IUIContainer
 {
 	public enum SHOW_MODE
 	{
@@ -286,8 +236,6 @@ public class UIPanelManager : MonoBehaviour, IUIContainer
 
 	public List<UIPanelBase> panelsList = new List<UIPanelBase>();
 	protected UIPanelBase curPanel;
-	protected EZInputDelegate inputDelegate;
-	protected bool m_controlIsEnabled = true;
 
 	public UIPanelBase CurrentPanel
 	{
@@ -372,35 +320,5 @@ public class UIPanelManager : MonoBehaviour, IUIContainer
 		if (curPanel != null)
 			curPanel.DismissImmediate();
 		curPanel = null;
-	}
-
-	public bool IsDraggable { get; set; }
-	public bool DropHandled { get; set; }
-	public float DragOffset { get; set; }
-
-	public void AddInputDelegate(EZInputDelegate del)
-	{
-		inputDelegate += del;
-	}
-
-	public void RemoveInputDelegate(EZInputDelegate del)
-	{
-		inputDelegate -= del;
-	}
-
-	public void SetInputDelegate(EZInputDelegate del)
-	{
-		inputDelegate = del;
-	}
-
-	public void OnInput(POINTER_INFO ptr)
-	{
-		OnInput(ref ptr);
-	}
-
-	public void OnInput(ref POINTER_INFO ptr)
-	{
-		if (m_controlIsEnabled && inputDelegate != null)
-			inputDelegate(ref ptr);
 	}
 }

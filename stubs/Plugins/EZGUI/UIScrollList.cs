@@ -91,7 +91,7 @@ public class UIListItemContainer : ControlBase, IUIListObject, IUIContainer
 	}
 }
 
-public class UIScrollList : MonoBehaviour, IUIObject
+public class UIScrollList : EZInputBehaviour, IUIObject
 {
 	public delegate void ItemSnappedDelegate(IUIListObject item);
 
@@ -103,9 +103,7 @@ public class UIScrollList : MonoBehaviour, IUIObject
 	public bool clipWhenMoving;
 	public UISlider slider;
 	public Camera renderCamera;
-	public float dragOffset;
 
-	protected bool m_controlIsEnabled = true;
 	protected bool useAutoRenderCamera = true;
 	protected readonly List<IUIListObject> items = new List<IUIListObject>();
 	protected GameObject mover;
@@ -114,10 +112,7 @@ public class UIScrollList : MonoBehaviour, IUIObject
 	protected float extraEndSpacing;
 	protected bool touchScroll = true;
 	protected bool needRescan;
-	protected EZInputDelegate inputDelegate;
 	protected ItemSnappedDelegate itemSnappedDel;
-	protected bool dropHandled;
-	protected bool isDraggable;
 
 	// A scroll to an item that runs over frames.
 	protected bool autoScrolling;
@@ -491,57 +486,10 @@ public class UIScrollList : MonoBehaviour, IUIObject
 			ReScan();
 	}
 
-	public bool controlIsEnabled
+	public override void OnInput(ref POINTER_INFO ptr)
 	{
-		get { return m_controlIsEnabled; }
-		set { m_controlIsEnabled = value; }
-	}
-
-	public bool IsDraggable
-	{
-		get { return isDraggable; }
-		set { isDraggable = value; }
-	}
-
-	public bool DropHandled
-	{
-		get { return dropHandled; }
-		set { dropHandled = value; }
-	}
-
-	public float DragOffset
-	{
-		get { return dragOffset; }
-		set { dragOffset = value; }
-	}
-
-	public void AddInputDelegate(EZInputDelegate del)
-	{
-		inputDelegate += del;
-	}
-
-	public void RemoveInputDelegate(EZInputDelegate del)
-	{
-		inputDelegate -= del;
-	}
-
-	public void SetInputDelegate(EZInputDelegate del)
-	{
-		inputDelegate = del;
-	}
-
-	public void OnInput(POINTER_INFO ptr)
-	{
-		OnInput(ref ptr);
-	}
-
-	public void OnInput(ref POINTER_INFO ptr)
-	{
-		if (!m_controlIsEnabled)
-			return;
-		if (ptr.evt == POINTER_INFO.INPUT_EVENT.DRAG)
+		if (m_controlIsEnabled && ptr.evt == POINTER_INFO.INPUT_EVENT.DRAG)
 			ListDragged(ptr);
-		if (inputDelegate != null)
-			inputDelegate(ref ptr);
+		base.OnInput(ref ptr);
 	}
 }

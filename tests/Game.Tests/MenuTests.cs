@@ -1,0 +1,427 @@
+using System;
+using System.Reflection;
+using UnityEngine;
+using Xunit;
+using Pack = IgDatabase.MissionPack;
+
+/// <summary>Main menu, tutorial offer, mission choice and team (jobs J3, J4, J5, J31, J32).</summary>
+public class MenuTests
+{
+	// The TUTOR pack (tutor, tutor_a) and the MEX pack (mex1 → mex2 → mex3), linked as IgDatabase.LoadJson links them.
+	internal static IgDatabase Missions(int mexUnlock = 0)
+	{
+		IgDatabase db = GameWorld.Database();
+		Pack tutor = MakePack(Pack.Ident.TUTOR, Pack.Ident.NONE, 0, "tutor", "tutor_a");
+		Pack mex = MakePack(Pack.Ident.MEX, Pack.Ident.TUTOR, 1, "mex1", "mex2", "mex3");
+		tutor.entirety = 2;
+		mex.price_unlock = mexUnlock;
+		GameWorld.Set(db, "missionPacks", new[] { tutor, mex });
+		GameWorld.Set(db, "missions", new[] { tutor.missions[0], tutor.missions[1], mex.missions[0], mex.missions[1], mex.missions[2] });
+		// The allies a new profile equips (InitInventory), free but for the one that costs.
+		string[] allies = { "CHA_Assault_1", "CHA_Machinegun_1", "CHA_Sniper_1", "CHA_Scout_1", "CHA_Grenade_1", "CHA_Hired_1" };
+		GameWorld.Set(db, "stats", Array.ConvertAll(allies, id => new IgDatabase.Stat
+		{
+			id = id,
+			price = id == "CHA_Hired_1" ? 100 : 0,
+			resources = new IgDatabase.Stat.Resources { ammunition = new string[0] }
+		}));
+		return db;
+	}
+
+	static Pack MakePack(Pack.Ident id, Pack.Ident condition, int entirety, params string[] idents)
+	{
+		Pack pack = new Pack { ident = id, condition = condition, entirety = entirety, missions = new IgDatabase.Mission[idents.Length] };
+		for (int i = 0; i < idents.Length; i++)
+		{
+			pack.missions[i] = new IgDatabase.Mission { ident = idents[i], scene = idents[i] + "_scene", pack_progress = 1, pack = pack };
+			if (i > 0)
+				pack.missions[i].prev = pack.missions[i - 1];
+		}
+		return pack;
+	}
+
+	static IgPlayerProfile Profile { get { return IgSingletonClassic<IgPlayerProfile>.i; } }
+
+	// ---- J3 ----
+
+	[Fact]
+	public void PlayOnNewProfileOffersTutorialAndSkippingCompletesItAndPointsAtFirstMission()
+	{
+		using (new GameWorld())
+		{
+			Missions();
+			IgMessageBoxDialog box = MenuKit.MessageBox();
+			IgDemoMainMenu_Logic menu = MenuKit.MainMenu();
+			int played = 0;
+			menu.OnClickPlay += () => played++;
+
+			MenuKit.Press(menu.playbtn);
+			MenuKit.Frames(20);
+			Assert.True(box.IsShow);
+			Assert.Equal(0, played);
+
+			// Skip asks a second time (with button set 4); only the second skip skips.
+			MenuKit.Press(box.dialogButons[2].noBtn);
+			Assert.False(Profile.IsMissionPackGeneralCompleted(Pack.Ident.TUTOR));
+			MenuKit.Press(box.dialogButons[4].noBtn);
+
+			Assert.True(Profile.IsMissionPackGeneralCompleted(Pack.Ident.TUTOR));
+			Assert.True(Profile.IsMissionComplete("tutor_a"));
+			Assert.Equal("mex1", IgMissionLoader.Parameters.mission.ident);
+			Assert.Equal(1, played);
+			IgMissionLoader.Parameters = null;
+		}
+	}
+
+	[Fact]
+	public void PlayAfterTutorialGoesStraightToMissions()
+	{
+		using (new GameWorld())
+		{
+			Missions();
+			IgMessageBoxDialog box = MenuKit.MessageBox();
+			IgDemoMainMenu_Logic menu = MenuKit.MainMenu();
+			int played = 0;
+			menu.OnClickPlay += () => played++;
+			Profile.SetMissionPlayed("tutor");
+
+			MenuKit.Press(menu.playbtn);
+			MenuKit.Frames(20);
+
+			Assert.Equal(1, played);
+			Assert.False(box.IsShow);
+		}
+	}
+
+	// ---- J4 ----
+
+	[Fact]
+	public void MissionsUnlockInChainOrder()
+	{
+		using (new GameWorld())
+		{
+			Missions();
+			Profile.UpdatePackProgress();
+			Assert.False(Profile.IsMissionAvailable("mex1"));	// MEX waits on the tutorial pack
+
+			Profile.SkipTutorial(null);
+			Profile.UpdatePackProgress();
+			Assert.True(Profile.IsMissionAvailable("mex1"));
+			Assert.False(Profile.IsMissionAvailable("mex2"));
+			Assert.False(Profile.IsMissionAvailable("nope"));
+
+			Profile.SetMissionCompleted("mex1", IgMissionDifficulty.EASY);
+			Assert.True(Profile.IsMissionAvailable("mex2"));
+			Assert.False(Profile.IsMissionAvailable("mex3"));
+		}
+	}
+
+	[Theory]
+	[InlineData(500, true)]
+	[InlineData(299, false)]
+	public void LockedPackIsUnlockedWithCoinsOrRefused(int money, bool unlocked)
+	{
+		using (new GameWorld())
+		{
+			Missions(mexUnlock: 300);
+			Profile.AddMoneyMain(money - Profile.money);
+			IgMissions_Logic screen = MenuKit.MissionsScreen();
+			screen.UpdateInfo(Pack.Ident.MEX);
+			MenuKit.Frames(60);
+
+			MenuKit.Press(screen.buyButton);
+			MenuKit.Frames(60);
+
+			Assert.Equal(unlocked, Profile.IsMissionPackAvailable(Pack.Ident.MEX));
+			Assert.Equal(unlocked ? money - 300 : money, Profile.money);
+			Assert.Equal(!unlocked, screen.noMoneyMessage.IsShow);
+		}
+	}
+
+	// ---- J5 ----
+
+	[Fact]
+	public void ValidTeamIsSavedToProfile()
+	{
+		using (new GameWorld())
+		{
+			Missions();
+			IgTeam_Logic team = MenuKit.TeamScreen("CHA_Scout_1", null, "CHA_Machinegun_1");
+
+			Assert.Equal("ALL_RIGHT", MenuKit.Call(team, "TeamSave", true).ToString());
+
+			string[] saved = (string[])Profile.team.Clone();
+			Array.Sort(saved);
+			Assert.Equal(new[] { "", "CHA_Machinegun_1", "CHA_Scout_1" }, saved);
+		}
+	}
+
+	[Theory]
+	[InlineData(null, "EMPTY_TEAM")]
+	[InlineData("CHA_Hired_1", "NO_BUY_TEAM")]
+	public void InvalidTeamIsRefusedAndNotSaved(string unit, string refusal)
+	{
+		using (new GameWorld())
+		{
+			Missions();
+			Profile.team = new[] { "CHA_Assault_1", "CHA_Sniper_1", "CHA_Grenade_1" };
+			IgTeam_Logic team = MenuKit.TeamScreen(unit, "CHA_Sniper_1", null);
+			team.unitModels[1].isActive = false;
+
+			Assert.Equal(refusal, MenuKit.Call(team, "TeamSave", true).ToString());
+			Assert.Equal(new[] { "CHA_Assault_1", "CHA_Sniper_1", "CHA_Grenade_1" }, Profile.team);
+		}
+	}
+
+	// ---- J31 ----
+
+	[Fact]
+	public void MoneyPanelShowsProfileMoney()
+	{
+		using (new GameWorld())
+		{
+			Missions();
+			Profile.AddMoneyMain(1200 - Profile.money);
+			IgMainMenu_Logic_MoneyGemsPanel panel = MenuKit.Screen<IgMainMenu_Logic_MoneyGemsPanel>();
+			panel.StandartShow();
+			Assert.Equal("1200", panel.coins_panel_count.Text);
+
+			Profile.SpentMoney(200, IgReasonForSpending.BuyMissionPack);	// spending shows at once
+			Assert.Equal("1000", panel.coins_panel_count.Text);
+
+			Profile.AddMoney(1233567);	// earning shows after the frame, in thousands above 999999
+			Engine.Frame();
+			Assert.Equal("1234 k", panel.coins_panel_count.Text);
+		}
+	}
+
+	[Fact]
+	public void DailyAdvicePaysOnceADay()
+	{
+		using (new GameWorld())
+		{
+			Missions();
+			int money = Profile.money;
+			IgMainMenuAdvice advice = MenuKit.Advice();
+			advice.StandartShow();
+			Assert.True(advice.isShow);
+
+			MenuKit.Press(advice.ballon[0].GetComponentsInChildren<IgGUIInputHelper>(true)[0]);
+			Assert.Equal(money + 500, Profile.money);
+			advice.StandartHide();
+
+			// The menu shown again the same day: the advice stays away.
+			Engine.Frame();
+			advice = MenuKit.Advice();
+			advice.StandartShow();
+			Assert.False(advice.isShow);
+		}
+	}
+
+	// ---- J32 ----
+
+	[Theory]
+	[InlineData(null, "CHA_Assault_1,CHA_Sniper_1,CHA_Scout_1")]	// an empty profile team gives the default team
+	[InlineData("CHA_Scout_1", "CHA_Scout_1,,")]
+	public void MissionSceneStartedDirectlyMakesItsParameters(string unit, string team)
+	{
+		using (new GameWorld())
+		{
+			Missions();
+			IgMissionLoader.Parameters = null;	// a static the game keeps across scenes
+			Profile.team = new[] { unit, null, null };
+			IgApp.i.LoadLevelAsync("MEX2_Scene");
+			GameObject go = new GameObject("game");
+			go.SetActive(false);
+			BrideRia game = go.AddComponent<BrideRia>();
+
+			Assert.False(IgMissionLoader.FetchMissionParameters(game));
+
+			IgMissionParameters p = game.missionParams;
+			Assert.Equal("mex2", p.mission.ident);
+			Assert.Equal(IgMissionDifficulty.HARD, p.difficulty);
+			Assert.Equal(team, string.Join(",", Array.ConvertAll(p.team, d => d == null ? "" : d.statId)));
+			Assert.True(IgMissionLoader.FetchMissionParameters(game));	// made once, then kept
+			Assert.Same(p, game.missionParams);
+			IgMissionLoader.Parameters = null;
+		}
+	}
+}
+
+/// <summary>Builds the menu screens with the toolkit controls their fields hold, and presses buttons.</summary>
+static class MenuKit
+{
+	public static void Frames(int n)
+	{
+		for (int i = 0; i < n; i++)
+			Engine.Frame();
+	}
+
+	// A tap as the toolkit hands it over: press and tap on the same control.
+	public static void Press(Component control)
+	{
+		Engine.Frame();	// a control shown just now starts listening first
+		IUIObject obj = control.GetComponent<AutoSpriteControlBase>() ?? (IUIObject)control.GetComponent<UIPanelBase>();
+		UIManager.instance.DispatchInput(new POINTER_INFO { evt = POINTER_INFO.INPUT_EVENT.PRESS, targetObj = obj });
+		UIManager.instance.DispatchInput(new POINTER_INFO { evt = POINTER_INFO.INPUT_EVENT.TAP, targetObj = obj });
+		Engine.Frame();
+	}
+
+	// Gives every empty field of a screen the control or object it would hold in the scene.
+	public static void Fill(object target, GameObject parent, int depth)
+	{
+		foreach (FieldInfo f in target.GetType().GetFields(BindingFlags.Instance | BindingFlags.Public))
+		{
+			if (f.GetValue(target) != null && !(f.GetValue(target) is UnityEngine.Object o && o == null))
+				continue;
+			object value = Make(f.FieldType, parent, f.Name, depth);
+			if (value != null)
+				f.SetValue(target, value);
+		}
+	}
+
+	static object Make(Type type, GameObject parent, string name, int depth)
+	{
+		if (type == typeof(GameObject))
+			return Child(parent, name);
+		if (typeof(Component).IsAssignableFrom(type) && !type.IsAbstract)
+		{
+			GameObject go = Child(parent, name);
+			if (type == typeof(IgGUIInputHelper))
+				go.AddComponent<UIButton>();
+			if (typeof(IgLocalized).IsAssignableFrom(type))
+				go.AddComponent<SpriteText>();
+			Component c = go.GetComponent(type) ?? go.AddComponent(type);
+			// The game's own parts come with the controls their fields hold.
+			if (depth < 2 && type.Assembly == typeof(IgApp).Assembly)
+				Fill(c, go, depth + 1);
+			return c;
+		}
+		if (type.IsArray)
+			return Array.CreateInstance(type.GetElementType(), 0);
+		if (depth < 2 && type.IsClass && type != typeof(string) && type.IsSerializable && type.GetConstructor(Type.EmptyTypes) != null && !typeof(Delegate).IsAssignableFrom(type))
+		{
+			object o = Activator.CreateInstance(type);
+			Fill(o, parent, depth + 1);
+			return o;
+		}
+		return null;
+	}
+
+	public static GameObject Child(GameObject parent, string name)
+	{
+		GameObject go = new GameObject(name);
+		go.transform.parent = parent.transform;
+		go.AddComponent<MeshRenderer>();
+		return go;
+	}
+
+	public static IgMessageBoxDialog MessageBox()
+	{
+		return Screen<IgMessageBoxDialog>(box =>
+		{
+			box.dialogButons = new IgMessageBoxDialog.DialogButtons[5];
+			for (int i = 0; i < 5; i++)
+			{
+				box.dialogButons[i] = new IgMessageBoxDialog.DialogButtons();
+				Fill(box.dialogButons[i], box.gameObject, 1);
+			}
+		});
+	}
+
+	public static IgDemoMainMenu_Logic MainMenu()
+	{
+		IgDemoMainMenu_Logic menu = Screen<IgDemoMainMenu_Logic>(m =>
+		{
+			m.unitPlaces = new[] { new IgDemoMainMenu_Logic.UnitsPlace { units = new IgUnit[0] } };
+			m.placePanels = new[] { new IgDemoMainMenu_Logic.PlacePanels { panels = new UIPanel[0], animations = new Animation[0] } };
+		});
+		menu.Show();
+		return menu;
+	}
+
+	public static IgMissions_Logic MissionsScreen()
+	{
+		Screen<IgBackground>();
+		// The mission list item: a button, its name, its icon and its hide effect.
+		GameObject item = new GameObject("mission");
+		item.SetActive(false);
+		item.AddComponent<UIListItemContainer>();
+		Child(item, "btn").AddComponent<UIButton>().gameObject.AddComponent<IgGUIInputHelper>();
+		Child(item, "_name").AddComponent<SpriteText>();
+		Child(item, "mod").AddComponent<IgAutoSetupIcon>();
+		Child(item, "hide").AddComponent<UIPanel>();
+		return Screen<IgMissions_Logic>(m =>
+		{
+			m.packButtons = new IgMissions_Logic.PackButton[0];
+			m.prefabMB = Engine.Prefab(item);
+			// The mission map, one picture for every state.
+			m.imaps = Child(m.gameObject, "imaps").AddComponent<UIStateToggleBtn>();
+			m.imaps.states = new[] { new TextureAnim { name = "mini", spriteFrames = new[] { new CSpriteFrame { uvs = new Rect(0, 0, 1, 1) } } } };
+			// The description: pages of text and their dots.
+			m.idesc = Child(m.gameObject, "idesc").AddComponent<IgListText>();
+			GameObject page = new GameObject("page");
+			page.SetActive(false);
+			page.AddComponent<UIListItemContainer>();
+			Child(page, "_text").AddComponent<SpriteText>();
+			m.idesc.prefabContainer = Engine.Prefab(page);
+			GameObject dot = new GameObject("dot");
+			dot.SetActive(false);
+			dot.AddComponent<UIStateToggleBtn>();
+			m.idesc.prefabPunct = Engine.Prefab(dot);
+			Fill(m.idesc, m.idesc.gameObject, 1);
+		});
+	}
+
+	// The team screen's three places, each with the unit set on it (null: an empty place).
+	public static IgTeam_Logic TeamScreen(params string[] units)
+	{
+		GameObject go = new GameObject("team");
+		go.SetActive(false);
+		IgTeam_Logic team = go.AddComponent<IgTeam_Logic>();
+		team.unitModels = Array.ConvertAll(units, id =>
+		{
+			IgUnit unit = new GameObject("unit").AddComponent<IgUnit>();
+			unit.SetStatId(id);
+			return new IgTeam_Logic.UnitModel { unit = unit, isActive = id != null };
+		});
+		return team;
+	}
+
+	public static object Call(object target, string method, params object[] args)
+	{
+		return target.GetType().GetMethod(method, BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public).Invoke(target, args);
+	}
+
+	// The advice with one balloon to tap, and two tips in the dictionary.
+	public static IgMainMenuAdvice Advice()
+	{
+		object tags = GameWorld.Get(IgSingletonClassic<IgLocalization>.i, "tags");
+		for (int i = 0; i < 2; i++)
+			tags.GetType().GetMethod("set_Item").Invoke(tags, new object[] { "MAIN_MENU_ADVICE_C_" + i, new IgLocalization.Variants { variants = new[] { "tip" } } });
+		return Screen<IgMainMenuAdvice>(a =>
+		{
+			GameObject b = Child(a.gameObject, "balloon");
+			b.AddComponent<UIPanel>();
+			IgSpeechBalloon balloon = b.AddComponent<IgSpeechBalloon>();
+			Fill(balloon, balloon.gameObject, 1);
+			Child(balloon.gameObject, "tap").AddComponent<UIButton>().gameObject.AddComponent<IgGUIInputHelper>();
+			a.ballon = new[] { balloon };
+		});
+	}
+
+	public static T Screen<T>(Action<T> setup = null) where T : MonoBehaviour
+	{
+		if (!IgSingletonMonoBehaviour<IgGUIManager>.isInstantiated)
+			new GameObject("IgGUIManager").AddComponent<IgGUIManager>();
+		GameObject go = new GameObject(typeof(T).Name);
+		go.SetActive(false);
+		T screen = go.AddComponent<T>();
+		if (setup != null)
+			setup(screen);
+		Fill(screen, go, 0);
+		go.SetActive(true);
+		Engine.Frame();
+		return screen;
+	}
+}

@@ -1,0 +1,197 @@
+using System;
+using System.Linq;
+using UnityEngine;
+using Xunit;
+
+/// <summary>Jobs 9-11: the mission script, the pause menu, the mission end and its reward.</summary>
+public class MissionTests
+{
+	// J9: the game runs the script's hooks, the script moves the camera and hears a game event, and ends the mission in victory.
+	[Fact]
+	public void MissionScriptRunsItsHooksAndEndsTheMissionInVictory()
+	{
+		using (new GameWorld())
+		{
+			MissionScene m = new MissionScene();
+			m.Unit(100, 100);
+			m.script.startCamera = new IgCameraZoom(0.1f, 0.5f);
+			m.Begin(IgMissionDifficulty.NORMAL);
+			Assert.Equal(BrideRiaState.COMBAT, m.game.gameState);
+			Assert.Equal(new[] { "init", "init done", "start", "camera done" }, m.script.calls);
+			Assert.InRange(m.script.cameraFrames, 25, 40);
+
+			m.ui.OnEndTurn();
+			Assert.True(MissionScene.Run(() => m.script.calls.Count == 5, 300));
+			Assert.Equal("turn 0 Team2", m.script.calls[4]);
+
+			int money = IgPlayerProfile.i.money;
+			BrideRiaEvent.Fire(new BrideRiaEvent.Switch());
+			Assert.True(MissionScene.Run(() => m.script.calls.Last().StartsWith("stopped"), 300));
+			Assert.Equal(new[] { "switch", "stopped True" }, m.script.calls.Skip(5));
+			Assert.Equal(BrideRiaState.VICTORY, m.game.gameState);
+			Assert.Equal(3, m.game.reward.rating);
+			Assert.Equal(money + m.game.reward.totalMoney, IgPlayerProfile.i.money);
+		}
+	}
+
+	// J9: a defeat that lands after a victory request wins; the script's victory ends unconfirmed.
+	[Fact]
+	public void LastAllyDeathAfterAVictoryRequestEndsInDefeat()
+	{
+		using (new GameWorld())
+		{
+			MissionScene m = new MissionScene();
+			IgUnit unit = m.Unit(0, 100);
+			m.Begin(IgMissionDifficulty.NORMAL);
+			BrideRiaEvent.Fire(new BrideRiaEvent.Switch());
+			BrideRiaEvent.Fire(new BrideRiaEvent.Death { victim = unit });
+			Assert.False(m.game.StopCombat(BrideRiaState.SURRENDER));
+			Assert.True(MissionScene.Run(() => m.script.calls.Last().StartsWith("stopped"), 300));
+			Assert.Equal("stopped False", m.script.calls.Last());
+			Assert.Equal(BrideRiaState.DEFEAT, m.game.gameState);
+			Assert.Equal(m.vars.reward_mod_loose, m.game.reward.modFactor);
+		}
+	}
+
+	// J9: a unit reaching a waypoint and then stepping on a switch: both reach the script, and the switch ends the mission.
+	[Fact]
+	public void WaypointAndSwitchRaiseTheirEventsToTheScript()
+	{
+		using (new GameWorld())
+		{
+			MissionScene m = new MissionScene();
+			IgUnit unit = m.Unit(100, 100);
+			m.Begin(IgMissionDifficulty.NORMAL);
+			GameObject marker = new GameObject("marker");
+			IgWaypoint waypoint = MissionScene.Trigger<IgWaypoint>(new Vector3(2.5f, 0, 3.5f), w => w.marker = marker);
+			IgSwitch lever = null;
+			MissionScene.Trigger<IgCellTrigger>(new Vector3(5.5f, 0, 5.5f), t =>
+			{
+				lever = t.gameObject.AddComponent<IgSwitch>();
+				lever.trigger = t;
+			});
+			Assert.True(marker.activeSelf);
+			int calls = m.script.calls.Count;
+
+			MissionScene.Step(unit, new IgCoord(3, 2));
+			Assert.True(waypoint.CheckUnit(unit));
+			MissionScene.Step(unit, new IgCoord(5, 5));
+			Assert.True(lever.state);
+			Assert.Same(unit, lever.GetOperator());
+			Assert.True(MissionScene.Run(() => m.script.calls.Last().StartsWith("stopped"), 300));
+			Assert.Equal(new[] { "enter IgWaypoint", "exit IgWaypoint", "switch", "enter IgCellTrigger", "stopped True" }, m.script.calls.Skip(calls));
+			Assert.Equal(BrideRiaState.VICTORY, m.game.gameState);
+		}
+	}
+
+	// J10: the menu button pauses the game and brings the menu in; its resume button dismisses it and resumes.
+	[Fact]
+	public void PauseMenuResumeButtonResumesTheGame()
+	{
+		using (new GameWorld())
+		{
+			MissionScene m = new MissionScene();
+			m.Unit(100, 100);
+			m.Begin(IgMissionDifficulty.NORMAL);
+			string events = "";
+			m.menu.panel.onBroughtIn += () => events += "in ";
+			m.menu.panel.onDismissed += () => events += "out ";
+
+			m.ui.OnMenu();
+			Assert.True(m.game.isPaused);
+			Assert.Equal(BrideRiaPauseMenu.StateEnum.MAIN, m.menu.CurrentState);
+			Engine.Frame();
+			Assert.Equal("", events);
+			Assert.True(MissionScene.Run(() => events == "in ", 60));
+
+			MissionScene.Tap(m.menu.resumeButton);
+			Assert.False(m.game.isPaused);
+			Assert.Equal(BrideRiaPauseMenu.StateEnum.HIDE, m.menu.CurrentState);
+			Assert.True(MissionScene.Run(() => events == "in out ", 60));
+		}
+	}
+
+	// J10: surrender stops combat as a surrender and takes the surrender penalty.
+	[Fact]
+	public void PauseMenuSurrenderEndsTheMissionWithThePenalty()
+	{
+		using (new GameWorld())
+		{
+			MissionScene m = new MissionScene();
+			m.Unit(100, 100);
+			m.Begin(IgMissionDifficulty.NORMAL);
+			m.ui.OnMenu();
+			MissionScene.Tap(m.menu.surrenderButton);
+			Assert.True(MissionScene.Run(() => !m.game.postCombatDelay && m.game.gameState == BrideRiaState.SURRENDER, 300));
+			Assert.Equal(m.vars.reward_mod_surrender, m.game.reward.modFactor);
+			Assert.Equal(0, m.game.reward.rating);
+		}
+	}
+
+	// J10: restart and back-to-missions ask first; "no" opens the menu again.
+	[Theory]
+	[InlineData("restartButton")]
+	[InlineData("missionsButton")]
+	public void PauseMenuRestartAndMissionsAskFirst(string button)
+	{
+		using (new GameWorld())
+		{
+			MissionScene m = new MissionScene();
+			m.Unit(100, 100);
+			m.Begin(IgMissionDifficulty.NORMAL);
+			m.ui.OnMenu();
+			MissionScene.Tap((Component)typeof(BrideRiaPauseMenu).GetField(button).GetValue(m.menu));
+			Assert.Equal(BrideRiaPauseMenu.StateEnum.HIDE, m.menu.CurrentState);
+			Assert.True(m.box.isActive);
+
+			MissionScene.Tap(m.box.mbox.no.transform);
+			Assert.True(MissionScene.Run(() => m.menu.CurrentState == BrideRiaPauseMenu.StateEnum.MAIN, 5));
+			Assert.False(m.box.isActive);
+			Assert.True(m.game.isPaused);
+		}
+	}
+
+	// J11: the stars and the reward by the rules.
+	[Theory]
+	[InlineData(100, 100, true, 3)]
+	[InlineData(100, 100, false, 2)]
+	[InlineData(40, 100, true, 2)]
+	[InlineData(0, 100, true, 1)]
+	public void VictoryStarsFollowTheTeamsHealth(int health, int maxHealth, bool maxReward, int stars)
+	{
+		using (new GameWorld())
+		{
+			MissionScene m = new MissionScene();
+			m.Unit(100, 100);
+			m.Unit(health, maxHealth);
+			m.script.maxReward = maxReward;
+			m.Begin(IgMissionDifficulty.HARD);
+			m.game.CalculateReward(BrideRiaState.VICTORY);
+			Assert.Equal(stars, m.game.reward.rating);
+			float[] mods = { m.vars.reward_mod_onestar, m.vars.reward_mod_twostar, m.vars.reward_mod_threestar };
+			Assert.Equal(mods[stars - 1], m.game.reward.modFactor);
+			Assert.Equal(400, m.game.reward.bonusMoney);
+			Assert.Equal(stars == 3 ? "coins" : null, m.game.reward.sreward);
+		}
+	}
+
+	// J11: the chest goes to the first free loot slot; with all LOOT_CAP slots taken it is lost.
+	[Theory]
+	[InlineData(1, 1)]
+	[InlineData(3, -1)]
+	public void ChestGoesToTheFirstFreeLootSlot(int taken, int place)
+	{
+		using (new GameWorld())
+		{
+			MissionScene m = new MissionScene();
+			m.Unit(100, 100);
+			m.Begin(IgMissionDifficulty.HARD);
+			for (int i = 0; i < taken; i++)
+				IgPlayerProfile.i.SetLoot(i, "chest_brown");
+			m.game.reward.lootChest = "chest_gold";
+			m.game.ApplyReward(BrideRiaState.DEFEAT, "m1");
+			Assert.Equal(place, m.game.reward.place);
+			Assert.Equal(place, Enumerable.Range(0, IgPlayerProfile.LOOT_CAP).ToList().FindIndex(i => IgPlayerProfile.i.loot(i) == "chest_gold"));
+		}
+	}
+}

@@ -1,0 +1,312 @@
+using System;
+using System.Collections;
+using System.Collections.Generic;
+using System.Linq;
+using System.Text;
+using UnityEngine;
+using Xunit;
+
+/// <summary>
+/// Achievements, challenges, statistics and analytics: what a mission's events leave behind.
+/// </summary>
+public class ProgressTests
+{
+	// The records a new profile reads (its starting inventory goes to these units).
+	static IgDatabase Db()
+	{
+		IgDatabase db = GameWorld.Database();
+		var stats = new List<IgDatabase.Stat>();
+		foreach (string id in new[] { "CHA_Assault_1", "CHA_Machinegun_1", "CHA_Sniper_1", "CHA_Scout_1", "CHA_Grenade_1" })
+			stats.Add(new IgDatabase.Stat { id = id, resources = new IgDatabase.Stat.Resources { ammunition = new string[0] } });
+		GameWorld.Set(db, "stats", stats.ToArray());
+		return db;
+	}
+
+	// A unit as BrideRia names it in its events (kept out of the scene's unit list).
+	static IgUnit Unit(string statId, IgUnit.Side side)
+	{
+		var go = new GameObject(statId);
+		go.SetActive(false);
+		IgUnit unit = go.AddComponent<IgUnit>();
+		unit.SetStatId(statId);
+		unit.side = side;
+		return unit;
+	}
+
+	// The mission object of a running mission, registered without its combat scene.
+	static BrideRia Mission(IgDatabase.Mission mission)
+	{
+		var go = new GameObject("BrideRia");
+		go.SetActive(false);
+		BrideRia br = go.AddComponent<BrideRia>();
+		GameWorld.Set(br, "<missionParams>k__BackingField", new IgMissionParameters { mission = mission, team = new IgUnitDesc[0] });
+		GameWorld.SetStatic(typeof(IgSingletonMonoBehaviour<BrideRia>), "_instance", br);
+		return br;
+	}
+
+	// Challenge sets as Data/Challenges.json holds them (an array of sets), read as LoadDataFile reads them.
+	static void Challenges(string json)
+	{
+		var sets = (ArrayList)MiniJSON.jsonDecode(json);
+		var challenges = new IgChallenge[sets.Count][];
+		for (int i = 0; i < sets.Count; i++)
+			challenges[i] = ((ArrayList)sets[i]).Cast<Hashtable>().Select(IgChallenge.Create).ToArray();
+		GameWorld.Set(IgChallengesManager.i, "challenges", challenges);
+	}
+
+	static string Challenge(string id, string type, int score, int condition, bool typical)
+	{
+		return "{\"id\":\"" + id + "\",\"type\":\"" + type.ToLower() + "\",\"score\":" + score + ",\"condition\":" + condition
+			+ ",\"typicality\":" + (typical ? "true" : "false") + ",\"group\":0,\"installed_pack\":\"\"}";
+	}
+
+	static void Kill(IgUnit victim)
+	{
+		BrideRiaEvent.Fire(new BrideRiaEvent.Death { victim = victim, distance = 3 });
+	}
+
+	static void Frames(int n)
+	{
+		for (int i = 0; i < n; i++)
+			Engine.Frame();
+	}
+
+	// The analytics classes are internal to the game: reached by name (IgStatistics' methods, IgGoogleAnalytics.i).
+	static object Analytics(string member)
+	{
+		if (member != "i")
+			return typeof(IgApp).Assembly.GetType("IgStatistics").GetMethod(member).Invoke(null, null);
+		return typeof(IgApp).Assembly.GetType("IgGoogleAnalytics").BaseType.GetProperty(member).GetValue(null);
+	}
+
+	// The hits waiting in the analytics queue, each as its form fields.
+	static List<Dictionary<string, string>> Hits()
+	{
+		var queue = (Queue<WWWForm>)GameWorld.Get(Analytics("i"), "requestsQueue");
+		return queue.Select(f => Encoding.UTF8.GetString(f.data).Split('&').Select(p => p.Split('='))
+			.ToDictionary(p => Uri.UnescapeDataString(p[0]), p => Uri.UnescapeDataString(p[1]))).ToList();
+	}
+
+	// ---- J18 achievements ----
+
+	[Fact]
+	public void KillsInTheStatsCountTowardsAchievementsAndTheFirstKillCompletesOne()
+	{
+		using (new GameWorld())
+		{
+			Db();
+			var done = new List<IgAchievementInfo>();
+			IgAchievementsManager achievements = IgAchievementsManager.i;
+			achievements.onAchievement += done.Add;
+
+			Kill(Unit("thug_1", IgUnit.Side.Team2));
+			Kill(Unit("thug_2", IgUnit.Side.Team2));
+			Kill(Unit("CHA_Sniper_1", IgUnit.Side.Team1));
+			Frames(120);
+
+			// The first enemy killed and the first of the squad lost; the kills count towards BUTCHER.
+			Assert.Equal(new[] { "ACH_FIRST_BLOOD", "ACH_LOSS_OF_INNOCENCE" }, done.Select(a => a.id).OrderBy(x => x));
+			Assert.All(done, a => Assert.True(a.complete && a.points == a.condition));
+			IgAchievementInfo butcher = achievements.GetAchievement(achievements.Find("ACH_BUTCHER"));
+			Assert.Equal(2, butcher.points);
+			Assert.False(butcher.complete);
+		}
+	}
+
+	[Fact]
+	public void AchievementProgressNeverFallsAndIsKeptAcrossARestart()
+	{
+		using (var world = new GameWorld())
+		{
+			Db();
+			IgAchievementsManager achievements = IgAchievementsManager.i;
+			Kill(Unit("thug_1", IgUnit.Side.Team2));
+			achievements.DebugUpdate();
+			IgStats.i.DebugReset();
+			achievements.DebugUpdate();
+			Assert.Equal(1, achievements.GetAchievement(achievements.Find("ACH_BUTCHER")).points);
+			achievements.Save();
+			PlayerPrefs.Save(); // as the engine does when the game quits
+
+			world.Restart();
+			Db();
+			achievements = IgAchievementsManager.i;
+			Assert.Equal(1, achievements.GetAchievement(achievements.Find("ACH_BUTCHER")).points);
+			Assert.True(achievements.GetAchievement(achievements.Find("ACH_FIRST_BLOOD")).complete);
+		}
+	}
+
+	// ---- J20 challenges ----
+
+	[Fact]
+	public void ThreeChallengesAreDrawnAndKillsCompleteThemPayingTheMarkCrossed()
+	{
+		using (new GameWorld())
+		{
+			// Test data: marks at 3 (already passed), 10 and 100; six kill challenges, three of each
+			// typicality, so every draw fills three slots.
+			IgDatabase db = Db();
+			db.challengeMarks.Add(new IgDatabase.AwardMark { id = "m1", progress = 3, gems = 5 });
+			db.challengeMarks.Add(new IgDatabase.AwardMark { id = "m2", progress = 10, gems = 1 });
+			db.challengeMarks.Add(new IgDatabase.AwardMark { id = "m3", progress = 100, gems = 9 });
+			Mission(new IgDatabase.Mission { ident = "m" });
+			IgPlayerProfile profile = IgPlayerProfile.i;
+			profile.AddChallengePoints(4);
+			int money = profile.money;
+			Challenges("[[" + string.Join(",", Enumerable.Range(1, 6).Select(n => Challenge("K" + n, "KILL", 3, 2, n % 2 == 0))) + "]]");
+			IgChallengesManager manager = IgChallengesManager.i;
+			var done = new List<IgChallengeInfo>();
+			manager.onChallengeComplete += done.Add;
+
+			manager.UpdateProfileChallengesList();
+			string[] current = profile.currentChallenges.Select(c => c.id).ToArray();
+			Assert.Equal(3, current.Distinct().Count());
+			manager.OnStartMission();
+			Kill(Unit("thug_1", IgUnit.Side.Team2));
+			Frames(90);
+			Assert.Equal(1, manager.GetChallengeInfo(current[0]).points);
+			Kill(Unit("thug_2", IgUnit.Side.Team2));
+			Frames(90);
+			manager.OnEndMission();
+
+			Assert.Equal(current.OrderBy(x => x), done.Select(c => c.id).OrderBy(x => x));
+			Assert.Equal(13, profile.challengePoints);
+			Assert.Equal(money + 7500, profile.money);
+			Assert.Equal(7500, manager.GetMissionChanges().reward.price);
+			Assert.All(current, id => Assert.NotNull(profile.GetCompleteChallenge(id)));
+		}
+	}
+
+	[Theory]
+	[InlineData(true)]
+	[InlineData(false)]
+	public void AChallengeHeldUntilTheMissionEndsCompletesOnAWinAndFailsOnALoss(bool victory)
+	{
+		using (new GameWorld())
+		{
+			Db();
+			Mission(new IgDatabase.Mission { ident = "m" });
+			Challenges("[[" + Challenge("W", "WITHOUT_RETURN_FIRE", 0, 1, true) + "]]");
+			IgChallengesManager manager = IgChallengesManager.i;
+			IgPlayerProfile.i.InitCurrentChallenges();
+			IgPlayerProfile.i.SetCurrentChallenge(0, "W");
+
+			manager.OnStartMission();
+			BrideRiaEvent.Fire(new BrideRiaEvent.MissionEnd { victory = victory });
+			manager.FlushEvents();
+
+			IgChallengeInfo info = manager.GetChallengeInfo("W");
+			Assert.Equal(victory, info.complete);
+			Assert.Equal(!victory, info.failed);
+		}
+	}
+
+	[Fact]
+	public void AFreedSlotIsRefilledButNeverWithACompletedChallenge()
+	{
+		using (new GameWorld())
+		{
+			Db();
+			Challenges("[[" + Challenge("A", "KILL", 1, 1, true) + "," + Challenge("B", "KILL", 1, 1, false) + "]]");
+			IgPlayerProfile profile = IgPlayerProfile.i;
+			profile.InitCurrentChallenges();
+			profile.SetCurrentChallenge(1, "A");
+			profile.AddCompleteChallenge("A");
+
+			IgChallengesManager.i.UpdateProfileChallengesList();
+
+			Assert.Equal(new[] { "B" }, profile.currentChallenges.Where(c => c != null).Select(c => c.id));
+		}
+	}
+
+	[Fact]
+	public void TheShippedChallengeFileHoldsNoChallengeSoNoneIsDrawn()
+	{
+		using (new GameWorld())
+		{
+			Db();
+			IgChallengesManager.i.UpdateProfileChallengesList();
+
+			Assert.True(IgPlayerProfile.i.isCurrentChallengesInited);
+			Assert.All(IgPlayerProfile.i.currentChallenges, Assert.Null);
+			Assert.Throws<IgChallengeException>(() => IgChallenge.Create((Hashtable)MiniJSON.jsonDecode(Challenge("X", "NO_SUCH", 1, 1, true))));
+		}
+	}
+
+	// ---- J26 statistics and analytics ----
+
+	[Fact]
+	public void AMissionsEventsAreCountedInTheStatsAndQueuedAsAnalyticsHits()
+	{
+		using (new GameWorld())
+		{
+			Db();
+			var mission = new IgDatabase.Mission { ident = "mex1", statistics_id = "M01" };
+			Mission(mission);
+			Analytics("StartSession");
+			IgStats stats = IgStats.i;
+
+			BrideRiaEvent.Fire(new BrideRiaEvent.MissionStart { mission = mission, difficulty = IgMissionDifficulty.HARD, team = new IgUnit[0] });
+			Kill(Unit("thug_1", IgUnit.Side.Team2));
+			BrideRiaEvent.Fire(new BrideRiaEvent.MissionEnd { mission = mission, difficulty = IgMissionDifficulty.HARD, victory = true, survivors = 1 });
+
+			Assert.Equal(1, stats.common.missionsStarted.Single().count);
+			IgStats.MissionEntry end = stats.common.missions.Single();
+			Assert.True(end.victory && end.survivours);
+			Assert.Equal(stats.GetId("mex1"), end.mission);
+			Assert.Equal(1, stats.common.deaths.Single().count);
+			Assert.Equal(1, stats.common.victorySeries);
+
+			List<Dictionary<string, string>> hits = Hits();
+			Assert.Equal(new[] { null, "M01_started_A", "M01_win_A" }, hits.Select(h => h.TryGetValue("ea", out string a) ? a : null));
+			Assert.Equal("start", hits[0]["sc"]);
+			Dictionary<string, string> win = hits[2];
+			Assert.Equal("1", win["v"]);
+			Assert.Equal("UA-XXXXXXXX-X", win["tid"]);
+			Assert.Equal("Antisquad", win["an"]);
+			Assert.Equal(IgApp.buildNumber, win["av"]);
+			Assert.False(string.IsNullOrEmpty(win["cid"]));
+			Assert.Equal("event", win["t"]);
+			Assert.Equal("Stats", win["ec"]);
+			Assert.Contains("\"difficulty\"=\"hard\"", win["el"]);
+		}
+	}
+
+	[Fact]
+	public void AnalyticsHitsGoOutOneAtATimeAndAFailedOneIsLoggedAndDropped()
+	{
+		using (new GameWorld())
+		{
+			Db();
+			var errors = new List<string>();
+			IgApp app = IgApp.i;
+			Application.RegisterLogCallback((text, trace, type) => { if (type == LogType.Error) errors.Add(text); });
+			Analytics("StartSession");
+			Analytics("EndSession");
+			object analytics = Analytics("i");
+
+			for (int n = 0; n < 30 && Hits().Count == 2; n++)
+				Engine.Frame();
+			if (Application.internetReachability == NetworkReachability.NotReachable)
+			{
+				// Offline nothing is taken from the queue.
+				Assert.Equal(2, Hits().Count);
+				return;
+			}
+			// The end hit waits while the start hit is asked for.
+			Assert.Single(Hits());
+			Assert.NotNull(GameWorld.Get(analytics, "request"));
+
+			DateTime until = DateTime.Now.AddSeconds(20);
+			while ((Hits().Count > 0 || GameWorld.Get(analytics, "request") != null) && DateTime.Now < until)
+			{
+				Engine.Frame();
+				System.Threading.Thread.Sleep(5);
+			}
+			// There is no network here: each request fails, is logged, and its hit is not queued again.
+			Assert.Empty(Hits());
+			Assert.Null(GameWorld.Get(analytics, "request"));
+			Assert.Equal(2, errors.Count(e => e.StartsWith("GoogleAnalytics - ")));
+		}
+	}
+}

@@ -1,0 +1,307 @@
+using System;
+using System.IO;
+using System.Reflection;
+using System.Text;
+using UnityEngine;
+using Xunit;
+
+/// <summary>
+/// Jobs: start (J1), continue a saved mission (J2), auto-save (J12), profile and options (J28),
+/// debug report (J29), exit (J30) and what the cloud save does without Steam (J27).
+/// </summary>
+public class SaveAndStartTests : IDisposable
+{
+	// The level save's hooks and IgStartGame's "skip resources" flag are statics outside the game's singletons.
+	public void Dispose()
+	{
+		GameWorld.SetStatic(typeof(IgApp), "needLoadResources", true);
+		LevelSerializer.storeLevel = null;
+		LevelSerializer.restoreLevel = null;
+		LevelSerializer.missionName = null;
+	}
+
+	// The first scene's start object, built as host/Program.cs builds it.
+	static IgStartGame BuildStart()
+	{
+		GameObject start = new GameObject("StartGame");
+		start.SetActive(false);
+		IgStartGame startGame = start.AddComponent<IgStartGame>();
+		startGame.sound = start.AddComponent<AudioSource>();
+		GameObject dialog = Child(start, "ContinueDialog");
+		startGame.dialog = dialog.AddComponent<UIPanel>();
+		foreach (string method in new[] { "OnContinue", "OnMainMenu" })
+		{
+			UIButton button = Child(dialog, method).AddComponent<UIButton>();
+			button.scriptWithMethodToInvoke = startGame;
+			button.methodToInvoke = method;
+		}
+		startGame.loadingUIPrefab = LoadingUIPrefab();
+		startGame.loadingUISingleton = startGame.loadingUIPrefab.GetComponent<IgLoadingUI>();
+		start.SetActive(true);
+		return startGame;
+	}
+
+	static GameObject LoadingUIPrefab()
+	{
+		GameObject root = new GameObject("LoadingUI");
+		root.SetActive(false);
+		root.AddComponent<IgPrefabId>().id = "LoadingUI";
+		IgLoadingUI ui = root.AddComponent<IgLoadingUI>();
+		ui.progress = Child(root, "Progress").AddComponent<UIProgressBar>();
+		ui.panel = Child(root, "Panel").AddComponent<UIPanel>();
+		ui.back = Child(root, "Back").AddComponent<IgFullscreenPanel>();
+		ui.difficulty = Child(root, "Difficulty").AddComponent<UIPanel>();
+		ui.difficultyLabel = Child(root, "DifficultyLabel").AddComponent<UIPanel>();
+		ui.tapToContinue = Child(root, "TapToContinue").AddComponent<UIPanel>();
+		ui.errorGameData = Child(root, "ErrorGameData").AddComponent<UIPanel>();
+		ui.newHintPanel = Child(root, "NewHint").AddComponent<UIPanel>();
+		ui.tipsHelpText = Child(root, "TipsHelp").AddComponent<IgLocalized>();
+		ui.tipsText = Child(root, "Tips").AddComponent<IgSpeechBalloon>();
+		ui.skillsTipsText = Child(root, "SkillsTips").AddComponent<IgSpeechBalloon>();
+		ui.tipsIcon = Child(root, "TipsIcon").AddComponent<SimpleSprite>();
+		ui.skillsTipsIcons = new[] { Child(root, "SkillsTipsIcon").AddComponent<SimpleSprite>() };
+		ui.sound = root.AddComponent<AudioSource>();
+		ui.selfCamera = Child(root, "Camera").AddComponent<Camera>();
+		for (int i = 0; i < ui.diffBtns.Length; i++)
+		{
+			ui.diffBtns[i] = Child(ui.difficulty.gameObject, "Difficulty" + i).AddComponent<UIButton>();
+			ui.diffBullets[i] = Child(ui.diffBtns[i].gameObject, "Bullet");
+			ui.completeIcons[i] = Child(ui.diffBtns[i].gameObject, "Complete").AddComponent<IgAutoSetupIcon>();
+		}
+		return Engine.Prefab(root);
+	}
+
+	// A database with only the five units the first profile equips.
+	static IgDatabase Database()
+	{
+		IgDatabase db = GameWorld.Database();
+		string[] ids = { "CHA_Assault_1", "CHA_Machinegun_1", "CHA_Sniper_1", "CHA_Scout_1", "CHA_Grenade_1" };
+		GameWorld.Set(db, "stats", Array.ConvertAll(ids, id => new IgDatabase.Stat { id = id, resources = new IgDatabase.Stat.Resources() }));
+		return db;
+	}
+
+	static GameObject Child(GameObject parent, string name)
+	{
+		GameObject child = new GameObject(name);
+		child.transform.parent = parent.transform;
+		return child;
+	}
+
+	// A level save as BrideRia.SaveMission writes it, through the store hook that IgApp.Awake sets after the gate.
+	static string SaveLevel(string scene, string mission)
+	{
+		LevelSerializer.storeLevel = IgEncrypt.EncryptedLevelStore;
+		LevelSerializer.restoreLevel = IgEncrypt.EncryptedLevelRestore;
+		new GameObject("Unit").AddComponent<StoreInformation>();
+		LevelSerializer.missionName = mission;
+		string save = LevelSerializer.SerializeLevel(false, scene);
+		IgPrefs.SetString(BrideRia.saveGameProperty, save);
+		IgPrefs.Flush();
+		return save;
+	}
+
+	static void Tap(UIButton button)
+	{
+		POINTER_INFO ptr = new POINTER_INFO();
+		ptr.evt = POINTER_INFO.INPUT_EVENT.TAP;
+		button.OnInput(ref ptr);
+	}
+
+	static bool FramesUntil(Func<bool> condition, int max)
+	{
+		for (int n = 0; n < max && !condition(); n++)
+			Engine.Frame();
+		return condition();
+	}
+
+	// J1: with no Steam the start ends in the game's own quit at the licence gate.
+	[Fact]
+	public void StartEndsAtTheLicenceGate()
+	{
+		using (new GameWorld())
+		{
+			Database();
+			BuildStart();
+			int frames = Engine.Run(600);
+			Assert.True(Engine.quitRequested);
+			Assert.True(frames < 10, "frames: " + frames);
+			Assert.True(IgSingletonMonoBehaviourAuto<IgApp>.isInstantiated);
+			Assert.NotEqual("MainMenu_end_version", Application.loadedLevelName);
+			// The achievements list was read from the shipped text file (a missing one throws in the constructor).
+			Assert.NotNull(Resources.Load("Data/Achievements.json") as TextAsset);
+			Assert.True(IgSingletonClassic<IgAchievementsManager>.isInstantiated);
+		}
+	}
+
+	// J2: a saved level is offered on start when tries > 0; "main menu" in the dialog clears it.
+	[Fact]
+	public void SavedMissionIsOfferedAndMainMenuClearsIt()
+	{
+		using (new GameWorld())
+		{
+			Database();
+			SaveLevel("Mission1", "m1");
+			PlayerPrefs.SetInt("_TRY_LOAD_GAME_", 1);
+			IgStartGame start = BuildStart();
+			bool offered = false;
+			start.dialog.onBroughtIn += () => offered = true;
+			Assert.True(FramesUntil(() => offered, 600));
+
+			Tap(start.dialog.transform.Find("OnMainMenu").GetComponent<UIButton>());
+			Assert.True(FramesUntil(() => PlayerPrefs.GetString(BrideRia.saveGameProperty) == "", 600));
+			Assert.False(BrideRia.CheckCanContinueGame());
+			Assert.Equal(0, BrideRia.GetContinueGameTries());
+		}
+	}
+
+	// The continue counters: a load that started and never finished counts as failed.
+	[Theory]
+	[InlineData(0, 3, 3)]
+	[InlineData(1, 3, -1)]
+	public void ContinueTries(int failed, int tries, int expected)
+	{
+		using (new GameWorld())
+		{
+			PlayerPrefs.SetInt("_FAIL_LOAD_GAME_", failed);
+			PlayerPrefs.SetInt("_TRY_LOAD_GAME_", tries);
+			Assert.Equal(expected, BrideRia.GetContinueGameTries());
+		}
+	}
+
+	// A save that doesn't decrypt is not offered, and continuing it clears it and goes to the menu.
+	[Fact]
+	public void BrokenSaveIsRefusedAndCleared()
+	{
+		using (new GameWorld())
+		{
+			Database();
+			string save = SaveLevel("Mission1", "m1");
+			Assert.True(BrideRia.CheckCanContinueGame());
+			IgPrefs.SetString(BrideRia.saveGameProperty, save.Substring(0, save.Length - 8) + "AAAAAAA=");
+			Assert.False(BrideRia.CheckCanContinueGame());
+
+			UnityEngine.Object.Instantiate(LoadingUIPrefab());
+			string scene;
+			BrideRia.ContinueGameLoad(0f, out scene);
+			Assert.Null(scene);
+			Assert.Equal("", PlayerPrefs.GetString(BrideRia.saveGameProperty));
+			Assert.True(FramesUntil(() => Application.loadedLevelName == "MainMenu_end_version", 600));
+		}
+	}
+
+	// J12: the turn-start save (BrideRia.SaveMission) needs a whole combat scene, so the level save of a stored
+	// object is written as SaveMission writes it; it is stored encrypted and reads back to its level and mission.
+	[Fact]
+	public void MissionSaveIsEncryptedAndReadsBack()
+	{
+		using (new GameWorld())
+		{
+			string save = SaveLevel("Mission1", "m1");
+			Assert.True(IgEncrypt.IsEncrypted(PlayerPrefs.GetString(BrideRia.saveGameProperty)));
+			Assert.DoesNotContain("Mission1", save);
+
+			LevelSerializer.LevelData data = LevelSerializer.DeserializeLevelData(IgPrefs.GetString(BrideRia.saveGameProperty));
+			Assert.Equal("Mission1", data.Name);
+			Assert.Equal("m1", data.Mission);
+			Assert.True(BrideRia.CheckCanContinueGame());
+		}
+	}
+
+	// J29: the error log goes to the first missing error<n>.log, else replaces the oldest one.
+	[Theory]
+	[InlineData(-1, 3)]
+	[InlineData(1, 1)]
+	public void ErrorLogsRotate(int missing, int expected)
+	{
+		using (new GameWorld())
+		{
+			for (int i = 0; i < 5; i++)
+			{
+				string path = Path.Combine(Application.persistentDataPath, "error" + i + ".log");
+				File.WriteAllText(path, "old");
+				File.SetLastWriteTime(path, DateTime.Now.AddHours(i == 3 ? -2 : -1));
+			}
+			if (missing >= 0)
+				File.Delete(Path.Combine(Application.persistentDataPath, "error" + missing + ".log"));
+
+			// IgApp.Awake opens the log (before the licence gate).
+			Assert.NotNull(IgApp.i);
+			Assert.EndsWith("error" + expected + ".log", IgDebugReport.logFilePath);
+			UnityEngine.Debug.LogError("new entry");
+			string text = File.ReadAllText(IgDebugReport.logFilePath);
+			Assert.DoesNotContain("old", text);
+			Assert.Contains("new entry", text);
+		}
+	}
+
+	// J30: the first quit is held while DelayedQuit waits on the analytics queue (empty: no session starts
+	// behind the gate); then onQuit saves the profile and the loop ends.
+	[Fact]
+	public void QuitSavesTheProfile()
+	{
+		using (var world = new GameWorld())
+		{
+			Database();
+			IgSingletonClassic<IgPlayerProfile>.i.AddMoneyMain(500);
+			int quits = 0;
+			IgApp.i.onQuit += () => quits++;
+			int frames = Engine.Run(600);
+			Assert.Equal(1, quits);
+			Assert.True(frames > 1 && frames < 600, "frames: " + frames);
+
+			world.Restart();
+			Database();
+			Assert.Equal(500, IgSingletonClassic<IgPlayerProfile>.i.money);
+		}
+	}
+
+	// J27 without Steam: the cloud header keeps the version and time; with no cloud, local data stays.
+	[Fact]
+	public void CloudHeaderReadsBack()
+	{
+		using (new GameWorld())
+		{
+			MethodInfo make = typeof(IgPrefs).GetMethod("MakeCloudDataHeader", BindingFlags.Static | BindingFlags.NonPublic);
+			MethodInfo parse = typeof(IgPrefs).GetMethod("ParseCloudDataHeader", BindingFlags.Static | BindingFlags.NonPublic);
+			DateTime time = new DateTime(2024, 5, 6, 7, 8, 9, DateTimeKind.Utc);
+			string header = (string)make.Invoke(null, new object[] { time });
+			object[] args = { header + "payload", 0, DateTime.MinValue };
+			Assert.True((bool)parse.Invoke(null, args));
+			Assert.Equal(IgApp.bundleVersionNumber, args[1]);
+			Assert.Equal(time, args[2]);
+			Assert.Equal(DateTimeKind.Utc, ((DateTime)args[2]).Kind);
+			Assert.False((bool)parse.Invoke(null, new object[] { "XXXX" + header.Substring(4), 0, DateTime.MinValue }));
+			Assert.False((bool)parse.Invoke(null, new object[] { header.Substring(0, 10), 0, DateTime.MinValue }));
+
+			Assert.False(IgPrefs.DataInCloudIsNewest());
+			Assert.True(IgPrefs.CanReplaceDataInCloud());
+		}
+	}
+
+	// J28: the profile (through IgPrefs, encrypted) and the options (PlayerPrefs) come back after a restart.
+	[Fact]
+	public void ProfileAndOptionsComeBackAfterARestart()
+	{
+		using (var world = new GameWorld())
+		{
+			Database();
+			IgSingletonClassic<BrideRiaOptions>.i.musicVolume = 3;
+			IgSingletonClassic<BrideRiaOptions>.i.Save();
+			IgSingletonClassic<IgPlayerProfile>.i.AddMoneyMain(1234);
+			IgSingletonClassic<IgPlayerProfile>.i.Save(false);
+			IgPrefs.Flush();
+
+			string stored = PlayerPrefs.GetString(IgPlayerProfile.PREFS_KEY);
+			Assert.True(IgEncrypt.IsEncrypted(stored));
+			bool isBinary;
+			string plain = Encoding.UTF8.GetString(IgEncrypt.DecryptIfNeed(stored, out isBinary));
+			Assert.Contains("1234", plain);
+			Assert.DoesNotContain(plain, stored);
+
+			world.Restart();
+			Database();
+			Assert.Equal(3, IgSingletonClassic<BrideRiaOptions>.i.musicVolume);
+			Assert.Equal(1234, IgSingletonClassic<IgPlayerProfile>.i.money);
+		}
+	}
+}
