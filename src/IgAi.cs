@@ -157,7 +157,7 @@ public class IgAi : IgSingletonMonoBehaviour<IgAi>
     private void OnAiTurnCompleted()
     {
         // Finishing the AI turn is what advances the game to the next turn.
-        //IgSingletonMonoBehaviour<BrideRia>.instance.OnNextTurn();
+        IgSingletonMonoBehaviour<BrideRia>.instance.OnNextTurn();
     }
 
     public override void OnDestroy()

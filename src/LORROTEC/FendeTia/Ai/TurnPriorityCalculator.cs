@@ -30,7 +30,7 @@ namespace LORROTEC.FendeTia.Ai
             }
             if (diff >= IgMissionDifficulty.NORMAL)
             {
-                return unit.Id;
+                return GetPriorityByClass(unit);
             }
             return unit.Id;
         }

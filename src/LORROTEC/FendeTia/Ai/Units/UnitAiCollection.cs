@@ -247,7 +247,7 @@ namespace LORROTEC.FendeTia.Ai.Units {
           // Enemies already just added are skipped; the rest become visible only when in range and
           // not blocked.
           if (!agent.Perception.EnemyJustAdded(enemy) && unit.CheckInVisibilityRange(enemy)) {
-            if (true) {
+            if (unit.CheckNoObstacles(enemy)) {
               agent.Perception.SetVisible(enemy);
             }
           }
