@@ -38,11 +38,12 @@ public sealed class GameWorld : IDisposable
 		try { Directory.Delete(dataPath, true); } catch (IOException) { } catch (UnauthorizedAccessException) { }
 	}
 
-	/// <summary>Clears the static instance of every singleton class of the game, the mission's parameters and the unit list.</summary>
+	/// <summary>Clears the game's static state: every singleton's instance, the mission's parameters, the unit list, the event achievements' flag.</summary>
 	public static void ResetSingletons()
 	{
 		SetStatic(typeof(IgMissionLoader), "parameters", null);
 		IgUnit.units = new IgUnit[0];
+		SetStatic(typeof(IgAchievements.IgEventAchievement), "flag", false);
 		foreach (Type type in typeof(IgApp).Assembly.GetTypes())
 		{
 			for (Type t = type.BaseType; t != null; t = t.BaseType)

@@ -13,18 +13,12 @@ public sealed class MissionScene
 {
 	public static readonly string[] Team = { "CHA_Assault_1", "CHA_Machinegun_1", "CHA_Sniper_1", "CHA_Scout_1", "CHA_Grenade_1" };
 
-	public IgDatabase db;
-	public IgDatabase.Mission mission;
 	public IgDatabase.GeneralVariables vars;
-	public GameObject root;
 	public BrideRia game;
 	public IgCombatUI ui;
-	public IgCamera camera;
-	public readonly List<string> log = new List<string>();
 	public BrideRiaPauseMenu menu;
 	public IgMessageBox box;
 	public TestScript script;
-	public readonly List<string> errors = new List<string>();
 
 	/// <summary>The database records the profile (first-run inventory) and the reward read.</summary>
 	public static IgDatabase Database(out IgDatabase.Mission mission, out IgDatabase.GeneralVariables vars)
@@ -44,13 +38,12 @@ public sealed class MissionScene
 
 	public MissionScene()
 	{
-		db = Database(out mission, out vars);
-		Application.RegisterLogCallback((c, s, t) => { if (t == LogType.Error || t == LogType.Exception) errors.Add(c + "\n" + s); log.Add(c); });
-
+		IgDatabase.Mission mission;
+		Database(out mission, out vars);
 		IgUnit.units = new IgUnit[0];
 		// What the mission list leaves for the mission scene (IgMissionLoader.LoadMission).
 		GameWorld.SetStatic(typeof(IgMissionLoader), "parameters", new IgMissionParameters { mission = mission, team = new IgUnitDesc[0] });
-		root = new GameObject("Mission");
+		GameObject root = new GameObject("Mission");
 		root.SetActive(false);
 		root.AddComponent<StoreInformation>();
 		game = root.AddComponent<BrideRia>();
@@ -61,9 +54,12 @@ public sealed class MissionScene
 		// What IgCombatUI.Start would take from its prefabs (it stops at the first one it lacks).
 		GameWorld.Set(ui, "Panels", uiGo.GetComponent<UIPanelManager>());
 		ui.MainPanel = Part<UIPanel>(uiGo, "MainPanel");
+		ui.MissionEnd = Part<UIPanel>(uiGo, "MissionEnd");
 		ui.UnitActions = Part<IgUnitActionsUI>(uiGo, "UnitActions");
 		ui.UnitArrows = Part<IgUnitArrowsUI>(uiGo, "UnitArrows");
+		ui.UnitArrows.gameObject.AddComponent<MeshRenderer>().material = new Material((Shader)null);
 		ui.UnitArrowsOnSpawns = Part<IgUnitArrowsUI>(uiGo, "UnitArrowsOnSpawns");
+		ui.UnitArrowsOnSpawns.gameObject.AddComponent<MeshRenderer>().material = new Material((Shader)null);
 		ui.UnitMoveCost = Part<IgUnitMoveCostUI>(uiGo, "UnitMoveCost");
 		ui.NextTurnButton = Part<IgNextTurnUI>(uiGo, "NextTurn", "button");
 		ui.NextTurnButton.gameObject.AddComponent<Animation>();
@@ -74,8 +70,8 @@ public sealed class MissionScene
 		for (int i = 0; i < 2; i++)
 			items.SetValue(Fill(Activator.CreateInstance(items.GetType().GetElementType(), true), Child(ui.Notification.gameObject, "p" + i), "panel", "panelControl"), i);
 		panels.SetValue(ui.Notification, items);
-		ui.TaskPanel = Part<IgTaskPanelUI>(uiGo, "TaskPanel", "control", "text");
-		ui.CounterPanel = Part<IgTaskPanelUI>(uiGo, "CounterPanel", "control", "text");
+		ui.TaskPanel = Part<IgTaskPanelUI>(uiGo, "TaskPanel", "panel", "control", "text");
+		ui.CounterPanel = Part<IgTaskPanelUI>(uiGo, "CounterPanel", "panel", "control", "text");
 		menu = ui.IngameMenu = Part<BrideRiaPauseMenu>(uiGo, "PauseMenu", "panel");
 		foreach (string b in new[] { "resumeButton", "restartButton", "missionsButton", "surrenderButton", "backButton" })
 		{
@@ -88,7 +84,7 @@ public sealed class MissionScene
 		combatGo.AddComponent<IgCombat>();
 		GameObject camGo = Child(root, "Camera");
 		camGo.AddComponent<Camera>();
-		camera = camGo.AddComponent<IgCamera>();
+		IgCamera camera = camGo.AddComponent<IgCamera>();
 		camera.common = new IgCamera.CommonParams();
 		camera.motion = new IgCamera.MotionParams();
 		camera.focus = new IgCamera.FocusParams();
@@ -210,8 +206,8 @@ public sealed class MissionScene
 		public readonly List<string> calls = new List<string>();
 		public IgCameraTask startCamera;
 		public int cameraFrames;
+		public float cameraZoom;
 		public bool maxReward = true;
-		public BrideRiaState onSwitch = BrideRiaState.VICTORY;
 
 		public override IEnumerator OnMissionInit()
 		{
@@ -227,6 +223,7 @@ public sealed class MissionScene
 			if (startCamera != null)
 				yield return Camera(startCamera);
 			cameraFrames = Time.frameCount - frame;
+			cameraZoom = IgCamera.i.state.zoom;
 			calls.Add("camera done");
 			StartCombat();
 		}
@@ -245,12 +242,12 @@ public sealed class MissionScene
 		public void OnGameEvent(BrideRiaEvent.Switch e)
 		{
 			calls.Add("switch");
-			Exec(End(onSwitch));
+			Exec(Victory());
 		}
 
-		IEnumerator End(BrideRiaState state)
+		IEnumerator Victory()
 		{
-			yield return StopCombat(state);
+			yield return StopCombat(BrideRiaState.VICTORY);
 			calls.Add("stopped " + successStopCombat);
 		}
 

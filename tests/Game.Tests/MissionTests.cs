@@ -4,8 +4,15 @@ using UnityEngine;
 using Xunit;
 
 /// <summary>Jobs 9-11: the mission script, the pause menu, the mission end and its reward.</summary>
-public class MissionTests
+public class MissionTests : IDisposable
 {
+	// The mission parameters and the unit list are statics the world doesn't clear.
+	public void Dispose()
+	{
+		IgMissionLoader.Parameters = null;
+		IgUnit.units = new IgUnit[0];
+	}
+
 	// J9: the game runs the script's hooks, the script moves the camera and hears a game event, and ends the mission in victory.
 	[Fact]
 	public void MissionScriptRunsItsHooksAndEndsTheMissionInVictory()
@@ -19,6 +26,7 @@ public class MissionTests
 			Assert.Equal(BrideRiaState.COMBAT, m.game.gameState);
 			Assert.Equal(new[] { "init", "init done", "start", "camera done" }, m.script.calls);
 			Assert.InRange(m.script.cameraFrames, 25, 40);
+			Assert.Equal(0.1f, m.script.cameraZoom, 3);
 
 			m.ui.OnEndTurn();
 			Assert.True(MissionScene.Run(() => m.script.calls.Count == 5, 300));
@@ -30,6 +38,7 @@ public class MissionTests
 			Assert.Equal(new[] { "switch", "stopped True" }, m.script.calls.Skip(5));
 			Assert.Equal(BrideRiaState.VICTORY, m.game.gameState);
 			Assert.Equal(3, m.game.reward.rating);
+			Assert.NotEqual(0, m.game.reward.totalMoney);
 			Assert.Equal(money + m.game.reward.totalMoney, IgPlayerProfile.i.money);
 		}
 	}
@@ -111,7 +120,7 @@ public class MissionTests
 		}
 	}
 
-	// J10: surrender stops combat as a surrender and takes the surrender penalty.
+	// J10: surrender stops combat as a surrender, takes the surrender penalty and shows the end screen.
 	[Fact]
 	public void PauseMenuSurrenderEndsTheMissionWithThePenalty()
 	{
@@ -120,9 +129,12 @@ public class MissionTests
 			MissionScene m = new MissionScene();
 			m.Unit(100, 100);
 			m.Begin(IgMissionDifficulty.NORMAL);
+			bool endScreen = false;
+			m.ui.MissionEnd.onBroughtIn += () => endScreen = true;
 			m.ui.OnMenu();
 			MissionScene.Tap(m.menu.surrenderButton);
-			Assert.True(MissionScene.Run(() => !m.game.postCombatDelay && m.game.gameState == BrideRiaState.SURRENDER, 300));
+			Assert.True(MissionScene.Run(() => endScreen, 300));
+			Assert.Equal(BrideRiaState.SURRENDER, m.game.gameState);
 			Assert.Equal(m.vars.reward_mod_surrender, m.game.reward.modFactor);
 			Assert.Equal(0, m.game.reward.rating);
 		}
@@ -140,9 +152,10 @@ public class MissionTests
 			m.Unit(100, 100);
 			m.Begin(IgMissionDifficulty.NORMAL);
 			m.ui.OnMenu();
+			Assert.False(m.box.mbox.no.activeSelf);
 			MissionScene.Tap((Component)typeof(BrideRiaPauseMenu).GetField(button).GetValue(m.menu));
 			Assert.Equal(BrideRiaPauseMenu.StateEnum.HIDE, m.menu.CurrentState);
-			Assert.True(m.box.isActive);
+			Assert.True(m.box.mbox.no.activeSelf);
 
 			MissionScene.Tap(m.box.mbox.no.transform);
 			Assert.True(MissionScene.Run(() => m.menu.CurrentState == BrideRiaPauseMenu.StateEnum.MAIN, 5));
