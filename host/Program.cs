@@ -15,6 +15,15 @@ public static class Program
 		if (at >= 0 && at + 1 < args.Length)
 			Engine.persistentDataPath = Path.GetFullPath(args[at + 1]);
 
+		StartScene();
+		int frames = Engine.Run();
+		Console.WriteLine("The game quit after " + frames + " frames.");
+		return 0;
+	}
+
+	/// <summary>The first scene: the start object with its fields set, awake.</summary>
+	public static IgStartGame StartScene()
+	{
 		GameObject start = new GameObject("StartGame");
 		start.SetActive(false);
 		IgStartGame startGame = start.AddComponent<IgStartGame>();
@@ -23,10 +32,7 @@ public static class Program
 		startGame.loadingUIPrefab = LoadingUIPrefab();
 		startGame.loadingUISingleton = startGame.loadingUIPrefab.GetComponent<IgLoadingUI>();
 		start.SetActive(true);
-
-		int frames = Engine.Run();
-		Console.WriteLine("The game quit after " + frames + " frames.");
-		return 0;
+		return startGame;
 	}
 
 	/// <summary>The "continue the saved game?" panel: its two buttons call OnContinue and OnMainMenu.</summary>
@@ -44,7 +50,7 @@ public static class Program
 	}
 
 	/// <summary>The loading screen's prefab, with the controls that IgLoadingUI reads.</summary>
-	static GameObject LoadingUIPrefab()
+	public static GameObject LoadingUIPrefab()
 	{
 		GameObject root = new GameObject("LoadingUI");
 		root.SetActive(false);

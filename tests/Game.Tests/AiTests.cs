@@ -61,7 +61,7 @@ public class AiTests
 		{
 			var units = Field(IgMissionDifficulty.NORMAL, new IgCoord(0, 4), 4, new[] { Stat("bad", IgUnit.Class.Assault, 10) }, 4);
 			StartEnemyTurn();
-			Assert.True(CombatScene.Frames(() => IgCombat.i.side == IgUnit.Side.Team1, 3000));
+			Assert.True(GameWorld.Frames(() => IgCombat.i.side == IgUnit.Side.Team1, 3000));
 			Assert.Equal(1, IgCombat.i.turn);
 			// Two steps (10 AP) to range 2, then two shots of 3 (8 AP).
 			Assert.Equal(new IgCoord(2, 4), units[1].coord);
@@ -82,7 +82,7 @@ public class AiTests
 			var enemies = new[] { Stat("mg", IgUnit.Class.Machinegun, 10), Stat("scout", IgUnit.Class.Scout, 5000) };
 			Field(difficulty, new IgCoord(0, 2), 4, enemies, 1, 3);
 			StartEnemyTurn();
-			Assert.True(CombatScene.Frames(() => IgCombat.i.activeAlly != null, 300));
+			Assert.True(GameWorld.Frames(() => IgCombat.i.activeAlly != null, 300));
 			Assert.Equal(first, IgCombat.i.activeAlly.statId);
 		}
 	}
@@ -107,7 +107,7 @@ public class AiTests
 				BrideRia.i.visibility.BuildVisibilityGraph(grid);
 			}
 			StartEnemyTurn();
-			Assert.True(CombatScene.Frames(() => IgCombat.i.side == IgUnit.Side.Team1, 3000));
+			Assert.True(GameWorld.Frames(() => IgCombat.i.side == IgUnit.Side.Team1, 3000));
 			Assert.Equal(seen, IgAi.i.GetEnemiesThatSeeUnit(units[0]) != null);
 			Assert.Equal(seen ? 4 : 10, units[0].health);
 		}

@@ -79,14 +79,6 @@ public static class CombatScene
 		return cam;
 	}
 
-	/// <summary>Runs frames until the condition holds (Engine.RunUntil stops at the licence gate's quit).</summary>
-	public static bool Frames(System.Func<bool> condition, int max)
-	{
-		for (int n = 0; n < max && !condition(); n++)
-			Engine.Frame();
-		return condition();
-	}
-
 	/// <summary>
 	/// A unit of the stat in the cell, started as IgUnit.OnStart starts it (parameters, health, AP), less the
 	/// model, the animations' clips and the UI widgets, which need art prefabs: its body carries a bare animator.

@@ -32,7 +32,7 @@ public class CombatTests
 			Assert.Equal(5, path.path.Length);
 			IgCombat.FollowPath(hero, path);
 			Assert.True(hero.taskQueue.FindByType<IgAiTaskFaceTo>() == hero.taskQueue.CurrentTask);
-			Assert.True(CombatScene.Frames(() => hero.taskQueue.IsEmpty, 600));
+			Assert.True(GameWorld.Frames(() => hero.taskQueue.IsEmpty, 600));
 			Assert.Equal(new IgCoord(0, 4), hero.coord);
 			Assert.Equal(0, hero.ap);
 

@@ -189,10 +189,7 @@ public class EconomyTests
 
 			// The confirm panel is up, so this is the press that buys: 20000 is more than there is.
 			Call(screen, "clickUpgradeImpl");
-			for (int i = 0; i < 200 && !screen.nomoneyMessage.IsShow; i++)
-				Engine.Frame();
-
-			Assert.True(screen.nomoneyMessage.IsShow);
+			Assert.True(GameWorld.Frames(() => screen.nomoneyMessage.IsShow, 200));
 			Assert.Equal(19999, p.money);
 			Assert.False(p.UnitWasBuy(Unit));
 		}

@@ -62,6 +62,23 @@ public sealed class GameWorld : IDisposable
 	}
 
 	/// <summary>
+	/// Runs frames until the condition holds; unlike Engine.RunUntil it goes on past the licence gate's quit,
+	/// which comes as soon as something creates IgApp.
+	/// </summary>
+	public static bool Frames(Func<bool> condition, int max)
+	{
+		for (int n = 0; n < max && !condition(); n++)
+			Engine.Frame();
+		return condition();
+	}
+
+	public static void Frames(int n)
+	{
+		for (int i = 0; i < n; i++)
+			Engine.Frame();
+	}
+
+	/// <summary>
 	/// An IgDatabase made without reading Data/Gamedata.json (which is encrypted and signed, and not shipped):
 	/// the test fills in the records it needs with Set, and the game finds it through IgSingletonClassic.
 	/// </summary>

@@ -94,15 +94,6 @@ public class InterfaceTests
 		return row;
 	}
 
-	// Runs frames until the condition holds; unlike Engine.RunUntil it goes on past the licence gate's quit,
-	// which comes as soon as something creates IgApp.
-	static bool Frames(System.Func<bool> condition, int max)
-	{
-		for (int n = 0; n < max && !condition(); n++)
-			Engine.Frame();
-		return condition();
-	}
-
 	// The guide's speech dialog: a balloon with its text, and the shade behind it that takes the taps.
 	static IgGUIDialog GuideDialog()
 	{
@@ -167,7 +158,7 @@ public class InterfaceTests
 		dialog.buttonFacebook = LoginButton(go);
 		dialog.buttonTwitter = LoginButton(go);
 		go.SetActive(true);
-		Frames(() => !IgTwitterManager.i.isWaiting && IgTwitterManager.i.loggedIn, 10);
+		GameWorld.Frames(() => !IgTwitterManager.i.isWaiting && IgTwitterManager.i.loggedIn, 10);
 		return dialog;
 	}
 
@@ -353,11 +344,11 @@ public class InterfaceTests
 			Assert.Equal(new Color(255f, 0f, 0f, 255f), title.color);
 			Assert.Equal(SpriteText.Anchor_Pos.Middle_Right, name.anchor);
 			Assert.Equal("John Doe", name.Text);
-			Assert.True(Frames(() => credits.list.ScrollPosition == 1f, 600));
+			Assert.True(GameWorld.Frames(() => credits.list.ScrollPosition == 1f, 600));
 			Assert.Equal(1, new IgAchievements.CURIOUS().Points());
 
 			Tap(credits.backBnt.Control);
-			Assert.True(Frames(() => closed, 300));
+			Assert.True(GameWorld.Frames(() => closed, 300));
 		}
 	}
 	[Fact]
@@ -372,13 +363,13 @@ public class InterfaceTests
 
 			IgGuideDialog.ShowCharIconAbout();
 
-			Assert.True(Frames(() => dialog.balloon.text == "Tap a face", 10));
+			Assert.True(GameWorld.Frames(() => dialog.balloon.text == "Tap a face", 10));
 			Assert.True(IgPlayerProfile.i.GetHint(IgPlayerProfile.TutorialHint.TEAM_ICON_TAP));
 			dialog.Next();
-			Assert.True(Frames(() => dialog.BlockLock == 0, 300));
+			Assert.True(GameWorld.Frames(() => dialog.BlockLock == 0, 300));
 			dialog.balloon.text = "";
 			IgGuideDialog.ShowCharIconAbout();
-			Frames(() => false, 10);
+			GameWorld.Frames(() => false, 10);
 			Assert.Equal("", dialog.balloon.text);
 
 			IgPlayerProfile.i.Save();
@@ -400,7 +391,7 @@ public class InterfaceTests
 			dialog.ShowSimple(new IgLocalizationTag("GREETING"), null, IgShareDialog.ShowReason.MISSION_VICTORY);
 
 			Tap(dialog.shareButton.Control);
-			Frames(() => false, 10);
+			GameWorld.Frames(() => false, 10);
 
 			Assert.Equal(money + 500, IgPlayerProfile.i.money);
 			Assert.False(dialog.IsShow);
@@ -409,7 +400,7 @@ public class InterfaceTests
 			Engine.frameStep = 10f;
 			try
 			{
-				Frames(() => false, 20);
+				GameWorld.Frames(() => false, 20);
 			}
 			finally
 			{
@@ -431,7 +422,7 @@ public class InterfaceTests
 
 			dialog.ShowSimple(new IgLocalizationTag("GREETING"), null, IgShareDialog.ShowReason.MISSION_VICTORY);
 			Tap(dialog.shareButton.Control);
-			Frames(() => !dialog.IsShow, 10);
+			GameWorld.Frames(() => !dialog.IsShow, 10);
 			dialog.ShowSimple(new IgLocalizationTag("GREETING"), null, IgShareDialog.ShowReason.MISSION_VICTORY);
 			Tap(dialog.shareButton.Control);
 

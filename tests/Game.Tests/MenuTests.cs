@@ -56,7 +56,7 @@ public class MenuTests
 			menu.OnClickPlay += () => played++;
 
 			MenuKit.Press(menu.playbtn);
-			MenuKit.Frames(20);
+			GameWorld.Frames(20);
 			Assert.True(box.IsShow);
 			Assert.Equal(0, played);
 
@@ -86,7 +86,7 @@ public class MenuTests
 			Profile.SetMissionPlayed("tutor");
 
 			MenuKit.Press(menu.playbtn);
-			MenuKit.Frames(20);
+			GameWorld.Frames(20);
 
 			Assert.Equal(1, played);
 			Assert.False(box.IsShow);
@@ -127,10 +127,10 @@ public class MenuTests
 			Profile.AddMoneyMain(money - Profile.money);
 			IgMissions_Logic screen = MenuKit.MissionsScreen();
 			screen.UpdateInfo(Pack.Ident.MEX);
-			MenuKit.Frames(60);
+			GameWorld.Frames(60);
 
 			MenuKit.Press(screen.buyButton);
-			MenuKit.Frames(60);
+			GameWorld.Frames(60);
 
 			Assert.Equal(unlocked, Profile.IsMissionPackAvailable(Pack.Ident.MEX));
 			Assert.Equal(unlocked ? money - 300 : money, Profile.money);
@@ -251,12 +251,6 @@ public class MenuTests
 /// <summary>Builds the menu screens with the toolkit controls their fields hold, and presses buttons.</summary>
 static class MenuKit
 {
-	public static void Frames(int n)
-	{
-		for (int i = 0; i < n; i++)
-			Engine.Frame();
-	}
-
 	// A tap as the toolkit hands it over: press and tap on the same control.
 	public static void Press(Component control)
 	{

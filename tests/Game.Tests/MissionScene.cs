@@ -141,18 +141,10 @@ public sealed class MissionScene
 	/// picks the difficulty and starts the mission, until combat runs.</summary>
 	public void Begin(IgMissionDifficulty difficulty)
 	{
-		Run(() => script.calls.Contains("init done"), 10);
+		GameWorld.Frames(() => script.calls.Contains("init done"), 10);
 		game.InitMission(difficulty);
 		game.StartMission();
-		Run(() => game.gameState == BrideRiaState.COMBAT, 120);
-	}
-
-	/// <summary>Runs frames until the condition holds (IgApp's licence gate asks to quit, so RunUntil would stop).</summary>
-	public static bool Run(Func<bool> condition, int maxFrames)
-	{
-		for (int i = 0; i < maxFrames && !condition(); i++)
-			Engine.Frame();
-		return condition();
+		GameWorld.Frames(() => game.gameState == BrideRiaState.COMBAT, 120);
 	}
 
 	/// <summary>A tap on the control, through the toolkit's input entry.</summary>

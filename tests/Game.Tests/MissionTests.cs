@@ -29,12 +29,12 @@ public class MissionTests : IDisposable
 			Assert.Equal(0.1f, m.script.cameraZoom, 3);
 
 			m.ui.OnEndTurn();
-			Assert.True(MissionScene.Run(() => m.script.calls.Count == 5, 300));
+			Assert.True(GameWorld.Frames(() => m.script.calls.Count == 5, 300));
 			Assert.Equal("turn 0 Team2", m.script.calls[4]);
 
 			int money = IgPlayerProfile.i.money;
 			BrideRiaEvent.Fire(new BrideRiaEvent.Switch());
-			Assert.True(MissionScene.Run(() => m.script.calls.Last().StartsWith("stopped"), 300));
+			Assert.True(GameWorld.Frames(() => m.script.calls.Last().StartsWith("stopped"), 300));
 			Assert.Equal(new[] { "switch", "stopped True" }, m.script.calls.Skip(5));
 			Assert.Equal(BrideRiaState.VICTORY, m.game.gameState);
 			Assert.Equal(3, m.game.reward.rating);
@@ -55,7 +55,7 @@ public class MissionTests : IDisposable
 			BrideRiaEvent.Fire(new BrideRiaEvent.Switch());
 			BrideRiaEvent.Fire(new BrideRiaEvent.Death { victim = unit });
 			Assert.False(m.game.StopCombat(BrideRiaState.SURRENDER));
-			Assert.True(MissionScene.Run(() => m.script.calls.Last().StartsWith("stopped"), 300));
+			Assert.True(GameWorld.Frames(() => m.script.calls.Last().StartsWith("stopped"), 300));
 			Assert.Equal("stopped False", m.script.calls.Last());
 			Assert.Equal(BrideRiaState.DEFEAT, m.game.gameState);
 			Assert.Equal(m.vars.reward_mod_loose, m.game.reward.modFactor);
@@ -87,7 +87,7 @@ public class MissionTests : IDisposable
 			MissionScene.Step(unit, new IgCoord(5, 5));
 			Assert.True(lever.state);
 			Assert.Same(unit, lever.GetOperator());
-			Assert.True(MissionScene.Run(() => m.script.calls.Last().StartsWith("stopped"), 300));
+			Assert.True(GameWorld.Frames(() => m.script.calls.Last().StartsWith("stopped"), 300));
 			Assert.Equal(new[] { "enter IgWaypoint", "exit IgWaypoint", "switch", "enter IgCellTrigger", "stopped True" }, m.script.calls.Skip(calls));
 			Assert.Equal(BrideRiaState.VICTORY, m.game.gameState);
 		}
@@ -111,12 +111,12 @@ public class MissionTests : IDisposable
 			Assert.Equal(BrideRiaPauseMenu.StateEnum.MAIN, m.menu.CurrentState);
 			Engine.Frame();
 			Assert.Equal("", events);
-			Assert.True(MissionScene.Run(() => events == "in ", 60));
+			Assert.True(GameWorld.Frames(() => events == "in ", 60));
 
 			MissionScene.Tap(m.menu.resumeButton);
 			Assert.False(m.game.isPaused);
 			Assert.Equal(BrideRiaPauseMenu.StateEnum.HIDE, m.menu.CurrentState);
-			Assert.True(MissionScene.Run(() => events == "in out ", 60));
+			Assert.True(GameWorld.Frames(() => events == "in out ", 60));
 		}
 	}
 
@@ -133,7 +133,7 @@ public class MissionTests : IDisposable
 			m.ui.MissionEnd.onBroughtIn += () => endScreen = true;
 			m.ui.OnMenu();
 			MissionScene.Tap(m.menu.surrenderButton);
-			Assert.True(MissionScene.Run(() => endScreen, 300));
+			Assert.True(GameWorld.Frames(() => endScreen, 300));
 			Assert.Equal(BrideRiaState.SURRENDER, m.game.gameState);
 			Assert.Equal(m.vars.reward_mod_surrender, m.game.reward.modFactor);
 			Assert.Equal(0, m.game.reward.rating);
@@ -158,7 +158,7 @@ public class MissionTests : IDisposable
 			Assert.True(m.box.mbox.no.activeSelf);
 
 			MissionScene.Tap(m.box.mbox.no.transform);
-			Assert.True(MissionScene.Run(() => m.menu.CurrentState == BrideRiaPauseMenu.StateEnum.MAIN, 5));
+			Assert.True(GameWorld.Frames(() => m.menu.CurrentState == BrideRiaPauseMenu.StateEnum.MAIN, 5));
 			Assert.False(m.box.isActive);
 			Assert.True(m.game.isPaused);
 		}

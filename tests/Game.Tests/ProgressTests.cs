@@ -65,12 +65,6 @@ public class ProgressTests
 		BrideRiaEvent.Fire(new BrideRiaEvent.Death { victim = victim, distance = 3 });
 	}
 
-	static void Frames(int n)
-	{
-		for (int i = 0; i < n; i++)
-			Engine.Frame();
-	}
-
 	// The analytics classes are internal to the game: reached by name (IgStatistics' methods, IgGoogleAnalytics.i).
 	static object Analytics(string member)
 	{
@@ -102,7 +96,7 @@ public class ProgressTests
 			Kill(Unit("thug_1", IgUnit.Side.Team2));
 			Kill(Unit("thug_2", IgUnit.Side.Team2));
 			Kill(Unit("CHA_Sniper_1", IgUnit.Side.Team1));
-			Frames(120);
+			GameWorld.Frames(120);
 
 			// The first enemy killed and the first of the squad lost; the kills count towards BUTCHER.
 			Assert.Equal(new[] { "ACH_FIRST_BLOOD", "ACH_LOSS_OF_INNOCENCE" }, done.Select(a => a.id).OrderBy(x => x));
@@ -163,10 +157,10 @@ public class ProgressTests
 			Assert.Equal(3, current.Distinct().Count());
 			manager.OnStartMission();
 			Kill(Unit("thug_1", IgUnit.Side.Team2));
-			Frames(90);
+			GameWorld.Frames(90);
 			Assert.Equal(1, manager.GetChallengeInfo(current[0]).points);
 			Kill(Unit("thug_2", IgUnit.Side.Team2));
-			Frames(90);
+			GameWorld.Frames(90);
 			manager.OnEndMission();
 
 			Assert.Equal(current.OrderBy(x => x), done.Select(c => c.id).OrderBy(x => x));

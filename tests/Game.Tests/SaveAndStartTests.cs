@@ -20,57 +20,6 @@ public class SaveAndStartTests : IDisposable
 		LevelSerializer.missionName = null;
 	}
 
-	// The first scene's start object, built as host/Program.cs builds it.
-	static IgStartGame BuildStart()
-	{
-		GameObject start = new GameObject("StartGame");
-		start.SetActive(false);
-		IgStartGame startGame = start.AddComponent<IgStartGame>();
-		startGame.sound = start.AddComponent<AudioSource>();
-		GameObject dialog = Child(start, "ContinueDialog");
-		startGame.dialog = dialog.AddComponent<UIPanel>();
-		foreach (string method in new[] { "OnContinue", "OnMainMenu" })
-		{
-			UIButton button = Child(dialog, method).AddComponent<UIButton>();
-			button.scriptWithMethodToInvoke = startGame;
-			button.methodToInvoke = method;
-		}
-		startGame.loadingUIPrefab = LoadingUIPrefab();
-		startGame.loadingUISingleton = startGame.loadingUIPrefab.GetComponent<IgLoadingUI>();
-		start.SetActive(true);
-		return startGame;
-	}
-
-	static GameObject LoadingUIPrefab()
-	{
-		GameObject root = new GameObject("LoadingUI");
-		root.SetActive(false);
-		root.AddComponent<IgPrefabId>().id = "LoadingUI";
-		IgLoadingUI ui = root.AddComponent<IgLoadingUI>();
-		ui.progress = Child(root, "Progress").AddComponent<UIProgressBar>();
-		ui.panel = Child(root, "Panel").AddComponent<UIPanel>();
-		ui.back = Child(root, "Back").AddComponent<IgFullscreenPanel>();
-		ui.difficulty = Child(root, "Difficulty").AddComponent<UIPanel>();
-		ui.difficultyLabel = Child(root, "DifficultyLabel").AddComponent<UIPanel>();
-		ui.tapToContinue = Child(root, "TapToContinue").AddComponent<UIPanel>();
-		ui.errorGameData = Child(root, "ErrorGameData").AddComponent<UIPanel>();
-		ui.newHintPanel = Child(root, "NewHint").AddComponent<UIPanel>();
-		ui.tipsHelpText = Child(root, "TipsHelp").AddComponent<IgLocalized>();
-		ui.tipsText = Child(root, "Tips").AddComponent<IgSpeechBalloon>();
-		ui.skillsTipsText = Child(root, "SkillsTips").AddComponent<IgSpeechBalloon>();
-		ui.tipsIcon = Child(root, "TipsIcon").AddComponent<SimpleSprite>();
-		ui.skillsTipsIcons = new[] { Child(root, "SkillsTipsIcon").AddComponent<SimpleSprite>() };
-		ui.sound = root.AddComponent<AudioSource>();
-		ui.selfCamera = Child(root, "Camera").AddComponent<Camera>();
-		for (int i = 0; i < ui.diffBtns.Length; i++)
-		{
-			ui.diffBtns[i] = Child(ui.difficulty.gameObject, "Difficulty" + i).AddComponent<UIButton>();
-			ui.diffBullets[i] = Child(ui.diffBtns[i].gameObject, "Bullet");
-			ui.completeIcons[i] = Child(ui.diffBtns[i].gameObject, "Complete").AddComponent<IgAutoSetupIcon>();
-		}
-		return Engine.Prefab(root);
-	}
-
 	// A database with only the five units the first profile equips.
 	static IgDatabase Database()
 	{
@@ -78,13 +27,6 @@ public class SaveAndStartTests : IDisposable
 		string[] ids = { "CHA_Assault_1", "CHA_Machinegun_1", "CHA_Sniper_1", "CHA_Scout_1", "CHA_Grenade_1" };
 		GameWorld.Set(db, "stats", Array.ConvertAll(ids, id => new IgDatabase.Stat { id = id, resources = new IgDatabase.Stat.Resources() }));
 		return db;
-	}
-
-	static GameObject Child(GameObject parent, string name)
-	{
-		GameObject child = new GameObject(name);
-		child.transform.parent = parent.transform;
-		return child;
 	}
 
 	// A level save as BrideRia.SaveMission writes it, through the store hook that IgApp.Awake sets after the gate.
@@ -107,13 +49,6 @@ public class SaveAndStartTests : IDisposable
 		button.OnInput(ref ptr);
 	}
 
-	static bool FramesUntil(Func<bool> condition, int max)
-	{
-		for (int n = 0; n < max && !condition(); n++)
-			Engine.Frame();
-		return condition();
-	}
-
 	// J1: with no Steam the start ends in the game's own quit at the licence gate.
 	[Fact]
 	public void StartEndsAtTheLicenceGate()
@@ -121,7 +56,7 @@ public class SaveAndStartTests : IDisposable
 		using (new GameWorld())
 		{
 			Database();
-			BuildStart();
+			Program.StartScene();
 			int frames = Engine.Run(600);
 			Assert.True(Engine.quitRequested);
 			Assert.True(frames < 10, "frames: " + frames);
@@ -142,13 +77,13 @@ public class SaveAndStartTests : IDisposable
 			Database();
 			SaveLevel("Mission1", "m1");
 			PlayerPrefs.SetInt("_TRY_LOAD_GAME_", 1);
-			IgStartGame start = BuildStart();
+			IgStartGame start = Program.StartScene();
 			bool offered = false;
 			start.dialog.onBroughtIn += () => offered = true;
-			Assert.True(FramesUntil(() => offered, 600));
+			Assert.True(GameWorld.Frames(() => offered, 600));
 
 			Tap(start.dialog.transform.Find("OnMainMenu").GetComponent<UIButton>());
-			Assert.True(FramesUntil(() => PlayerPrefs.GetString(BrideRia.saveGameProperty) == "", 600));
+			Assert.True(GameWorld.Frames(() => PlayerPrefs.GetString(BrideRia.saveGameProperty) == "", 600));
 			Assert.False(BrideRia.CheckCanContinueGame());
 			Assert.Equal(0, BrideRia.GetContinueGameTries());
 		}
@@ -180,12 +115,12 @@ public class SaveAndStartTests : IDisposable
 			IgPrefs.SetString(BrideRia.saveGameProperty, save.Substring(0, save.Length - 8) + "AAAAAAA=");
 			Assert.False(BrideRia.CheckCanContinueGame());
 
-			UnityEngine.Object.Instantiate(LoadingUIPrefab());
+			UnityEngine.Object.Instantiate(Program.LoadingUIPrefab());
 			string scene;
 			BrideRia.ContinueGameLoad(0f, out scene);
 			Assert.Null(scene);
 			Assert.Equal("", PlayerPrefs.GetString(BrideRia.saveGameProperty));
-			Assert.True(FramesUntil(() => Application.loadedLevelName == "MainMenu_end_version", 600));
+			Assert.True(GameWorld.Frames(() => Application.loadedLevelName == "MainMenu_end_version", 600));
 		}
 	}
 
