@@ -35,7 +35,7 @@ public static class CombatScene
 	{
 		var db = GameWorld.Database();
 		var all = new System.Collections.Generic.List<IgDatabase.Stat>(stats);
-		foreach (string id in new[] { "CHA_Assault_1", "CHA_Machinegun_1", "CHA_Sniper_1", "CHA_Scout_1", "CHA_Grenade_1" })
+		foreach (string id in GameWorld.firstProfileUnits)
 			all.Add(Stat(id, 10, 0, 6, 1, null));
 		GameWorld.Set(db, "stats", all.ToArray());
 		GameWorld.Set(db, "skills", skills);

@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using System.Linq;
 using System.Reflection;
 using UnityEngine;
 using Xunit;
@@ -16,7 +17,7 @@ public class EconomyTests
 	{
 		IgDatabase db = GameWorld.Database();
 		var stats = new List<IgDatabase.Stat>();
-		foreach (string id in new[] { "CHA_Assault_1", "CHA_Machinegun_1", "CHA_Sniper_1", "CHA_Scout_1", "CHA_Grenade_1", Unit })
+		foreach (string id in GameWorld.firstProfileUnits.Append(Unit))
 			stats.Add(new IgDatabase.Stat { id = id, resources = new IgDatabase.Stat.Resources(), price = id == Unit ? 2 : 0,
 				primary_skill = new IgDatabase.Skill(), secondary_skill_a = new IgDatabase.Skill(), secondary_skill_b = new IgDatabase.Skill() });
 		GameWorld.Set(db, "stats", stats.ToArray());

@@ -13,6 +13,9 @@ using UnityEngine;
 /// </summary>
 public sealed class GameWorld : IDisposable
 {
+	/// <summary>The units a new profile equips (IgPlayerProfile.InitInventory): the database must hold their stats.</summary>
+	public static readonly string[] firstProfileUnits = { "CHA_Assault_1", "CHA_Machinegun_1", "CHA_Sniper_1", "CHA_Scout_1", "CHA_Grenade_1" };
+
 	public readonly string dataPath;
 
 	public GameWorld()

@@ -117,7 +117,7 @@ public class InterfaceTests
 	{
 		IgDatabase db = GameWorld.Database();
 		var stats = new System.Collections.Generic.List<IgDatabase.Stat>();
-		foreach (string id in new[] { "CHA_Assault_1", "CHA_Machinegun_1", "CHA_Sniper_1", "CHA_Scout_1", "CHA_Grenade_1" })
+		foreach (string id in GameWorld.firstProfileUnits)
 			stats.Add(new IgDatabase.Stat { id = id, resources = new IgDatabase.Stat.Resources(), primary_skill = new IgDatabase.Skill(),
 				secondary_skill_a = new IgDatabase.Skill(), secondary_skill_b = new IgDatabase.Skill() });
 		GameWorld.Set(db, "stats", stats.ToArray());

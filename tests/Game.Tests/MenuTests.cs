@@ -1,4 +1,5 @@
 using System;
+using System.Linq;
 using System.Reflection;
 using UnityEngine;
 using Xunit;
@@ -18,7 +19,7 @@ public class MenuTests
 		GameWorld.Set(db, "missionPacks", new[] { tutor, mex });
 		GameWorld.Set(db, "missions", new[] { tutor.missions[0], tutor.missions[1], mex.missions[0], mex.missions[1], mex.missions[2] });
 		// The allies a new profile equips (InitInventory), free but for the one that costs.
-		string[] allies = { "CHA_Assault_1", "CHA_Machinegun_1", "CHA_Sniper_1", "CHA_Scout_1", "CHA_Grenade_1", "CHA_Hired_1" };
+		string[] allies = GameWorld.firstProfileUnits.Append("CHA_Hired_1").ToArray();
 		GameWorld.Set(db, "stats", Array.ConvertAll(allies, id => new IgDatabase.Stat
 		{
 			id = id,

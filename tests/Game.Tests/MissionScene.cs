@@ -11,7 +11,6 @@ using UnityEngine;
 /// </summary>
 public sealed class MissionScene
 {
-	public static readonly string[] Team = { "CHA_Assault_1", "CHA_Machinegun_1", "CHA_Sniper_1", "CHA_Scout_1", "CHA_Grenade_1" };
 
 	public IgDatabase.GeneralVariables vars;
 	public BrideRia game;
@@ -25,7 +24,7 @@ public sealed class MissionScene
 	{
 		IgDatabase db = GameWorld.Database();
 		List<IgDatabase.Stat> stats = new List<IgDatabase.Stat>();
-		foreach (string id in Team)
+		foreach (string id in GameWorld.firstProfileUnits)
 			stats.Add(new IgDatabase.Stat { id = id, resources = new IgDatabase.Stat.Resources { ammunition = new string[0] } });
 		GameWorld.Set(db, "stats", stats.ToArray());
 		mission = new IgDatabase.Mission { ident = "m1", scene = "m1_scene" };

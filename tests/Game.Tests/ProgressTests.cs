@@ -16,7 +16,7 @@ public class ProgressTests
 	{
 		IgDatabase db = GameWorld.Database();
 		var stats = new List<IgDatabase.Stat>();
-		foreach (string id in new[] { "CHA_Assault_1", "CHA_Machinegun_1", "CHA_Sniper_1", "CHA_Scout_1", "CHA_Grenade_1" })
+		foreach (string id in GameWorld.firstProfileUnits)
 			stats.Add(new IgDatabase.Stat { id = id, resources = new IgDatabase.Stat.Resources { ammunition = new string[0] } });
 		GameWorld.Set(db, "stats", stats.ToArray());
 		return db;

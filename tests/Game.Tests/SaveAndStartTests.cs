@@ -24,8 +24,7 @@ public class SaveAndStartTests : IDisposable
 	static IgDatabase Database()
 	{
 		IgDatabase db = GameWorld.Database();
-		string[] ids = { "CHA_Assault_1", "CHA_Machinegun_1", "CHA_Sniper_1", "CHA_Scout_1", "CHA_Grenade_1" };
-		GameWorld.Set(db, "stats", Array.ConvertAll(ids, id => new IgDatabase.Stat { id = id, resources = new IgDatabase.Stat.Resources() }));
+		GameWorld.Set(db, "stats", Array.ConvertAll(GameWorld.firstProfileUnits, id => new IgDatabase.Stat { id = id, resources = new IgDatabase.Stat.Resources() }));
 		return db;
 	}
 
