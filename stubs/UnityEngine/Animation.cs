@@ -312,7 +312,6 @@ namespace UnityEngine
 		internal override void Cloned()
 		{
 			states = states.ConvertAll(s => s.Copy());
-			queue = new List<string>(queue);
 			base.Cloned();
 		}
 	}

@@ -39,7 +39,7 @@ namespace UnityEngine
 		static readonly List<Coroutine> coroutines = new List<Coroutine>();
 		static readonly List<InvokeCall> invokes = new List<InvokeCall>();
 		static readonly List<KeyValuePair<Object, float>> destroys = new List<KeyValuePair<Object, float>>();
-		static readonly Dictionary<string, MethodInfo[]> methodCache = new Dictionary<string, MethodInfo[]>();
+		static readonly Dictionary<(Type, string), MethodInfo[]> methodCache = new Dictionary<(Type, string), MethodInfo[]>();
 		static string pendingLevel;
 		static AsyncOperation pendingLevelOp;
 
@@ -55,9 +55,7 @@ namespace UnityEngine
 		public static void Frame()
 		{
 			RunStarts();
-			foreach (MonoBehaviour mb in behaviours.ToArray())
-				if (mb.live && mb.started)
-					SendLifeMessage(mb, "Update");
+			SendToStarted("Update");
 			RunInvokes();
 			foreach (Coroutine c in coroutines.ToArray())
 				if (!c.done && c.ReadyInUpdate())
@@ -65,12 +63,8 @@ namespace UnityEngine
 			foreach (Animation a in animations.ToArray())
 				if (a && a.isActiveAndEnabled)
 					a.Tick(Time.deltaTime);
-			foreach (MonoBehaviour mb in behaviours.ToArray())
-				if (mb.live && mb.started)
-					SendLifeMessage(mb, "LateUpdate");
-			foreach (MonoBehaviour mb in behaviours.ToArray())
-				if (mb.live && mb.started)
-					SendLifeMessage(mb, "OnGUI");
+			SendToStarted("LateUpdate");
+			SendToStarted("OnGUI");
 			foreach (Coroutine c in coroutines.ToArray())
 				if (!c.done && c.waitFor is WaitForEndOfFrame)
 					Advance(c);
@@ -84,6 +78,13 @@ namespace UnityEngine
 			}
 			RunDestroys();
 			Time.Advance(frameStep);
+		}
+
+		static void SendToStarted(string message)
+		{
+			foreach (MonoBehaviour mb in behaviours.ToArray())
+				if (mb.live && mb.started)
+					SendLifeMessage(mb, message);
 		}
 
 		// Runs frames until Application.Quit (then sends OnApplicationQuit) or maxFrames; gives the frames run.
@@ -117,9 +118,7 @@ namespace UnityEngine
 		{
 			quitCancelled = false;
 			quitRequested = false;
-			foreach (MonoBehaviour mb in behaviours.ToArray())
-				if (!mb.destroyed)
-					SendLifeMessage(mb, "OnApplicationQuit");
+			SendToAll("OnApplicationQuit");
 			// A cancelled quit waits for the next Application.Quit, which may come during these messages.
 			if (quitCancelled)
 				return false;
@@ -128,7 +127,6 @@ namespace UnityEngine
 			return true;
 		}
 
-		// Destroys every object and clears the loop, Time, the registries and the PlayerPrefs held in memory.
 		// Makes an inactive object tree a prefab, as the editor's assets are: out of the scene (not found, not
 		// updated, not destroyed by a level load), and copied active into the scene by Instantiate.
 		public static GameObject Prefab(GameObject root)
@@ -139,6 +137,7 @@ namespace UnityEngine
 			return root;
 		}
 
+		// Destroys every object and clears the loop, Time, the registries and the PlayerPrefs held in memory.
 		public static void Reset()
 		{
 			foreach (GameObject go in gameObjects.ToArray())
@@ -164,7 +163,7 @@ namespace UnityEngine
 		// Methods of that name on the class or its bases, the most derived first.
 		static MethodInfo[] FindMethods(Type type, string name)
 		{
-			string key = type.AssemblyQualifiedName + ":" + name;
+			(Type, string) key = (type, name);
 			MethodInfo[] found;
 			if (methodCache.TryGetValue(key, out found))
 				return found;
@@ -195,29 +194,18 @@ namespace UnityEngine
 			return null;
 		}
 
-		// Calls a parameterless message if the script has one.
-		internal static void SendLifeMessage(MonoBehaviour mb, string name)
+		// Calls the message taking as many arguments as given, if the script has one; false if it has none.
+		internal static bool SendLifeMessage(MonoBehaviour mb, string name, params object[] args)
 		{
 			foreach (MethodInfo m in FindMethods(mb.GetType(), name))
 			{
-				if (m.GetParameters().Length == 0)
+				if (m.GetParameters().Length == args.Length)
 				{
-					Call(mb, m, null);
-					return;
+					Call(mb, m, args);
+					return true;
 				}
 			}
-		}
-
-		static void SendLifeMessage(MonoBehaviour mb, string name, bool arg)
-		{
-			foreach (MethodInfo m in FindMethods(mb.GetType(), name))
-			{
-				if (m.GetParameters().Length == 1)
-				{
-					Call(mb, m, new object[] { arg });
-					return;
-				}
-			}
+			return false;
 		}
 
 		// Calls the method of that name with the value if it takes one, without it if it takes none.
@@ -401,13 +389,7 @@ namespace UnityEngine
 			{
 				GameObject g = t.gameObject;
 				foreach (Component c in g.components)
-				{
-					c.destroyed = true;
-					if (c is MonoBehaviour)
-						behaviours.Remove((MonoBehaviour)c);
-					else if (c is Animation)
-						animations.Remove((Animation)c);
-				}
+					Unregister(c);
 				g.destroyed = true;
 				gameObjects.Remove(g);
 			}
@@ -428,12 +410,19 @@ namespace UnityEngine
 				Retire(mb);
 				if (mb.awoken)
 					SendLifeMessage(mb, "OnDestroy");
-				behaviours.Remove(mb);
 			}
-			if (c is Animation)
-				animations.Remove((Animation)c);
 			c.gameObject.components.Remove(c);
+			Unregister(c);
+		}
+
+		// The component equals null from now on and leaves the loop's lists.
+		static void Unregister(Component c)
+		{
 			c.destroyed = true;
+			if (c is MonoBehaviour)
+				behaviours.Remove((MonoBehaviour)c);
+			else if (c is Animation)
+				animations.Remove((Animation)c);
 		}
 
 		// Levels: nothing is loaded; what isn't kept across loads is destroyed.
@@ -550,19 +539,7 @@ namespace UnityEngine
 				if (i.time > Time.time || !invokes.Contains(i))
 					continue;
 				invokes.Remove(i);
-				if (!i.target)
-					continue;
-				bool found = false;
-				foreach (MethodInfo m in FindMethods(i.target.GetType(), i.methodName))
-				{
-					if (m.GetParameters().Length == 0)
-					{
-						Call(i.target, m, null);
-						found = true;
-						break;
-					}
-				}
-				if (!found)
+				if (i.target && !SendLifeMessage(i.target, i.methodName))
 					Debug.LogError("Trying to Invoke method: " + i.target.GetType().Name + "." + i.methodName + " couldn't be called.");
 			}
 		}
@@ -578,11 +555,11 @@ namespace UnityEngine
 			SendToAll("OnApplicationFocus", focused);
 		}
 
-		static void SendToAll(string message, bool value)
+		static void SendToAll(string message, params object[] args)
 		{
 			foreach (MonoBehaviour mb in behaviours.ToArray())
 				if (!mb.destroyed)
-					SendLifeMessage(mb, message, value);
+					SendLifeMessage(mb, message, args);
 		}
 	}
 }

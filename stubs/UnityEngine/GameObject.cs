@@ -17,10 +17,8 @@ namespace UnityEngine
 		{
 		}
 
-		public GameObject(string name)
+		public GameObject(string name) : this(name, true)
 		{
-			this.name = name;
-			Engine.gameObjects.Add(this);
 			transformValue = (Transform)AddComponent(typeof(Transform));
 		}
 

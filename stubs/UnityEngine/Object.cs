@@ -10,7 +10,6 @@ namespace UnityEngine
 		int id = nextId++;
 		string objectName = "";
 		internal bool destroyed;
-		internal bool destroyPending;
 
 		public virtual string name
 		{
@@ -124,7 +123,6 @@ namespace UnityEngine
 		{
 			Object c = (Object)MemberwiseClone();
 			c.id = nextId++;
-			c.destroyPending = false;
 			return c;
 		}
 

@@ -15,6 +15,12 @@ namespace UnityEngine
 
 		public bool isVisible { get { return false; } }
 
+		// Arrays are handed out and taken in as copies, as the engine does; null becomes empty.
+		internal static T[] Copy<T>(T[] a)
+		{
+			return a != null ? (T[])a.Clone() : new T[0];
+		}
+
 		public Material sharedMaterial
 		{
 			get { return shared.Length > 0 ? shared[0] : null; }
@@ -29,10 +35,10 @@ namespace UnityEngine
 
 		public Material[] sharedMaterials
 		{
-			get { return (Material[])shared.Clone(); }
+			get { return Copy(shared); }
 			set
 			{
-				shared = value != null ? (Material[])value.Clone() : new Material[0];
+				shared = Copy(value);
 				instanced = false;
 			}
 		}
@@ -55,7 +61,7 @@ namespace UnityEngine
 					}
 					instanced = true;
 				}
-				return (Material[])shared.Clone();
+				return Copy(shared);
 			}
 			set { sharedMaterials = value; instanced = true; }
 		}
@@ -164,48 +170,48 @@ namespace UnityEngine
 		// Arrays are handed out and taken in as copies, as the engine does.
 		public Vector3[] vertices
 		{
-			get { return (Vector3[])vertexArray.Clone(); }
+			get { return Renderer.Copy(vertexArray); }
 			set
 			{
-				vertexArray = value != null ? (Vector3[])value.Clone() : new Vector3[0];
+				vertexArray = Renderer.Copy(value);
 				RecalculateBounds();
 			}
 		}
 
 		public Vector3[] normals
 		{
-			get { return (Vector3[])normalArray.Clone(); }
-			set { normalArray = value != null ? (Vector3[])value.Clone() : new Vector3[0]; }
+			get { return Renderer.Copy(normalArray); }
+			set { normalArray = Renderer.Copy(value); }
 		}
 
 		public Vector4[] tangents
 		{
-			get { return (Vector4[])tangentArray.Clone(); }
-			set { tangentArray = value != null ? (Vector4[])value.Clone() : new Vector4[0]; }
+			get { return Renderer.Copy(tangentArray); }
+			set { tangentArray = Renderer.Copy(value); }
 		}
 
 		public Vector2[] uv
 		{
-			get { return (Vector2[])uvArray.Clone(); }
-			set { uvArray = value != null ? (Vector2[])value.Clone() : new Vector2[0]; }
+			get { return Renderer.Copy(uvArray); }
+			set { uvArray = Renderer.Copy(value); }
 		}
 
 		public Vector2[] uv1
 		{
-			get { return (Vector2[])uv1Array.Clone(); }
-			set { uv1Array = value != null ? (Vector2[])value.Clone() : new Vector2[0]; }
+			get { return Renderer.Copy(uv1Array); }
+			set { uv1Array = Renderer.Copy(value); }
 		}
 
 		public Color[] colors
 		{
-			get { return (Color[])colorArray.Clone(); }
-			set { colorArray = value != null ? (Color[])value.Clone() : new Color[0]; }
+			get { return Renderer.Copy(colorArray); }
+			set { colorArray = Renderer.Copy(value); }
 		}
 
 		public int[] triangles
 		{
-			get { return (int[])triangleArray.Clone(); }
-			set { triangleArray = value != null ? (int[])value.Clone() : new int[0]; }
+			get { return Renderer.Copy(triangleArray); }
+			set { triangleArray = Renderer.Copy(value); }
 		}
 
 		public int vertexCount { get { return vertexArray.Length; } }
