@@ -141,11 +141,6 @@ public class AutoSpriteControlBase : AutoSpriteBase, IUIObject
 		inputDelegate += del;
 	}
 
-	public void RemoveInputDelegate(EZInputDelegate del)
-	{
-		inputDelegate -= del;
-	}
-
 	public void SetInputDelegate(EZInputDelegate del)
 	{
 		inputDelegate = del;
@@ -161,19 +156,9 @@ public class AutoSpriteControlBase : AutoSpriteBase, IUIObject
 		changeDelegate -= del;
 	}
 
-	public void SetValueChangedDelegate(EZValueChangedDelegate del)
-	{
-		changeDelegate = del;
-	}
-
 	public void AddDragDropDelegate(EZDragDropDelegate del)
 	{
 		dragDropDelegate += del;
-	}
-
-	public void RemoveDragDropDelegate(EZDragDropDelegate del)
-	{
-		dragDropDelegate -= del;
 	}
 
 	public virtual void OnInput(POINTER_INFO ptr)
@@ -311,7 +296,6 @@ public class UIScrollKnob : UIButton
 // A button that steps through its states on each tap.
 public class UIStateToggleBtn : AutoSpriteControlBase
 {
-	public int defaultState;
 	protected int curStateIndex;
 
 	public int StateNum
@@ -590,11 +574,6 @@ public class EZInputBehaviour : MonoBehaviour
 	public void AddInputDelegate(EZInputDelegate del)
 	{
 		inputDelegate += del;
-	}
-
-	public void RemoveInputDelegate(EZInputDelegate del)
-	{
-		inputDelegate -= del;
 	}
 
 	public void SetInputDelegate(EZInputDelegate del)

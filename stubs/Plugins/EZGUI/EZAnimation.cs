@@ -51,16 +51,6 @@ public abstract class EZAnimation
 		set { completedDelegate = value; }
 	}
 
-	public bool Running
-	{
-		get { return running; }
-	}
-
-	public float Duration
-	{
-		get { return duration; }
-	}
-
 	public static Interpolator GetInterpolator(EASING_TYPE type)
 	{
 		switch (type)
@@ -205,18 +195,25 @@ public abstract class EZAnimation
 	protected abstract void Apply(float t);
 }
 
-// A tween of one value: vec is the end (To, FromTo) or the offset (By) the caller gave.
-public abstract class EZValueAnimation<T> : EZAnimation
+// A tween of one value of a subject: vec is the end (To, FromTo) or the offset (By) the caller gave.
+public abstract class EZValueAnimation<T, S> : EZAnimation where S : UnityEngine.Object
 {
+	protected S subject;
 	protected T start;
 	protected T dest;
 	protected T vec;
 
-	protected void Begin(T from, T to, ANIM_MODE m, Interpolator interp, float dur, float del, CompletionDelegate startDel, CompletionDelegate del2)
+	protected void Begin(S sub, T from, T to, ANIM_MODE m, Interpolator interp, float dur, float del, CompletionDelegate startDel, CompletionDelegate del2)
 	{
+		subject = sub;
 		start = from;
 		vec = to;
 		Begin(m, interp, dur, del, startDel, del2);
+	}
+
+	protected override bool TargetExists()
+	{
+		return subject != null;
 	}
 
 	protected override void StartValue()
@@ -246,7 +243,7 @@ public abstract class EZValueAnimation<T> : EZAnimation
 	protected abstract T Mix(T a, T b, float e);
 }
 
-public abstract class EZVectorAnimation : EZValueAnimation<Vector3>
+public abstract class EZVectorAnimation : EZValueAnimation<Vector3, GameObject>
 {
 	protected override Vector3 By(Vector3 cur, Vector3 offset)
 	{
@@ -259,7 +256,7 @@ public abstract class EZVectorAnimation : EZValueAnimation<Vector3>
 	}
 }
 
-public abstract class EZColorAnimation : EZValueAnimation<Color>
+public abstract class EZColorAnimation<S> : EZValueAnimation<Color, S> where S : UnityEngine.Object
 {
 	protected override Color By(Color cur, Color offset)
 	{
@@ -274,8 +271,6 @@ public abstract class EZColorAnimation : EZValueAnimation<Color>
 
 public class AnimatePosition : EZVectorAnimation
 {
-	GameObject subject;
-
 	public static AnimatePosition Do(GameObject sub, ANIM_MODE mode, Vector3 dest, Interpolator interp, float dur, float delay, CompletionDelegate startDel, CompletionDelegate del)
 	{
 		return Do(sub, mode, Vector3.zero, dest, interp, dur, delay, startDel, del);
@@ -284,14 +279,8 @@ public class AnimatePosition : EZVectorAnimation
 	public static AnimatePosition Do(GameObject sub, ANIM_MODE mode, Vector3 start, Vector3 dest, Interpolator interp, float dur, float delay, CompletionDelegate startDel, CompletionDelegate del)
 	{
 		var a = new AnimatePosition();
-		a.subject = sub;
-		a.Begin(start, dest, mode, interp, dur, delay, startDel, del);
+		a.Begin(sub, start, dest, mode, interp, dur, delay, startDel, del);
 		return a;
-	}
-
-	protected override bool TargetExists()
-	{
-		return subject != null;
 	}
 
 	protected override Vector3 Current
@@ -303,8 +292,6 @@ public class AnimatePosition : EZVectorAnimation
 
 public class AnimateScale : EZVectorAnimation
 {
-	GameObject subject;
-
 	public static AnimateScale Do(GameObject sub, ANIM_MODE mode, Vector3 dest, Interpolator interp, float dur, float delay, CompletionDelegate startDel, CompletionDelegate del)
 	{
 		return Do(sub, mode, Vector3.one, dest, interp, dur, delay, startDel, del);
@@ -313,14 +300,8 @@ public class AnimateScale : EZVectorAnimation
 	public static AnimateScale Do(GameObject sub, ANIM_MODE mode, Vector3 start, Vector3 dest, Interpolator interp, float dur, float delay, CompletionDelegate startDel, CompletionDelegate del)
 	{
 		var a = new AnimateScale();
-		a.subject = sub;
-		a.Begin(start, dest, mode, interp, dur, delay, startDel, del);
+		a.Begin(sub, start, dest, mode, interp, dur, delay, startDel, del);
 		return a;
-	}
-
-	protected override bool TargetExists()
-	{
-		return subject != null;
 	}
 
 	protected override Vector3 Current
@@ -335,10 +316,8 @@ public class AnimateScale : EZVectorAnimation
 	}
 }
 
-public class FadeSprite : EZColorAnimation
+public class FadeSprite : EZColorAnimation<SpriteRoot>
 {
-	SpriteRoot sprite;
-
 	public static FadeSprite Do(SpriteRoot sprite, ANIM_MODE mode, Color dest, Interpolator interp, float dur, float delay, CompletionDelegate startDel, CompletionDelegate del)
 	{
 		return Do(sprite, mode, Color.white, dest, interp, dur, delay, startDel, del);
@@ -347,27 +326,19 @@ public class FadeSprite : EZColorAnimation
 	public static FadeSprite Do(SpriteRoot sprite, ANIM_MODE mode, Color start, Color dest, Interpolator interp, float dur, float delay, CompletionDelegate startDel, CompletionDelegate del)
 	{
 		var a = new FadeSprite();
-		a.sprite = sprite;
-		a.Begin(start, dest, mode, interp, dur, delay, startDel, del);
+		a.Begin(sprite, start, dest, mode, interp, dur, delay, startDel, del);
 		return a;
-	}
-
-	protected override bool TargetExists()
-	{
-		return sprite != null;
 	}
 
 	protected override Color Current
 	{
-		get { return sprite.color; }
-		set { sprite.SetColor(value); }
+		get { return subject.color; }
+		set { subject.SetColor(value); }
 	}
 }
 
-public class FadeText : EZColorAnimation
+public class FadeText : EZColorAnimation<SpriteText>
 {
-	SpriteText text;
-
 	public static FadeText Do(SpriteText text, ANIM_MODE mode, Color dest, Interpolator interp, float dur, float delay, CompletionDelegate startDel, CompletionDelegate del)
 	{
 		return Do(text, mode, Color.white, dest, interp, dur, delay, startDel, del);
@@ -376,20 +347,14 @@ public class FadeText : EZColorAnimation
 	public static FadeText Do(SpriteText text, ANIM_MODE mode, Color start, Color dest, Interpolator interp, float dur, float delay, CompletionDelegate startDel, CompletionDelegate del)
 	{
 		var a = new FadeText();
-		a.text = text;
-		a.Begin(start, dest, mode, interp, dur, delay, startDel, del);
+		a.Begin(text, start, dest, mode, interp, dur, delay, startDel, del);
 		return a;
-	}
-
-	protected override bool TargetExists()
-	{
-		return text != null;
 	}
 
 	protected override Color Current
 	{
-		get { return text.color; }
-		set { text.SetColor(value); }
+		get { return subject.color; }
+		set { subject.SetColor(value); }
 	}
 }
 

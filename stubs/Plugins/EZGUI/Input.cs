@@ -41,15 +41,12 @@ public struct POINTER_INFO
 
 	public POINTER_TYPE type;
 	public int id;
-	public int actionID;
 	public INPUT_EVENT evt;
 	public bool active;
 	public Vector3 devicePos;
 	public Vector3 origPos;
 	public Vector3 inputDelta;
-	public bool isTap;
 	public Ray ray;
-	public Ray prevRay;
 	public float rayDepth;
 	public int layerMask;
 	public Camera camera;
@@ -95,7 +92,6 @@ public interface IUIObject : IEZDragDrop
 	void OnInput(POINTER_INFO ptr);
 	void OnInput(ref POINTER_INFO ptr);
 	void AddInputDelegate(EZInputDelegate del);
-	void RemoveInputDelegate(EZInputDelegate del);
 	void SetInputDelegate(EZInputDelegate del);
 }
 

@@ -66,11 +66,6 @@ public class UIPanelBase : EZInputBehaviour, IUIContainer
 		return Transitions.list[(int)mode];
 	}
 
-	public EZTransition GetTransition(string name)
-	{
-		return Transitions.Find(name);
-	}
-
 	// The mode of the last transition started.
 	public UIPanelManager.SHOW_MODE prevMode
 	{
@@ -116,18 +111,6 @@ public class UIPanelBase : EZInputBehaviour, IUIContainer
 			onDismiss();
 		curTransition = GetTransition(mode);
 		curTransition.Start(gameObject, TransitionEnded);
-	}
-
-	public void StartTransition(string name)
-	{
-		for (int i = 0; i < Transitions.list.Length; i++)
-		{
-			if (Transitions.list[i].name == name)
-			{
-				StartTransition((UIPanelManager.SHOW_MODE)i);
-				return;
-			}
-		}
 	}
 
 	void TransitionEnded(EZTransition t)
@@ -199,16 +182,6 @@ public class UIPanelBase : EZInputBehaviour, IUIContainer
 			AddSubject(t.gameObject);
 	}
 
-	public void AddChild(GameObject go)
-	{
-		AddSubject(go);
-	}
-
-	public void RemoveChild(GameObject go)
-	{
-		RemoveSubject(go);
-	}
-
 	public override void OnInput(ref POINTER_INFO ptr)
 	{
 		if (!m_controlIsEnabled)
@@ -237,11 +210,6 @@ public class UIPanelManager : EZInputBehaviour, IUIContainer
 	public List<UIPanelBase> panelsList = new List<UIPanelBase>();
 	protected UIPanelBase curPanel;
 
-	public UIPanelBase CurrentPanel
-	{
-		get { return curPanel; }
-	}
-
 	public void AddChild(GameObject go)
 	{
 		if (go == null)
@@ -251,12 +219,6 @@ public class UIPanelManager : EZInputBehaviour, IUIContainer
 			panelsList.Add(p);
 	}
 
-	public void RemoveChild(GameObject go)
-	{
-		if (go != null)
-			panelsList.Remove(go.GetComponent<UIPanelBase>());
-	}
-
 	public void AddSubject(GameObject go)
 	{
 		AddChild(go);
@@ -264,48 +226,18 @@ public class UIPanelManager : EZInputBehaviour, IUIContainer
 
 	public void RemoveSubject(GameObject go)
 	{
-		RemoveChild(go);
+		if (go != null)
+			panelsList.Remove(go.GetComponent<UIPanelBase>());
 	}
 
 	public void BringIn(UIPanelBase panel)
 	{
-		BringIn(panel, SHOW_MODE.BringInForward, SHOW_MODE.DismissForward);
-	}
-
-	public void BringIn(string panelName)
-	{
-		foreach (UIPanelBase p in panelsList)
-		{
-			if (p != null && p.name == panelName)
-			{
-				BringIn(p);
-				return;
-			}
-		}
-	}
-
-	void BringIn(UIPanelBase panel, SHOW_MODE inMode, SHOW_MODE outMode)
-	{
 		if (panel == null)
 			return;
 		if (curPanel != null && curPanel != panel)
-			curPanel.StartTransition(outMode);
+			curPanel.StartTransition(SHOW_MODE.DismissForward);
 		curPanel = panel;
-		panel.StartTransition(inMode);
-	}
-
-	public void MoveForward()
-	{
-		int i = curPanel == null ? -1 : panelsList.IndexOf(curPanel);
-		if (i + 1 < panelsList.Count)
-			BringIn(panelsList[i + 1], SHOW_MODE.BringInForward, SHOW_MODE.DismissForward);
-	}
-
-	public void MoveBack()
-	{
-		int i = curPanel == null ? panelsList.Count : panelsList.IndexOf(curPanel);
-		if (i - 1 >= 0)
-			BringIn(panelsList[i - 1], SHOW_MODE.BringInBack, SHOW_MODE.DismissBack);
+		panel.StartTransition(SHOW_MODE.BringInForward);
 	}
 
 	public void Dismiss()

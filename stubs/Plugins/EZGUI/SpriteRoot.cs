@@ -27,8 +27,6 @@ public struct Rect3D
 	}
 
 	public Vector3 topLeft { get { return m_tl; } }
-	public Vector3 topRight { get { return m_tr; } }
-	public Vector3 bottomLeft { get { return m_bl; } }
 	public Vector3 bottomRight { get { return m_tr + (m_bl - m_tl); } }
 
 	public void FromPoints(Vector3 tl, Vector3 tr, Vector3 bl)
@@ -106,7 +104,6 @@ public class SpriteRoot : MonoBehaviour, IUseCamera
 	protected bool clipped;
 	protected Rect clipRect;
 	// How much of each edge is cut away (0..1), by Truncate*.
-	protected float truncLeft;
 	protected float truncRight;
 	protected float truncTop;
 	protected float truncBottom;
@@ -181,11 +178,6 @@ public class SpriteRoot : MonoBehaviour, IUseCamera
 		uvRect = uv;
 	}
 
-	public Rect GetUVs()
-	{
-		return uvRect;
-	}
-
 	public virtual void InitUVs()
 	{
 	}
@@ -202,11 +194,6 @@ public class SpriteRoot : MonoBehaviour, IUseCamera
 	public void SetPixelToUV(int texWidth, int texHeight)
 	{
 		pixelToUV = new Vector2(1f / texWidth, 1f / texHeight);
-	}
-
-	public void SetPixelToUV(Texture tex)
-	{
-		SetPixelToUV(tex.width, tex.height);
 	}
 
 	public void SetPixelDimensions(Vector2 size)
@@ -231,11 +218,6 @@ public class SpriteRoot : MonoBehaviour, IUseCamera
 		bleedCompensation = b;
 	}
 
-	public void SetBleedCompensation(float x, float y)
-	{
-		SetBleedCompensation(new Vector2(x, y));
-	}
-
 	public void Setup(float w, float h, Vector2 lowerLeft, Vector2 pixelDims)
 	{
 		SetSize(w, h);
@@ -252,11 +234,6 @@ public class SpriteRoot : MonoBehaviour, IUseCamera
 	public void TruncateRight(float pct)
 	{
 		truncRight = 1f - Mathf.Clamp01(pct);
-	}
-
-	public void TruncateLeft(float pct)
-	{
-		truncLeft = 1f - Mathf.Clamp01(pct);
 	}
 
 	public void TruncateTop(float pct)
@@ -321,11 +298,6 @@ public class SpriteRoot : MonoBehaviour, IUseCamera
 		resizedDelegate += del;
 	}
 
-	public void RemoveSpriteResizedDelegate(SpriteResizedDelegate del)
-	{
-		resizedDelegate -= del;
-	}
-
 	public virtual void Copy(SpriteRoot s)
 	{
 		width = s.width;
@@ -349,7 +321,6 @@ public class SpriteBase : SpriteRoot
 	public UVAnimation[] animations = new UVAnimation[0];
 	protected UVAnimation curAnim;
 	protected int curAnimIndex;
-	protected bool animating;
 
 	public int CurAnimIndex
 	{
@@ -378,31 +349,18 @@ public class SpriteBase : SpriteRoot
 		curAnimIndex = index;
 		curAnim = animations[index];
 		curAnim.index = index;
-		animating = true;
 		if (curAnim.GetFrameCount() > 0)
 			SetUVs(curAnim.GetFrame(0).uvs);
 	}
 
 	public virtual void PlayAnim(string name)
 	{
-		for (int i = 0; i < animations.Length; i++)
-		{
-			if (animations[i] != null && animations[i].name == name)
-			{
-				PlayAnim(i);
-				return;
-			}
-		}
+		PlayAnim(System.Array.FindIndex(animations, a => a != null && a.name == name));
 	}
 
+	// Frames are not stepped here, so there is nothing to stop.
 	public void StopAnim()
 	{
-		animating = false;
-	}
-
-	public bool IsAnimating()
-	{
-		return animating;
 	}
 }
 

@@ -108,11 +108,6 @@ public class SpriteText : MonoBehaviour, IUseCamera
 		get { return characterSize * lineSpacing; }
 	}
 
-	public float TotalWidth
-	{
-		get { return displayWidth; }
-	}
-
 	public float TotalHeight
 	{
 		get { return lines.Length * LineSpan; }

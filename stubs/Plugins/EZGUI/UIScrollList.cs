@@ -45,7 +45,7 @@ public class UIListItemContainer : ControlBase, IUIListObject, IUIContainer
 		get { Vector2 tl, br; FindOuterEdges(out tl, out br); return tl.y - br.y; }
 	}
 
-	void FindOuterEdges(out Vector2 tl, out Vector2 br)
+	internal void FindOuterEdges(out Vector2 tl, out Vector2 br)
 	{
 		bool any = false;
 		tl = Vector2.zero;
@@ -389,9 +389,13 @@ public class UIScrollList : EZInputBehaviour, IUIObject
 		{
 			if (item.gameObject == null)
 				continue;
+			// The container's edges, found once for its height and width.
 			UIListItemContainer c = item as UIListItemContainer;
-			float h = ItemHeight(item);
-			float w = c != null ? c.width : 0f;
+			Vector2 tl = Vector2.zero, br = Vector2.zero;
+			if (c != null)
+				c.FindOuterEdges(out tl, out br);
+			float h = tl.y - br.y;
+			float w = br.x - tl.x;
 			float y = moverY + item.transform.localPosition.y;
 			float top = Mathf.Min(viewTop, y + h * 0.5f);
 			float bottom = Mathf.Max(viewBottom, y - h * 0.5f);
@@ -444,11 +448,6 @@ public class UIScrollList : EZInputBehaviour, IUIObject
 	public void AddItemSnappedDelegate(ItemSnappedDelegate del)
 	{
 		itemSnappedDel += del;
-	}
-
-	public void RemoveItemSnappedDelegate(ItemSnappedDelegate del)
-	{
-		itemSnappedDel -= del;
 	}
 
 	// A drag on the list scrolls it by the pointer's movement.

@@ -437,14 +437,7 @@ namespace Serialization
 			if (SaveTypes.IsPlain(t))
 				return Plain(n.AsValue().GetValue<JsonElement>(), t);
 			if (t.IsArray)
-			{
-				JsonArray items = n.AsArray();
-				Type et = t.GetElementType();
-				Array a = Array.CreateInstance(et, items.Count);
-				for (int i = 0; i < items.Count; i++)
-					a.SetValue(Read(items[i], et, null), i);
-				return a;
-			}
+				return ReadArray(n.AsArray(), t.GetElementType());
 			if (typeof(IDictionary).IsAssignableFrom(t))
 			{
 				Type[] kv = SaveTypes.ItemTypes(t, typeof(IDictionary<,>), 2);
@@ -474,13 +467,19 @@ namespace Serialization
 					list.Add(Read(i, et, null));
 				return list;
 			}
-			Array a = Array.CreateInstance(et, items.Count);
-			for (int i = 0; i < items.Count; i++)
-				a.SetValue(Read(items[i], et, null), i);
+			Array a = ReadArray(items, et);
 			// A stack was written top first
 			if (t.IsGenericType && t.GetGenericTypeDefinition() == typeof(Stack<>))
 				Array.Reverse(a);
 			return Activator.CreateInstance(t, a);
+		}
+
+		Array ReadArray(JsonArray items, Type et)
+		{
+			Array a = Array.CreateInstance(et, items.Count);
+			for (int i = 0; i < items.Count; i++)
+				a.SetValue(Read(items[i], et, null), i);
+			return a;
 		}
 
 		static object Plain(JsonElement e, Type t)
