@@ -53,26 +53,15 @@ public class IgCameraLookAt : IgCameraTask
 		{
 			return (Vector3)target;
 		}
-		IgUnit unit = target as IgUnit;
-		if (unit != null)
+		Component c = target as Component;
+		GameObject go = target as GameObject;
+		if (c != null)
 		{
-			lastPosition = unit.position;
+			lastPosition = c.transform.position;
 		}
-		else if (target is Component)
+		else if (go != null)
 		{
-			Component c = (Component)target;
-			if (c != null)
-			{
-				lastPosition = c.transform.position;
-			}
-		}
-		else if (target is GameObject)
-		{
-			GameObject go = (GameObject)target;
-			if (go != null)
-			{
-				lastPosition = go.transform.position;
-			}
+			lastPosition = go.transform.position;
 		}
 		return lastPosition;
 	}

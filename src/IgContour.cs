@@ -74,7 +74,7 @@ public static class IgContour
 			foreach (IgSide s in new[] { IgSide.North, IgSide.East, IgSide.South, IgSide.West })
 			{
 				IgSideDesc side = IgSideDesc.Get(s);
-				if (zone.Contains(Step(cell, side).id))
+				if (zone.Contains(cell.NeighbourCoord(s).id))
 				{
 					continue;
 				}
@@ -88,7 +88,7 @@ public static class IgContour
 				result.Add(edge);
 
 				// How the walk goes on past the edge's end.
-				IgCoord next = Step(cell, side.right);
+				IgCoord next = cell.NeighbourCoord(side.right.side);
 				ContourElement turn = null;
 				if (!zone.Contains(next.id))
 				{
@@ -96,11 +96,11 @@ public static class IgContour
 					turn.element = ContourElement.Element.OuterCorner;
 					turn.end = new ContourElement.CellSide { cell = cell, side = side.right };
 				}
-				else if (zone.Contains(Step(next, side).id))
+				else if (zone.Contains(next.NeighbourCoord(s).id))
 				{
 					turn = new ContourElement();
 					turn.element = ContourElement.Element.InnerCorner;
-					turn.end = new ContourElement.CellSide { cell = Step(next, side), side = side.left };
+					turn.end = new ContourElement.CellSide { cell = next.NeighbourCoord(s), side = side.left };
 				}
 				if (turn != null)
 				{
@@ -143,18 +143,13 @@ public static class IgContour
 				else if (!turns.TryGetValue(Key(e.end), out next))
 				{
 					// Straight on: the same side of the next cell.
-					ContourElement.CellSide straight = new ContourElement.CellSide { cell = Step(e.end.cell, e.end.side.right), side = e.end.side };
+					ContourElement.CellSide straight = new ContourElement.CellSide { cell = e.end.cell.NeighbourCoord(e.end.side.right.side), side = e.end.side };
 					sides.TryGetValue(Key(straight), out next);
 				}
 				e = next;
 			}
 		}
 		return result.ToArray();
-	}
-
-	static IgCoord Step(IgCoord cell, IgSideDesc side)
-	{
-		return new IgCoord(cell.row + side.indexOffsetRow, cell.col + side.indexOffsetCol);
 	}
 
 	static long Key(ContourElement.CellSide cs)

@@ -1,20 +1,15 @@
-using System.Collections.Generic;
-
 /// <summary>
-/// Collects the tags that the localization sheet must hold.
+/// Makes the tags that the localization sheet must hold; the [LocalizationTag] enumerators yield them.
 /// </summary>
 public static class IgGoogleSheetsTags
 {
-	public static List<IgLocalizationTag> tags = new List<IgLocalizationTag>();
-
 	public static IgLocalizationTag AddTag(string tag)
 	{
-		return AddTag(new IgLocalizationTag(tag));
+		return new IgLocalizationTag(tag);
 	}
 
 	public static IgLocalizationTag AddTag(IgLocalizationTag tag)
 	{
-		tags.Add(tag);
 		return tag;
 	}
 }

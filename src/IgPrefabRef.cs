@@ -25,7 +25,6 @@ public abstract class IgPrefabRef : MonoBehaviour
 	/// </summary>
 	public static GameObject FindChild(GameObject obj, string name)
 	{
-		Transform child = obj.transform.Find(name);
-		return child != null ? child.gameObject : null;
+		return obj.FindChild(name);
 	}
 }

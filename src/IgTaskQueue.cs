@@ -64,12 +64,7 @@ public class IgTaskQueue
 	/// </summary>
 	public void Clear()
 	{
-		IgTask[] dropped = tasks.ToArray();
-		tasks.Clear();
-		foreach (IgTask task in dropped)
-		{
-			task.Cancel();
-		}
+		DropRange(0);
 	}
 
 	/// <summary>

@@ -20,7 +20,7 @@ public class TemporaryActivate : IDisposable
 
 	public void Dispose()
 	{
-		if (!wasActive && obj != null)
+		if (!wasActive)
 			Util.SetActiveSafe(obj, false);
 	}
 }

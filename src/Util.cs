@@ -42,18 +42,7 @@ public static class Util
 	/// </summary>
 	public static T GetComponentInChildrenSafe<T>(this GameObject obj) where T : Component
 	{
-		if (obj == null)
-			return null;
-		T comp = obj.GetComponent(typeof(T)) as T;
-		if (comp != null)
-			return comp;
-		foreach (Transform child in obj.transform)
-		{
-			comp = GetComponentInChildrenSafe<T>(child.gameObject);
-			if (comp != null)
-				return comp;
-		}
-		return null;
+		return obj != null ? obj.GetComponentRecursively<T>() : null;
 	}
 
 	/// <summary>
