@@ -135,13 +135,7 @@ public class BrideRiaPauseMenu : IgSingletonMonoBehaviour<BrideRiaPauseMenu>
 		if (options == null)
 			return;
 		HideElements(StateEnum.OPTIONS);
-		Action back = null;
-		back = () =>
-		{
-			options.onClose -= back;
-			ShowElements();
-		};
-		options.onClose += back;
+		options.onClose += ShowElements;
 		options.ShowOptions();
 	}
 

@@ -52,8 +52,8 @@ public class IgChallengePanel : IgSingletonMonoBehaviour<IgChallengePanel>
 	}
 
 	/// <summary>
-	/// Closes the list; with immediate it isn't told to the callback (the screen that calls it
-	/// is leaving anyway).
+	/// Closes the list without telling the callback (it hears only the button's clicks). The
+	/// list has one way to close, so immediate changes nothing.
 	/// </summary>
 	public void HideChallengePanel(bool immediate)
 	{

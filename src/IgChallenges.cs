@@ -1104,7 +1104,7 @@ public static class IgChallenges
 		
 		public int OnGameEvent(BrideRiaEvent.ReturnFire evnt)
 		{
-			// Switching return fire off for any player unit fails at once.
+			// A player unit that can't return fire fails it at once.
 			return evnt.mode == BrideRiaEvent.ReturnFire.Mode.Cant && IsPlayerUnit(evnt.unit) ? Fail : 0;
 		}
 		

@@ -1,19 +1,15 @@
 using UnityEngine;
 
 /// <summary>
-/// The spinning slots shown while a chest opens; they stop on the loot the chest gave.
+/// The spinning slots shown while a chest opens, from the chest and its loot until the player
+/// stops them; the storage shows the result itself.
 /// </summary>
 public class IgChestSlotsDialog : MonoBehaviour
 {
 	public UIPanel panel;
 
-	string chestId;
-	string lootId;
-
 	public void StandartShow(string chest, string loot)
 	{
-		chestId = chest;
-		lootId = loot;
 		if (panel != null)
 			panel.BringIn();
 	}

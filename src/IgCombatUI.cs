@@ -1237,7 +1237,7 @@ public class IgCombatUI : IgSingletonMonoBehaviour<IgCombatUI>
                             return;
                         }
                     }
-                    // Non-normal tiles and tiles whose graph node is disabled for walking are
+                    // Non-walkable tiles and tiles whose graph node is disabled for walking are
                     // refused with the sign, after first trying to interrupt a running path.
                     if (grid[idx].type != IgGrid.Cell.Type.Walkable 
                         || combat.IsDisabledWalkableNode(IgSingletonMonoBehaviour<BrideRia>.i.graph

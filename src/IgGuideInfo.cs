@@ -16,10 +16,7 @@ public class IgGuideInfo : MonoBehaviour
 	public IgGUIInputHelper heroButton;
 	public IgGUIInputHelper enemyButton;
 
-	ChangeUnit unit;
 	bool wasStarted;
-
-	public ChangeUnit CurrentUnit { get { return unit; } }
 
 	void Start()
 	{
@@ -44,7 +41,6 @@ public class IgGuideInfo : MonoBehaviour
 
 	void SetUnit(ChangeUnit u)
 	{
-		unit = u;
 		if (heroButton != null)
 			heroButton.Tap = u == ChangeUnit.HERO;
 		if (enemyButton != null)

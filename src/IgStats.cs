@@ -586,7 +586,7 @@ public class IgStats : IgSingletonClassic<IgStats> {
 		IgStatistics.MissionStartEnd( e.mission, e.difficulty, e.surrender ? IgStatistics.MissionEvent.Surrender : e.victory ? IgStatistics.MissionEvent.Win : IgStatistics.MissionEvent.Lost );
 		IgStatistics.MissionUsedItems( e.mission );
 		Add( ref data.stats.missions, new MissionEntry( e ) );
-		// A surrender leaves both streaks unchanged, although analytics above report it as Fail.
+		// A surrender leaves both streaks unchanged.
 		if( !e.surrender ) {
 			if( e.victory ) {
 				common.currentDefeatSeries = 0;

@@ -7,12 +7,6 @@ using UnityEngine;
 [SaveGameSerialize]
 public class IgSwitch : MonoBehaviour
 {
-	public enum Mode
-	{
-		Off,
-		On
-	}
-
 	// While anyone holds this, no switch toggles (cutscenes, the enemy turn).
 	public static IgLocker disableSwitches = new IgLocker();
 
