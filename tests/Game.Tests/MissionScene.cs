@@ -42,6 +42,8 @@ public sealed class MissionScene
 		IgUnit.units = new IgUnit[0];
 		// What the mission list leaves for the mission scene (IgMissionLoader.LoadMission).
 		GameWorld.SetStatic(typeof(IgMissionLoader), "parameters", new IgMissionParameters { mission = mission, team = new IgUnitDesc[0] });
+		// The level IgApp loaded for it (IgMissionLoader.LockAndLoad; its Awake stops at the licence gate before taking it).
+		GameWorld.Set(IgApp.i, "lastLoadedLevel", mission.scene);
 		GameObject root = new GameObject("Mission");
 		root.SetActive(false);
 		root.AddComponent<StoreInformation>();

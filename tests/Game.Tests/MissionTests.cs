@@ -3,14 +3,17 @@ using System.Linq;
 using UnityEngine;
 using Xunit;
 
-/// <summary>Jobs 9-11: the mission script, the pause menu, the mission end and its reward.</summary>
+/// <summary>Jobs 9-12: the mission script, the pause menu, the mission end and its reward, the turn-start save.</summary>
 public class MissionTests : IDisposable
 {
-	// The mission parameters and the unit list are statics the world doesn't clear.
+	// The mission parameters, the unit list and the level save's hooks are statics the world doesn't clear.
 	public void Dispose()
 	{
 		IgMissionLoader.Parameters = null;
 		IgUnit.units = new IgUnit[0];
+		LevelSerializer.storeLevel = null;
+		LevelSerializer.restoreLevel = null;
+		LevelSerializer.missionName = null;
 	}
 
 	// J9: the game runs the script's hooks, the script moves the camera and hears a game event, and ends the mission in victory.
@@ -93,6 +96,31 @@ public class MissionTests : IDisposable
 		}
 	}
 
+	// J12: the player turn start saves the mission (through the store hooks IgApp.Awake sets after the licence
+	// gate); after the turn ends and the AI's empty side passes, the next player turn saves again, and it reads back.
+	[Fact]
+	public void PlayerTurnStartSavesTheMission()
+	{
+		using (new GameWorld())
+		{
+			LevelSerializer.storeLevel = IgEncrypt.EncryptedLevelStore;
+			LevelSerializer.restoreLevel = IgEncrypt.EncryptedLevelRestore;
+			MissionScene m = new MissionScene();
+			m.Unit(100, 100);
+			IgAi.i.enableAi = true;
+			m.Begin(IgMissionDifficulty.NORMAL);
+			Assert.True(GameWorld.Frames(() => BrideRia.CheckCanContinueGame(), 60));
+			BrideRia.ClearContinueGame();
+
+			m.ui.OnEndTurn();
+			Assert.True(GameWorld.Frames(() => BrideRia.CheckCanContinueGame(), 600));
+			Assert.Equal(new[] { "turn 0 Team2", "turn 1 Team1" }, m.script.calls.Skip(4));
+			LevelSerializer.LevelData data = LevelSerializer.DeserializeLevelData(IgPrefs.GetString(BrideRia.saveGameProperty));
+			Assert.Equal("m1_scene", data.Name);
+			Assert.Equal("m1", data.Mission);
+		}
+	}
+
 	// J10: the menu button pauses the game and brings the menu in; its resume button dismisses it and resumes.
 	[Fact]
 	public void PauseMenuResumeButtonResumesTheGame()
@@ -140,20 +168,27 @@ public class MissionTests : IDisposable
 		}
 	}
 
-	// J10: restart and back-to-missions ask first; "no" opens the menu again.
+	// J10: restart and back-to-missions ask first; "no" opens the menu again; "yes" commits the profile, clears the
+	// save and, through the loading screen, reloads the mission's level or loads the main menu.
 	[Theory]
-	[InlineData("restartButton")]
-	[InlineData("missionsButton")]
-	public void PauseMenuRestartAndMissionsAskFirst(string button)
+	[InlineData("restartButton", "m1_scene")]
+	[InlineData("missionsButton", "MainMenu_end_version")]
+	public void PauseMenuRestartAndMissionsAskFirst(string button, string level)
 	{
 		using (new GameWorld())
 		{
 			MissionScene m = new MissionScene();
 			m.Unit(100, 100);
 			m.Begin(IgMissionDifficulty.NORMAL);
+			// The loading screen, gone as the difficulty choice leaves it, and the icons its skill tips show.
+			new GameObject("icons").AddComponent<IgIconsManager>();
+			IgLoadingUI loading = ((GameObject)UnityEngine.Object.Instantiate(Program.LoadingUIPrefab())).GetComponent<IgLoadingUI>();
+			loading.Dismiss();
+			Assert.True(GameWorld.Frames(() => !loading.isActive, 60));
 			m.ui.OnMenu();
 			Assert.False(m.box.mbox.no.activeSelf);
-			MissionScene.Tap((Component)typeof(BrideRiaPauseMenu).GetField(button).GetValue(m.menu));
+			Component control = (Component)typeof(BrideRiaPauseMenu).GetField(button).GetValue(m.menu);
+			MissionScene.Tap(control);
 			Assert.Equal(BrideRiaPauseMenu.StateEnum.HIDE, m.menu.CurrentState);
 			Assert.True(m.box.mbox.no.activeSelf);
 
@@ -161,6 +196,15 @@ public class MissionTests : IDisposable
 			Assert.True(GameWorld.Frames(() => m.menu.CurrentState == BrideRiaPauseMenu.StateEnum.MAIN, 5));
 			Assert.False(m.box.isActive);
 			Assert.True(m.game.isPaused);
+
+			IgPrefs.SetString(BrideRia.saveGameProperty, "saved");
+			m.game.reward.lootChest = "chest_gold";
+			MissionScene.Tap(control);
+			MissionScene.Tap(m.box.mbox.yes.transform);
+			Assert.True(GameWorld.Frames(() => Application.loadedLevelName == level, 600));
+			Assert.Equal("chest_gold", IgPlayerProfile.i.loot(0));
+			Assert.Equal("", IgPrefs.GetString(BrideRia.saveGameProperty));
+			Assert.True(m.game == null);
 		}
 	}
 

@@ -12,7 +12,7 @@ using Xunit;
 public class ProgressTests
 {
 	// The records a new profile reads (its starting inventory goes to these units).
-	static IgDatabase Db()
+	internal static IgDatabase Db()
 	{
 		IgDatabase db = GameWorld.Database();
 		var stats = new List<IgDatabase.Stat>();
@@ -45,7 +45,7 @@ public class ProgressTests
 	}
 
 	// Challenge sets as Data/Challenges.json holds them (an array of sets), read as LoadDataFile reads them.
-	static void Challenges(string json)
+	internal static void Challenges(string json)
 	{
 		var sets = (ArrayList)MiniJSON.jsonDecode(json);
 		var challenges = new IgChallenge[sets.Count][];
@@ -54,7 +54,7 @@ public class ProgressTests
 		GameWorld.Set(IgChallengesManager.i, "challenges", challenges);
 	}
 
-	static string Challenge(string id, string type, int score, int condition, bool typical)
+	internal static string Challenge(string id, string type, int score, int condition, bool typical)
 	{
 		return "{\"id\":\"" + id + "\",\"type\":\"" + type.ToLower() + "\",\"score\":" + score + ",\"condition\":" + condition
 			+ ",\"typicality\":" + (typical ? "true" : "false") + ",\"group\":0,\"installed_pack\":\"\"}";

@@ -1,7 +1,11 @@
 using System;
+using System.Collections;
+using System.Collections.Generic;
+using System.Linq;
 using System.IO;
 using System.Reflection;
 using System.Text;
+using System.Threading.Tasks;
 using UnityEngine;
 using Xunit;
 
@@ -187,6 +191,42 @@ public class SaveAndStartTests : IDisposable
 			Database();
 			Assert.Equal(500, IgSingletonClassic<IgPlayerProfile>.i.money);
 		}
+	}
+
+	// J30 with hits queued: while a hit is in flight the quit waits, ending when the request is done (released
+	// after 1 s) or after 5 s of game time; the session-end hit is queued. Offline, IsProcessing is false at once.
+	// The hit in flight is a WWW held on a task the test completes, so nothing goes out on the network.
+	[Theory]
+	[InlineData(1f)]
+	[InlineData(0f)]
+	public void QuitWaitsForTheAnalyticsQueue(float release)
+	{
+		using (new GameWorld())
+		{
+			Database();
+			Type statistics = typeof(IgApp).Assembly.GetType("IgStatistics");
+			object analytics = typeof(IgApp).Assembly.GetType("IgGoogleAnalytics").BaseType.GetProperty("i").GetValue(null);
+			var inFlight = new TaskCompletionSource<bool>();
+			var request = new WWW("file:///");
+			GameWorld.Set(request, "request", inFlight.Task);
+			GameWorld.Set(analytics, "request", request);
+			if (release > 0f)
+				IgApp.i.StartCoroutine(Release(inFlight, release));
+			else
+				statistics.GetMethod("StartSession").Invoke(null, null);
+
+			float seconds = Engine.Run(600) * Engine.frameStep;
+			float expected = Application.internetReachability == NetworkReachability.NotReachable ? 0f : release > 0f ? release : 5f;
+			Assert.InRange(seconds, expected, expected + 0.15f);
+			if (release == 0f)
+				Assert.EndsWith("sc=end", Encoding.UTF8.GetString(((Queue<WWWForm>)GameWorld.Get(analytics, "requestsQueue")).Last().data));
+		}
+	}
+
+	static IEnumerator Release(TaskCompletionSource<bool> inFlight, float after)
+	{
+		yield return new WaitForSeconds(after);
+		inFlight.SetResult(true);
 	}
 
 	// J27 without Steam: the cloud header keeps the version and time; with no cloud, local data stays.
