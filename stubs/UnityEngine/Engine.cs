@@ -16,6 +16,9 @@ namespace UnityEngine
 
 		static string dataPath;
 
+		// Whether Application.internetReachability reports a network; null asks the machine. A test sets it.
+		public static bool? networkReachable;
+
 		// Folder of Application.persistentDataPath (PlayerPrefs, logs); a test or the host may move it.
 		public static string persistentDataPath
 		{

@@ -24,6 +24,8 @@ public sealed class GameWorld : IDisposable
 		ResetSingletons();
 		dataPath = Path.Combine(Path.GetTempPath(), "game-tests", Guid.NewGuid().ToString("N"));
 		Engine.persistentDataPath = dataPath;
+		// The tests' world has no network: nothing is sent from a test unless it says otherwise.
+		Engine.networkReachable = false;
 	}
 
 	/// <summary>Ends the loop and starts it again on the same data folder, as a restart of the game would.</summary>

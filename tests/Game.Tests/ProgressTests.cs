@@ -279,28 +279,21 @@ public class ProgressTests
 			Analytics("EndSession");
 			object analytics = Analytics("i");
 
-			for (int n = 0; n < 30 && Hits().Count == 2; n++)
-				Engine.Frame();
-			if (Application.internetReachability == NetworkReachability.NotReachable)
-			{
-				// Offline nothing is taken from the queue.
-				Assert.Equal(2, Hits().Count);
-				return;
-			}
-			// The end hit waits while the start hit is asked for.
-			Assert.Single(Hits());
-			Assert.NotNull(GameWorld.Get(analytics, "request"));
+			// While one hit is asked for (a request the test holds), the others wait in the queue.
+			Engine.networkReachable = true;
+			var held = new WWW("file:///");
+			GameWorld.Set(held, "request", new System.Threading.Tasks.TaskCompletionSource<bool>().Task);
+			GameWorld.Set(analytics, "request", held);
+			GameWorld.Frames(30);
+			Assert.Equal(2, Hits().Count);
 
-			DateTime until = DateTime.Now.AddSeconds(20);
-			while ((Hits().Count > 0 || GameWorld.Get(analytics, "request") != null) && DateTime.Now < until)
-			{
-				Engine.Frame();
-				System.Threading.Thread.Sleep(5);
-			}
-			// There is no network here: each request fails, is logged, and its hit is not queued again.
-			Assert.Empty(Hits());
+			// A request that fails is logged and dropped; offline the next hit stays queued.
+			Engine.networkReachable = false;
+			GameWorld.Set(analytics, "request", new WWW("file:///no-such-file"));
+			GameWorld.Frames(30);
 			Assert.Null(GameWorld.Get(analytics, "request"));
-			Assert.Equal(2, errors.Count(e => e.StartsWith("GoogleAnalytics - ")));
+			Assert.Equal(2, Hits().Count);
+			Assert.Single(errors, e => e.StartsWith("GoogleAnalytics - "));
 		}
 	}
 }

@@ -197,12 +197,14 @@ public class SaveAndStartTests : IDisposable
 	// after 1 s) or after 5 s of game time; the session-end hit is queued. Offline, IsProcessing is false at once.
 	// The hit in flight is a WWW held on a task the test completes, so nothing goes out on the network.
 	[Theory]
-	[InlineData(1f)]
-	[InlineData(0f)]
-	public void QuitWaitsForTheAnalyticsQueue(float release)
+	[InlineData(1f, true, 1f)]
+	[InlineData(0f, true, 5f)]
+	[InlineData(0f, false, 0f)]
+	public void QuitWaitsForTheAnalyticsQueue(float release, bool online, float expected)
 	{
 		using (new GameWorld())
 		{
+			Engine.networkReachable = online;
 			Database();
 			Type statistics = typeof(IgApp).Assembly.GetType("IgStatistics");
 			object analytics = typeof(IgApp).Assembly.GetType("IgGoogleAnalytics").BaseType.GetProperty("i").GetValue(null);
@@ -216,7 +218,6 @@ public class SaveAndStartTests : IDisposable
 				statistics.GetMethod("StartSession").Invoke(null, null);
 
 			float seconds = Engine.Run(600) * Engine.frameStep;
-			float expected = Application.internetReachability == NetworkReachability.NotReachable ? 0f : release > 0f ? release : 5f;
 			Assert.InRange(seconds, expected, expected + 0.15f);
 			if (release == 0f)
 				Assert.EndsWith("sc=end", Encoding.UTF8.GetString(((Queue<WWWForm>)GameWorld.Get(analytics, "requestsQueue")).Last().data));
