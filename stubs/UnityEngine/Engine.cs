@@ -43,6 +43,7 @@ namespace UnityEngine
 		static readonly List<InvokeCall> invokes = new List<InvokeCall>();
 		static readonly List<KeyValuePair<Object, float>> destroys = new List<KeyValuePair<Object, float>>();
 		static readonly Dictionary<(Type, string), MethodInfo[]> methodCache = new Dictionary<(Type, string), MethodInfo[]>();
+		internal static readonly Dictionary<string, GameObject> resourcePrefabs = new Dictionary<string, GameObject>();
 		static string pendingLevel;
 		static AsyncOperation pendingLevelOp;
 
@@ -131,10 +132,13 @@ namespace UnityEngine
 		}
 
 		// Makes an inactive object tree a prefab, as the editor's assets are: out of the scene (not found, not
-		// updated, not destroyed by a level load), and copied active into the scene by Instantiate.
-		public static GameObject Prefab(GameObject root)
+		// updated, not destroyed by a level load), and copied active into the scene by Instantiate. Given a
+		// path, Resources.Load returns it under that path, as an asset of the Resources folder.
+		public static GameObject Prefab(GameObject root, string resourcesPath = null)
 		{
 			root.isPrefab = true;
+			if (resourcesPath != null)
+				resourcePrefabs[resourcesPath] = root;
 			foreach (Transform t in root.transform.SelfAndDescendants())
 				gameObjects.Remove(t.gameObject);
 			return root;
@@ -152,6 +156,7 @@ namespace UnityEngine
 			coroutines.Clear();
 			invokes.Clear();
 			destroys.Clear();
+			resourcePrefabs.Clear();
 			pendingLevel = null;
 			pendingLevelOp = null;
 			quitRequested = false;

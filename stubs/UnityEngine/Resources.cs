@@ -17,9 +17,13 @@ namespace UnityEngine
 			return Load(path, typeof(Object));
 		}
 
-		// The path as given, else the same name with any extension; every file is a TextAsset.
+		// A prefab registered under the path (Engine.Prefab), else the file: the path as given, else the same
+		// name with any extension; every file is a TextAsset.
 		public static Object Load(string path, Type systemTypeInstance)
 		{
+			GameObject prefab;
+			if (Engine.resourcePrefabs.TryGetValue(path, out prefab))
+				return systemTypeInstance.IsAssignableFrom(typeof(GameObject)) ? prefab : null;
 			if (!systemTypeInstance.IsAssignableFrom(typeof(TextAsset)))
 				return null;
 			string file = Path.Combine(Root, path);

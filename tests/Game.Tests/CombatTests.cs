@@ -1,4 +1,4 @@
-using System.Collections;
+using System.Linq;
 using UnityEngine;
 using Xunit;
 
@@ -105,30 +105,52 @@ public class CombatTests
 		}
 	}
 
+	// J6: the mission spawns the enemies of every level; the difficulty picked on the loading screen removes those above it.
 	[Fact]
 	public void SetDifficulty_RemovesEnemiesSpawnedOnlyForHarderLevels()
 	{
 		using (new GameWorld())
 		{
-			var units = Field(20);
-			var hard = CombatScene.Unit("bad", IgUnit.Side.Team2, 3, 3);
-			// The record SpawnEnemies keeps of what it spawned for each level.
-			var list = (IList)GameWorld.Get(IgCombat.i, "spawnedEnemies");
-			var type = list.GetType().GetGenericArguments()[0];
-			list.Add(Spawned(type, units[1], IgMissionDifficulty.EASY));
-			list.Add(Spawned(type, hard, IgMissionDifficulty.HARD));
-			IgCombat.i.SetDifficulty(IgMissionDifficulty.NORMAL);
-			Assert.Equal(new[] { units[0], units[1] }, IgUnit.units);
+			var m = new MissionScene();
+			m.Unit(10, 10);
+			var db = IgSingletonClassic<IgDatabase>.i;
+			var bad = CombatScene.Stat("bad", 10, 0, 6, 1, null);
+			bad.resources = new IgDatabase.Stat.Resources { ammunition = new[] { null, null, null, "body" }, step_sounds = new string[0], die_sounds = new string[0], gui_anchor = "Prefabs/Anchor" };
+			GameWorld.Set(db, "stats", db.Stats().Concat(new[] { bad }).ToArray());
+			GameWorld.Set(db, "ammunitionSources", new[] { new IgDatabase.AmmunitionSource { id = "body", prefabs = new[] { "Prefabs/Body" } } });
+			// The unit template, its body and GUI anchor, and the HUD's effect signs, as the editor's assets hold them.
+			Asset("Prefabs/CHA_Template", typeof(StoreInformation), typeof(IgUnit));
+			Asset("Prefabs/Body", typeof(Animation));
+			Asset("Prefabs/Anchor");
+			m.ui.UnitEffectSigns = Asset(null, typeof(IgUnitEffectSignsUI)).GetComponent<IgUnitEffectSignsUI>();
+			foreach (var d in new[] { IgMissionDifficulty.EASY, IgMissionDifficulty.NORMAL, IgMissionDifficulty.HARD })
+			{
+				var go = new GameObject(d.ToString());
+				go.SetActive(false);
+				go.AddComponent<StoreInformation>();
+				var spawn = go.AddComponent<IgSpawn>();
+				spawn.player = false;
+				spawn.statId = "bad";
+				spawn.difficulty = d;
+				spawn.statIdVariants = new string[0];
+				go.SetActive(true);
+			}
+			GameWorld.Frames(() => m.script.calls.Contains("init done"), 10);
+			Assert.Equal(new[] { "HARD", "NORMAL", "EASY" }, IgUnit.units.Select(u => u.name));
+			var hard = IgUnit.units[0];
+			m.Begin(IgMissionDifficulty.NORMAL);
+			Assert.Equal(new[] { "NORMAL", "EASY" }, IgUnit.units.Select(u => u.name));
 			Assert.True(hard == null);
 		}
 	}
 
-	static object Spawned(System.Type type, IgUnit unit, IgMissionDifficulty difficulty)
+	static GameObject Asset(string resourcesPath, params System.Type[] components)
 	{
-		object e = System.Activator.CreateInstance(type);
-		type.GetField("enemy").SetValue(e, unit);
-		type.GetField("difficulty").SetValue(e, difficulty);
-		return e;
+		var go = new GameObject(resourcesPath ?? "asset");
+		go.SetActive(false);
+		foreach (var c in components)
+			go.AddComponent(c);
+		return Engine.Prefab(go, resourcesPath);
 	}
 
 	[Theory]
