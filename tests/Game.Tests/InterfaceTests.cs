@@ -238,8 +238,11 @@ public class InterfaceTests
 			IgOptionsSlider music = Slider(page, IgOptionsSlider.OPTIONTYPE.MUSIC);
 			IgGUIInputHelper language = Button(page);
 			language.gameObject.AddComponent<IgOptionsLanguageButton>();
-			menu.ShowOptions();
-			Engine.Frame();
+			// Opened from the main menu's options button, as the program opens it.
+			MenuTests.Missions();
+			IgDemoMainMenu_Logic main = MenuKit.MainMenu();
+			MenuKit.Press(main.options);
+			Assert.True(menu.IsShow);
 
 			Drag(music, 0.3f, true);
 			Tap(language.Control);
@@ -247,6 +250,7 @@ public class InterfaceTests
 			Assert.Equal("TESTLANG", loc.currentLanguage);
 			Assert.Equal("testlang", language.State);
 			Assert.False(menu.IsShow);
+			Assert.Equal("MAIN", GameWorld.Get(main, "currentState").ToString());	// the main menu is back
 			Application.Quit();
 			Engine.RunUntil(() => false, 2);
 			world.Restart();
