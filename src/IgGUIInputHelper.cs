@@ -104,7 +104,7 @@ public class IgGUIInputHelper : MonoBehaviour
 	}
 
 	/// <summary>
-	/// Locked look; clicks still come (callers check Lock themselves).
+	/// Locked look of a toggle button; clicks still come (callers check Lock themselves).
 	/// </summary>
 	public bool Lock
 	{
@@ -112,9 +112,7 @@ public class IgGUIInputHelper : MonoBehaviour
 		set
 		{
 			locked = value;
-			if (Control is UIButton)
-				BState = value ? UIButton.CONTROL_STATE.DISABLED : UIButton.CONTROL_STATE.NORMAL;
-			else if (Control is UIStateToggleBtn)
+			if (Control is UIStateToggleBtn)
 				State = value ? "lock" : (tap ? "tap" : "untap");
 		}
 	}

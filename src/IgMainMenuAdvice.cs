@@ -137,9 +137,10 @@ public partial class IgMainMenuAdvice : MonoBehaviour
 	}
 	
 	// A tap on the shown tip marks it as tapped, pays the advice money once for it and moves on.
+	// From a change until the next balloon is brought in no tip shows, and a tap pays nothing.
 	private void Tap()
 	{
-		if(!isShow || adviceTap[numberTag]) return;
+		if(!isShow || adviceTap[numberTag] || ballon[numberPos].panel.prevMode != UIPanelManager.SHOW_MODE.BringInForward) return;
 		
 		adviceTap[numberTag] = true;
 		IgGUIManager.PlayGUIAudioSource(soundTap);

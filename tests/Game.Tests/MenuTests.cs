@@ -9,13 +9,12 @@ using Pack = IgDatabase.MissionPack;
 public class MenuTests
 {
 	// The TUTOR pack (tutor, tutor_a) and the MEX pack (mex1 → mex2 → mex3), linked as IgDatabase.LoadJson links them.
-	internal static IgDatabase Missions(int mexUnlock = 0)
+	internal static IgDatabase Missions()
 	{
 		IgDatabase db = GameWorld.Database();
 		Pack tutor = MakePack(Pack.Ident.TUTOR, Pack.Ident.NONE, 0, "tutor", "tutor_a");
 		Pack mex = MakePack(Pack.Ident.MEX, Pack.Ident.TUTOR, 1, "mex1", "mex2", "mex3");
 		tutor.entirety = 2;
-		mex.price_unlock = mexUnlock;
 		GameWorld.Set(db, "missionPacks", new[] { tutor, mex });
 		GameWorld.Set(db, "missions", new[] { tutor.missions[0], tutor.missions[1], mex.missions[0], mex.missions[1], mex.missions[2] });
 		// The allies a new profile equips (InitInventory), free but for the one that costs.
@@ -124,16 +123,26 @@ public class MenuTests
 	{
 		using (new GameWorld())
 		{
-			Missions(mexUnlock: 300);
+			// The tutorial done, MEX is open; KNDR waits on MEX or unlocks for 300 coins.
+			IgDatabase db = Missions();
+			Pack kndr = MakePack(Pack.Ident.KNDR, Pack.Ident.MEX, 1, "kndr1");
+			kndr.price_unlock = 300;
+			GameWorld.Set(db, "missionPacks", db.GetMissionPacks().Append(kndr).ToArray());
+			GameWorld.Set(db, "missions", ((IgDatabase.Mission[])GameWorld.Get(db, "missions")).Append(kndr.missions[0]).ToArray());
+			Profile.SkipTutorial(null);
 			Profile.AddMoneyMain(money - Profile.money);
-			IgMissions_Logic screen = MenuKit.MissionsScreen();
-			screen.UpdateInfo(Pack.Ident.MEX);
+			IgMissions_Logic screen = MenuKit.MissionsScreen(Pack.Ident.TUTOR, Pack.Ident.MEX, Pack.Ident.KNDR);
+
+			// Tapping the locked pack's button selects it and shows its unlock price.
+			MenuKit.Press(screen.packButtons[2].obj.transform);
 			GameWorld.Frames(60);
+			Assert.Equal("KNDR", screen.bigpackbtn.State);
+			Assert.Equal("300", screen.priceUnlock.count.Text);
 
 			MenuKit.Press(screen.buyButton);
 			GameWorld.Frames(60);
 
-			Assert.Equal(unlocked, Profile.IsMissionPackAvailable(Pack.Ident.MEX));
+			Assert.Equal(unlocked, Profile.IsMissionPackAvailable(Pack.Ident.KNDR));
 			Assert.Equal(unlocked ? money - 300 : money, Profile.money);
 			Assert.Equal(!unlocked, screen.noMoneyMessage.IsShow);
 		}
@@ -207,7 +216,10 @@ public class MenuTests
 			advice.StandartShow();
 			Assert.True(advice.isShow);
 
-			MenuKit.Press(advice.ballon[0].GetComponentsInChildren<IgGUIInputHelper>(true)[0]);
+			// The second tap comes before the next tip shows: it pays nothing.
+			IgGUIInputHelper tap = advice.ballon[0].GetComponentsInChildren<IgGUIInputHelper>(true)[0];
+			MenuKit.Press(tap);
+			MenuKit.Press(tap);
 			Assert.Equal(money + 500, Profile.money);
 			advice.StandartHide();
 
@@ -335,7 +347,7 @@ static class MenuKit
 		return menu;
 	}
 
-	public static IgMissions_Logic MissionsScreen()
+	public static IgMissions_Logic MissionsScreen(params Pack.Ident[] packs)
 	{
 		Screen<IgBackground>();
 		// The mission list item: a button, its name, its icon and its hide effect.
@@ -348,7 +360,7 @@ static class MenuKit
 		Child(item, "hide").AddComponent<UIPanel>();
 		return Screen<IgMissions_Logic>(m =>
 		{
-			m.packButtons = new IgMissions_Logic.PackButton[0];
+			m.packButtons = Array.ConvertAll(packs, id => PackButton(m.gameObject, id));
 			m.prefabMB = Engine.Prefab(item);
 			// The mission map, one picture for every state.
 			m.imaps = Child(m.gameObject, "imaps").AddComponent<UIStateToggleBtn>();
@@ -386,6 +398,17 @@ static class MenuKit
 	public static object Call(object target, string method, params object[] args)
 	{
 		return target.GetType().GetMethod(method, BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public).Invoke(target, args);
+	}
+
+	// A pack button: the button, its three icons and its tapped backdrop.
+	static IgMissions_Logic.PackButton PackButton(GameObject parent, Pack.Ident id)
+	{
+		GameObject obj = Child(parent, id.ToString());
+		obj.AddComponent<UIButton>().gameObject.AddComponent<IgGUIInputHelper>();
+		foreach (string icon in new[] { "mod_l", "mod_r", "mod_d" })
+			Child(obj, icon).AddComponent<IgAutoSetupIcon>();
+		Child(obj, "tap_back").AddComponent<SimpleSprite>();
+		return new IgMissions_Logic.PackButton { obj = obj, id = id };
 	}
 
 	// The advice with one balloon to tap, and two tips in the dictionary.
