@@ -40,21 +40,14 @@ public class BrideRiaPauseMenu : IgSingletonMonoBehaviour<BrideRiaPauseMenu>
 		if (wasStarted)
 			return;
 		wasStarted = true;
-		Wire(resumeButton, OnResume);
-		Wire(restartButton, OnRestart);
-		Wire(missionsButton, OnMissions);
-		Wire(surrenderButton, OnSurrender);
-		Wire(optionsButton, OnOptions);
-		Wire(challengesButton, OnChallenges);
-		Wire(backButton, OnBack);
-		if (panel != null)
-			panel.DismissImmediate();
-	}
-
-	static void Wire(IgGUIInputHelper button, Action act)
-	{
-		if (button != null)
-			button.Clicked += act;
+		resumeButton.Clicked += OnResume;
+		restartButton.Clicked += OnRestart;
+		missionsButton.Clicked += OnMissions;
+		surrenderButton.Clicked += OnSurrender;
+		optionsButton.Clicked += OnOptions;
+		challengesButton.Clicked += OnChallenges;
+		backButton.Clicked += OnBack;
+		panel.DismissImmediate();
 	}
 
 	public void ShowPauseMenu()
@@ -71,15 +64,13 @@ public class BrideRiaPauseMenu : IgSingletonMonoBehaviour<BrideRiaPauseMenu>
 	public void ShowElements()
 	{
 		state = StateEnum.MAIN;
-		if (panel != null)
-			panel.BringIn();
+		panel.BringIn();
 	}
 
 	void HideElements(StateEnum next)
 	{
 		state = next;
-		if (panel != null)
-			panel.Dismiss();
+		panel.Dismiss();
 	}
 
 	void Close()
@@ -132,8 +123,6 @@ public class BrideRiaPauseMenu : IgSingletonMonoBehaviour<BrideRiaPauseMenu>
 	void OnOptions()
 	{
 		IgOptionsMenu options = IgSingletonMonoBehaviour<IgCombatUI>.i.Options;
-		if (options == null)
-			return;
 		HideElements(StateEnum.OPTIONS);
 		options.onClose += ShowElements;
 		options.ShowOptions();
@@ -141,10 +130,7 @@ public class BrideRiaPauseMenu : IgSingletonMonoBehaviour<BrideRiaPauseMenu>
 
 	void OnChallenges()
 	{
-		IgChallengeActiveList list = IgSingletonMonoBehaviour<IgCombatUI>.i.ChallengeActiveList;
-		if (list == null)
-			return;
 		HideElements(StateEnum.CHALLENGES);
-		list.ShowChallengeActiveList();
+		IgSingletonMonoBehaviour<IgCombatUI>.i.ChallengeActiveList.ShowChallengeActiveList();
 	}
 }

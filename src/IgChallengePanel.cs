@@ -29,8 +29,7 @@ public class IgChallengePanel : IgSingletonMonoBehaviour<IgChallengePanel>
 		if (wasStarted)
 			return;
 		wasStarted = true;
-		if (button != null)
-			button.Clicked += OnClick;
+		button.Clicked += OnClick;
 	}
 
 	void OnClick()
@@ -40,10 +39,8 @@ public class IgChallengePanel : IgSingletonMonoBehaviour<IgChallengePanel>
 		if (currentState == StateOther.HIDE)
 		{
 			currentState = StateOther.SHOW;
-			if (button != null)
-				button.Tap = true;
-			if (list != null)
-				list.ShowChallengeList();
+			button.Tap = true;
+			list.ShowChallengeList();
 		}
 		else
 		{
@@ -60,21 +57,17 @@ public class IgChallengePanel : IgSingletonMonoBehaviour<IgChallengePanel>
 		if (currentState == StateOther.HIDE)
 			return;
 		currentState = StateOther.HIDE;
-		if (button != null)
-			button.Tap = false;
-		if (list != null)
-			list.HideChellengeList();
+		button.Tap = false;
+		list.HideChellengeList();
 	}
 
 	public void HideChallengeButton()
 	{
-		if (button != null)
-			IgGUIManager.SetEnableEZGUI(button.gameObject, false);
+		IgGUIManager.SetEnableEZGUI(button.gameObject, false);
 	}
 
 	public void ShowChallengeButton()
 	{
-		if (button != null)
-			IgGUIManager.SetEnableEZGUI(button.gameObject, true);
+		IgGUIManager.SetEnableEZGUI(button.gameObject, true);
 	}
 }

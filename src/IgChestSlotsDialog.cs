@@ -10,13 +10,11 @@ public class IgChestSlotsDialog : MonoBehaviour
 
 	public void StandartShow(string chest, string loot)
 	{
-		if (panel != null)
-			panel.BringIn();
+		panel.BringIn();
 	}
 
 	public void StandartHide()
 	{
-		if (panel != null)
-			panel.Dismiss();
+		panel.Dismiss();
 	}
 }

@@ -23,34 +23,27 @@ public class IgGuideInfo : MonoBehaviour
 		if (wasStarted)
 			return;
 		wasStarted = true;
-		if (backButton != null)
-			backButton.Clicked += Hide;
-		if (heroButton != null)
-			heroButton.Clicked += () => SetUnit(ChangeUnit.HERO);
-		if (enemyButton != null)
-			enemyButton.Clicked += () => SetUnit(ChangeUnit.ENEMY);
+		backButton.Clicked += Hide;
+		heroButton.Clicked += () => SetUnit(ChangeUnit.HERO);
+		enemyButton.Clicked += () => SetUnit(ChangeUnit.ENEMY);
 	}
 
 	public void StandartShow(ChangeUnit u)
 	{
 		Start();
 		SetUnit(u);
-		if (panel != null)
-			panel.BringIn();
+		panel.BringIn();
 	}
 
 	void SetUnit(ChangeUnit u)
 	{
-		if (heroButton != null)
-			heroButton.Tap = u == ChangeUnit.HERO;
-		if (enemyButton != null)
-			enemyButton.Tap = u == ChangeUnit.ENEMY;
+		heroButton.Tap = u == ChangeUnit.HERO;
+		enemyButton.Tap = u == ChangeUnit.ENEMY;
 	}
 
 	void Hide()
 	{
-		if (panel != null)
-			panel.Dismiss();
+		panel.Dismiss();
 		if (IgGuideTitle.isInstantiated)
 			IgGuideTitle.i.PageClosed();
 	}

@@ -27,30 +27,23 @@ public class IgGuideTitle : IgSingletonMonoBehaviour<IgGuideTitle>
 		if (wasStarted)
 			return;
 		wasStarted = true;
-		if (backButton != null)
-			backButton.Clicked += Close;
-		if (heroButton != null)
-			heroButton.Clicked += () => OpenPage(() => info.StandartShow(IgGuideInfo.ChangeUnit.HERO));
-		if (enemyButton != null)
-			enemyButton.Clicked += () => OpenPage(() => info.StandartShow(IgGuideInfo.ChangeUnit.ENEMY));
-		if (lustreButton != null)
-			lustreButton.Clicked += () => OpenPage(() => lustre.StandartShow(IgGuideLustre.ChangeUnit.HERO));
-		if (panel != null)
-			panel.DismissImmediate();
+		backButton.Clicked += Close;
+		heroButton.Clicked += () => OpenPage(() => info.StandartShow(IgGuideInfo.ChangeUnit.HERO));
+		enemyButton.Clicked += () => OpenPage(() => info.StandartShow(IgGuideInfo.ChangeUnit.ENEMY));
+		lustreButton.Clicked += () => OpenPage(() => lustre.StandartShow(IgGuideLustre.ChangeUnit.HERO));
+		panel.DismissImmediate();
 	}
 
 	public void StandartShow()
 	{
 		Start();
 		titleShown = true;
-		if (panel != null)
-			panel.BringIn();
+		panel.BringIn();
 	}
 
 	void OpenPage(Action show)
 	{
-		if (panel != null)
-			panel.Dismiss();
+		panel.Dismiss();
 		show();
 	}
 
@@ -60,19 +53,14 @@ public class IgGuideTitle : IgSingletonMonoBehaviour<IgGuideTitle>
 	public void PageClosed()
 	{
 		if (titleShown)
-		{
-			if (panel != null)
-				panel.BringIn();
-		}
+			panel.BringIn();
 		else
-		{
 			Close();
-		}
 	}
 
 	void Close()
 	{
-		if (titleShown && panel != null)
+		if (titleShown)
 			panel.Dismiss();
 		titleShown = false;
 		Action act = mainMenu;

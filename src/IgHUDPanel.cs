@@ -12,8 +12,6 @@ public class IgHUDPanel : MonoBehaviour
 
 	public void UpdateMesh(int count)
 	{
-		if (back == null)
-			return;
 		back.SetSize(baseWidth + itemWidth * count, back.height);
 	}
 }

@@ -218,11 +218,6 @@ public static class IgMath
 		return value > 0f ? 1 : (value < 0f ? -1 : 0);
 	}
 
-	public static int Sign(double value)
-	{
-		return value > 0.0 ? 1 : (value < 0.0 ? -1 : 0);
-	}
-
 	/// <summary>
 	/// True when the vectors are no farther apart than threshold.
 	/// </summary>

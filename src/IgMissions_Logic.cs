@@ -932,7 +932,7 @@ public class IgMissions_Logic: MonoBehaviour
 				}
 		}
 		// When every mission qualifies as done, it picks by the difficulty recorded in the
-		// profile. The scan stops early once a LITE difficulty is seen, because nothing lower can
+		// profile. The scan stops early once a CASUAL difficulty is seen, because nothing lower can
 		// be found.
 		int iLeft= 0;
 		int iRight= 0;

@@ -11,8 +11,7 @@ public class IgOptionsMenu : IgSingletonMonoBehaviour<IgOptionsMenu>
 	{
 		MAIN,
 		SOCIALS,
-		TWITTER,
-		FACEBOOK
+		TWITTER
 	}
 
 	[Serializable]
@@ -43,17 +42,15 @@ public class IgOptionsMenu : IgSingletonMonoBehaviour<IgOptionsMenu>
 		if (wasStarted)
 			return;
 		wasStarted = true;
-		if (closeButton != null)
-			closeButton.Clicked += HideOptions;
-		foreach (Page p in pages ?? new Page[0])
+		closeButton.Clicked += HideOptions;
+		foreach (Page p in pages)
 		{
 			Page page = p;
 			if (page.tab != null)
 				page.tab.Clicked += () => ChangeState(page.state);
-			if (page.panel != null)
-				page.panel.DismissImmediate();
+			page.panel.DismissImmediate();
 		}
-		if (panel != null && !isShow)
+		if (!isShow)
 			panel.DismissImmediate();
 	}
 
@@ -63,8 +60,7 @@ public class IgOptionsMenu : IgSingletonMonoBehaviour<IgOptionsMenu>
 		if (isShow)
 			return;
 		isShow = true;
-		if (panel != null)
-			panel.BringIn();
+		panel.BringIn();
 		ShowPage(OptionState.MAIN);
 	}
 
@@ -74,10 +70,9 @@ public class IgOptionsMenu : IgSingletonMonoBehaviour<IgOptionsMenu>
 			return;
 		isShow = false;
 		Page cur = Find(state);
-		if (cur != null && cur.panel != null)
+		if (cur != null)
 			cur.panel.Dismiss();
-		if (panel != null)
-			panel.Dismiss();
+		panel.Dismiss();
 		IgSingletonClassic<BrideRiaOptions>.instance.Save();
 		Action act = onClose;
 		onClose = null;
@@ -90,7 +85,7 @@ public class IgOptionsMenu : IgSingletonMonoBehaviour<IgOptionsMenu>
 		if (s == state)
 			return;
 		Page cur = Find(state);
-		if (cur != null && cur.panel != null)
+		if (cur != null)
 			cur.panel.Dismiss();
 		ShowPage(s);
 	}
@@ -98,18 +93,18 @@ public class IgOptionsMenu : IgSingletonMonoBehaviour<IgOptionsMenu>
 	void ShowPage(OptionState s)
 	{
 		state = s;
-		foreach (Page p in pages ?? new Page[0])
+		foreach (Page p in pages)
 		{
 			if (p.tab != null)
 				p.tab.Tap = p.state == s;
 		}
 		Page page = Find(s);
-		if (page != null && page.panel != null)
+		if (page != null)
 			page.panel.BringIn();
 	}
 
 	Page Find(OptionState s)
 	{
-		return pages == null ? null : Array.Find(pages, p => p.state == s);
+		return Array.Find(pages, p => p.state == s);
 	}
 }

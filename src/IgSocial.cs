@@ -48,5 +48,6 @@ public interface IgSocial
 public enum SocialType
 {
 	TWITTER,
-	FACEBOOK
+	FACEBOOK,
+	GOOGLEPLUS
 };

@@ -63,8 +63,8 @@ public class IgSocialOptions : MonoBehaviour
 
         public override void UpdateState(ChangeStateReason reason)
         {
-            // A network with no manager here (Google Plus) is only shown with its button disabled.
-            if (social == null)
+            // Google Plus is only shown with its button disabled.
+            if (socialType == SocialType.GOOGLEPLUS)
             {
                 base.UpdateState(reason);
                 IgGUIManager.SetEnableEZGUI(button.gameObject, false);
