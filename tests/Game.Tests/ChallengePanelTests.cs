@@ -52,7 +52,6 @@ public class ChallengePanelTests
 		using (new GameWorld())
 		{
 			ProgressTests.Db();
-			ProgressTests.Challenges("[[" + string.Join(",", Enumerable.Range(1, 6).Select(n => ProgressTests.Challenge("K" + n, "KILL", 3, 2, n % 2 == 0))) + "]]");
 			new GameObject("gui").AddComponent<IgGUIManager>();
 			var menu = new GameObject("challenges");
 			IgChallengePanel panel = menu.AddComponent<IgChallengePanel>();

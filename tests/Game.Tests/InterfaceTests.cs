@@ -315,6 +315,7 @@ public class InterfaceTests
 			Tap(language.Control);
 
 			Assert.Equal("ENGLISH", loc.currentLanguage);
+			Assert.Equal("Yes", loc.GetString(IgLocTag.GUI_DIALOG_YES));
 		}
 	}
 	[Fact]
@@ -322,7 +323,7 @@ public class InterfaceTests
 	{
 		using (var world = new GameWorld())
 		{
-			WithTestLanguage().SwitchLanguage("TESTLANG");
+			Db();	// the profile that the credits' achievement updates
 			GuiManagers();
 			typeof(IgAchievements.IgEventAchievement).GetField("flag", System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.NonPublic).SetValue(null, false);
 			var go = new GameObject("credits");
@@ -341,13 +342,15 @@ public class InterfaceTests
 
 			credits.ShowCredits();
 
-			Assert.Equal(3, credits.list.Count);
+			// The shipped rows (Data/Credits.json): a title and one line.
+			Assert.Equal(2, credits.list.Count);
 			SpriteText title = credits.list.GetItem(0).gameObject.GetComponentsInChildren<SpriteText>(true)[0];
-			SpriteText name = credits.list.GetItem(2).gameObject.GetComponentsInChildren<SpriteText>(true)[0];
-			Assert.Equal("Hola", title.Text);
-			Assert.Equal(new Color(255f, 0f, 0f, 255f), title.color);
-			Assert.Equal(SpriteText.Anchor_Pos.Middle_Right, name.anchor);
-			Assert.Equal("John Doe", name.Text);
+			SpriteText line = credits.list.GetItem(1).gameObject.GetComponentsInChildren<SpriteText>(true)[0];
+			Assert.Equal("Credits", title.Text);
+			Assert.Equal(new Color(255f, 255f, 255f, 255f), title.color);
+			Assert.Equal(30f, title.characterSize);
+			Assert.Equal(SpriteText.Anchor_Pos.Middle_Center, line.anchor);
+			Assert.Equal("Thank you for playing", line.Text);
 			Assert.True(GameWorld.Frames(() => credits.list.ScrollPosition == 1f, 600));
 			Assert.Equal(1, new IgAchievements.CURIOUS().Points());
 

@@ -1,5 +1,4 @@
 using System;
-using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
 using System.Text;
@@ -42,22 +41,6 @@ public class ProgressTests
 		GameWorld.Set(br, "<missionParams>k__BackingField", new IgMissionParameters { mission = mission, team = new IgUnitDesc[0] });
 		GameWorld.SetStatic(typeof(IgSingletonMonoBehaviour<BrideRia>), "_instance", br);
 		return br;
-	}
-
-	// Challenge sets as Data/Challenges.json holds them (an array of sets), read as LoadDataFile reads them.
-	internal static void Challenges(string json)
-	{
-		var sets = (ArrayList)MiniJSON.jsonDecode(json);
-		var challenges = new IgChallenge[sets.Count][];
-		for (int i = 0; i < sets.Count; i++)
-			challenges[i] = ((ArrayList)sets[i]).Cast<Hashtable>().Select(IgChallenge.Create).ToArray();
-		GameWorld.Set(IgChallengesManager.i, "challenges", challenges);
-	}
-
-	internal static string Challenge(string id, string type, int score, int condition, bool typical)
-	{
-		return "{\"id\":\"" + id + "\",\"type\":\"" + type.ToLower() + "\",\"score\":" + score + ",\"condition\":" + condition
-			+ ",\"typicality\":" + (typical ? "true" : "false") + ",\"group\":0,\"installed_pack\":\"\"}";
 	}
 
 	static void Kill(IgUnit victim)
@@ -133,41 +116,46 @@ public class ProgressTests
 	// ---- J20 challenges ----
 
 	[Fact]
-	public void ThreeChallengesAreDrawnAndKillsCompleteThemPayingTheMarkCrossed()
+	public void ThreeChallengesAreDrawnAndAWonMissionWithKillsCompletesThemPayingTheMarkCrossed()
 	{
 		using (new GameWorld())
 		{
-			// Test data: marks at 3 (already passed), 10 and 100; six kill challenges, three of each
-			// typicality, so every draw fills three slots.
+			// The shipped table (Data/Challenges.json): its typical challenges count kills, the others
+			// hold until a won mission ends.
 			IgDatabase db = Db();
-			db.challengeMarks.Add(new IgDatabase.AwardMark { id = "m1", progress = 3, gems = 5 });
-			db.challengeMarks.Add(new IgDatabase.AwardMark { id = "m2", progress = 10, gems = 1 });
-			db.challengeMarks.Add(new IgDatabase.AwardMark { id = "m3", progress = 100, gems = 9 });
-			Mission(new IgDatabase.Mission { ident = "m" });
+			var mission = new IgDatabase.Mission { ident = "m" };
+			Mission(mission);
 			IgPlayerProfile profile = IgPlayerProfile.i;
 			profile.AddChallengePoints(4);
 			int money = profile.money;
-			Challenges("[[" + string.Join(",", Enumerable.Range(1, 6).Select(n => Challenge("K" + n, "KILL", 3, 2, n % 2 == 0))) + "]]");
 			IgChallengesManager manager = IgChallengesManager.i;
 			var done = new List<IgChallengeInfo>();
 			manager.onChallengeComplete += done.Add;
 
 			manager.UpdateProfileChallengesList();
-			string[] current = profile.currentChallenges.Select(c => c.id).ToArray();
-			Assert.Equal(3, current.Distinct().Count());
+			IgChallengeInfo[] current = profile.currentChallenges.Select(manager.GetChallengeInfo).ToArray();
+			Assert.Equal(3, current.Select(c => c.id).Distinct().Count());
+			// Marks at 3 (already passed), at the points the three bring, and past them: only the middle one pays.
+			int total = 4 + current.Sum(c => c.score);
+			db.challengeMarks.Add(new IgDatabase.AwardMark { id = "m1", progress = 3, gems = 5 });
+			db.challengeMarks.Add(new IgDatabase.AwardMark { id = "m2", progress = total, gems = 1 });
+			db.challengeMarks.Add(new IgDatabase.AwardMark { id = "m3", progress = total + 1, gems = 9 });
 			manager.OnStartMission();
-			Kill(Unit("thug_1", IgUnit.Side.Team2));
-			GameWorld.Frames(90);
-			Assert.Equal(1, manager.GetChallengeInfo(current[0]).points);
-			Kill(Unit("thug_2", IgUnit.Side.Team2));
+			for (int i = 0; i < current.Max(c => c.condition); i++)
+				Kill(Unit("thug_" + i, IgUnit.Side.Team2));
+			BrideRiaEvent.Fire(new BrideRiaEvent.MissionEnd { mission = mission, victory = true });
 			GameWorld.Frames(90);
 			manager.OnEndMission();
 
-			Assert.Equal(current.OrderBy(x => x), done.Select(c => c.id).OrderBy(x => x));
-			Assert.Equal(13, profile.challengePoints);
+			Assert.Equal(current.Select(c => c.id).OrderBy(x => x), done.Select(c => c.id).OrderBy(x => x));
+			Assert.Equal(total, profile.challengePoints);
 			Assert.Equal(money + 7500, profile.money);
 			Assert.Equal(7500, manager.GetMissionChanges().reward.price);
-			Assert.All(current, id => Assert.NotNull(profile.GetCompleteChallenge(id)));
+			Assert.All(current, c => Assert.NotNull(profile.GetCompleteChallenge(c.id)));
+
+			// Back in the main menu the three freed slots are drawn again from what is left.
+			manager.UpdateProfileChallengesList();
+			Assert.Equal(3, profile.currentChallenges.Count(c => c != null && profile.GetCompleteChallenge(c.id) == null));
 		}
 	}
 
@@ -180,16 +168,15 @@ public class ProgressTests
 		{
 			Db();
 			Mission(new IgDatabase.Mission { ident = "m" });
-			Challenges("[[" + Challenge("W", "WITHOUT_RETURN_FIRE", 0, 1, true) + "]]");
 			IgChallengesManager manager = IgChallengesManager.i;
 			IgPlayerProfile.i.InitCurrentChallenges();
-			IgPlayerProfile.i.SetCurrentChallenge(0, "W");
+			IgPlayerProfile.i.SetCurrentChallenge(0, "NO_RETURN_FIRE");
 
 			manager.OnStartMission();
 			BrideRiaEvent.Fire(new BrideRiaEvent.MissionEnd { victory = victory });
 			manager.FlushEvents();
 
-			IgChallengeInfo info = manager.GetChallengeInfo("W");
+			IgChallengeInfo info = manager.GetChallengeInfo("NO_RETURN_FIRE");
 			Assert.Equal(victory, info.complete);
 			Assert.Equal(!victory, info.failed);
 		}
@@ -201,29 +188,18 @@ public class ProgressTests
 		using (new GameWorld())
 		{
 			Db();
-			Challenges("[[" + Challenge("A", "KILL", 1, 1, true) + "," + Challenge("B", "KILL", 1, 1, false) + "]]");
+			IgChallengesManager manager = IgChallengesManager.i;
+			var ids = new List<string>();
+			manager.ForeachChallenge(c => ids.Add(c.id));
 			IgPlayerProfile profile = IgPlayerProfile.i;
 			profile.InitCurrentChallenges();
-			profile.SetCurrentChallenge(1, "A");
-			profile.AddCompleteChallenge("A");
+			profile.SetCurrentChallenge(1, ids[0]);
+			foreach (string id in ids.Take(ids.Count - 1))
+				profile.AddCompleteChallenge(id);
 
-			IgChallengesManager.i.UpdateProfileChallengesList();
+			manager.UpdateProfileChallengesList();
 
-			Assert.Equal(new[] { "B" }, profile.currentChallenges.Where(c => c != null).Select(c => c.id));
-		}
-	}
-
-	[Fact]
-	public void TheShippedChallengeFileHoldsNoChallengeSoNoneIsDrawn()
-	{
-		using (new GameWorld())
-		{
-			Db();
-			IgChallengesManager.i.UpdateProfileChallengesList();
-
-			Assert.True(IgPlayerProfile.i.isCurrentChallengesInited);
-			Assert.All(IgPlayerProfile.i.currentChallenges, Assert.Null);
-			Assert.Throws<IgChallengeException>(() => IgChallenge.Create((Hashtable)MiniJSON.jsonDecode(Challenge("X", "NO_SUCH", 1, 1, true))));
+			Assert.Equal(new[] { ids.Last() }, profile.currentChallenges.Where(c => c != null).Select(c => c.id));
 		}
 	}
 
