@@ -24,6 +24,8 @@ public static class Program
 	/// <summary>The first scene: the start object with its fields set, awake.</summary>
 	public static IgStartGame StartScene()
 	{
+		// The scene's icons, without atlases (the icons are art).
+		new GameObject("IconsManager").AddComponent<IgIconsManager>();
 		GameObject start = new GameObject("StartGame");
 		start.SetActive(false);
 		IgStartGame startGame = start.AddComponent<IgStartGame>();
@@ -49,7 +51,7 @@ public static class Program
 		return panel;
 	}
 
-	/// <summary>The loading screen's prefab, with the controls that IgLoadingUI reads.</summary>
+	/// <summary>The loading screen's prefab, with the controls that IgLoadingUI reads and its buttons' handlers.</summary>
 	public static GameObject LoadingUIPrefab()
 	{
 		GameObject root = new GameObject("LoadingUI");
@@ -71,13 +73,25 @@ public static class Program
 		ui.skillsTipsIcons = new[] { Child(root, "SkillsTipsIcon").AddComponent<SimpleSprite>() };
 		ui.sound = root.AddComponent<AudioSource>();
 		ui.selfCamera = Child(root, "Camera").AddComponent<Camera>();
+		string[] difficulties = { "OnCasual", "OnEasy", "OnNormal", "OnHard" };
 		for (int i = 0; i < ui.diffBtns.Length; i++)
 		{
-			ui.diffBtns[i] = Child(ui.difficulty.gameObject, "Difficulty" + i).AddComponent<UIButton>();
+			ui.diffBtns[i] = Button(ui.difficulty.gameObject, ui, difficulties[i]);
 			ui.diffBullets[i] = Child(ui.diffBtns[i].gameObject, "Bullet");
 			ui.completeIcons[i] = Child(ui.diffBtns[i].gameObject, "Complete").AddComponent<IgAutoSetupIcon>();
 		}
+		Button(ui.tapToContinue.gameObject, ui, "OnContinue");
+		Button(ui.newHintPanel.gameObject, ui, "OnNewHint");
 		return Engine.Prefab(root);
+	}
+
+	/// <summary>A button that calls the script's method by name.</summary>
+	static UIButton Button(GameObject parent, MonoBehaviour script, string method)
+	{
+		UIButton button = Child(parent, method).AddComponent<UIButton>();
+		button.scriptWithMethodToInvoke = script;
+		button.methodToInvoke = method;
+		return button;
 	}
 
 	static GameObject Child(GameObject parent, string name)

@@ -46,6 +46,7 @@ namespace UnityEngine
 		internal static readonly Dictionary<string, GameObject> resourcePrefabs = new Dictionary<string, GameObject>();
 		static string pendingLevel;
 		static AsyncOperation pendingLevelOp;
+		static int pendingLevelFrame;
 
 		class InvokeCall
 		{
@@ -72,7 +73,8 @@ namespace UnityEngine
 			foreach (Coroutine c in coroutines.ToArray())
 				if (!c.done && c.waitFor is WaitForEndOfFrame)
 					Advance(c);
-			if (pendingLevelOp != null && pendingLevelOp.allowSceneActivation)
+			// A level asked for in this frame is activated no sooner than the next one.
+			if (pendingLevelOp != null && pendingLevelOp.allowSceneActivation && Time.frameCount > pendingLevelFrame)
 			{
 				AsyncOperation op = pendingLevelOp;
 				pendingLevelOp = null;
@@ -438,6 +440,7 @@ namespace UnityEngine
 		{
 			pendingLevel = name;
 			pendingLevelOp = new AsyncOperation();
+			pendingLevelFrame = Time.frameCount;
 			return pendingLevelOp;
 		}
 

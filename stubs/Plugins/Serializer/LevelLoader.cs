@@ -1,7 +1,9 @@
 // Replaces the save-game serializer's LevelLoader: kept across the level load, it restores the saved objects
-// (matched by UniqueIdentifier.Id, missing ones made from the registered prefabs) and then calls onFinish.
+// (matched by UniqueIdentifier.Id, missing ones made from the registered prefabs), sends them OnDeserialized and
+// then calls onFinish.
 using System;
 using System.Collections.Generic;
+using System.Reflection;
 using System.Text.Json.Nodes;
 using Serialization;
 using UnityEngine;
@@ -13,6 +15,7 @@ public class LevelLoader : MonoBehaviour
 
 	readonly Dictionary<string, GameObject> prefabs = new Dictionary<string, GameObject>();
 	readonly Dictionary<string, GameObject> byId = new Dictionary<string, GameObject>();
+	readonly List<GameObject> restored = new List<GameObject>();
 	GameObject levelMarker;
 	bool done;
 
@@ -50,6 +53,8 @@ public class LevelLoader : MonoBehaviour
 		{
 			LevelSerializer.IsDeserializing = false;
 			Destroy(gameObject);
+			if (ok)
+				SendDeserialized();
 			if (onFinish != null)
 				onFinish(ok);
 		}
@@ -121,7 +126,30 @@ public class LevelLoader : MonoBehaviour
 				reader.Fill(c["Data"].AsObject(), component, type);
 			}
 			go.SetActive((bool)o["Active"]);
+			restored.Add(go);
 		}
+	}
+
+	// The restored objects' scripts hear OnDeserialized, in the save's order; one that returns IEnumerator
+	// runs as a coroutine.
+	void SendDeserialized()
+	{
+		foreach (GameObject go in restored)
+		{
+			if (!go || !go.activeInHierarchy)
+				continue;
+			foreach (MonoBehaviour mb in go.GetComponents<MonoBehaviour>())
+				if (Receives(mb.GetType()))
+					mb.StartCoroutine("OnDeserialized");
+		}
+	}
+
+	static bool Receives(Type type)
+	{
+		for (; type != typeof(MonoBehaviour); type = type.BaseType)
+			if (type.GetMethod("OnDeserialized", BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly, null, Type.EmptyTypes, null) != null)
+				return true;
+		return false;
 	}
 
 	object Find(JsonObject o, Type type)
