@@ -127,22 +127,55 @@ public class SaveAndStartTests : IDisposable
 		}
 	}
 
-	// J12: the turn-start save (BrideRia.SaveMission) needs a whole combat scene, so the level save of a stored
-	// object is written as SaveMission writes it; it is stored encrypted and reads back to its level and mission.
+	// J2: a mission that the game saved at a player turn start is continued from the start (no tries yet: at
+	// once). Once tapped past the loading screen it runs again: combat, not paused, the profile as it was saved,
+	// and an ended turn goes to the enemy and back.
 	[Fact]
-	public void MissionSaveIsEncryptedAndReadsBack()
+	public void SavedMissionContinuesFromTheStart()
 	{
-		using (new GameWorld())
+		using (var world = new GameWorld())
 		{
-			string save = SaveLevel("Mission1", "m1");
-			Assert.True(IgEncrypt.IsEncrypted(PlayerPrefs.GetString(BrideRia.saveGameProperty)));
-			Assert.DoesNotContain("Mission1", save);
+			LevelSerializer.storeLevel = IgEncrypt.EncryptedLevelStore;
+			LevelSerializer.restoreLevel = IgEncrypt.EncryptedLevelRestore;
+			MissionScene m = Level();
+			m.Unit(100, 100);
+			m.Begin(IgMissionDifficulty.NORMAL);
+			Assert.True(GameWorld.Frames(() => BrideRia.CheckCanContinueGame(), 60));
+			int money = IgPlayerProfile.i.money;
+			IgPlayerProfile.i.AddMoneyMain(300);
+			IgPlayerProfile.i.Save(false);
+			IgPrefs.Flush();
 
-			LevelSerializer.LevelData data = LevelSerializer.DeserializeLevelData(IgPrefs.GetString(BrideRia.saveGameProperty));
-			Assert.Equal("Mission1", data.Name);
-			Assert.Equal("m1", data.Mission);
-			Assert.True(BrideRia.CheckCanContinueGame());
+			world.Restart();
+			Database();
+			Program.StartScene();
+			// Behind the licence gate, IgApp.Awake keeps the app across level loads.
+			UnityEngine.Object.DontDestroyOnLoad(IgApp.i.gameObject);
+			Assert.True(GameWorld.Frames(() => Application.loadedLevelName == "m1_scene", 600));
+			m = Level();
+			bool shown = false;
+			IgLoadingUI.i.tapToContinue.onBroughtIn += () => shown = true;
+			Assert.True(GameWorld.Frames(() => shown, 600));
+			Tap(IgLoadingUI.i.tapToContinue.transform.Find("OnContinue").GetComponent<UIButton>());
+			Assert.True(GameWorld.Frames(() => !m.game.isPaused, 600));
+			Assert.Equal(BrideRiaState.COMBAT, m.game.gameState);
+			Assert.Equal(money, IgPlayerProfile.i.money);
+
+			m.ui.OnEndTurn();
+			Assert.True(GameWorld.Frames(() => IgCombat.i.turn == 1, 600));
+			Assert.Equal(new[] { "turn 0 Team2", "turn 1 Team1" }, m.script.calls.Skip(4));
 		}
+	}
+
+	// The mission's level as its scene holds it, the stored objects with their ids.
+	static MissionScene Level()
+	{
+		MissionScene m = new MissionScene();
+		new GameObject("SceneUI").AddComponent<IgSceneUI>();
+		IgAi.i.enableAi = true;
+		foreach (StoreInformation si in m.game.GetComponentsInChildren<StoreInformation>(true))
+			si.Id = si.name;
+		return m;
 	}
 
 	// J29: the error log goes to the first missing error<n>.log, else replaces the oldest one.
