@@ -1,8 +1,9 @@
-// Part of the stand-in for the Unity engine: Instantiate, a deep clone of an object tree with its components' fields.
+// Part of the stand-in for the Unity engine: Instantiate, a deep clone of an object tree with what the engine keeps of its components.
 using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.Reflection;
+using System.Runtime.CompilerServices;
 
 namespace UnityEngine
 {
@@ -79,13 +80,77 @@ namespace UnityEngine
 			}
 			if (from is Behaviour)
 				((Behaviour)to).enabledValue = ((Behaviour)from).enabledValue;
+			// A script keeps only what the engine serializes; the engine's own components keep their whole state.
+			bool script = from is MonoBehaviour;
 			for (Type t = from.GetType(); t != typeof(MonoBehaviour) && t != typeof(Behaviour) && t != typeof(Component); t = t.BaseType)
 				foreach (FieldInfo f in t.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
-					f.SetValue(to, Remap(f.GetValue(from), map));
+					if (!script)
+						f.SetValue(to, Remap(f.GetValue(from), map));
+					else if (Serialized(f))
+						f.SetValue(to, Copy(f.GetValue(from), f.FieldType, map));
 			to.Cloned();
 		}
 
-		// References into the cloned tree point at the clone; arrays and lists are copied, the rest is shared.
+		// Public and [SerializeField] fields, less [NonSerialized], readonly and const ones, of a kind the engine serializes.
+		static bool Serialized(FieldInfo f)
+		{
+			return (f.IsPublic || f.IsDefined(typeof(SerializeField), false)) && (f.Attributes & FieldAttributes.NotSerialized) == 0
+				&& !f.IsInitOnly && !f.IsLiteral && Serializable(f.FieldType, true);
+		}
+
+		// Values, strings, enums, the engine's structs and objects, [Serializable] classes and structs, and arrays and lists of those.
+		static bool Serializable(Type t, bool outer)
+		{
+			if (t.IsArray)
+				return outer && t.GetArrayRank() == 1 && Serializable(t.GetElementType(), false);
+			if (t.IsGenericType && t.GetGenericTypeDefinition() == typeof(List<>))
+				return outer && Serializable(t.GetGenericArguments()[0], false);
+			if (Plain(t) || typeof(Object).IsAssignableFrom(t))
+				return true;
+			return (t.Attributes & TypeAttributes.Serializable) != 0 && !t.IsAbstract && !t.IsGenericType
+				&& !typeof(Delegate).IsAssignableFrom(t) && t.Assembly != typeof(object).Assembly;
+		}
+
+		// Kinds copied as they are: values, strings, enums and the engine's structs.
+		static bool Plain(Type t)
+		{
+			return t.IsPrimitive || t.IsEnum || t == typeof(string) || t.IsValueType && t.Assembly == typeof(Object).Assembly;
+		}
+
+		// A serialized value in the clone: engine objects remapped; arrays, lists and [Serializable] classes and structs copied by value.
+		static object Copy(object value, Type type, Dictionary<object, object> map)
+		{
+			if (value == null || Plain(type))
+				return value;
+			object mapped;
+			if (value is Object)
+				return map.TryGetValue(value, out mapped) ? mapped : value;
+			if (type.IsArray)
+			{
+				Array array = (Array)value;
+				Array copy = Array.CreateInstance(type.GetElementType(), array.Length);
+				for (int i = 0; i < copy.Length; i++)
+					copy.SetValue(Copy(array.GetValue(i), type.GetElementType(), map), i);
+				return copy;
+			}
+			if (type.IsGenericType)
+			{
+				IList list = (IList)Activator.CreateInstance(type);
+				foreach (object item in (IList)value)
+					list.Add(Copy(item, type.GetGenericArguments()[0], map));
+				return list;
+			}
+			// As the field's own class, not the value's: the engine keeps no subclass; a class without a constructor to call is made bare.
+			object obj = type.IsValueType || type.GetConstructor(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic, null, Type.EmptyTypes, null) != null
+				? Activator.CreateInstance(type, true) : RuntimeHelpers.GetUninitializedObject(type);
+			for (Type t = type; t != typeof(object); t = t.BaseType)
+				foreach (FieldInfo f in t.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
+					if (Serialized(f))
+						f.SetValue(obj, Copy(f.GetValue(value), f.FieldType, map));
+			return obj;
+		}
+
+		// The engine's own components: references into the cloned tree point at the clone; arrays and lists are copied, the rest is shared.
 		internal static object Remap(object value, Dictionary<object, object> map)
 		{
 			if (value == null)

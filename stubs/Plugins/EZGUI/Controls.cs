@@ -73,6 +73,7 @@ public class AutoSpriteControlBase : AutoSpriteBase, IUIObject
 	public float dragOffset;
 	public bool isDraggable;
 
+	[SerializeField]
 	protected bool m_controlIsEnabled = true;
 	protected EZInputDelegate inputDelegate;
 	protected EZValueChangedDelegate changeDelegate;
@@ -543,6 +544,7 @@ public class EZInputBehaviour : MonoBehaviour
 	public float dragOffset;
 	public bool isDraggable;
 
+	[SerializeField]
 	protected bool m_controlIsEnabled = true;
 	protected EZInputDelegate inputDelegate;
 	protected bool dropHandled;

@@ -50,12 +50,14 @@ public struct SPRITE_FRAME
 	public Rect uvs;
 }
 
+[System.Serializable]
 public class CSpriteFrame
 {
 	public Rect uvs;
 }
 
 // A named state of a sprite: its frames.
+[System.Serializable]
 public class TextureAnim
 {
 	public string name;

@@ -5,6 +5,7 @@ using System.Collections.Generic;
 using UnityEngine;
 
 // A camera the UI manager casts pointer rays from, with the layers it hits and how far.
+[Serializable]
 public class EZCameraSettings
 {
 	public Camera camera;
@@ -233,6 +234,7 @@ public class EZScreenPlacement : MonoBehaviour, IUseCamera
 		OBJECT
 	}
 
+	[Serializable]
 	public class RelativeTo
 	{
 		public HORIZONTAL_ALIGN horizontal = HORIZONTAL_ALIGN.SCREEN_LEFT;
