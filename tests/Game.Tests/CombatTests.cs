@@ -20,30 +20,91 @@ public class CombatTests
 		return new[] { CombatScene.Unit("hero", IgUnit.Side.Team1, 0, 0), CombatScene.Unit("bad", IgUnit.Side.Team2, 4, 4) };
 	}
 
+	// J7: a player turn. The sniper (20 AP, 5 a step) and an enemy, spawned from their markers, in combat; a tap and a
+	// double tap on a cell four steps away, in the enemy's sight, send the sniper there for all its AP; then the
+	// turn passes to the enemy and back.
 	[Fact]
-	public void PlayerTurn_UnitFollowsFoundPathPayingApAndTheTurnPassesToTheEnemy()
+	public void PlayerTurn_ATapSendsTheUnitToTheCellInTheEnemysSightPayingApAndTheTurnPassesToTheEnemy()
 	{
 		using (new GameWorld())
 		{
-			var units = Field(20);
-			var hero = units[0];
-			var path = new IgCombat.PathDetails();
-			Assert.True(IgCombat.i.BuildPath(hero, IgGrid.i.FindCellIndexById(IgCoord.Pack(0, 4)), path));
-			Assert.Equal(5, path.path.Length);
-			IgCombat.FollowPath(hero, path);
+			SpawnedField(new IgCoord(0, 0), new IgCoord(7, 0));
+			var hero = IgUnit.units.Single(u => u.side == IgUnit.Side.Team1);
+			var enemy = IgUnit.units.Single(u => u.side == IgUnit.Side.Team2);
+			Assert.True(hero == IgCombat.i.activeAlly);
+			// Two taps on the cell, as IgInput raises them: a tap, then a double tap.
+			var point = BrideRia.i.mainCamera.WorldToScreenPoint(IgGrid.i.CalcCellCenter(4, 0));
+			((System.Action<Vector2>)GameWorld.Get(IgInput.i, "onTap"))(point);
+			((System.Action<Vector2>)GameWorld.Get(IgInput.i, "onDoubleTap"))(point);
 			Assert.True(hero.taskQueue.FindByType<IgAiTaskFaceTo>() == hero.taskQueue.CurrentTask);
 			Assert.True(GameWorld.Frames(() => hero.taskQueue.IsEmpty, 600));
-			Assert.Equal(new IgCoord(0, 4), hero.coord);
+			Assert.Equal(new IgCoord(4, 0), hero.coord);
 			Assert.Equal(0, hero.ap);
+			Assert.NotNull(IgAi.i.GetEnemiesThatSeeUnit(hero));
 
 			IgCombat.i.NextTurn();
 			Assert.Equal(IgUnit.Side.Team2, IgCombat.i.side);
 			Assert.Equal(0, IgCombat.i.turn);
-			Assert.Equal(20, units[1].ap);
+			Assert.Equal(20, enemy.ap);
 			IgCombat.i.NextTurn();
 			Assert.Equal(1, IgCombat.i.turn);
 			Assert.Equal(20, hero.ap);
 		}
+	}
+
+	/// <summary>
+	/// An 8x5 level with a player marker for the team's sniper and an enemy marker, run through the mission's start
+	/// (the units spawned from the template, the AI on) to the player's first turn.
+	/// </summary>
+	static void SpawnedField(IgCoord heroCell, IgCoord enemyCell)
+	{
+		// The level's cells, from which BrideRia.Awake builds its graphs.
+		var grid = new GameObject("Grid").AddComponent<IgGrid>();
+		grid.Init(1f);
+		for (int r = 0; r < 8; r++)
+			for (int c = 0; c < 5; c++)
+				grid.AddCellAt(r, c);
+		var m = new MissionScene();
+		// The scene's overlays (range meshes, outlines), idle here: their Start loads art.
+		new GameObject("SceneUI").AddComponent<IgSceneUI>().enabled = false;
+		new GameObject("Outline").AddComponent<IgCameraOutline>();
+		IgCamera.i.gameObject.tag = "MainCamera";
+		IgAi.i.enableAi = true;
+		var db = IgSingletonClassic<IgDatabase>.i;
+		var gun = Gun();
+		var stats = new[] { CombatScene.Stat("CHA_Sniper_1", 10, 0, 20, 5, gun), CombatScene.Stat("bad", 10, 0, 20, 5, gun) };
+		// The sniper's other skills and the skills' upgrade tables, which the mission's statistics read.
+		stats[0].secondary_skill_a = CombatScene.Skill("a", IgDatabase.Skill.Target.Enemy);
+		stats[0].secondary_skill_b = CombatScene.Skill("b", IgDatabase.Skill.Target.Enemy);
+		foreach (var stat in stats)
+			stat.resources = new IgDatabase.Stat.Resources { ammunition = new[] { null, null, null, "body" }, step_sounds = new string[0], die_sounds = new string[0], gui_anchor = "Prefabs/Anchor" };
+		GameWorld.Set(db, "stats", db.Stats().Where(s => s.id != "CHA_Sniper_1").Concat(stats).ToArray());
+		GameWorld.Set(db, "skills", new[] { gun, stats[0].secondary_skill_a, stats[0].secondary_skill_b });
+		GameWorld.Set(db, "secondaryUpgrades", new[] { "gun", "a", "b" }.Select(id => new IgDatabase.SecondaryUpgrade { skillId = id, skillupgrades = new System.Collections.Generic.List<IgDatabase.SecondaryUpgrade.Content>() }).ToList());
+		GameWorld.Set(db, "ammunitionSources", new[] { new IgDatabase.AmmunitionSource { id = "body", prefabs = new[] { "Prefabs/Body" } } });
+		Asset("Prefabs/CHA_Template", typeof(StoreInformation), typeof(IgUnit));
+		Asset("Prefabs/Body", typeof(Animation));
+		Asset("Prefabs/Anchor");
+		m.ui.UnitEffectSigns = Asset(null, typeof(IgUnitEffectSignsUI)).GetComponent<IgUnitEffectSignsUI>();
+		IgMissionLoader.Parameters.team = new[] { new IgUnitDesc { statId = "CHA_Sniper_1" } };
+		Marker(true, "CHA_Sniper_1", heroCell);
+		Marker(false, "bad", enemyCell);
+		m.Begin(IgMissionDifficulty.NORMAL);
+		// The turn is set up when it takes input.
+		GameWorld.Frames(() => IgInput.i.IsEnabled, 60);
+	}
+
+	static void Marker(bool player, string statId, IgCoord cell)
+	{
+		var go = new GameObject(statId);
+		go.SetActive(false);
+		go.transform.position = IgGrid.i.CalcCellCenter(cell.row, cell.col);
+		go.AddComponent<StoreInformation>();
+		var spawn = go.AddComponent<IgSpawn>();
+		spawn.player = player;
+		spawn.statId = statId;
+		spawn.statIdVariants = new string[0];
+		go.SetActive(true);
 	}
 
 	[Theory]
