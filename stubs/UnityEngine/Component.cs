@@ -39,9 +39,7 @@ namespace UnityEngine
 		public T GetComponent<T>() where T : Component { return gameObjectValue.GetComponent<T>(); }
 		public Component[] GetComponents(Type type) { return gameObjectValue.GetComponents(type); }
 		public T[] GetComponents<T>() where T : Component { return gameObjectValue.GetComponents<T>(); }
-		public Component GetComponentInChildren(Type type) { return gameObjectValue.GetComponentInChildren(type); }
 		public T GetComponentInChildren<T>() where T : Component { return gameObjectValue.GetComponentInChildren<T>(); }
-		public Component[] GetComponentsInChildren(Type type, bool includeInactive = false) { return gameObjectValue.GetComponentsInChildren(type, includeInactive); }
 		public T[] GetComponentsInChildren<T>() where T : Component { return gameObjectValue.GetComponentsInChildren<T>(); }
 		public T[] GetComponentsInChildren<T>(bool includeInactive) where T : Component { return gameObjectValue.GetComponentsInChildren<T>(includeInactive); }
 		public Animation animation { get { return gameObjectValue.animation; } }
@@ -51,12 +49,9 @@ namespace UnityEngine
 		public Light light { get { return gameObjectValue.light; } }
 		public ParticleSystem particleSystem { get { return gameObjectValue.particleSystem; } }
 		public GUIText guiText { get { return gameObjectValue.guiText; } }
-		public AudioSource audio { get { return gameObjectValue.audio; } }
 
 		public void SendMessage(string methodName) { gameObjectValue.SendMessage(methodName); }
 		public void SendMessage(string methodName, object value) { gameObjectValue.SendMessage(methodName, value); }
-		public void SendMessage(string methodName, SendMessageOptions options) { gameObjectValue.SendMessage(methodName, options); }
-		public void SendMessage(string methodName, object value, SendMessageOptions options) { gameObjectValue.SendMessage(methodName, value, options); }
 
 		// Called on a copy made by Instantiate once its fields are set.
 		internal virtual void Cloned()

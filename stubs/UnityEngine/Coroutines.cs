@@ -76,8 +76,6 @@ namespace UnityEngine
 		// Stops at 0.9 while activation is held back, as in the engine.
 		public float progress { get; internal set; } = 0.9f;
 
-		public int priority { get; set; }
-
 		public bool allowSceneActivation { get; set; } = true;
 	}
 }

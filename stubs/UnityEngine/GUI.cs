@@ -37,11 +37,9 @@ namespace UnityEngine
 
 	public sealed class GUIText : GUIElement
 	{
-		public string text { get; set; }
 	}
 
 	public sealed class TextMesh : Component
 	{
-		public string text { get; set; }
 	}
 }

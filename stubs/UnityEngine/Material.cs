@@ -116,7 +116,6 @@ namespace UnityEngine
 
 		public Color GetColor(string propertyName) { return Get(propertyName, Color.white); }
 		public void SetColor(string propertyName, Color color) { Set(propertyName, color); }
-		public float GetFloat(string propertyName) { return Get(propertyName, 0f); }
 		public void SetFloat(string propertyName, float value) { Set(propertyName, value); }
 		public Texture GetTexture(string propertyName) { return Get<Texture>(propertyName, null); }
 		public void SetTexture(string propertyName, Texture texture) { Set(propertyName, texture); }
@@ -141,8 +140,6 @@ namespace UnityEngine
 
 	public class Texture2D : Texture
 	{
-		Color[] pixels;
-
 		public Texture2D(int width, int height) : this(width, height, TextureFormat.ARGB32, true)
 		{
 		}
@@ -151,12 +148,10 @@ namespace UnityEngine
 		{
 			this.width = width;
 			this.height = height;
-			pixels = new Color[width * height];
 		}
 
 		public void SetPixels(Color[] colors)
 		{
-			pixels = (Color[])colors.Clone();
 		}
 
 		// Nothing is uploaded.

@@ -45,9 +45,6 @@ namespace UnityEngine
 			m_Distance = -Vector3.Dot(m_Normal, inPoint);
 		}
 
-		public Vector3 normal { get { return m_Normal; } set { m_Normal = value; } }
-		public float distance { get { return m_Distance; } set { m_Distance = value; } }
-
 		// Distance along the ray to the plane; false when parallel or behind the origin.
 		public bool Raycast(Ray ray, out float enter)
 		{

@@ -92,11 +92,6 @@ namespace UnityEngine
 			set { SetParent(value, true); }
 		}
 
-		public void SetParent(Transform newParent)
-		{
-			SetParent(newParent, true);
-		}
-
 		public void SetParent(Transform newParent, bool worldPositionStays)
 		{
 			if (newParent == parentValue)
@@ -192,11 +187,6 @@ namespace UnityEngine
 		{
 			Vector3 p = localPositionValue + localRotationValue * Vector3.Scale(localScaleValue, point);
 			return parentValue != null ? parentValue.TransformPoint(p) : p;
-		}
-
-		public Vector3 TransformPoint(float x, float y, float z)
-		{
-			return TransformPoint(new Vector3(x, y, z));
 		}
 
 		public Vector3 InverseTransformPoint(Vector3 point)

@@ -94,11 +94,6 @@ namespace UnityEngine
 			return (a - b).magnitude;
 		}
 
-		public static float SqrMagnitude(Vector3 a)
-		{
-			return a.x * a.x + a.y * a.y + a.z * a.z;
-		}
-
 		// Degrees between the two directions.
 		public static float Angle(Vector3 from, Vector3 to)
 		{

@@ -76,7 +76,6 @@ public class AutoSpriteControlBase : AutoSpriteBase, IUIObject
 	protected bool m_controlIsEnabled = true;
 	protected EZInputDelegate inputDelegate;
 	protected EZValueChangedDelegate changeDelegate;
-	protected EZDragDropDelegate dragDropDelegate;
 	protected IUIContainer container;
 	protected bool dropHandled;
 	protected bool dragging;
@@ -156,11 +155,6 @@ public class AutoSpriteControlBase : AutoSpriteBase, IUIObject
 		changeDelegate -= del;
 	}
 
-	public void AddDragDropDelegate(EZDragDropDelegate del)
-	{
-		dragDropDelegate += del;
-	}
-
 	public virtual void OnInput(POINTER_INFO ptr)
 	{
 		OnInput(ref ptr);
@@ -178,17 +172,11 @@ public class AutoSpriteControlBase : AutoSpriteBase, IUIObject
 			EZControl.InvokeMethod(scriptWithMethodToInvoke, methodToInvoke, delay);
 	}
 
-	// A drag of a draggable control moves it with the pointer and reports start and finish.
+	// A drag of a draggable control moves it with the pointer; nothing listens to its events.
 	protected void HandleDrag(ref POINTER_INFO ptr)
 	{
-		if (EZControl.Drag(transform, ref dragging, ref dragStartPos, ref dropHandled, ptr, RaiseDragDrop) && !dropHandled)
+		if (EZControl.Drag(transform, ref dragging, ref dragStartPos, ref dropHandled, ptr, delegate { }) && !dropHandled)
 			CancelDrag();
-	}
-
-	void RaiseDragDrop(EZDragDropEvent evt, POINTER_INFO ptr)
-	{
-		if (dragDropDelegate != null)
-			dragDropDelegate(new EZDragDropParams(evt, this, ptr));
 	}
 
 	// Ends a drag and puts the control back where the drag began.
@@ -198,8 +186,6 @@ public class AutoSpriteControlBase : AutoSpriteBase, IUIObject
 		dragging = false;
 		if (was || useDefaultCancelDragAnim)
 			transform.localPosition = dragStartPos;
-		if (was && dragDropDelegate != null)
-			dragDropDelegate(new EZDragDropParams(EZDragDropEvent.CANCEL, this, new POINTER_INFO()));
 	}
 
 	public override void Start()
@@ -547,12 +533,6 @@ public class EZInputBehaviour : MonoBehaviour
 	protected EZInputDelegate inputDelegate;
 	protected bool dropHandled;
 
-	public virtual bool controlIsEnabled
-	{
-		get { return m_controlIsEnabled; }
-		set { m_controlIsEnabled = value; }
-	}
-
 	public bool IsDraggable
 	{
 		get { return isDraggable; }
@@ -576,11 +556,6 @@ public class EZInputBehaviour : MonoBehaviour
 		inputDelegate += del;
 	}
 
-	public void SetInputDelegate(EZInputDelegate del)
-	{
-		inputDelegate = del;
-	}
-
 	public virtual void OnInput(POINTER_INFO ptr)
 	{
 		OnInput(ref ptr);
@@ -601,30 +576,6 @@ public class ControlBase : EZInputBehaviour, IUIObject
 	public string methodToInvoke = "";
 	public POINTER_INFO.INPUT_EVENT whenToInvoke = POINTER_INFO.INPUT_EVENT.TAP;
 	public float delay;
-
-	protected EZValueChangedDelegate changeDelegate;
-	protected IUIContainer container;
-
-	public IUIContainer Container
-	{
-		get
-		{
-			if (container == null)
-				container = EZControl.FindContainer(transform);
-			return container;
-		}
-		set { container = value; }
-	}
-
-	public void AddValueChangedDelegate(EZValueChangedDelegate del)
-	{
-		changeDelegate += del;
-	}
-
-	public void RemoveValueChangedDelegate(EZValueChangedDelegate del)
-	{
-		changeDelegate -= del;
-	}
 
 	public override void OnInput(ref POINTER_INFO ptr)
 	{

@@ -40,7 +40,6 @@ public struct POINTER_INFO
 	}
 
 	public POINTER_TYPE type;
-	public int id;
 	public INPUT_EVENT evt;
 	public bool active;
 	public Vector3 devicePos;
@@ -90,9 +89,7 @@ public interface IUIObject : IEZDragDrop
 	GameObject gameObject { get; }
 	Transform transform { get; }
 	void OnInput(POINTER_INFO ptr);
-	void OnInput(ref POINTER_INFO ptr);
 	void AddInputDelegate(EZInputDelegate del);
-	void SetInputDelegate(EZInputDelegate del);
 }
 
 public interface IUIContainer : IUIObject

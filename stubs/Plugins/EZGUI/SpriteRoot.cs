@@ -59,7 +59,6 @@ public class CSpriteFrame
 public class TextureAnim
 {
 	public string name;
-	public int loopCycles;
 	public CSpriteFrame[] spriteFrames = new CSpriteFrame[0];
 }
 
@@ -150,12 +149,6 @@ public class SpriteRoot : MonoBehaviour, IUseCamera
 	public virtual void SetColor(Color c)
 	{
 		color = c;
-	}
-
-	public Color Color
-	{
-		get { return color; }
-		set { SetColor(value); }
 	}
 
 	public void SetOffset(Vector3 o)

@@ -50,7 +50,6 @@ public class SpriteText : MonoBehaviour, IUseCamera
 	public int[] colorInserts_r = new int[0];
 
 	Rect3D clippingRect;
-	bool clipped;
 	float displayWidth;
 
 	public virtual void Start()
@@ -168,20 +167,11 @@ public class SpriteText : MonoBehaviour, IUseCamera
 			if (ignoreClipping)
 				return;
 			clippingRect = value;
-			clipped = true;
 		}
-	}
-
-	public bool Clipped
-	{
-		get { return clipped; }
 	}
 
 	public void Unclip()
 	{
-		if (ignoreClipping)
-			return;
-		clipped = false;
 	}
 
 	public Camera RenderCamera

@@ -21,7 +21,6 @@ public class UIManager : MonoBehaviour
 	public EZCameraSettings[] uiCameras = new EZCameraSettings[0];
 	public Camera rayCamera;
 
-	readonly List<Camera> explicitCameras = new List<Camera>();
 	InputFilter inputFilter;
 	int inputLockCount;
 	bool drawDebugInfo;
@@ -184,16 +183,13 @@ public class UIManager : MonoBehaviour
 		return null;
 	}
 
-	// Cameras that take input even where another UI camera would take it first.
+	// Input goes by the UI cameras alone: an explicit camera changes nothing here.
 	public void AddExplicitCamera(Camera cam)
 	{
-		if (!explicitCameras.Contains(cam))
-			explicitCameras.Add(cam);
 	}
 
 	public void RemoveExplicitCamera(Camera cam)
 	{
-		explicitCameras.Remove(cam);
 	}
 
 	// The UI camera that sees the object's layer, else the fallback.

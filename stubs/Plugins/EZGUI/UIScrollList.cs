@@ -273,11 +273,6 @@ public class UIScrollList : EZInputBehaviour, IUIObject
 			ChangeCount();
 	}
 
-	public void RemoveItem(IUIListObject item, bool destroy)
-	{
-		RemoveItem(items.IndexOf(item), destroy);
-	}
-
 	public void ClearList(bool destroy)
 	{
 		if (destroy)
@@ -430,11 +425,6 @@ public class UIScrollList : EZInputBehaviour, IUIObject
 		scrollTo = target;
 		scrollDuration = scrollTime;
 		scrollElapsed = 0f;
-	}
-
-	public void ScrollToItem(IUIListObject item, float scrollTime)
-	{
-		ScrollToItem(items.IndexOf(item), scrollTime);
 	}
 
 	void Snapped()

@@ -7,7 +7,6 @@ namespace Twitter
 	public class RequestTokenResponse
 	{
 		public string Token;
-		public string TokenSecret;
 	}
 
 	public class AccessTokenResponse

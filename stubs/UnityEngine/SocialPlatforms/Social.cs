@@ -26,7 +26,7 @@ namespace UnityEngine.SocialPlatforms
 	{
 		class User : ILocalUser
 		{
-			public string userName { get { return "Lerpz"; } }
+			public string userName { get { return ""; } }
 			public string id { get { return "0"; } }
 			public bool authenticated { get { return false; } }
 		}
