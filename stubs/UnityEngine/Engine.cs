@@ -38,7 +38,6 @@ namespace UnityEngine
 		internal static bool quitCancelled;
 		internal static readonly List<GameObject> gameObjects = new List<GameObject>();
 		static readonly List<MonoBehaviour> behaviours = new List<MonoBehaviour>();
-		internal static readonly List<Animation> animations = new List<Animation>();
 		static readonly List<Coroutine> coroutines = new List<Coroutine>();
 		static readonly List<InvokeCall> invokes = new List<InvokeCall>();
 		static readonly List<KeyValuePair<Object, float>> destroys = new List<KeyValuePair<Object, float>>();
@@ -54,7 +53,7 @@ namespace UnityEngine
 			public float time;
 		}
 
-		// Runs one frame: Starts, Update, Invokes, coroutines, animations, LateUpdate, OnGUI, end-of-frame
+		// Runs one frame: Starts, Update, Invokes, coroutines, LateUpdate, OnGUI, end-of-frame
 		// coroutines, level activation and delayed destroys; then advances Time.
 		public static void Frame()
 		{
@@ -64,9 +63,6 @@ namespace UnityEngine
 			foreach (Coroutine c in coroutines.ToArray())
 				if (!c.done && c.ReadyInUpdate())
 					Advance(c);
-			foreach (Animation a in animations.ToArray())
-				if (a && a.isActiveAndEnabled)
-					a.Tick(Time.deltaTime);
 			SendToStarted("LateUpdate");
 			SendToStarted("OnGUI");
 			foreach (Coroutine c in coroutines.ToArray())
@@ -152,7 +148,6 @@ namespace UnityEngine
 					DestroyGameObject(go);
 			gameObjects.Clear();
 			behaviours.Clear();
-			animations.Clear();
 			coroutines.Clear();
 			invokes.Clear();
 			destroys.Clear();
@@ -279,9 +274,6 @@ namespace UnityEngine
 
 		internal static void ComponentAdded(Component c)
 		{
-			Animation a = c as Animation;
-			if (a != null)
-				animations.Add(a);
 			MonoBehaviour mb = c as MonoBehaviour;
 			if (mb != null)
 			{
@@ -429,8 +421,6 @@ namespace UnityEngine
 			c.destroyed = true;
 			if (c is MonoBehaviour)
 				behaviours.Remove((MonoBehaviour)c);
-			else if (c is Animation)
-				animations.Remove((Animation)c);
 		}
 
 		// Levels: nothing is loaded; what isn't kept across loads is destroyed.
@@ -537,7 +527,7 @@ namespace UnityEngine
 
 		internal static void CancelInvoke(MonoBehaviour mb, string methodName)
 		{
-			invokes.RemoveAll(i => i.target == mb && (methodName == null || i.methodName == methodName));
+			invokes.RemoveAll(i => i.target == mb && i.methodName == methodName);
 		}
 
 		static void RunInvokes()
@@ -552,17 +542,7 @@ namespace UnityEngine
 			}
 		}
 
-		// OnApplicationPause / OnApplicationFocus to every script, where the platform would send them.
-		public static void SendApplicationPause(bool paused)
-		{
-			SendToAll("OnApplicationPause", paused);
-		}
-
-		public static void SendApplicationFocus(bool focused)
-		{
-			SendToAll("OnApplicationFocus", focused);
-		}
-
+		// A message to every script.
 		static void SendToAll(string message, params object[] args)
 		{
 			foreach (MonoBehaviour mb in behaviours.ToArray())
