@@ -22,7 +22,6 @@ public class UIManager : MonoBehaviour
 	public EZCameraSettings[] uiCameras = new EZCameraSettings[0];
 	public Camera rayCamera;
 
-	readonly List<Camera> explicitCameras = new List<Camera>();
 	InputFilter inputFilter;
 	int inputLockCount;
 	bool drawDebugInfo;
@@ -185,16 +184,13 @@ public class UIManager : MonoBehaviour
 		return null;
 	}
 
-	// Cameras that take input even where another UI camera would take it first.
+	// Input goes by the UI cameras alone: an explicit camera changes nothing here.
 	public void AddExplicitCamera(Camera cam)
 	{
-		if (!explicitCameras.Contains(cam))
-			explicitCameras.Add(cam);
 	}
 
 	public void RemoveExplicitCamera(Camera cam)
 	{
-		explicitCameras.Remove(cam);
 	}
 
 	// The UI camera that sees the object's layer, else the fallback.
