@@ -94,7 +94,7 @@ namespace UnityEngine
 		// Public and [SerializeField] fields, less [NonSerialized], readonly and const ones, of a kind the engine serializes.
 		static bool Serialized(FieldInfo f)
 		{
-			return (f.IsPublic || f.IsDefined(typeof(SerializeField), false)) && (f.Attributes & FieldAttributes.NotSerialized) == 0
+			return (f.IsPublic || f.IsDefined(typeof(SerializeField), false)) && !f.IsDefined(typeof(NonSerializedAttribute), false)
 				&& !f.IsInitOnly && !f.IsLiteral && Serializable(f.FieldType, true);
 		}
 
@@ -107,7 +107,7 @@ namespace UnityEngine
 				return outer && Serializable(t.GetGenericArguments()[0], false);
 			if (Plain(t) || typeof(Object).IsAssignableFrom(t))
 				return true;
-			return (t.Attributes & TypeAttributes.Serializable) != 0 && !t.IsAbstract && !t.IsGenericType
+			return t.IsDefined(typeof(SerializableAttribute), false) && !t.IsAbstract && !t.IsGenericType
 				&& !typeof(Delegate).IsAssignableFrom(t) && t.Assembly != typeof(object).Assembly;
 		}
 
