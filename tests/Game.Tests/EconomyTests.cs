@@ -18,12 +18,15 @@ public class EconomyTests
 		IgDatabase db = GameWorld.Database();
 		var stats = new List<IgDatabase.Stat>();
 		foreach (string id in GameWorld.firstProfileUnits.Append(Unit))
-			stats.Add(new IgDatabase.Stat { id = id, resources = new IgDatabase.Stat.Resources(), price = id == Unit ? 2 : 0,
-				primary_skill = new IgDatabase.Skill(), secondary_skill_a = new IgDatabase.Skill(), secondary_skill_b = new IgDatabase.Skill() });
+			stats.Add(new IgDatabase.Stat { id = id, health = 10, resources = new IgDatabase.Stat.Resources(), price = id == Unit ? 2 : 0,
+				primary_skill = CombatScene.Skill("gun", IgDatabase.Skill.Target.Enemy), secondary_skill_a = CombatScene.Skill("sa", IgDatabase.Skill.Target.Self),
+				secondary_skill_b = CombatScene.Skill("sb", IgDatabase.Skill.Target.Self) });
 		GameWorld.Set(db, "stats", stats.ToArray());
 		var row = new IgDatabase.PrimaryUpgrade.Content { cap = 1, delta = 5, price = 3000 };
 		GameWorld.Set(db, "primaryUpgrades", new List<IgDatabase.PrimaryUpgrade> { new IgDatabase.PrimaryUpgrade { charId = Unit,
 			health = new List<IgDatabase.PrimaryUpgrade.Content> { row, row }, armor = new List<IgDatabase.PrimaryUpgrade.Content>(), ap = new List<IgDatabase.PrimaryUpgrade.Content>() } });
+		GameWorld.Set(db, "secondaryUpgrades", new List<IgDatabase.SecondaryUpgrade>(System.Array.ConvertAll(new[] { "gun", "sa", "sb" },
+			id => new IgDatabase.SecondaryUpgrade { skillId = id, skillupgrades = new List<IgDatabase.SecondaryUpgrade.Content>() })));
 		GameWorld.Set(db, "generalVariables", new IgDatabase.GeneralVariables { cap_unlock_gems_step = 2, chest_brown_coins = 500 });
 		var items = (Dictionary<string, IgDatabase.ShopItem>)GameWorld.Get(db, "shopItemsIndex");
 		foreach (string id in new[] { "i_medikit_1", "i_dmg_boost_small" })
@@ -56,6 +59,29 @@ public class EconomyTests
 	static void Call(object screen, string method, params object[] args)
 	{
 		screen.GetType().GetMethod(method, BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public).Invoke(screen, args);
+	}
+
+	// A text list with the page and dot prefabs it copies.
+	static IgListText ListText(GameObject parent)
+	{
+		IgListText list = MenuKit.Child(parent, "list").AddComponent<IgListText>();
+		GameObject page = new GameObject("page");
+		page.SetActive(false);
+		page.AddComponent<UIListItemContainer>();
+		MenuKit.Child(page, "_text").AddComponent<SpriteText>();
+		list.prefabContainer = Engine.Prefab(page);
+		GameObject dot = new GameObject("dot");
+		dot.SetActive(false);
+		dot.AddComponent<UIStateToggleBtn>();
+		list.prefabPunct = Engine.Prefab(dot);
+		MenuKit.Fill(list, list.gameObject, 1);
+		return list;
+	}
+
+	// Gives a sprite its named states, one frame each.
+	static void States(AutoSpriteBase sprite, params string[] names)
+	{
+		sprite.states = System.Array.ConvertAll(names, n => new TextureAnim { name = n, spriteFrames = new[] { new CSpriteFrame { uvs = new Rect(0, 0, 1, 1) } } });
 	}
 
 	// ---- J16 currency ----
@@ -116,31 +142,155 @@ public class EconomyTests
 
 	// ---- J13 units ----
 
+	// The unit for sale gets a body that gives it one item slot, and the body's model (with the GUI anchor's).
+	static void WithBody(IgDatabase db)
+	{
+		db.GetStatById(Unit).resources = new IgDatabase.Stat.Resources { ammunition = new[] { null, null, null, "a_body" }, step_sounds = new string[0], die_sounds = new string[0], gui_anchor = "Prefabs/Anchor" };
+		GameWorld.Set(db, "ammunitions", new[] { new IgDatabase.Ammunition { id = "a_body", type = IgDatabase.Ammunition.AmmunitionType.BODY, owners = new[] { Unit }, slot_change = 1 } });
+		GameWorld.Set(db, "ammunitionSources", new[] { new IgDatabase.AmmunitionSource { id = "a_body", prefabs = new[] { "Prefabs/Body" } } });
+		foreach (string asset in new[] { "Prefabs/Body", "Prefabs/Anchor" })
+		{
+			GameObject model = new GameObject(asset);
+			model.SetActive(false);
+			model.AddComponent<Animation>();
+			Engine.Prefab(model, asset);
+		}
+	}
+
+	// An item slot of the arc: its button, trash panel, icon and background, found by name (IgPrefabClassConstructor).
+	static IgInfoArc.Slot Slot(GameObject parent, int index)
+	{
+		GameObject obj = MenuKit.Child(parent, "slot" + index);
+		GameObject button = MenuKit.Child(obj, "button");
+		button.AddComponent<UIButton>();
+		button.AddComponent<IgGUIInputHelper>();
+		MenuKit.Child(obj, "trashpanel").AddComponent<UIPanel>();
+		MenuKit.Child(obj, "icon").AddComponent<SimpleSprite>();
+		MenuKit.Child(obj, "green").AddComponent<SimpleSprite>();
+		return new IgInfoArc.Slot { obj = obj };
+	}
+
+	// A row of the unit screen's list: the button, its value texts, its name and its icon.
+	static GameObject Row()
+	{
+		GameObject row = new GameObject("row");
+		row.SetActive(false);
+		row.AddComponent<UIListItemContainer>();
+		row.AddComponent<UIButton>();
+		row.AddComponent<IgGUIInputHelper>();
+		MenuKit.Child(row, "znachenie").AddComponent<SpriteText>();
+		MenuKit.Child(row, "znacheniePlus").AddComponent<SpriteText>();
+		GameObject name = MenuKit.Child(row, "name");
+		name.AddComponent<SpriteText>();
+		name.AddComponent<IgLocalized>();
+		MenuKit.Child(row, "icon").AddComponent<SimpleSprite>();
+		return Engine.Prefab(row);
+	}
+
+	// The row of the named characteristic in the unit screen's list.
+	static IgGUIInputHelper Row(UnitInfoNew info, string name)
+	{
+		return Enumerable.Range(0, info.scrollLeft.Count).Select(i => info.scrollLeft.GetItem(i).gameObject.GetComponent<IgGUIInputHelper>()).First(b => b.gameObject.name == name);
+	}
+
+	// The arc's shop list with its list of owned items: rows of two item buttons, each with its drag handle.
+	static IgShopListPanel_Logic ShopList(GameObject parent)
+	{
+		GameObject row = new GameObject("row");
+		row.SetActive(false);
+		row.AddComponent<UIListItemContainer>();
+		MenuKit.Child(row, "_left");
+		MenuKit.Child(row, "_right");
+		GameObject item = new GameObject("item");
+		item.SetActive(false);
+		foreach (string b in new[] { "btn", "drag_btn" })
+			MenuKit.Child(item, b).AddComponent<UIStateToggleBtn>().gameObject.AddComponent<IgGUIInputHelper>();
+		MenuKit.Child(item, "icon").AddComponent<SimpleSprite>();
+		MenuKit.Child(item, "modificator").AddComponent<IgAutoSetupIcon>();
+		MenuKit.Child(item, "_count").AddComponent<SpriteText>();
+		MenuKit.Child(item, "_count_plus").AddComponent<SpriteText>();
+		IgShopListPanel_Logic list = MenuKit.Child(parent, "shopList").AddComponent<IgShopListPanel_Logic>();
+		list.prefabDoubleComponent = Engine.Prefab(row);
+		list.prefabShopItem = Engine.Prefab(item);
+		var owned = new IgShopListPanel_Logic.ListState { state = IgShopListPanel_Logic.ShopListState.ITEMS_IS };
+		MenuKit.Fill(owned, list.gameObject, 1);
+		list.listStates = new[] { owned };
+		MenuKit.Fill(list, list.gameObject, 1);
+		return list;
+	}
+
 	[Fact]
 	public void HiringUpgradingAndUncappingAUnitPayEachPriceAndAreSaved()
 	{
 		using (var world = new GameWorld())
 		{
-			IgDatabase db = Db();
+			WithBody(Db());
 			IgPlayerProfile p = Profile(100000);
-			IgUnitUpgrades upgrades = p.GetUnitInfo(Unit).upgrades;
-			var helper = new IgUnitUpgradeHelper(db.GetStatById(Unit), upgrades);
+			// A player who has seen the unit screen's hints, and has bought a medikit in the shop.
+			foreach (IgPlayerProfile.TutorialHint hint in System.Enum.GetValues(typeof(IgPlayerProfile.TutorialHint)))
+				p.SetHint(hint);
+			p.AddShopItem("i_medikit_1");
+			Make<IgGUIManager>().trash = new GameObject("trash");
+			MenuKit.Screen<IgIconsManager>();
+			MenuKit.Screen<IgMainMenu_Logic_MoneyGemsPanel>();
+			UnitInfoNew info = MenuKit.Screen<UnitInfoNew>(u =>
+			{
+				u.descriptionListText = ListText(u.gameObject);
+				u.prButton = Row();
+			});
+			States(info.isLocked, "empty", "uncap", "upgr");
+			// The confirmation shade switches off when dismissed.
+			info.fullPanel.deactivateAllOnDismiss = true;
+			info.fullPanel.DismissImmediate();
+			IgInfoArc arc = MenuKit.Screen<IgInfoArc>(a =>
+			{
+				a.infoNew = info;
+				a.slots = new[] { Slot(a.gameObject, 0) };
+				a.shopList = ShopList(a.gameObject);
+			});
+			// The team screen's model of the unit, and the arc shown for it.
+			var picked = new IgTeam_Logic.UnitModel { unit = Make<IgUnit>() };
+			picked.SetUnit(Unit, null);
+			arc.StandartShow(picked.unit, true, true, true, false, true);
+			GameWorld.Frames(60);
 
-			// As UnitInfoNew.clickUpgradeImpl does on the confirming press: act, pay, save.
-			IgCurrencyConverter.Price hire = IgCurrencyConverter.GetUnitBuyPrice(Unit);
-			Assert.True(p.BuyUnit(Unit));
-			Assert.True(IgCurrencyConverter.SpentCurrency(hire, IgReasonForSpending.PurchaseUnit));
-			IgCurrencyConverter.Price health = helper.GetParamUpgradePrice(IgUnitUpgrades.ParamType.Health, 0);
-			helper.BuyParamUpgrade(IgUnitUpgrades.ParamType.Health, health);
-			Assert.True(IgCurrencyConverter.SpentCurrency(health, IgReasonForSpending.UpgradeUnit));
-			IgCurrencyConverter.Price cap = helper.GetCapPrice();
-			helper.UnCup(cap);
-			Assert.True(IgCurrencyConverter.SpentCurrency(cap, IgReasonForSpending.UncapUnit));
-			p.Save(true);
+			// The unit's name opens the unit screen at the hire price: the first press asks to confirm, the second hires.
+			arc.unitButton.Click();
+			GameWorld.Frames(60);
+			info.buttonUpgr.Click();
+			GameWorld.Frames(60);
+			Assert.False(p.UnitWasBuy(Unit));
+			info.buttonUpgr.Click();
+			GameWorld.Frames(60);
+			Assert.True(p.UnitWasBuy(Unit));
+			Assert.Equal(100000 - 20000, p.money);
+
+			// The equip button opens the shop; the medikit dragged from its list onto the slot is equipped.
+			arc.equipButton.Click();
+			GameWorld.Frames(60);
+			arc.shopList.DropToSlot(0, "i_medikit_1");
+			Assert.Equal("i_medikit_1", arc.slots[0].State);
+
+			// Back on the unit screen, the health row: its upgrade, confirmed; then the cap is reached and the same button uncaps, confirmed.
+			arc.unitButton.Click();
+			GameWorld.Frames(60);
+			Row(info, "HEALTH").Click();
+			GameWorld.Frames(60);
+			info.buttonUpgr.Click();
+			GameWorld.Frames(60);
+			Assert.Equal(80000, p.money);
+			info.buttonUpgr.Click();
+			GameWorld.Frames(60);
+			Assert.Equal(80000 - 3000, p.money);
+			info.buttonUpgr.Click();
+			GameWorld.Frames(60);
+			info.buttonUpgr.Click();
+			GameWorld.Frames(60);
+			Assert.Equal(77000 - 2 * 1 * 7500, p.money);
+
 			PlayerPrefs.Save();
-
 			world.Restart();
-			Db();
+			WithBody(Db());
 			IgPlayerProfile loaded = IgPlayerProfile.i;
 			IgUnitUpgrades saved = loaded.GetUnitInfo(Unit).upgrades;
 			Assert.Equal(100000 - 20000 - 3000 - 2 * 1 * 7500, loaded.money);
@@ -148,6 +298,7 @@ public class EconomyTests
 			Assert.Equal(1, saved.stats[(int)IgUnitUpgrades.ParamType.Health].level);
 			Assert.Equal(5, saved.stats[(int)IgUnitUpgrades.ParamType.Health].up);
 			Assert.Equal(2, saved.UnitUpgradeCap);
+			Assert.Equal(new[] { "i_medikit_1" }, loaded.GetShopItemsFromUnit(Unit));
 			// A bought unit has no hire price left.
 			Assert.Equal(0, IgCurrencyConverter.GetUnitBuyPrice(Unit).price);
 		}

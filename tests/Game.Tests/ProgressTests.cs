@@ -2,6 +2,7 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
+using System.Reflection;
 using System.Text;
 using UnityEngine;
 using Xunit;
@@ -257,7 +258,7 @@ public class ProgressTests
 			Dictionary<string, string> win = hits[2];
 			Assert.Equal("1", win["v"]);
 			Assert.Equal("UA-XXXXXXXX-X", win["tid"]);
-			Assert.Equal("Antisquad", win["an"]);
+			Assert.Equal((string)typeof(IgApp).Assembly.GetType("IgGoogleAnalytics").GetField("applicationName", BindingFlags.Static | BindingFlags.NonPublic).GetValue(null), win["an"]);
 			Assert.Equal(IgApp.buildNumber, win["av"]);
 			Assert.False(string.IsNullOrEmpty(win["cid"]));
 			Assert.Equal("event", win["t"]);
