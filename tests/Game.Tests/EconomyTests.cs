@@ -497,6 +497,28 @@ public class EconomyTests
 		return loot;
 	}
 
+	// The storage window as the editor builds it: a chest button made from its prefab in each of two places, and one panel per step.
+	static IgChestStorage ChestStorage()
+	{
+		new GameObject("IgGUIManager").AddComponent<IgGUIManager>().trash = new GameObject("trash");
+		GameObject chest = new GameObject("chest");
+		chest.SetActive(false);
+		MenuKit.Child(chest, "button").AddComponent<UIButton>().gameObject.AddComponent<IgGUIInputHelper>();
+		MenuKit.Child(chest, "chestName").AddComponent<SpriteText>().gameObject.AddComponent<IgLocalized>();
+		MenuKit.Child(chest, "chestIcon").AddComponent<IgAutoSetupIcon>();
+		MenuKit.Child(chest, "currIcon").AddComponent<IgAutoSetupIcon>();
+		MenuKit.Child(chest, "priseText").AddComponent<SpriteText>();
+		MenuKit.Child(chest, "noChestObject");
+		return MenuKit.Screen<IgChestStorage>(s =>
+		{
+			s.chestButtonPrefab = Engine.Prefab(chest);
+			s.chestButtons = new[] { new IgChestStorage.ChestButton { placement = MenuKit.Child(s.gameObject, "place0") },
+				new IgChestStorage.ChestButton { placement = MenuKit.Child(s.gameObject, "place1") } };
+			foreach (string f in new[] { "basePanels", "chestStoragePanels", "chestOpenResultPanels", "chestOpenConfirmPanels", "chestRemoveResultPanels", "chestRemoveConfirmPanels", "chestRandomPanels", "noMoneyPanels" })
+				GameWorld.Set(s, f, new[] { MenuKit.Child(s.gameObject, f).AddComponent<UIPanel>() });
+		});
+	}
+
 	[Fact]
 	public void OpeningAFirstBrownChestPaysAndGivesTheFirstOpeningReward()
 	{
@@ -505,14 +527,22 @@ public class EconomyTests
 			IgDatabase db = Db();
 			IgPlayerProfile p = Profile(1000);
 			p.SetLoot(0, "chest_brown");
-			IgChestStorage storage = Storage(Chest(db, "chest_brown", 600));
+			p.SetLoot(1, "chest_gold");
+			var coins = new List<IgDatabase.ChestItem> { new IgDatabase.ChestItem { id = "coins", chance = 1 } };
+			GameWorld.Set(db, "loot", new List<IgDatabase.Loot> { new IgDatabase.Loot { id = "chest_brown", open_price = 600, items = coins }, new IgDatabase.Loot { id = "chest_gold", open_price = 900, items = coins } });
+			IgChestStorage storage = ChestStorage();
 			int before = p.GetShopItemCount("i_dmg_boost_small");
 
-			Call(storage, "OnOpenChest");
+			// The storage opens on the dearest chest; the player picks the brown one and opens it.
+			storage.ShowStorage(null);
+			GameWorld.Frames(30);
+			storage.chestButtons[0].placement.GetComponentInChildren<IgGUIInputHelper>().Click();
+			storage.openChestButton.Click();
 
 			Assert.Equal(400, p.money);
 			Assert.Equal(before + 1, p.GetShopItemCount("i_dmg_boost_small"));
 			Assert.Null(p.loot(0));
+			Assert.Equal("chest_gold", p.loot(1));
 			Assert.Equal(IgChestStorage.ChestState.RANDOM, storage.currentChestState);
 		}
 	}
