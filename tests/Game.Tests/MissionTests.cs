@@ -232,7 +232,7 @@ public class MissionTests : IDisposable
 		}
 	}
 
-	// J11: the chest goes to the first free loot slot; with all LOOT_CAP slots taken it is lost.
+	// J11: the last enemy killed drops a chest; it goes to the first free loot slot; with all LOOT_CAP slots taken it is lost.
 	[Theory]
 	[InlineData(1, 1)]
 	[InlineData(3, -1)]
@@ -242,10 +242,19 @@ public class MissionTests : IDisposable
 		{
 			MissionScene m = new MissionScene();
 			m.Unit(100, 100);
+			IgDatabase db = IgSingletonClassic<IgDatabase>.i;
+			GameWorld.Set(db, "stats", db.Stats().Append(CombatScene.Stat("bad", 10, 0, 6, 1, null)).ToArray());
+			GameWorld.Set(db, "loot", new System.Collections.Generic.List<IgDatabase.Loot> { new IgDatabase.Loot { id = "chest_gold", type = IgDatabase.LootType.Chest, drop_chance = 1 } });
 			m.Begin(IgMissionDifficulty.HARD);
 			for (int i = 0; i < taken; i++)
 				IgPlayerProfile.i.SetLoot(i, "chest_brown");
-			m.game.reward.lootChest = "chest_gold";
+			IgGrid grid = new GameObject("Grid").AddComponent<IgGrid>();
+			grid.Init(1f);
+			grid.AddCellAt(0, 0);
+			IgUnit enemy = CombatScene.Unit("bad", IgUnit.Side.Team2, 0, 0);
+
+			enemy.Kill(IgUnit.DieReason.Attack);
+			Assert.Equal("chest_gold", m.game.reward.lootChest);
 			m.game.ApplyReward(BrideRiaState.DEFEAT, "m1");
 			Assert.Equal(place, m.game.reward.place);
 			Assert.Equal(place, Enumerable.Range(0, IgPlayerProfile.LOOT_CAP).ToList().FindIndex(i => IgPlayerProfile.i.loot(i) == "chest_gold"));
