@@ -141,36 +141,65 @@ public class MenuTests
 
 	// ---- J5 ----
 
+	// The missions, and a record for every character the team screen's icon list names.
+	static IgDatabase Roster()
+	{
+		IgDatabase db = Missions();
+		string[] more = Enum.GetNames(typeof(IgTeamIconList.Characters)).Where(id => db.GetStatById(id) == null).ToArray();
+		GameWorld.Set(db, "stats", db.Stats().Concat(more.Select(id => new IgDatabase.Stat { id = id, resources = new IgDatabase.Stat.Resources { ammunition = new string[0] } })).ToArray());
+		return db;
+	}
+
+	// The team the profile holds, as the team screen shows it (a unit not bought is left out); GO saves it and launches the mission.
 	[Fact]
 	public void ValidTeamIsSavedToProfile()
 	{
 		using (new GameWorld())
 		{
-			Missions();
-			IgTeam_Logic team = MenuKit.TeamScreen("CHA_Scout_1", null, "CHA_Machinegun_1");
+			IgDatabase db = Roster();
+			Profile.team = new[] { "", "CHA_Scout_1", "CHA_Hired_1" };
+			IgMissionLoader.Parameters = new IgMissionParameters { mission = db.GetMissionByIdentificator("mex1"), difficulty = IgMissionDifficulty.EASY };
+			// The loading screen, gone since the main menu came up.
+			IgLoadingUI loading = ((GameObject)UnityEngine.Object.Instantiate(Program.LoadingUIPrefab())).GetComponent<IgLoadingUI>();
+			loading.Dismiss();
+			IgTeam_Logic team = MenuKit.TeamScreen();
+			team.ShowTeam();
+			GameWorld.Frames(60);
 
-			Assert.Equal("ALL_RIGHT", MenuKit.Call(team, "TeamSave", true).ToString());
+			team.goButton.Click();
 
 			string[] saved = (string[])Profile.team.Clone();
 			Array.Sort(saved);
-			Assert.Equal(new[] { "", "CHA_Machinegun_1", "CHA_Scout_1" }, saved);
+			Assert.Equal(new[] { "", "", "CHA_Scout_1" }, saved);
+			Assert.True(GameWorld.Frames(() => Application.loadedLevelName == "mex1_scene", 600));
+			Assert.Equal(Profile.team, Array.ConvertAll(IgMissionLoader.Parameters.team, d => d == null ? "" : d.statId));
+			IgMissionLoader.Parameters = null;
 		}
 	}
 
-	[Theory]
-	[InlineData(null, "EMPTY_TEAM")]
-	[InlineData("CHA_Hired_1", "NO_BUY_TEAM")]
-	public void InvalidTeamIsRefusedAndNotSaved(string unit, string refusal)
+	// The player swipes the team's only unit off its place: GO refuses the empty team, saves nothing and launches nothing.
+	[Fact]
+	public void InvalidTeamIsRefusedAndNotSaved()
 	{
 		using (new GameWorld())
 		{
-			Missions();
-			Profile.team = new[] { "CHA_Assault_1", "CHA_Sniper_1", "CHA_Grenade_1" };
-			IgTeam_Logic team = MenuKit.TeamScreen(unit, "CHA_Sniper_1", null);
-			team.unitModels[1].isActive = false;
+			Roster();
+			Profile.team = new[] { "", "CHA_Scout_1", "" };
+			IgTeam_Logic team = MenuKit.TeamScreen();
+			team.ShowTeam();
+			GameWorld.Frames(60);
+			UIButton place = team.slideHereElements[0].emptyBtn;
+			foreach (float y in new[] { 0f, 20f })
+			{
+				POINTER_INFO ptr = new POINTER_INFO { evt = POINTER_INFO.INPUT_EVENT.DRAG, targetObj = place, devicePos = new Vector3(0f, y, 0f) };
+				place.OnInput(ref ptr);
+			}
+			Assert.False(team.unitModels[0].isActive);
 
-			Assert.Equal(refusal, MenuKit.Call(team, "TeamSave", true).ToString());
-			Assert.Equal(new[] { "CHA_Assault_1", "CHA_Sniper_1", "CHA_Grenade_1" }, Profile.team);
+			team.goButton.Click();
+
+			Assert.Equal(new[] { "", "CHA_Scout_1", "" }, Profile.team);
+			Assert.False(IgMissionLoader.ParametersExists);
 		}
 	}
 
@@ -368,19 +397,39 @@ static class MenuKit
 		});
 	}
 
-	// The team screen's three places, each with the unit set on it (null: an empty place).
-	public static IgTeam_Logic TeamScreen(params string[] units)
+	// The team screen: its three unit models and places, the unit icons made from their prefab, the unit arc;
+	// and the main menu's challenges panel beside it.
+	public static IgTeam_Logic TeamScreen()
 	{
-		GameObject go = new GameObject("team");
-		go.SetActive(false);
-		IgTeam_Logic team = go.AddComponent<IgTeam_Logic>();
-		team.unitModels = Array.ConvertAll(units, id =>
+		// A player who has seen the screen's hints.
+		foreach (IgPlayerProfile.TutorialHint hint in Enum.GetValues(typeof(IgPlayerProfile.TutorialHint)))
+			IgPlayerProfile.i.SetHint(hint);
+		Screen<IgIconsManager>();
+		Screen<IgChallengePanel>();
+		GameObject icon = new GameObject("icon");
+		icon.SetActive(false);
+		icon.AddComponent<UIListItemContainer>();
+		foreach (string toggle in new[] { "border", "modificator" })
+			Child(icon, toggle).AddComponent<UIStateToggleBtn>();
+		Child(icon, "text").AddComponent<SpriteText>();
+		foreach (string sprite in new[] { "back", "icon", "border_white" })
+			Child(icon, sprite).AddComponent<SimpleSprite>();
+		Child(icon, "drag").AddComponent<PackedSprite>();
+		Child(icon, "panel").AddComponent<UIPanel>();
+		return Screen<IgTeam_Logic>(t =>
 		{
-			IgUnit unit = new GameObject("unit").AddComponent<IgUnit>();
-			unit.SetStatId(id);
-			return new IgTeam_Logic.UnitModel { unit = unit, isActive = id != null };
+			t.unitModels = new IgTeam_Logic.UnitModel[3];
+			t.slideHereElements = new IgSlideHereElement[3];
+			for (int i = 0; i < 3; i++)
+			{
+				t.unitModels[i] = new IgTeam_Logic.UnitModel { unit = Child(t.gameObject, "unit" + i).AddComponent<IgUnit>() };
+				t.slideHereElements[i] = Child(t.gameObject, "place" + i).AddComponent<IgSlideHereElement>();
+				Fill(t.slideHereElements[i], t.slideHereElements[i].gameObject, 1);
+			}
+			t.iconList = Child(t.gameObject, "icons").AddComponent<IgTeamIconList>();
+			t.iconList.prefabScroolComponent = Engine.Prefab(icon);
+			Fill(t.iconList, t.iconList.gameObject, 1);
 		});
-		return team;
 	}
 
 	public static object Call(object target, string method, params object[] args)
