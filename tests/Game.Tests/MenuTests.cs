@@ -79,17 +79,34 @@ public class MenuTests
 	{
 		using (new GameWorld())
 		{
-			Missions();
-			IgMessageBoxDialog box = MenuKit.MessageBox();
-			IgDemoMainMenu_Logic menu = MenuKit.MainMenu();
-			int played = 0;
-			menu.OnClickPlay += () => played++;
+			Roster();
 			Profile.SetMissionPlayed("tutor");
+			IgMessageBoxDialog box = MenuKit.MessageBox();
+			// The main menu scene: its screens, the notifications' place and the loading screen it came up under.
+			new GameObject("IgGUIManager").AddComponent<IgGUIManager>().trash = new GameObject("trash");
+			UnityEngine.Object.Instantiate(Program.LoadingUIPrefab());
+			IgMissions_Logic missions = MenuKit.MissionsScreen();
+			IgMainMenu_Logic main = MenuKit.Screen<IgMainMenu_Logic>(m =>
+			{
+				m.demoLogic = MenuKit.MainMenu();
+				m.missionsLogic = missions;
+				m.teamLogic = MenuKit.TeamScreen();
+				m.notification_place = MenuKit.Child(m.gameObject, "notifications");
+				IgNotificationUI notification = MenuKit.Child(m.notification_place, "ui").AddComponent<IgNotificationUI>();
+				Array panels = (Array)GameWorld.Get(notification, "panels");
+				for (int i = 0; i < panels.Length; i++)
+				{
+					panels.SetValue(Activator.CreateInstance(panels.GetType().GetElementType(), true), i);
+					MenuKit.Fill(panels.GetValue(i), notification.gameObject, 1);
+				}
+				m.noMainPanels = new UIPanel[0];
+			});
+			GameWorld.Frames(120);
 
-			MenuKit.Press(menu.playbtn);
-			GameWorld.Frames(20);
+			MenuKit.Press(main.demoLogic.playbtn);
+			GameWorld.Frames(60);
 
-			Assert.Equal(1, played);
+			Assert.True((bool)GameWorld.Get(missions, "isShow"));
 			Assert.False(box.IsShow);
 		}
 	}
