@@ -277,21 +277,36 @@ public class MenuTests
 			Missions();
 			IgMissionLoader.Parameters = null;	// a static the game keeps across scenes
 			Profile.team = new[] { unit, null, null };
-			IgApp.i.LoadLevelAsync("MEX2_Scene");
-			GameObject go = new GameObject("game");
-			go.SetActive(false);
-			BrideRia game = go.AddComponent<BrideRia>();
+			// The level IgApp loaded (its Awake stops at the licence gate before taking it), and the scene's game object.
+			GameWorld.Set(IgApp.i, "lastLoadedLevel", "MEX2_Scene");
+			BrideRia game = MissionObject();
 
-			Assert.False(IgMissionLoader.FetchMissionParameters(game));
+			Engine.Frame();
 
 			IgMissionParameters p = game.missionParams;
 			Assert.Equal("mex2", p.mission.ident);
 			Assert.Equal(IgMissionDifficulty.HARD, p.difficulty);
 			Assert.Equal(team, string.Join(",", Array.ConvertAll(p.team, d => d == null ? "" : d.statId)));
-			Assert.True(IgMissionLoader.FetchMissionParameters(game));	// made once, then kept
+
+			// Made once, then kept: the scene started again starts with the same parameters.
+			UnityEngine.Object.DestroyImmediate(game.gameObject);
+			game = MissionObject();
+			Engine.Frame();
 			Assert.Same(p, game.missionParams);
 			IgMissionLoader.Parameters = null;
 		}
+	}
+
+	// The mission scene's game object: BrideRia with its combat UI child, started by the next frame.
+	static BrideRia MissionObject()
+	{
+		GameObject go = new GameObject("game");
+		go.SetActive(false);
+		go.AddComponent<StoreInformation>();
+		BrideRia game = go.AddComponent<BrideRia>();
+		MenuKit.Child(go, "CombatUI").AddComponent<IgCombatUI>().enabled = false;
+		go.SetActive(true);
+		return game;
 	}
 }
 
