@@ -111,6 +111,16 @@ public class CombatTests
 	{
 		using (new GameWorld())
 		{
+			// The loading screen the mission came in under, its difficulty buttons calling their handlers by name as the editor sets them.
+			GameObject prefab = Program.LoadingUIPrefab();
+			IgLoadingUI ui = prefab.GetComponent<IgLoadingUI>();
+			string[] handlers = { "OnCasual", "OnEasy", "OnNormal", "OnHard" };
+			for (int i = 0; i < handlers.Length; i++)
+			{
+				ui.diffBtns[i].scriptWithMethodToInvoke = ui;
+				ui.diffBtns[i].methodToInvoke = handlers[i];
+			}
+			IgLoadingUI loading = ((GameObject)Object.Instantiate(prefab)).GetComponent<IgLoadingUI>();
 			var m = new MissionScene();
 			m.Unit(10, 10);
 			var db = IgSingletonClassic<IgDatabase>.i;
@@ -135,10 +145,13 @@ public class CombatTests
 				spawn.statIdVariants = new string[0];
 				go.SetActive(true);
 			}
-			GameWorld.Frames(() => m.script.calls.Contains("init done"), 10);
+			// The mission's start-up spawns the enemies and offers the difficulties.
+			Assert.True(GameWorld.Frames(() => loading.difficulty.prevMode == UIPanelManager.SHOW_MODE.BringInForward && !loading.difficulty.IsTransitioning, 60));
 			Assert.Equal(new[] { "HARD", "NORMAL", "EASY" }, IgUnit.units.Select(u => u.name));
 			var hard = IgUnit.units[0];
-			m.Begin(IgMissionDifficulty.NORMAL);
+
+			MissionScene.Tap(loading.diffBtns[(int)(IgMissionDifficultyIndex)IgMissionDifficulty.NORMAL]);
+			Assert.True(GameWorld.Frames(() => m.game.gameState == BrideRiaState.COMBAT, 120));
 			Assert.Equal(new[] { "NORMAL", "EASY" }, IgUnit.units.Select(u => u.name));
 			Assert.True(hard == null);
 		}
