@@ -172,8 +172,8 @@ public class SaveAndStartTests : IDisposable
 		}
 	}
 
-	// J30: the first quit is held while DelayedQuit waits on the analytics queue (empty: no session starts
-	// behind the gate); then onQuit saves the profile and the loop ends.
+	// J30: the main menu's exit button asks first; yes quits: the quit is held while DelayedQuit waits on the
+	// analytics queue (empty: no session starts behind the gate), then onQuit saves the profile and the loop ends.
 	[Fact]
 	public void QuitSavesTheProfile()
 	{
@@ -183,6 +183,18 @@ public class SaveAndStartTests : IDisposable
 			IgSingletonClassic<IgPlayerProfile>.i.AddMoneyMain(500);
 			int quits = 0;
 			IgApp.i.onQuit += () => quits++;
+			IgMessageBoxDialog box = MenuKit.MessageBox();
+			IgDemoMainMenu_Logic menu = MenuKit.MainMenu();
+			// The test begins behind the licence gate: the quit IgApp.Awake asked for there is not the one under test.
+			typeof(Engine).GetProperty("quitRequested").SetValue(null, false);
+
+			MenuKit.Press(menu.exitButton);
+			GameWorld.Frames(20);
+			Assert.True(box.IsShow);
+			Assert.False(Engine.quitRequested);
+
+			// The dialog's second button answers yes here (IgMessageBoxDialog.ShowYesNo).
+			MenuKit.Press(box.dialogButons[0].noBtn);
 			int frames = Engine.Run(600);
 			Assert.Equal(1, quits);
 			Assert.True(frames > 1 && frames < 600, "frames: " + frames);
