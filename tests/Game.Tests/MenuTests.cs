@@ -78,17 +78,34 @@ public class MenuTests
 	{
 		using (new GameWorld())
 		{
-			Missions();
-			IgMessageBoxDialog box = MenuKit.MessageBox();
-			IgDemoMainMenu_Logic menu = MenuKit.MainMenu();
-			int played = 0;
-			menu.OnClickPlay += () => played++;
+			Roster();
 			Profile.SetMissionPlayed("tutor");
+			IgMessageBoxDialog box = MenuKit.MessageBox();
+			// The main menu scene: its screens, the notifications' place and the loading screen it came up under.
+			new GameObject("IgGUIManager").AddComponent<IgGUIManager>().trash = new GameObject("trash");
+			UnityEngine.Object.Instantiate(Program.LoadingUIPrefab());
+			IgMissions_Logic missions = MenuKit.MissionsScreen();
+			IgMainMenu_Logic main = MenuKit.Screen<IgMainMenu_Logic>(m =>
+			{
+				m.demoLogic = MenuKit.MainMenu();
+				m.missionsLogic = missions;
+				m.teamLogic = MenuKit.TeamScreen();
+				m.notification_place = MenuKit.Child(m.gameObject, "notifications");
+				IgNotificationUI notification = MenuKit.Child(m.notification_place, "ui").AddComponent<IgNotificationUI>();
+				Array panels = (Array)GameWorld.Get(notification, "panels");
+				for (int i = 0; i < panels.Length; i++)
+				{
+					panels.SetValue(Activator.CreateInstance(panels.GetType().GetElementType(), true), i);
+					MenuKit.Fill(panels.GetValue(i), notification.gameObject, 1);
+				}
+				m.noMainPanels = new UIPanel[0];
+			});
+			GameWorld.Frames(120);
 
-			MenuKit.Press(menu.playbtn);
-			GameWorld.Frames(20);
+			MenuKit.Press(main.demoLogic.playbtn);
+			GameWorld.Frames(60);
 
-			Assert.Equal(1, played);
+			Assert.True((bool)GameWorld.Get(missions, "isShow"));
 			Assert.False(box.IsShow);
 		}
 	}
@@ -150,36 +167,65 @@ public class MenuTests
 
 	// ---- J5 ----
 
+	// The missions, and a record for every character the team screen's icon list names.
+	static IgDatabase Roster()
+	{
+		IgDatabase db = Missions();
+		string[] more = Enum.GetNames(typeof(IgTeamIconList.Characters)).Where(id => db.GetStatById(id) == null).ToArray();
+		GameWorld.Set(db, "stats", db.Stats().Concat(more.Select(id => new IgDatabase.Stat { id = id, resources = new IgDatabase.Stat.Resources { ammunition = new string[0] } })).ToArray());
+		return db;
+	}
+
+	// The team the profile holds, as the team screen shows it (a unit not bought is left out); GO saves it and launches the mission.
 	[Fact]
 	public void ValidTeamIsSavedToProfile()
 	{
 		using (new GameWorld())
 		{
-			Missions();
-			IgTeam_Logic team = MenuKit.TeamScreen("CHA_Scout_1", null, "CHA_Machinegun_1");
+			IgDatabase db = Roster();
+			Profile.team = new[] { "", "CHA_Scout_1", "CHA_Hired_1" };
+			IgMissionLoader.Parameters = new IgMissionParameters { mission = db.GetMissionByIdentificator("mex1"), difficulty = IgMissionDifficulty.EASY };
+			// The loading screen, gone since the main menu came up.
+			IgLoadingUI loading = ((GameObject)UnityEngine.Object.Instantiate(Program.LoadingUIPrefab())).GetComponent<IgLoadingUI>();
+			loading.Dismiss();
+			IgTeam_Logic team = MenuKit.TeamScreen();
+			team.ShowTeam();
+			GameWorld.Frames(60);
 
-			Assert.Equal("ALL_RIGHT", MenuKit.Call(team, "TeamSave", true).ToString());
+			team.goButton.Click();
 
 			string[] saved = (string[])Profile.team.Clone();
 			Array.Sort(saved);
-			Assert.Equal(new[] { "", "CHA_Machinegun_1", "CHA_Scout_1" }, saved);
+			Assert.Equal(new[] { "", "", "CHA_Scout_1" }, saved);
+			Assert.True(GameWorld.Frames(() => Application.loadedLevelName == "mex1_scene", 600));
+			Assert.Equal(Profile.team, Array.ConvertAll(IgMissionLoader.Parameters.team, d => d == null ? "" : d.statId));
+			IgMissionLoader.Parameters = null;
 		}
 	}
 
-	[Theory]
-	[InlineData(null, "EMPTY_TEAM")]
-	[InlineData("CHA_Hired_1", "NO_BUY_TEAM")]
-	public void InvalidTeamIsRefusedAndNotSaved(string unit, string refusal)
+	// The player swipes the team's only unit off its place: GO refuses the empty team, saves nothing and launches nothing.
+	[Fact]
+	public void InvalidTeamIsRefusedAndNotSaved()
 	{
 		using (new GameWorld())
 		{
-			Missions();
-			Profile.team = new[] { "CHA_Assault_1", "CHA_Sniper_1", "CHA_Grenade_1" };
-			IgTeam_Logic team = MenuKit.TeamScreen(unit, "CHA_Sniper_1", null);
-			team.unitModels[1].isActive = false;
+			Roster();
+			Profile.team = new[] { "", "CHA_Scout_1", "" };
+			IgTeam_Logic team = MenuKit.TeamScreen();
+			team.ShowTeam();
+			GameWorld.Frames(60);
+			UIButton place = team.slideHereElements[0].emptyBtn;
+			foreach (float y in new[] { 0f, 20f })
+			{
+				POINTER_INFO ptr = new POINTER_INFO { evt = POINTER_INFO.INPUT_EVENT.DRAG, targetObj = place, devicePos = new Vector3(0f, y, 0f) };
+				place.OnInput(ref ptr);
+			}
+			Assert.False(team.unitModels[0].isActive);
 
-			Assert.Equal(refusal, MenuKit.Call(team, "TeamSave", true).ToString());
-			Assert.Equal(new[] { "CHA_Assault_1", "CHA_Sniper_1", "CHA_Grenade_1" }, Profile.team);
+			team.goButton.Click();
+
+			Assert.Equal(new[] { "", "CHA_Scout_1", "" }, Profile.team);
+			Assert.False(IgMissionLoader.ParametersExists);
 		}
 	}
 
@@ -243,21 +289,36 @@ public class MenuTests
 			Missions();
 			IgMissionLoader.Parameters = null;	// a static the game keeps across scenes
 			Profile.team = new[] { unit, null, null };
-			IgApp.i.LoadLevelAsync("MEX2_Scene");
-			GameObject go = new GameObject("game");
-			go.SetActive(false);
-			BrideRia game = go.AddComponent<BrideRia>();
+			// The level IgApp loaded (its Awake stops at the licence gate before taking it), and the scene's game object.
+			GameWorld.Set(IgApp.i, "lastLoadedLevel", "MEX2_Scene");
+			BrideRia game = MissionObject();
 
-			Assert.False(IgMissionLoader.FetchMissionParameters(game));
+			Engine.Frame();
 
 			IgMissionParameters p = game.missionParams;
 			Assert.Equal("mex2", p.mission.ident);
 			Assert.Equal(IgMissionDifficulty.HARD, p.difficulty);
 			Assert.Equal(team, string.Join(",", Array.ConvertAll(p.team, d => d == null ? "" : d.statId)));
-			Assert.True(IgMissionLoader.FetchMissionParameters(game));	// made once, then kept
+
+			// Made once, then kept: the scene started again starts with the same parameters.
+			UnityEngine.Object.DestroyImmediate(game.gameObject);
+			game = MissionObject();
+			Engine.Frame();
 			Assert.Same(p, game.missionParams);
 			IgMissionLoader.Parameters = null;
 		}
+	}
+
+	// The mission scene's game object: BrideRia with its combat UI child, started by the next frame.
+	static BrideRia MissionObject()
+	{
+		GameObject go = new GameObject("game");
+		go.SetActive(false);
+		go.AddComponent<StoreInformation>();
+		BrideRia game = go.AddComponent<BrideRia>();
+		MenuKit.Child(go, "CombatUI").AddComponent<IgCombatUI>().enabled = false;
+		go.SetActive(true);
+		return game;
 	}
 }
 
@@ -380,19 +441,39 @@ static class MenuKit
 		});
 	}
 
-	// The team screen's three places, each with the unit set on it (null: an empty place).
-	public static IgTeam_Logic TeamScreen(params string[] units)
+	// The team screen: its three unit models and places, the unit icons made from their prefab, the unit arc;
+	// and the main menu's challenges panel beside it.
+	public static IgTeam_Logic TeamScreen()
 	{
-		GameObject go = new GameObject("team");
-		go.SetActive(false);
-		IgTeam_Logic team = go.AddComponent<IgTeam_Logic>();
-		team.unitModels = Array.ConvertAll(units, id =>
+		// A player who has seen the screen's hints.
+		foreach (IgPlayerProfile.TutorialHint hint in Enum.GetValues(typeof(IgPlayerProfile.TutorialHint)))
+			IgPlayerProfile.i.SetHint(hint);
+		Screen<IgIconsManager>();
+		Screen<IgChallengePanel>();
+		GameObject icon = new GameObject("icon");
+		icon.SetActive(false);
+		icon.AddComponent<UIListItemContainer>();
+		foreach (string toggle in new[] { "border", "modificator" })
+			Child(icon, toggle).AddComponent<UIStateToggleBtn>();
+		Child(icon, "text").AddComponent<SpriteText>();
+		foreach (string sprite in new[] { "back", "icon", "border_white" })
+			Child(icon, sprite).AddComponent<SimpleSprite>();
+		Child(icon, "drag").AddComponent<PackedSprite>();
+		Child(icon, "panel").AddComponent<UIPanel>();
+		return Screen<IgTeam_Logic>(t =>
 		{
-			IgUnit unit = new GameObject("unit").AddComponent<IgUnit>();
-			unit.SetStatId(id);
-			return new IgTeam_Logic.UnitModel { unit = unit, isActive = id != null };
+			t.unitModels = new IgTeam_Logic.UnitModel[3];
+			t.slideHereElements = new IgSlideHereElement[3];
+			for (int i = 0; i < 3; i++)
+			{
+				t.unitModels[i] = new IgTeam_Logic.UnitModel { unit = Child(t.gameObject, "unit" + i).AddComponent<IgUnit>() };
+				t.slideHereElements[i] = Child(t.gameObject, "place" + i).AddComponent<IgSlideHereElement>();
+				Fill(t.slideHereElements[i], t.slideHereElements[i].gameObject, 1);
+			}
+			t.iconList = Child(t.gameObject, "icons").AddComponent<IgTeamIconList>();
+			t.iconList.prefabScroolComponent = Engine.Prefab(icon);
+			Fill(t.iconList, t.iconList.gameObject, 1);
 		});
-		return team;
 	}
 
 	public static object Call(object target, string method, params object[] args)
