@@ -172,16 +172,8 @@ public class CombatTests
 	{
 		using (new GameWorld())
 		{
-			// The loading screen the mission came in under, its difficulty buttons calling their handlers by name as the editor sets them.
-			GameObject prefab = Program.LoadingUIPrefab();
-			IgLoadingUI ui = prefab.GetComponent<IgLoadingUI>();
-			string[] handlers = { "OnCasual", "OnEasy", "OnNormal", "OnHard" };
-			for (int i = 0; i < handlers.Length; i++)
-			{
-				ui.diffBtns[i].scriptWithMethodToInvoke = ui;
-				ui.diffBtns[i].methodToInvoke = handlers[i];
-			}
-			IgLoadingUI loading = ((GameObject)Object.Instantiate(prefab)).GetComponent<IgLoadingUI>();
+			// The loading screen the mission came in under, its difficulty buttons calling their handlers by name.
+			IgLoadingUI loading = ((GameObject)Object.Instantiate(Program.LoadingUIPrefab())).GetComponent<IgLoadingUI>();
 			var m = new MissionScene();
 			m.Unit(10, 10);
 			var db = IgSingletonClassic<IgDatabase>.i;

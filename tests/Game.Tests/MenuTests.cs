@@ -367,7 +367,7 @@ static class MenuKit
 		}
 		if (type.IsArray)
 			return Array.CreateInstance(type.GetElementType(), 0);
-		if (depth < 2 && type.IsClass && type != typeof(string) && type.IsSerializable && type.GetConstructor(Type.EmptyTypes) != null && !typeof(Delegate).IsAssignableFrom(type))
+		if (depth < 2 && type.IsClass && type != typeof(string) && type.IsDefined(typeof(SerializableAttribute), false) && type.GetConstructor(Type.EmptyTypes) != null && !typeof(Delegate).IsAssignableFrom(type))
 		{
 			object o = Activator.CreateInstance(type);
 			Fill(o, parent, depth + 1);
@@ -474,11 +474,6 @@ static class MenuKit
 			t.iconList.prefabScroolComponent = Engine.Prefab(icon);
 			Fill(t.iconList, t.iconList.gameObject, 1);
 		});
-	}
-
-	public static object Call(object target, string method, params object[] args)
-	{
-		return target.GetType().GetMethod(method, BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public).Invoke(target, args);
 	}
 
 	// A pack button: the button, its three icons and its tapped backdrop.
