@@ -247,7 +247,8 @@ namespace UnityEngine
 			return result;
 		}
 
-		// SendMessage to every script of an active object (disabled scripts receive it too).
+		// SendMessage to every script of an active object (disabled scripts receive it too); a method that
+		// returns IEnumerator runs as a coroutine.
 		internal static bool SendMessageTo(GameObject go, string name, object value)
 		{
 			if (!go.activeInHierarchy)
@@ -258,7 +259,11 @@ namespace UnityEngine
 				MonoBehaviour mb = c as MonoBehaviour;
 				object result;
 				if (mb != null && TryCall(mb, name, value, out result))
+				{
 					received = true;
+					if (result is IEnumerator)
+						StartCoroutine(mb, (IEnumerator)result, name);
+				}
 			}
 			return received;
 		}

@@ -3,7 +3,6 @@
 // then calls onFinish.
 using System;
 using System.Collections.Generic;
-using System.Reflection;
 using System.Text.Json.Nodes;
 using Serialization;
 using UnityEngine;
@@ -130,26 +129,12 @@ public class LevelLoader : MonoBehaviour
 		}
 	}
 
-	// The restored objects' scripts hear OnDeserialized, in the save's order; one that returns IEnumerator
-	// runs as a coroutine.
+	// The restored objects' scripts hear OnDeserialized, in the save's order.
 	void SendDeserialized()
 	{
 		foreach (GameObject go in restored)
-		{
-			if (!go || !go.activeInHierarchy)
-				continue;
-			foreach (MonoBehaviour mb in go.GetComponents<MonoBehaviour>())
-				if (Receives(mb.GetType()))
-					mb.StartCoroutine("OnDeserialized");
-		}
-	}
-
-	static bool Receives(Type type)
-	{
-		for (; type != typeof(MonoBehaviour); type = type.BaseType)
-			if (type.GetMethod("OnDeserialized", BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly, null, Type.EmptyTypes, null) != null)
-				return true;
-		return false;
+			if (go)
+				go.SendMessage("OnDeserialized", SendMessageOptions.DontRequireReceiver);
 	}
 
 	object Find(JsonObject o, Type type)
