@@ -76,22 +76,29 @@ public class CombatTests
 		// The sniper's other skills and the skills' upgrade tables, which the mission's statistics read.
 		stats[0].secondary_skill_a = CombatScene.Skill("a", IgDatabase.Skill.Target.Enemy);
 		stats[0].secondary_skill_b = CombatScene.Skill("b", IgDatabase.Skill.Target.Enemy);
-		foreach (var stat in stats)
-			stat.resources = new IgDatabase.Stat.Resources { ammunition = new[] { null, null, null, "body" }, step_sounds = new string[0], die_sounds = new string[0], gui_anchor = "Prefabs/Anchor" };
 		GameWorld.Set(db, "stats", db.Stats().Where(s => s.id != "CHA_Sniper_1").Concat(stats).ToArray());
 		GameWorld.Set(db, "skills", new[] { gun, stats[0].secondary_skill_a, stats[0].secondary_skill_b });
 		GameWorld.Set(db, "secondaryUpgrades", new[] { "gun", "a", "b" }.Select(id => new IgDatabase.SecondaryUpgrade { skillId = id, skillupgrades = new System.Collections.Generic.List<IgDatabase.SecondaryUpgrade.Content>() }).ToList());
-		GameWorld.Set(db, "ammunitionSources", new[] { new IgDatabase.AmmunitionSource { id = "body", prefabs = new[] { "Prefabs/Body" } } });
-		Asset("Prefabs/CHA_Template", typeof(StoreInformation), typeof(IgUnit));
-		Asset("Prefabs/Body", typeof(Animation));
-		Asset("Prefabs/Anchor");
-		m.ui.UnitEffectSigns = Asset(null, typeof(IgUnitEffectSignsUI)).GetComponent<IgUnitEffectSignsUI>();
+		Template(m, stats);
 		IgMissionLoader.Parameters.team = new[] { new IgUnitDesc { statId = "CHA_Sniper_1" } };
 		Marker(true, "CHA_Sniper_1", heroCell);
 		Marker(false, "bad", enemyCell);
 		m.Begin(IgMissionDifficulty.NORMAL);
 		// The turn is set up when it takes input.
 		GameWorld.Frames(() => IgInput.i.IsEnabled, 60);
+	}
+
+	// The unit template, its body and GUI anchor, and the HUD's effect signs, as the editor's assets hold them;
+	// the stats' resources name them.
+	static void Template(MissionScene m, params IgDatabase.Stat[] stats)
+	{
+		foreach (var stat in stats)
+			stat.resources = new IgDatabase.Stat.Resources { ammunition = new[] { null, null, null, "body" }, step_sounds = new string[0], die_sounds = new string[0], gui_anchor = "Prefabs/Anchor" };
+		GameWorld.Set(IgSingletonClassic<IgDatabase>.i, "ammunitionSources", new[] { new IgDatabase.AmmunitionSource { id = "body", prefabs = new[] { "Prefabs/Body" } } });
+		Asset("Prefabs/CHA_Template", typeof(StoreInformation), typeof(IgUnit));
+		Asset("Prefabs/Body", typeof(Animation));
+		Asset("Prefabs/Anchor");
+		m.ui.UnitEffectSigns = Asset(null, typeof(IgUnitEffectSignsUI)).GetComponent<IgUnitEffectSignsUI>();
 	}
 
 	static void Marker(bool player, string statId, IgCoord cell)
@@ -178,14 +185,8 @@ public class CombatTests
 			m.Unit(10, 10);
 			var db = IgSingletonClassic<IgDatabase>.i;
 			var bad = CombatScene.Stat("bad", 10, 0, 6, 1, null);
-			bad.resources = new IgDatabase.Stat.Resources { ammunition = new[] { null, null, null, "body" }, step_sounds = new string[0], die_sounds = new string[0], gui_anchor = "Prefabs/Anchor" };
 			GameWorld.Set(db, "stats", db.Stats().Concat(new[] { bad }).ToArray());
-			GameWorld.Set(db, "ammunitionSources", new[] { new IgDatabase.AmmunitionSource { id = "body", prefabs = new[] { "Prefabs/Body" } } });
-			// The unit template, its body and GUI anchor, and the HUD's effect signs, as the editor's assets hold them.
-			Asset("Prefabs/CHA_Template", typeof(StoreInformation), typeof(IgUnit));
-			Asset("Prefabs/Body", typeof(Animation));
-			Asset("Prefabs/Anchor");
-			m.ui.UnitEffectSigns = Asset(null, typeof(IgUnitEffectSignsUI)).GetComponent<IgUnitEffectSignsUI>();
+			Template(m, bad);
 			foreach (var d in new[] { IgMissionDifficulty.EASY, IgMissionDifficulty.NORMAL, IgMissionDifficulty.HARD })
 			{
 				var go = new GameObject(d.ToString());
