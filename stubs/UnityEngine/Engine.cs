@@ -131,14 +131,21 @@ namespace UnityEngine
 
 		// Makes an inactive object tree a prefab, as the editor's assets are: out of the scene (not found, not
 		// updated, not destroyed by a level load), and copied active into the scene by Instantiate. Given a
-		// path, Resources.Load returns it under that path, as an asset of the Resources folder.
+		// path, Resources.Load returns it under that path, as an asset of the Resources folder. Its scripts hear
+		// OnValidate, as the editor sends it when it saves an asset.
 		public static GameObject Prefab(GameObject root, string resourcesPath = null)
 		{
 			root.isPrefab = true;
 			if (resourcesPath != null)
 				resourcePrefabs[resourcesPath] = root;
 			foreach (Transform t in root.transform.SelfAndDescendants())
+			{
 				gameObjects.Remove(t.gameObject);
+				object result;
+				foreach (Component c in t.gameObject.LiveComponents())
+					if (c is MonoBehaviour)
+						TryCall((MonoBehaviour)c, "OnValidate", null, out result);
+			}
 			return root;
 		}
 

@@ -58,6 +58,14 @@ public class CombatTests
 	/// </summary>
 	static void SpawnedField(IgCoord heroCell, IgCoord enemyCell)
 	{
+		SpawnedLevel(heroCell, enemyCell).Begin(IgMissionDifficulty.NORMAL);
+		// The turn is set up when it takes input.
+		GameWorld.Frames(() => IgInput.i.IsEnabled, 60);
+	}
+
+	/// <summary>That level as its scene holds it, before the mission starts.</summary>
+	internal static MissionScene SpawnedLevel(IgCoord heroCell, IgCoord enemyCell)
+	{
 		// The level's cells, from which BrideRia.Awake builds its graphs.
 		var grid = new GameObject("Grid").AddComponent<IgGrid>();
 		grid.Init(1f);
@@ -83,9 +91,7 @@ public class CombatTests
 		IgMissionLoader.Parameters.team = new[] { new IgUnitDesc { statId = "CHA_Sniper_1" } };
 		Marker(true, "CHA_Sniper_1", heroCell);
 		Marker(false, "bad", enemyCell);
-		m.Begin(IgMissionDifficulty.NORMAL);
-		// The turn is set up when it takes input.
-		GameWorld.Frames(() => IgInput.i.IsEnabled, 60);
+		return m;
 	}
 
 	// The unit template, its body and GUI anchor, and the HUD's effect signs, as the editor's assets hold them;
@@ -211,7 +217,7 @@ public class CombatTests
 		}
 	}
 
-	static GameObject Asset(string resourcesPath, params System.Type[] components)
+	internal static GameObject Asset(string resourcesPath, params System.Type[] components)
 	{
 		var go = new GameObject(resourcesPath ?? "asset");
 		go.SetActive(false);

@@ -91,7 +91,9 @@ public sealed class MissionScene
 		camera.focus = new IgCamera.FocusParams();
 		camera.userControl = new IgCamera.UserControlParams();
 		Child(root, "Input").AddComponent<IgInput>();
-		Child(root, "Ai").AddComponent<IgAi>();
+		GameObject ai = Child(root, "Ai");
+		ai.AddComponent<StoreInformation>();
+		ai.AddComponent<IgAi>();
 		Child(root, "GUIManager").AddComponent<IgGUIManager>();
 		// The confirmation box; its buttons call the box's ButtonYes/ButtonNo by name, as the editor sets them.
 		GameObject boxGo = Child(root, "MessageBox");

@@ -129,7 +129,8 @@ public class SaveAndStartTests : IDisposable
 
 	// J2: a mission that the game saved at a player turn start is continued from the start (no tries yet: at
 	// once). Once tapped past the loading screen it runs again: combat, not paused, the profile as it was saved,
-	// and an ended turn goes to the enemy and back.
+	// the units spawned from the template back where they were, and an ended turn goes to the enemy, which acts,
+	// and back.
 	[Fact]
 	public void SavedMissionContinuesFromTheStart()
 	{
@@ -138,9 +139,20 @@ public class SaveAndStartTests : IDisposable
 			LevelSerializer.storeLevel = IgEncrypt.EncryptedLevelStore;
 			LevelSerializer.restoreLevel = IgEncrypt.EncryptedLevelRestore;
 			MissionScene m = Level();
-			m.Unit(100, 100);
 			m.Begin(IgMissionDifficulty.NORMAL);
-			Assert.True(GameWorld.Frames(() => BrideRia.CheckCanContinueGame(), 60));
+			Assert.True(GameWorld.Frames(() => IgInput.i.IsEnabled, 60));
+			// The sniper walks into the enemy's sight (a tap and a double tap), the enemy's turn shoots it, the next
+			// turn start saves.
+			var point = BrideRia.i.mainCamera.WorldToScreenPoint(IgGrid.i.CalcCellCenter(4, 0));
+			((System.Action<Vector2>)GameWorld.Get(IgInput.i, "onTap"))(point);
+			((System.Action<Vector2>)GameWorld.Get(IgInput.i, "onDoubleTap"))(point);
+			Assert.True(GameWorld.Frames(() => IgUnit.units[0].taskQueue.IsEmpty, 600));
+			m.ui.OnEndTurn();
+			Assert.True(GameWorld.Frames(() => IgCombat.i.turn == 1 && IgInput.i.IsEnabled, 3000));
+			Assert.True(BrideRia.CheckCanContinueGame());
+			IgUnit[] saved = IgUnit.units.OrderBy(u => u.side).ToArray();
+			var cells = saved.Select(u => u.coord).ToArray();
+			var health = saved.Select(u => u.health).ToArray();
 			int money = IgPlayerProfile.i.money;
 			IgPlayerProfile.i.AddMoneyMain(300);
 			IgPlayerProfile.i.Save(false);
@@ -148,6 +160,8 @@ public class SaveAndStartTests : IDisposable
 
 			world.Restart();
 			Database();
+			// The template asset, which the continue registers before the level loads.
+			CombatTests.Asset("Prefabs/CHA_Template", typeof(StoreInformation), typeof(IgUnit));
 			Program.StartScene();
 			// Behind the licence gate, IgApp.Awake keeps the app across level loads.
 			UnityEngine.Object.DontDestroyOnLoad(IgApp.i.gameObject);
@@ -160,19 +174,24 @@ public class SaveAndStartTests : IDisposable
 			Assert.True(GameWorld.Frames(() => !m.game.isPaused, 600));
 			Assert.Equal(BrideRiaState.COMBAT, m.game.gameState);
 			Assert.Equal(money, IgPlayerProfile.i.money);
+			IgUnit[] units = IgUnit.units.OrderBy(u => u.side).ToArray();
+			Assert.Equal(cells, units.Select(u => u.coord));
+			Assert.Equal(health, units.Select(u => u.health));
 
 			m.ui.OnEndTurn();
-			Assert.True(GameWorld.Frames(() => IgCombat.i.turn == 1, 600));
-			Assert.Equal(new[] { "turn 0 Team2", "turn 1 Team1" }, m.script.calls.Skip(4));
+			Assert.True(GameWorld.Frames(() => IgCombat.i.turn == 2, 3000));
+			Assert.True(units[0].health < health[0]);
+			Assert.Equal(new[] { "turn 1 Team2", "turn 2 Team1" }, m.script.calls.Skip(6));
 		}
 	}
 
 	// The mission's level as its scene holds it, the stored objects with their ids.
 	static MissionScene Level()
 	{
-		MissionScene m = new MissionScene();
-		new GameObject("SceneUI").AddComponent<IgSceneUI>();
-		IgAi.i.enableAi = true;
+		MissionScene m = CombatTests.SpawnedLevel(new IgCoord(0, 0), new IgCoord(7, 0));
+		// Tough enough to trade shots for two turns.
+		foreach (IgDatabase.Stat stat in IgSingletonClassic<IgDatabase>.i.Stats().Where(s => s.id == "CHA_Sniper_1" || s.id == "bad"))
+			stat.health = 100;
 		foreach (StoreInformation si in m.game.GetComponentsInChildren<StoreInformation>(true))
 			si.Id = si.name;
 		return m;

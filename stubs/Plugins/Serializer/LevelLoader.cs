@@ -1,5 +1,5 @@
 // Replaces the save-game serializer's LevelLoader: kept across the level load, it restores the saved objects
-// (matched by UniqueIdentifier.Id, missing ones made from the registered prefabs), sends them OnDeserialized and
+// (matched by UniqueIdentifier.Id, missing ones made from the registered prefab they were made from), sends them OnDeserialized and
 // then calls onFinish.
 using System;
 using System.Collections.Generic;
@@ -33,8 +33,9 @@ public class LevelLoader : MonoBehaviour
 	public void AddResourcesPrefab(UnityEngine.Object prefab)
 	{
 		var go = prefab as GameObject;
-		if (go != null)
-			prefabs[go.name] = go;
+		UniqueIdentifier ui = go != null ? go.GetComponent<UniqueIdentifier>() : null;
+		if (ui != null && ui.prefabId != null)
+			prefabs[ui.prefabId] = go;
 	}
 
 	void Update()
@@ -81,13 +82,13 @@ public class LevelLoader : MonoBehaviour
 			saved.Add(id);
 			if (byId.ContainsKey(id))
 				continue;
-			// Made from the prefab its name comes from; without one the object stays lost.
-			string name = (string)o["Name"];
+			// Made again from the prefab it came from; without one the object stays lost.
+			string prefabId = (string)o["Prefab"];
 			GameObject prefab;
-			if (!prefabs.TryGetValue(name.Replace("(Clone)", "").Trim(), out prefab))
+			if (prefabId == null || !prefabs.TryGetValue(prefabId, out prefab))
 				continue;
 			var go = (GameObject)Instantiate(prefab);
-			go.name = name;
+			go.name = (string)o["Name"];
 			var si = go.GetComponent<StoreInformation>();
 			if (!si)
 				si = go.AddComponent<StoreInformation>();

@@ -53,6 +53,7 @@ public static class LevelSerializer
 			{
 				["Id"] = si.Id,
 				["Name"] = go.name,
+				["Prefab"] = si.prefabId,
 				["Parent"] = parent != null ? parent.Id : null,
 				["Active"] = go.activeSelf,
 				["Position"] = writer.Write(t.localPosition, typeof(Vector3)),

@@ -1,5 +1,6 @@
 // Replaces the save-game serializer's StoreInformation, UniqueIdentifier and SaveGameManager components: an object
-// with StoreInformation belongs to the level save, found again by its UniqueIdentifier.Id.
+// with StoreInformation belongs to the level save, found again by its UniqueIdentifier.Id; one made from a prefab
+// is rebuilt from it by the prefab's identity.
 using System;
 using System.Collections.Generic;
 using UnityEngine;
@@ -11,6 +12,11 @@ public class UniqueIdentifier : MonoBehaviour
 
 	[SerializeField]
 	string _id;
+
+	/// <summary>The prefab asset this object was made from: the asset's name when it was saved. Copies keep it,
+	/// whatever they are named.</summary>
+	[SerializeField]
+	internal string prefabId;
 
 	/// <summary>A stable id, made once; a copy of an object gets its own.</summary>
 	public string Id
@@ -34,6 +40,13 @@ public class UniqueIdentifier : MonoBehaviour
 		if (!string.IsNullOrEmpty(_id) && All.Exists(x => x != this && x && x._id == _id))
 			_id = null;
 		Register();
+	}
+
+	// The editor names a prefab asset's root as it saves it.
+	void OnValidate()
+	{
+		if (transform.parent == null && string.IsNullOrEmpty(prefabId))
+			prefabId = name;
 	}
 
 	protected virtual void OnDestroy()
