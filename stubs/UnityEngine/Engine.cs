@@ -141,10 +141,9 @@ namespace UnityEngine
 			foreach (Transform t in root.transform.SelfAndDescendants())
 			{
 				gameObjects.Remove(t.gameObject);
-				object result;
 				foreach (Component c in t.gameObject.LiveComponents())
 					if (c is MonoBehaviour)
-						TryCall((MonoBehaviour)c, "OnValidate", null, out result);
+						SendLifeMessage((MonoBehaviour)c, "OnValidate");
 			}
 			return root;
 		}

@@ -32,10 +32,7 @@ public class CombatTests
 			var hero = IgUnit.units.Single(u => u.side == IgUnit.Side.Team1);
 			var enemy = IgUnit.units.Single(u => u.side == IgUnit.Side.Team2);
 			Assert.True(hero == IgCombat.i.activeAlly);
-			// Two taps on the cell, as IgInput raises them: a tap, then a double tap.
-			var point = BrideRia.i.mainCamera.WorldToScreenPoint(IgGrid.i.CalcCellCenter(4, 0));
-			((System.Action<Vector2>)GameWorld.Get(IgInput.i, "onTap"))(point);
-			((System.Action<Vector2>)GameWorld.Get(IgInput.i, "onDoubleTap"))(point);
+			TapTwice(4, 0);
 			Assert.True(hero.taskQueue.FindByType<IgAiTaskFaceTo>() == hero.taskQueue.CurrentTask);
 			Assert.True(GameWorld.Frames(() => hero.taskQueue.IsEmpty, 600));
 			Assert.Equal(new IgCoord(4, 0), hero.coord);
@@ -50,6 +47,14 @@ public class CombatTests
 			Assert.Equal(1, IgCombat.i.turn);
 			Assert.Equal(20, hero.ap);
 		}
+	}
+
+	/// <summary>Two taps on the cell, as IgInput raises them: a tap, then a double tap.</summary>
+	internal static void TapTwice(int row, int col)
+	{
+		var point = BrideRia.i.mainCamera.WorldToScreenPoint(IgGrid.i.CalcCellCenter(row, col));
+		((System.Action<Vector2>)GameWorld.Get(IgInput.i, "onTap"))(point);
+		((System.Action<Vector2>)GameWorld.Get(IgInput.i, "onDoubleTap"))(point);
 	}
 
 	/// <summary>

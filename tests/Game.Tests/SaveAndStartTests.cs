@@ -143,9 +143,7 @@ public class SaveAndStartTests : IDisposable
 			Assert.True(GameWorld.Frames(() => IgInput.i.IsEnabled, 60));
 			// The sniper walks into the enemy's sight (a tap and a double tap), the enemy's turn shoots it, the next
 			// turn start saves.
-			var point = BrideRia.i.mainCamera.WorldToScreenPoint(IgGrid.i.CalcCellCenter(4, 0));
-			((System.Action<Vector2>)GameWorld.Get(IgInput.i, "onTap"))(point);
-			((System.Action<Vector2>)GameWorld.Get(IgInput.i, "onDoubleTap"))(point);
+			CombatTests.TapTwice(4, 0);
 			Assert.True(GameWorld.Frames(() => IgUnit.units[0].taskQueue.IsEmpty, 600));
 			m.ui.OnEndTurn();
 			Assert.True(GameWorld.Frames(() => IgCombat.i.turn == 1 && IgInput.i.IsEnabled, 3000));
