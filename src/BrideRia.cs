@@ -908,14 +908,14 @@ public class BrideRia : IgSingletonMonoBehaviour<BrideRia>
     }
     
     /// <summary>
-    /// Requires missionParams.mission, because the mission variables are looked up through its
-    /// ident. Each call resets the mod factor, the bonus and the rating, but not the loot totals.
+    /// Mission variables are looked up through the mission ident, or an empty ident when there is
+    /// no mission. Each call resets the mod factor, the bonus and the rating, but not the loot totals.
     /// </summary>
     public void CalculateReward(BrideRiaState state)
     {
         IgDatabase cfg              = IgDatabase.instance;
         var        gameVars         = cfg.GetGeneralVariables();
-        var        missionVars      = cfg.GetMissionVariables( missionParams.mission.ident );
+        var        missionVars      = cfg.GetMissionVariables( missionParams.mission != null ? missionParams.mission.ident : string.Empty );
         
         reward.modFactor            = 0.0f;
         reward.bonusMoney           = 0;
@@ -1232,14 +1232,14 @@ public class BrideRia : IgSingletonMonoBehaviour<BrideRia>
     }
 
     /// <summary>
-    /// Among the units whose colliders the ray hits, the one farthest from the ray origin is
+    /// Among the units whose colliders the ray hits, the one nearest to the ray origin is
     /// returned. Units outside the game are only tried when no game unit matched.
     /// </summary>
     public IgUnit TraceUnit( Ray ray, bool alive=true )
     {
         IgUnit      result      = null;
-        // Starting at negative infinity makes sure the first matching hit is always taken.
-        float       distance    = float.NegativeInfinity;
+        // Starting at positive infinity makes sure the first matching hit is always taken.
+        float       distance    = float.PositiveInfinity;
         foreach ( IgUnit unit in IgUnit.units )
         {
             if( CheckHideUnit(unit) ) { continue; }
@@ -1248,7 +1248,7 @@ public class BrideRia : IgSingletonMonoBehaviour<BrideRia>
             if ( collider && collider.Raycast( ray, out hit, Mathf.Infinity ) )
             {
                 float currDistance  = Vector3.Distance(ray.origin, unit.position);
-                if ( unit.alive == alive && currDistance > distance )
+                if ( unit.alive == alive && currDistance < distance )
                 {
                     result          = unit;
                     distance        = currDistance;
@@ -1266,7 +1266,7 @@ public class BrideRia : IgSingletonMonoBehaviour<BrideRia>
             if ( collider && collider.Raycast( ray, out hit, Mathf.Infinity ) )
             {
                 float currDistance  = Vector3.Distance(ray.origin, unit.position);
-                if ( unit.alive == alive && currDistance > distance )
+                if ( unit.alive == alive && currDistance < distance )
                 {
                     result          = unit;
                     distance        = currDistance;
