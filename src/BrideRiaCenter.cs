@@ -190,6 +190,10 @@ public class BrideRiaCenter : IgSingletonMonoBehaviourAuto<BrideRiaCenter>, IgSo
 
 	private void LoadAchievements()
 	{
+		if (achievements == null)
+		{
+			Init();
+		}
 		achievementsLoading = true;
 		// Server results replace local entries by matching id; ids not set up in Init are ignored.
 		Social.LoadAchievements(delegate(IAchievement[] result)
