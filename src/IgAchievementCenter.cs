@@ -324,7 +324,7 @@ public class IgAchievementCenter : IgSingletonMonoBehaviour<IgAchievementCenter>
 
 	public GameObject btnAchPrefab;
 
-	private List<AchievementButton> achButtons;
+	private List<AchievementButton> achButtons = new List<AchievementButton>();
 
 	private string lastAchievement = string.Empty;
 
@@ -394,7 +394,7 @@ public class IgAchievementCenter : IgSingletonMonoBehaviour<IgAchievementCenter>
 	{
 		int[] availableAchievements = IgSingletonClassic<IgAchievementsManager>.i.availableAchievements;
 		int count = availableAchievements.Length;
-		// With no available achievements the old list is kept and achButtons is not created.
+		// With no available achievements the old list is kept and achButtons is not rebuilt.
 		if (count == 0)
 		{
 			return;
