@@ -111,6 +111,7 @@ public class IgAiTaskFollowPath : IgAiTask
             else
             {
                 deadUnit.unit.BuryDeadBody(unit);
+                nextDeadUnitIdx++;
             }
         }
         if (deadUnitIdx != -1)
