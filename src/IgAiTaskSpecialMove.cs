@@ -28,6 +28,7 @@ public class IgAiTaskSpecialMove : IgAiTask
 		if (unit.turboMode) {
 			unit.SetupPosition (destinationPoint);
 			ChangeState (IgTask.State.Finished);
+			unit.CheckPosition = null;
 		} else {
 			// Start move run
 			if (startRunDelay < 0)
@@ -99,6 +100,7 @@ public class IgAiTaskSpecialMove : IgAiTask
 	public override void OnCancel ()
 	{
 		unit.animator.SwitchToIdle ();
+		unit.CheckPosition = null;
 	}
 
 	public override void OnDrawGizmos ()
