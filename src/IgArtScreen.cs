@@ -19,6 +19,8 @@ public class IgArtScreen : IgSingletonMonoBehaviour<IgArtScreen>, IUseCamera
 
 	private bool			shown = false;
 
+	private bool			dismissing = false;
+
 	private Camera			renderCamera = null;
 
 	private Material		materialClone = null;
@@ -96,10 +98,12 @@ public class IgArtScreen : IgSingletonMonoBehaviour<IgArtScreen>, IUseCamera
 		ResizeSprites();
 
 		// A repeat Show only swaps the picture on the panel already in view.
-		if (!shown)
+		if (!shown || dismissing)
 		{
 			panel.BringIn();
 		}
+
+		dismissing = false;
 
 		shown = true;
 	}
@@ -115,12 +119,21 @@ public class IgArtScreen : IgSingletonMonoBehaviour<IgArtScreen>, IUseCamera
 
 		if (shown)
 		{
+			dismissing = true;
+
 			panel.Dismiss();
 
 			// The texture is freed only after the panel has finished dismissing, so it stays
 			// visible while the panel animates out.
 			panel.onDismissed += delegate
 			{
+				if (!dismissing)
+				{
+					return;
+				}
+
+				dismissing = false;
+
 				UnloadTexture();
 
 				shown = false;
