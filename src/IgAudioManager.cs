@@ -124,7 +124,7 @@ public class IgAudioManager : IgSingletonMonoBehaviourAuto<IgAudioManager>
     smallSource.priority = 128;
     smallSource.pan = 0.0f;
 
-    smallSource.ignoreListenerVolume = true;
+    smallSource.ignoreListenerVolume = false;
 
     smallSource.volume = 1.0f;
 
@@ -230,7 +230,9 @@ public class IgAudioManager : IgSingletonMonoBehaviourAuto<IgAudioManager>
     else
     {
       isPlaying = true;
-      StartCoroutine(AudioCoroutine());
+      StopCoroutine("AudioCoroutine");
+      if (aSource.isPlaying) needFading = true;
+      StartCoroutine("AudioCoroutine");
     }
 
     smallSource.Stop();
@@ -343,8 +345,9 @@ public class IgAudioManager : IgSingletonMonoBehaviourAuto<IgAudioManager>
               aSource.Stop();
             }
 
-            // On a failed load the coroutine ends but isPlaying stays true, so Play for the same
-            // category returns early.
+            // On a failed load the coroutine ends and clears isPlaying, so a later Play starts a
+            // fresh one.
+            isPlaying = false;
             yield break;
           }
         }
