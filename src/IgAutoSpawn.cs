@@ -327,7 +327,7 @@ public class IgAutoSpawn : MonoBehaviour
 
         // Groups prepared spawns so that entries from the same spawner sit next to each other; the
         // walk below treats each run of equal parentAutoSpawn as one group.
-        System.Array.Sort(psps, (x, y) => x.spars.parentAutoSpawn == y.spars.parentAutoSpawn ? 0 : 1);
+        System.Array.Sort(psps, (x, y) => x.spars.parentAutoSpawn.GetInstanceID().CompareTo(y.spars.parentAutoSpawn.GetInstanceID()));
 
         IgAutoSpawn asy = null;
         Vector3[] p = null;
@@ -343,6 +343,12 @@ public class IgAutoSpawn : MonoBehaviour
                 // spawner's own grid cell using that spawner's sort mode.
                 if (asy != null)
                 {
+                    if (i > 0)
+                    {
+                        // Shuffles the finished group before its offset moves on, so RANDOM order,
+                        // whose comparer returns 0, does not follow point order.
+                        IgUtils.ArrayShuffle(ref psps, offset, i - 1);
+                    }
                     var s = IgSingletonMonoBehaviour<BrideRia>.instance.grid.RemapToCoord(asy.gameObject.transform.position);
                     var c = new SortComparer(s, asy.sort);
                     System.Array.Sort(psps, offset, i - offset, c);
@@ -350,12 +356,6 @@ public class IgAutoSpawn : MonoBehaviour
                 asy = psps[i].spars.parentAutoSpawn;
                 p = IgUtils.ArrayClone(asy.Points);
                 count = p.Length;
-                if (i > 0)
-                {
-                    // Shuffles the finished group before its offset moves on, so RANDOM order,
-                    // whose comparer returns 0, does not follow point order.
-                    IgUtils.ArrayShuffle(ref psps, offset, i - 1);
-                }
                 offset = i;
             }
 

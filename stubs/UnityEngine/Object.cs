@@ -22,6 +22,11 @@ namespace UnityEngine
 			return id;
 		}
 
+		public int GetInstanceID()
+		{
+			return id;
+		}
+
 		public override bool Equals(object other)
 		{
 			Object o = other as Object;
