@@ -26,13 +26,9 @@ public override bool Awake()
 public void Show() {
   if (!shown) {
     panel.BringIn();
-    // Each Show adds a new handler to onBroughtIn, and earlier ones are never removed.
-    panel.onBroughtIn += () => {
-      shown = true;
-      if (Complite != null) {
-        Complite(true);
-      }
-    };
+    // A single handler is kept on onBroughtIn; any earlier one is removed first.
+    panel.onBroughtIn -= OnPanelBroughtIn;
+    panel.onBroughtIn += OnPanelBroughtIn;
   }
 }
 
@@ -47,12 +43,22 @@ public void ShowImmediate() {
 public void Hide() {
   if (shown) {
     panel.Dismiss();
-    panel.onDismissed += () => {
-      shown = false;
-      if (Complite != null) {
-        Complite(false);
-      }
-    };
+    panel.onDismissed -= OnPanelDismissed;
+    panel.onDismissed += OnPanelDismissed;
+  }
+}
+
+private void OnPanelBroughtIn() {
+  shown = true;
+  if (Complite != null) {
+    Complite(true);
+  }
+}
+
+private void OnPanelDismissed() {
+  shown = false;
+  if (Complite != null) {
+    Complite(false);
   }
 }
 
