@@ -134,9 +134,9 @@ public class IgChallengeBarClass : MonoBehaviour
         {
             if (awardMarks[i].progress > p_old)
             {
-                // Keeps every mark reached by p_new plus the first mark above p_old, so the bar
-                // always has a target.
-                if (endMarks.Length == 0 || awardMarks[i].progress <= p_new)
+                // Keeps every mark above p_old reached by p_new plus the next mark after them, so
+                // the bar always has a target.
+                if (endMarks.Length == 0 || awardMarks[endMarks[endMarks.Length - 1]].progress <= p_new)
                 {
                     IgUtils.ArrayAppend(ref endMarks, i);
                 }
