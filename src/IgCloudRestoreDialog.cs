@@ -75,7 +75,8 @@ public class IgCloudRestoreDialog : IgSingletonMonoBehaviour<IgCloudRestoreDialo
       BrideRia.i.pause += this;
     }
 
-    // Each Show adds IntOnBringIn again, and it is never removed.
+    // Each Show adds IntOnBringIn once; any earlier subscription is removed first.
+    panel.onBringIn -= IntOnBringIn;
     panel.onBringIn += IntOnBringIn;
     panel.BringIn();
 
@@ -103,6 +104,7 @@ public class IgCloudRestoreDialog : IgSingletonMonoBehaviour<IgCloudRestoreDialo
       BrideRia.i.pause += this;
     }
 
+    panel.onBringIn -= IntOnBringIn;
     panel.onBringIn += IntOnBringIn;
     panel.BringIn();
 
@@ -131,6 +133,7 @@ public class IgCloudRestoreDialog : IgSingletonMonoBehaviour<IgCloudRestoreDialo
       BrideRia.i.pause += this;
     }
 
+    panel.onBringIn -= IntOnBringIn;
     panel.onBringIn += IntOnBringIn;
     panel.BringIn();
 
@@ -148,6 +151,7 @@ public class IgCloudRestoreDialog : IgSingletonMonoBehaviour<IgCloudRestoreDialo
 
 
   public void OnRestore() {
+    panel.onDismissed -= IntOnDismissed;
     panel.onDismissed += IntOnDismissed;
     panel.Dismiss();
 
@@ -159,6 +163,7 @@ public class IgCloudRestoreDialog : IgSingletonMonoBehaviour<IgCloudRestoreDialo
   }
 
   public void OnReplace() {
+    panel.onDismissed -= IntOnDismissed;
     panel.onDismissed += IntOnDismissed;
     panel.Dismiss();
 
