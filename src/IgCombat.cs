@@ -338,9 +338,8 @@ public class IgCombat : IgSingletonMonoBehaviour<IgCombat> {
     /// <summary>
     /// Places the mission team on player spawns. The first pass matches a team descriptor to the
     /// spawn whose _slot equals the descriptor's index. The second pass puts any descriptor still
-    /// unmatched on the first free spawn. A used spawn is set to null so it can't be taken twice.
-    /// The second pass does not clear it, so two leftover descriptors can land on the same first
-    /// free spawn.
+    /// unmatched on the first free spawn. A used spawn is set to null in both passes so it can't
+    /// be taken twice.
     /// </summary>
     void SpawnAllies(List<IgSpawn.SpawnParameters> _spawns) {
         var arrDescs = IgSingletonMonoBehaviour<BrideRia>.i.missionParams.team;
@@ -388,6 +387,8 @@ public class IgCombat : IgSingletonMonoBehaviour<IgCombat> {
                     player.OnStart();
                     IgUtils.ArrayAppend(ref playerTeam, player);
                 }
+                _spawns[j] = null;
+                descs[i] = null;
                 break;
             }
         }
