@@ -458,14 +458,14 @@ public class IgCombatUI : IgSingletonMonoBehaviour<IgCombatUI>
     }
 
     /// <summary>
-    /// Width is scaled by twice the half-width, but height by only the half-height, so the two axes
-    /// are not converted alike.
+    /// Width is scaled by twice the half-width and height by twice the half-height, so the two axes
+    /// are converted alike.
     /// </summary>
     public Vector2 ScreenSizeToUISpaceSize(Vector2 _sz)
     {
         return new Vector2(
             _sz.x * camera.orthographicSize * camera.aspect * 2.0f / camera.pixelWidth,
-            _sz.y * camera.orthographicSize / camera.pixelHeight
+            _sz.y * camera.orthographicSize * 2.0f / camera.pixelHeight
         );
     }
     // ----
