@@ -94,7 +94,7 @@ public class IgCredits : IgSingletonMonoBehaviour<IgCredits>
             if (!string.IsNullOrEmpty(colHex)) {
                 col = int.Parse(colHex, System.Globalization.NumberStyles.HexNumber);
             }
-            text.SetColor(new Color(col / (256 * 256), (col / 256) % 256, col % 256, 255f));
+            text.SetColor(new Color((col / (256 * 256)) / 255f, ((col / 256) % 256) / 255f, (col % 256) / 255f, 1f));
 			string anchor = sett["anchor"].ToString();
 			col = IgUtils.ParseInt(anchor);
 			switch (col){

@@ -347,7 +347,7 @@ public class InterfaceTests
 			SpriteText title = credits.list.GetItem(0).gameObject.GetComponentsInChildren<SpriteText>(true)[0];
 			SpriteText line = credits.list.GetItem(1).gameObject.GetComponentsInChildren<SpriteText>(true)[0];
 			Assert.Equal("Credits", title.Text);
-			Assert.Equal(new Color(255f, 255f, 255f, 255f), title.color);
+			Assert.Equal(new Color(1f, 1f, 1f, 1f), title.color);
 			Assert.Equal(30f, title.characterSize);
 			Assert.Equal(SpriteText.Anchor_Pos.Middle_Center, line.anchor);
 			Assert.Equal("Thank you for playing", line.Text);
