@@ -632,7 +632,7 @@ public class IgDemoMainMenu_Logic : MonoBehaviour
                 // Range(0, 3) gives 0..2; if index was 1, a roll of 1 or 2 becomes 2 or 3. A place
                 // with one unit always gets index 0.
                 int newIndex = UnityEngine.Random.Range(0, unitPlaces[unitPlaceElement].units.Length - 1);
-                if (newIndex >= index)
+                if (newIndex >= index && unitPlaces[unitPlaceElement].units.Length > 1)
                     index = newIndex + 1;
                 else
                     index = newIndex;
