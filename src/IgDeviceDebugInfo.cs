@@ -5,9 +5,9 @@ public class IgDeviceDebugInfo : IgSingletonMonoBehaviourAuto<IgDeviceDebugInfo>
 	int curFPS = 0;
 	float time = 0;
 	/// <summary>
-	/// The rect uses the screen width at creation time and is not updated when the screen resizes.
+	/// The rect uses the screen width at Awake and is not updated when the screen resizes.
 	/// </summary>
-	Rect drect = new Rect(Screen.width / 2 - 100, 0, 200, 40);
+	Rect drect;
 	Color gcol = Color.red;
 
 	public override bool Awake()
@@ -17,6 +17,7 @@ public class IgDeviceDebugInfo : IgSingletonMonoBehaviourAuto<IgDeviceDebugInfo>
 			return false;
 		}
 
+		drect = new Rect(Screen.width / 2 - 100, 0, 200, 40);
 		Util.DontDestroyOnLoad(gameObject);
 		return true;
 	}
