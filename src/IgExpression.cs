@@ -724,6 +724,9 @@ public class IgExpression
 
             while ( true )
             {
+                if ( i == iEnd )
+                    throw new System.InvalidOperationException( "Expected operand or unary operator" );
+
                 // check another limitations
                 if ( ( tokens[ i ].type == TokenData.Type.Symbol ) &&
                         ( tokens[ i ].val == ")" ) )
