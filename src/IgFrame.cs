@@ -163,9 +163,8 @@ public class IgFrame : MonoBehaviour {
 		float w = texture.width;
 		float h = texture.height;
 		float[] x = { 0, leftCornerSize / w, 1 - rightCornerSize / w, 1 };
-		// Top size sets the second UV row while bottom sets the third, the reverse of the vertex
-		// rows.
-		float[] y = { 0, topCornerSize / h, 1 - bottomCornerSize / h, 1 };
+		// Bottom size sets the second UV row and top sets the third, matching the vertex rows.
+		float[] y = { 0, bottomCornerSize / h, 1 - topCornerSize / h, 1 };
 		
 		Vector2[] uv = mesh.uv;
 		int i = 0;
@@ -184,6 +183,7 @@ public class IgFrame : MonoBehaviour {
 	}
 	
 	public void SetColor(Color c) {
+		Init();
 		color = c;
 		UpdateColors(color);
 	}
