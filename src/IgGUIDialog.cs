@@ -97,6 +97,9 @@ public class IgGUIDialog : IgSingletonMonoBehaviour<IgGUIDialog>
 	/// </summary>
 	public void Next()
 	{
+		if(state != State.SHOW && state != State.WAITTAP)
+			return;
+
 		state = State.TONEXT;
 		_autonext = true;
 		HidePhrase();
@@ -163,6 +166,11 @@ public class IgGUIDialog : IgSingletonMonoBehaviour<IgGUIDialog>
 	public void Clear()
 	{
 		phrasesQueue.Clear();
+		if(state != State.HIDE)
+		{
+			dismissGeneration++;
+			BlockLock--;
+		}
 		state = State.HIDE;
 	}
 
@@ -177,6 +185,8 @@ public class IgGUIDialog : IgSingletonMonoBehaviour<IgGUIDialog>
 
 
 	bool wasStarted = false;
+
+	int dismissGeneration = 0;
 
 	void Start()
 	{
@@ -288,8 +298,11 @@ public class IgGUIDialog : IgSingletonMonoBehaviour<IgGUIDialog>
 		if(state != State.TONEXT)
 			return;
 		
+		int gen = dismissGeneration;
 		balloon.Dismiss(()=>
 		{ 
+			if(gen != dismissGeneration)
+				return;
 			state = State.NEXT; 
 			phrasesQueue.RemoveFirst(); 
 		});
