@@ -315,7 +315,11 @@ public class IgGUIManager : IgSingletonMonoBehaviour<IgGUIManager>
 		{
 			UIManager.instance.LockInput();
 		}
-		yield return new WaitForSeconds(time);
+		float endTime = Time.realtimeSinceStartup + time;
+		while (Time.realtimeSinceStartup < endTime)
+		{
+			yield return null;
+		}
 		if (action != null)
 		{
 			action();
@@ -836,7 +840,7 @@ public class IgGUIManager : IgSingletonMonoBehaviour<IgGUIManager>
 	/// </summary>
 	public bool ChangeValue<T>(ref T v, T a)
 	{
-		if (!v.Equals(a))
+		if (!EqualityComparer<T>.Default.Equals(v, a))
 		{
 			v = a;
 			return true;
