@@ -222,6 +222,8 @@ public class IgGraph
         cost = new int[0];
         if (goal == root)
             return false;
+        if (root < 0)
+            return false;
         // Breadth-first flood from root: cost holds the step count from root, or Int32.MaxValue if
         // never reached.
         cost = new int[nodes.Length];
@@ -284,7 +286,7 @@ public class IgGraph
     /// </summary>
     int         SelectCheapestNeighbour(int[] cost, int node, int start)
     {
-        int[] nei = nodes[node].validNeighbours;
+        int[] nei = Array.FindAll(nodes[node].validNeighbours, n => !IsLinkLocked(n, node));
         if (nei.Length == 0)
             return -1;
         int result = nei[0];
