@@ -259,8 +259,8 @@ public class IgGrid : IgSingletonMonoBehaviour<IgGrid> {
                     break;
                 }
             case IgSide.South: {
-                    quad[2] = quad[0] + fenceHgh;
-                    quad[3] = quad[1] + fenceHgh;
+                    quad[2] = quad[1] + fenceHgh;
+                    quad[3] = quad[0] + fenceHgh;
                     break;
                 }
         }
