@@ -79,9 +79,9 @@ public class IgHeightMap {
 
 	public float GetHeight(IgCoord coord) {
 		int ind = CoordToIndex(coord.row, coord.col);
-		// Only the flat index is range-checked, so a column outside the grid can read a
-		// neighbouring row's cell. Outside the array the height is 0.
-		if ((ind >= 0) && (ind < heights.Length)) {
+		// The column is checked as well as the flat index, so a column outside the grid never
+		// reads a neighbouring row's cell. Outside the grid the height is 0.
+		if ((coord.col >= minCol) && (coord.col <= maxCol) && (ind >= 0) && (ind < heights.Length)) {
 			return heights[ind];
 		}
 
