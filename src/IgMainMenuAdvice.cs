@@ -95,7 +95,8 @@ public partial class IgMainMenuAdvice : MonoBehaviour
 		numberTag = 0;
 		numberPos = UnityEngine.Random.Range(0,ballon.Length);
 		
-		adviceTap.Add(false);
+		if(numberTag >= adviceTap.Count)
+			adviceTap.Add(false);
 
 		
 		ballon[numberPos].SetText(IgLocalization.i.GetString(new IgLocalizationTag(tagAdvice + numberTag.ToString())));
@@ -110,11 +111,12 @@ public partial class IgMainMenuAdvice : MonoBehaviour
 	{
 		// While a message box is open, the tips are hidden, but isShow is set back to true so
 		// Update shows them again once the box closes.
-		if(isShow && IgMessageBoxDialog.isInstantiated && IgMessageBoxDialog.instance.IsShow)
+		if(isShow && !needShow && IgMessageBoxDialog.isInstantiated && IgMessageBoxDialog.instance.IsShow)
 		{
 			needShow = true;
 			StandartHide();
 			isShow = true;
+			gameObject.SetActiveSafe(true);
 		}
 		
 		if(isShow && Time.time >= timeLastChange + timeDeltaChange)
