@@ -12,7 +12,7 @@ public class IgMainMenu_Logic_CounterMoney : MonoBehaviour
     /// Widths and heights are authored for a 768-pixel-high screen; on a 1536-high screen the
     /// factor is 0.5.
     /// </summary>
-    float decelcoef = 768f / Screen.height;
+    float decelcoef;
 
     [System.Serializable]
     public class pr
@@ -53,6 +53,8 @@ public class IgMainMenu_Logic_CounterMoney : MonoBehaviour
         {
             return;
         }
+
+        decelcoef = 768f / Screen.height;
 
         for (int i = 0; i < font.Length; i++)
         {
@@ -106,10 +108,10 @@ public class IgMainMenu_Logic_CounterMoney : MonoBehaviour
         if (changePos && !isAnim())
         {
             changePos = false;
+            CreateDestroyNumber(numberEnd);
             SetPosition(true, true, true, true, false);
             
             Display(numberEnd);
-            CreateDestroyNumber(numberEnd);
         }
     }
 
