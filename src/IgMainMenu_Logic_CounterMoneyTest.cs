@@ -35,7 +35,7 @@ public class IgMainMenu_Logic_CounterMoneyTest : MonoBehaviour
 	private float timeOne = 0f;
 	private float standartTime = 3f;
 	//?????? ?? ????????? ??? ?????????? ????????? 768
-	private float decelcoef = (float)768 / Screen.height;
+	private float decelcoef = 1f;
 
 	//???????
 	public void Show(int x)
@@ -111,7 +111,8 @@ public class IgMainMenu_Logic_CounterMoneyTest : MonoBehaviour
 			{
 				// Compares names as strings, so "10" sorts before "2"; this relies on fewer than
 				// ten digits.
-				if(string.Compare(mas[i].gameObject.name, a.ToString()) > 0)
+				if(string.Compare(mas[i].gameObject.name, a.ToString()) >= 0 &&
+				   string.Compare(mas[i].gameObject.name, "child") != 0)
 				{
 					Destroy(mas[i].gameObject);
 				}
@@ -371,6 +372,7 @@ public class IgMainMenu_Logic_CounterMoneyTest : MonoBehaviour
 	{
 		// Scales the chosen font once per Awake; a second instance using the same array would
 		// scale it again.
+		decelcoef = (float)768 / Screen.height;
 		font[numberFont].width *= decelcoef;
 		font[numberFont].height *= decelcoef;
 		Show(0, 1000);
