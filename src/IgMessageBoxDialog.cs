@@ -53,6 +53,8 @@ public class IgMessageBoxDialog : IgSingletonMonoBehaviour<IgMessageBoxDialog>
 
 	private bool activated;
 
+	private bool dismissing;
+
 	private Action onYes;
 
 	private Action onNo;
@@ -88,6 +90,13 @@ public class IgMessageBoxDialog : IgSingletonMonoBehaviour<IgMessageBoxDialog>
 		// Remember whether the dialog was already open: a second Show only swaps callbacks and
 		// content, and must not add another pause, background or bring-in handler.
 		bool flag = this.activated;
+		if (flag && this.dismissing)
+		{
+			this.panel.onDismissed -= new Action(this.IntOnDismissed);
+			base.CancelInvoke("OnDismissedImpl");
+			this.panel.BringIn();
+		}
+		this.dismissing = false;
 		this.activated = true;
 		this.onYes = _onYes;
 		this.onNo = _onNo;
@@ -155,6 +164,7 @@ public class IgMessageBoxDialog : IgSingletonMonoBehaviour<IgMessageBoxDialog>
 	public void OnYes()
 	{
 		this.ClearBackButton();
+		this.dismissing = true;
 		this.panel.onDismissed += new Action(this.IntOnDismissed);
 		this.panel.Dismiss();
 		if (this.onYes != null)
@@ -188,6 +198,7 @@ public class IgMessageBoxDialog : IgSingletonMonoBehaviour<IgMessageBoxDialog>
 		// next No dismisses normally.
 		if (!this.DoNotDismissOnNo)
 		{
+			this.dismissing = true;
 			this.panel.onDismissed += new Action(this.IntOnDismissed);
 			this.panel.Dismiss();
 		}
@@ -232,8 +243,7 @@ public class IgMessageBoxDialog : IgSingletonMonoBehaviour<IgMessageBoxDialog>
 		}
 		UIManager.instance.RemoveExplicitCamera(this.cameraUI);
 		UIManager.instance.RemoveCamera(this.cameraUI);
-		// Cleared last, so a Show arriving before this runs sees the dialog as still open and
-		// skips the setup.
+		// Cleared last; a Show arriving before this runs cancels it and brings the dialog back in.
 		this.activated = false;
 	}
 
