@@ -1073,13 +1073,16 @@ public class IgMissionEndMenu : MonoBehaviour
 
         if (BrideRia.isInstantiated)
         {
-            _panel.onDismissed += delegate()
-            {
-                BrideRia.i.PostMission();
-            };
+            _panel.onDismissed -= PostMissionOnDismissed;
+            _panel.onDismissed += PostMissionOnDismissed;
         }
 
         _panel.Dismiss();
+    }
+
+    void PostMissionOnDismissed()
+    {
+        BrideRia.i.PostMission();
     }
     
     /// <summary>
