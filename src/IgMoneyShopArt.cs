@@ -45,6 +45,7 @@ public class IgMoneyShopArt : MonoBehaviour
 		numberPanel = 0;
 		timeLastChange = Time.time;
 		// StandartShow assumes at least one panel; an empty array throws here.
+		panel[0].onBringIn -= AfterBringIn;
 		panel[0].onBringIn += AfterBringIn;
 		panel[0].BringIn();
 	}
@@ -56,9 +57,11 @@ public class IgMoneyShopArt : MonoBehaviour
 			int curr = numberPanel;
 			// Wraps back to the first panel, e.g. with three panels the order is 0, 1, 2, 0.
 			numberPanel = ((numberPanel+1) < panel.Length) ? (numberPanel+1) : 0;
+			panel[numberPanel].onBringIn -= AfterBringIn;
 			panel[numberPanel].onBringIn += AfterBringIn;
 			// The next panel is brought in only after the current one finishes dismissing, so two
 			// panels never animate in at once.
+			panel[curr].onDismissed -= AfterDismiss;
 			panel[curr].onDismissed += AfterDismiss;
 			panel[curr].Dismiss();
 		}
