@@ -79,8 +79,9 @@ public partial class IgNoMoneyMessage : MonoBehaviour
 
 		blockPanel.BringInImmediate();
 		parentPanel.BringIn();
-		// Back is hooked here and unhooked only in OnDestroy, so each show adds one more
-		// subscription.
+		// Back is hooked here and unhooked only in OnDestroy; removing it first keeps a single
+		// subscription across repeated shows.
+		IgGUIManager.i.OnPressBack -= OnNo;
 		IgGUIManager.i.OnPressBack += OnNo;
 	}
 
