@@ -227,9 +227,9 @@ public class IgNovell: IgSingletonClassic<IgNovell> {
 			tag = par.tag;
 			talker = par.talker;
 			TalkerInfo info = Array.Find(IgNovell.instance.talkers, obj => obj.id == talker);
-			// Throws if the talker is missing from talkers, so UpdateTalkers or
+			// A talker missing from talkers gets no ration; UpdateTalkers or
 			// UpdateTalkersForGame must run before a dialog is built.
-			ration = info.character && (info.inteam && info.dead || !info.wasbuy || !info.inteam) ? true : false;
+			ration = info != null && info.character && (info.inteam && info.dead || !info.wasbuy || !info.inteam) ? true : false;
 		}
 	}
 	
@@ -263,7 +263,7 @@ public class IgNovell: IgSingletonClassic<IgNovell> {
 			Array.Resize <DialogNode> (ref dialog, length);
 			int deleteme = 0;
 			for (int idnode = nodeVariant; idnode < length; idnode++) {
-				DialogNode[] variantsNode = FindNodeVariants(dialog, idnode-deleteme);
+				DialogNode[] variantsNode = FindNodeVariants(dialog, idnode);
 				if (variantsNode == null || variantsNode.Length == 0) {
 					deleteme++;
 					Array.Resize <DialogNode> (ref dialog, length-deleteme);
@@ -323,7 +323,8 @@ public class IgNovell: IgSingletonClassic<IgNovell> {
 			if (node > 0) {
 				// A node whose talker spoke the line before is dropped so one speaker does not
 				// talk twice in a row.
-				list.RemoveAll(obj => obj.talker == dialog[node-1].talker);
+				DialogNode prev = Array.FindLast(dialog, obj => obj != null);
+				list.RemoveAll(obj => prev != null && obj.talker == prev.talker);
 			}
             if (list.Count == 1) {
 				DialogNode[] res = new DialogNode[1];
