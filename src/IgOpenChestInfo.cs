@@ -110,6 +110,7 @@ public class IgOpenChestInfo : MonoBehaviour
 		{
 			chest_id = _chest_id;
 			state = State.SHOW;
+			backPanel.onDismissed -= ShowInfo;
 			backPanel.onDismissed += ShowInfo;
 			backPanel.Dismiss();
 		}
@@ -125,6 +126,7 @@ public class IgOpenChestInfo : MonoBehaviour
 	public void HideChestInfo()
 	{
 		state = State.HIDE;
+		backPanel.onDismissed -= ShowInfo;
 		backPanel.Dismiss();
 		buttonPanel.Dismiss();
 		removeBtnPanel.Dismiss();
@@ -133,6 +135,7 @@ public class IgOpenChestInfo : MonoBehaviour
 	
 	private void ShowInfo()
 	{
+		backPanel.onDismissed -= ShowInfo;
 		// An empty id shows the "no chest" text with only the back panel; the buttons stay hidden.
 		if(string.IsNullOrEmpty(chest_id))
 		{
