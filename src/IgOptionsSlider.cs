@@ -285,7 +285,11 @@ public class IgOptionsSlider: MonoBehaviour
 		// just previews it. If minval equals maxval, this divides by zero.
 		slider.Value = (float)(currentValue - minval)/(float)(maxval-minval);
 
-		SetOptionValue(currentValue, true);
+		// The volume sliders already stored their value while dragging, so here they only save.
+		if (sliderType == OPTIONTYPE.EFFECTS || sliderType == OPTIONTYPE.MUSIC || sliderType == OPTIONTYPE.GUISOUND) {
+			SaveOptions();}
+		else {
+			SetOptionValue(currentValue, true);}
 	}
 
 	void SliderChanged(IUIObject obj)
