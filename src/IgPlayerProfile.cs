@@ -969,6 +969,7 @@ public class IgPlayerProfile : IgSingletonClassic<IgPlayerProfile>, IgModTagged
             post = post,
             userIcon = userIcon
         };
+        Modified();
     }
 
     public void SetTwitterUserIcon(byte[] ui)
@@ -998,6 +999,7 @@ public class IgPlayerProfile : IgSingletonClassic<IgPlayerProfile>, IgModTagged
             accessToken = accessToken,
             post = post
         };
+        Modified();
     }
 
     public int SharingProgressPoints
