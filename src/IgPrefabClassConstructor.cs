@@ -75,7 +75,7 @@ public class IgPrefabClassConstructor
                 }
 
                 if(!ft.IsSubclassOf(typeof(Component))) continue;
-                if(!all && !fis[i].IsDefined(typeof(ComponentToGet), true)) continue;
+                if(!all && !fis[i].IsDefined(typeof(ComponentToGet), true) && !par.IsDefined(typeof(ComponentToGet), true)) continue;
                 if(fis[i].IsDefined(typeof(ComponentNotToGet), true)) continue;
 
                 GameObject go = FindGo(gos, fis[i].Name);
