@@ -498,11 +498,11 @@ public partial class IgPrefs : IgSingletonMonoBehaviourAuto<IgPrefs>
 
             keyTarget = IgEncrypt.MakeKeyArray(restoredFlurryKeyString);
             Debug.Log("Key decrypted");
-            profileTarget = IgEncrypt.EncryptWithPrefix(IgEncrypt.Decrypt(Convert.ToBase64String(d.profile), keyTarget));
+            profileTarget = d.profile == null ? null : IgEncrypt.EncryptWithPrefix(IgEncrypt.Decrypt(Convert.ToBase64String(d.profile), keyTarget));
             Debug.Log("Profile re-encrypted");
-            statsTarget = IgEncrypt.EncryptWithPrefix(IgEncrypt.Decrypt(Convert.ToBase64String(d.stats), keyTarget));
+            statsTarget = d.stats == null ? null : IgEncrypt.EncryptWithPrefix(IgEncrypt.Decrypt(Convert.ToBase64String(d.stats), keyTarget));
             Debug.Log("Stats re-encrypted");
-            achievementsTarget = IgEncrypt.EncryptWithPrefix(IgEncrypt.Decrypt(Convert.ToBase64String(d.achivements), keyTarget));
+            achievementsTarget = d.achivements == null ? null : IgEncrypt.EncryptWithPrefix(IgEncrypt.Decrypt(Convert.ToBase64String(d.achivements), keyTarget));
             Debug.Log("Achievements re-encrypted");
             savedMissionTarget = IgEncrypt.EncryptedLevelStore(IgEncrypt.EncryptedLevelRestore(d.savedMission, keyTarget));
             Debug.Log("Savegame re-encrypted");
