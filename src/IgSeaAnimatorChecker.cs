@@ -19,6 +19,7 @@ public class IgSeaAnimatorChecker : MonoBehaviour {
 		if(IgSingletonMonoBehaviour<IgCombat>.isInstantiated) {
 			IgSingletonMonoBehaviour<IgCombat>.instance.ChangeActiveAllyEvent -= ChangeActiveAllyEvent;
 		}
+		BrideRiaEvent.RmHandler(GameEvent);
 		IgUtils.ArrayRemove(ref instances, this);
     }
 	
