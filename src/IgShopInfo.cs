@@ -199,7 +199,7 @@ public partial class IgShopInfo : MonoBehaviour
 		IgDatabase.ShopItem shop = item as IgDatabase.ShopItem;
 		if (shop != null) StandartShow(unit, shop.id, trasheffect, _state, freeList);
 		if (amm != null) StandartShow(unit, amm.id, trasheffect, _state, freeList);
-		if (shop == null && amm == null) StandartShow(unit, string.Empty, trasheffect, shopState, freeList);
+		if (shop == null && amm == null) StandartShow(unit, string.Empty, trasheffect, _state, freeList);
 	}
 
 	public void StandartShow(IgUnit unit, IgShopListPanel_Logic.ShopListState _state, bool freeList)
