@@ -1272,9 +1272,11 @@ public class IgShopListPanel_Logic : MonoBehaviour
         }
 
         // For the equipped lists, the selection moves to whatever the unit currently has on, or to
-        // -1 if that id is not in blist; blist must not be null here.
+        // -1 if that id is not in blist; a list not yet built is built here first.
         if (listShow.state == ShopListState.BODIES_IS || listShow.state == ShopListState.WEAPONS_IS)
         {
+            if (listShow.blist == null)
+                UpdateList(listShow);
             string iid = unit.GetDescAmmunition((listShow.state == ShopListState.BODIES_IS ? IgDatabase.Ammunition.AmmunitionType.BODY : IgDatabase.Ammunition.AmmunitionType.WEAPON));
             listShow.selected = listShow.blist.FindIndex((obj) => { return obj.id == iid; });
         }
