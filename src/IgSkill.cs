@@ -382,7 +382,7 @@ public class IgSkill
 	/// </summary>
 	private void AddDuration(int val)
 	{
-		if (this.limitedDuration == 0)
+		if (this.duration <= 0)
 			return;
 		this.duration += val;
 	}
@@ -582,7 +582,7 @@ public class IgSkill
 			// the Ally branch requires the parent skill to have an owner.
 			return this.raw.target == IgDatabase.DropObject.Target.All || 
 						(raw.target == IgDatabase.DropObject.Target.Ally && parent.owner.side == side) || 
-						parent.owner.enemySide == side;
+						(raw.target != IgDatabase.DropObject.Target.Ally && parent.owner.enemySide == side);
 		}
 	}
 
