@@ -171,6 +171,7 @@ public class IgSpawn : MonoBehaviour
 		var sp = new SpawnParameters();
 		sp._player = player;
 		sp._auto = auto;
+		sp._toTeam = toTeam;
 		sp._slot = slot;
 		sp._statId = statId;
 		sp._statIdVariants = statIdVariants;
