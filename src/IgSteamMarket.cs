@@ -39,6 +39,9 @@ public class IgSteamMarket : IgIMarket {
             if (floating < 0 || floating >= 100)
                 return 0;
 
+            if (price.Length - sep - 1 == 1)
+                floating *= 10;
+
             return main * 100 + floating;
         }
     }
