@@ -149,6 +149,7 @@ public class IgTaskPanelUI : MonoBehaviour, IgLocalize
     {
       StopCoroutine("PerformStrike");
       PerformStrikeImmediate();
+      performStrike = false;
     }
 
     isVisible = show;
@@ -267,7 +268,7 @@ public class IgTaskPanelUI : MonoBehaviour, IgLocalize
   /// </summary>
   private void Update()
   {
-    if (startedAnimation && easing.CompletedDelegate == null) EasingComplete(easing);
+    if (startedAnimation && easing != null && easing.CompletedDelegate == null) EasingComplete(easing);
 
     if (taskText != null && !taskText.Value.IsEmpty())
     {
