@@ -344,7 +344,7 @@ public class IgTeamIconList : MonoBehaviour
 		{
 			if(dragging)
 			{
-				// Only acts while dragging, so calling it on every icon, as OnDisabled does, is
+				// Only acts while dragging, so calling it on every icon, as OnDisable does, is
 				// harmless for idle icons.
 				border.gameObject.transform.parent = container.transform;
 				border.gameObject.transform.localPosition = defPos;
@@ -512,6 +512,9 @@ public class IgTeamIconList : MonoBehaviour
 				IgTeamIconList.TeamIconButton newButton = new IgTeamIconList.TeamIconButton();
 				newButton.Initial(newObj, units[i], i, scrollList, CheckIconsDrag);
 				teamIconButtons[i] = newButton;
+				newButton.SetDropDelegate(dropDelegate);
+				newButton.SetDragDelegate(dragDelegate);
+				newButton.SetClickDelegate(clickDelegate);
 				scrollList.AddItem(newObj);
 			}
 			scrollList.ReScan();
@@ -852,7 +855,7 @@ public class IgTeamIconList : MonoBehaviour
 		}
 	}
 
-	void OnDisabled()
+	void OnDisable()
 	{
 		RevertAllDragIconsToBasePosition();
 	}
