@@ -439,9 +439,9 @@ public abstract class IgTutorialScript : IgMissionScript
             if (clickOther)
             {
                 UIManager.instance.SetInputFilter(p => CheckUIRayDialog(p));
-                pref = CreateEnterUnitInfoFinger(_ally, button);
+                var dialogPref = CreateEnterUnitInfoFinger(_ally, button);
                 yield return otherClickDialog();
-                DestroyTutorialPrefab(pref);
+                DestroyTutorialPrefab(dialogPref);
                 UIManager.instance.SetInputFilter(otherClickFilter);
                 clickOther = false;
             }
