@@ -272,14 +272,13 @@ public class IgTwitterManager : IgSingletonMonoBehaviourAuto<IgTwitterManager>, 
 
         int nPin;
 
-        // A non-numeric PIN leaves nPin at 0, so "0" is sent and the exchange is expected to fail;
-        // leading zeros are also lost, e.g. "0123" becomes "123".
+        // The PIN is sent as typed, less surrounding spaces, so leading zeros are kept, e.g. "0123" stays "0123".
         int.TryParse(spin, out nPin);
 
         SetWaiting(true);
 
         StartCoroutine(Twitter.API.GetAccessToken(CONSUMER_KEY, CONSUMER_SECRET, twitterResponse.Token,
-            nPin.ToString(), (bool success, Twitter.AccessTokenResponse response) =>
+            spin.Trim(), (bool success, Twitter.AccessTokenResponse response) =>
             {
                 SetWaiting(false);
 
