@@ -1351,7 +1351,7 @@ public class BrideRia : IgSingletonMonoBehaviour<BrideRia>
         {
             if ( skill == null || skill.owner.side == IgUnit.Side.Team1 )
             {
-                DropLoot(unit, skill, missionParams.difficulty, reason);
+                DropLoot(unit, skill, missionParams != null ? missionParams.difficulty : IgMissionDifficulty.EASY, reason);
             }
         }
 
@@ -1397,7 +1397,7 @@ public class BrideRia : IgSingletonMonoBehaviour<BrideRia>
         {
             victim          = unit,
             killer          = killer,
-            mission         = missionParams.mission,
+            mission         = missionParams != null ? missionParams.mission : null,
             skill           = skill,
             distance        = killer != null ? unit.coord.ManhattanDistance(killer.coord) : int.MaxValue,
             isGunlayerTarget= towel,

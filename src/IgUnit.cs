@@ -1932,7 +1932,7 @@ public class IgUnit : MonoBehaviour,
 		var missionVariables = IgSingletonClassic<IgDatabase>.i.GetMissionVariables(missionIdent);
 		// There is no default case. Any other difficulty leaves deathCountdown at its previous
 		// value, normally -1.
-		switch (IgSingletonMonoBehaviour<BrideRia>.i.missionParams.difficulty)
+		switch (IgSingletonMonoBehaviour<BrideRia>.isInstantiated && IgSingletonMonoBehaviour<BrideRia>.i.missionParams != null ? IgSingletonMonoBehaviour<BrideRia>.i.missionParams.difficulty : IgMissionDifficulty.EASY)
 		{
 			case IgMissionDifficulty.CASUAL:
 				deathCountdown = missionVariables.death_coundtown_casual;
