@@ -820,8 +820,8 @@ public class IgUnitAnimator: MonoBehaviour
 		if (this.state == IgUnitAnimator.State.Dead)
 			return;
 		string animation = (string) null;
-		// An aimed hit is not followed by a queued restore; it is left to the Update loop once the
-		// queue is empty.
+		// An aimed hit is followed by a queued restore of the aim pose, as an unaimed hit is
+		// followed by idle.
 		if (this.state == IgUnitAnimator.State.IdleAim)
 		{
 			// The single aimed hit is also used for multiple hits when the multiple clip is
@@ -835,6 +835,7 @@ public class IgUnitAnimator: MonoBehaviour
 				// Stopping first lets a repeated hit restart from the beginning.
 				this.AnimationStopHook(animation);
 				this.AnimationCrossFade(animation, IgUnitAnimator.runCrossFade);
+				this.QueueRestoreIdleAnimation(IgUnitAnimator.runCrossFade);
 				this.ScheduleSpecialIdle(this.AnimationLength(animation));
 				return;
 			}
