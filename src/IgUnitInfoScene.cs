@@ -502,9 +502,8 @@ public class IgUnitInfoScene : IgSingletonMonoBehaviour<IgUnitInfoScene>
 
 	public void HideInfo()
 	{
-		// This returns on INACTIVE or DISMISS, so a close during BRINGIN is allowed and replaces
-		// the opening coroutine.
-		if (state == State.INACTIVE || state == State.DISMISS)
+		// This returns unless ACTIVE, so the opening coroutine always finishes before a close.
+		if (state != State.ACTIVE)
 			return;
 
 		StopAllCoroutines();
@@ -640,6 +639,7 @@ public class IgUnitInfoScene : IgSingletonMonoBehaviour<IgUnitInfoScene>
 		// Every handler registered with this object as key in ShowInfoImpl is removed before the
 		// state returns to INACTIVE.
 		IgUnit.pauseAimUpdate -= this;
+		currentUnit.animator.disableSpecialIdle -= this;
 
 		state = State.INACTIVE;
 	}
