@@ -99,6 +99,10 @@ public class IgUnitResources : MonoBehaviour
         }
 
         GameObject body = InstantiatePrefab(parentObject, bodySource.prefabs[0], "body");
+        if (body == null)
+        {
+            return null;
+        }
 
         IgUnitAnimator animator = body.AddComponent<IgUnitAnimator>();
         animator.SetPrefabName(bodySource.prefabs[0]);
@@ -1222,13 +1226,16 @@ public class IgUnitResources : MonoBehaviour
         {
             foreach (GameObject go in skillsResources[weaponIdx].skillModels)
             {
-                // Each model overwrites the result, so a later model with no match resets it to
-                // null.
+                // The search stops at the first model that holds a match.
                 IgUtils.FindRecursively(go, (o) =>
                 {
                     throwable = o.GetComponent<IgThrowableObject>();
                     return throwable != null;
                 });
+                if (throwable != null)
+                {
+                    break;
+                }
             }
         }
 
@@ -1257,6 +1264,10 @@ public class IgUnitResources : MonoBehaviour
                     recoilFx = o.GetComponent<IgCameraFxRecoil>();
                     return recoilFx != null;
                 });
+                if (recoilFx != null)
+                {
+                    break;
+                }
             }
         }
 
@@ -1291,6 +1302,10 @@ public class IgUnitResources : MonoBehaviour
             foreach (GameObject go in skillsResources[skillIdx].skillModels)
             {
                 fx = go.GetComponentInChildren<IgCameraFxExplosion>();
+                if (fx != null)
+                {
+                    break;
+                }
             }
         }
 
