@@ -255,6 +255,7 @@ public class IgWeb
 			if (response != null)
 			{
 				req.errorCode = (int)response.StatusCode;
+				response.Close();
 			}
 
 			req.finished = true;
