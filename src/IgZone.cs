@@ -102,7 +102,7 @@ public class IgZone : MonoBehaviour
     {
         get
         {
-            return cellsOffset.Length == 0;
+            return cellsOffset == null || cellsOffset.Length == 0;
         }
     }
 
