@@ -62,6 +62,8 @@ public class KNDR_Mission_2: IgMissionScript
 
 	[Serialize]
 	public bool rocketVictims = false;
+	[DoNotSerialize]
+	private bool elevatorStepStarted = false;
 
 	public override IEnumerator OnMissionStart()
 	{
@@ -105,10 +107,13 @@ public class KNDR_Mission_2: IgMissionScript
 		if ((e.reason == IgUnit.DieReason.Tank) && (movingTank != null))
 			OnRocketEnd(movingTank.tank, movingTank.swtch.trigger.Coord);
 
-		// Runs on every death once the terminal is hacked; the elevator step starts only when all
+		// Runs on every death once the terminal is hacked; the elevator step starts once, when all
 		// bosses are null or dead.
-		if ((terminalHacked) && (bosses.All(x => x.unit == null || x.unit.dead )))
+		if ((terminalHacked) && (!elevatorStepStarted) && (bosses.All(x => x.unit == null || x.unit.dead )))
+		{
+			elevatorStepStarted = true;
 			Exec(ShowWaypointElevator());
+		}
 	}
 
 	private void OnRocketEnd(IgRocketTank tank, IgCoord sw)
@@ -613,6 +618,7 @@ public class KNDR_Mission_2: IgMissionScript
 				TerminalDeactivate(r.terminal, false);
 			}
 		}
+		elevatorStepStarted = terminalHacked && bosses.All(x => x.unit == null || x.unit.dead);
 		if (terminalHacked)
 		{
 			TerminalDeactivate(terminal, false);
