@@ -77,7 +77,11 @@ public class KNDR_Mission_4 : IgMissionScript
 
 		// Triggers not in the waypoint list, such as the switch trigger, are ignored here.
 		IgWaypoint trg = System.Array.Find(waypoints, x => x == e.trigger);
-		if (trg != null) Exec(OnPointReach(trg, e.unit));
+		if (trg != null)
+		{
+			trg.Deactivate();
+			Exec(OnPointReach(trg, e.unit));
+		}
 	}
 
 	// Игровое событие переключения переключателя
