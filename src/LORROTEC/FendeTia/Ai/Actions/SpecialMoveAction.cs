@@ -76,10 +76,9 @@ namespace LORROTEC.FendeTia.Ai.Actions
             {
                 return;
             }
-            // NoMoreAp is not a final result on its own. If the special-move task is gone, the
-            // check below turns it into Interrupted. If the task is still queued, the state stays
-            // NoMoreAp and later Updates return early.
-            if (Unit.Ap < Unit.MoveCost)
+            // NoMoreAp is set only while the special-move task is still queued. The state then
+            // stays NoMoreAp and later Updates return early.
+            if (Unit.Ap < Unit.MoveCost && !ActionCompleteOrInrerrupted())
             {
                 State = AiActionState.NoMoreAp;
             }
