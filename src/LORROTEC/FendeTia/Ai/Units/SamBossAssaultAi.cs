@@ -298,6 +298,7 @@ namespace LORROTEC.FendeTia.Ai.Units
                                 // created it. BossEvolutionAction creates it on each NONE pass,
                                 // though, so it exists by this point.
                                 needActions.Enqueue(_actionFactory.CreateAttackTargetAction(Unit, FindPriorityTarget(sniperTargets), IgSkill.Type.SecondaryA));
+                                return needActions.Dequeue();
                             }
                         }
 
@@ -775,7 +776,7 @@ namespace LORROTEC.FendeTia.Ai.Units
             for (int i = 0; i <= BossEvolution && i < upgrades.Length; i++)
                 collectionupturn += upgrades[i].deltaturn;
 
-            return collectionupturn - _turnCount - (AiSettings.Instance.IsAiTurn ? 0 : 1);
+            return collectionupturn - _turnCount - (AiSettings.Instance.IsAiTurn && bossState == BossState.NONE ? 0 : 1);
         }
 
         /// <summary>
