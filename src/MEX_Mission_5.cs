@@ -337,7 +337,8 @@ public class MEX_Mission_5 : IgMissionScript {
 
 				// An enumerator already run to its end yields nothing more, so this second yield
 				// has no effect after the first.
-				yield return dialog;
+				if(!desperado.dead)
+					yield return dialog;
 			}
 		}
 	}
