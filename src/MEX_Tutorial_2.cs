@@ -672,6 +672,8 @@ public class MEX_Tutorial_2 : IgTutorialScript
         if (!CheckUnitDoItRight1(rose))
             return false;
         var roseUseCountMax = DistanceToCellForUseSkill(rose, rose.parms.secondaryA, IgGrid.i.RemapToCoord(waypoint_1_b.position));
+        if (roseUseCountMax == Int32.MaxValue)
+            return false;
         // Estimate: the moves needed times the per-move cost, plus the throw. For example, 2 moves
         // at 1 AP each plus a 2 AP throw means Rose needs at least 4 AP.
         var roseEstimateActionPoint = roseUseCountMax * rose.moveCost + rose.parms.secondaryA.actualUseCost;
