@@ -21,6 +21,7 @@ public class SAM_Mission_2 : IgMissionScript
 	[Serialize] private int enemyTurnToSpawn = -1;
 	[Serialize] private int thisturn = -1;
 	[Serialize] private bool wasBreak;
+	private bool breakStarted;
 	[Serialize] private bool needDeletePrisoners;
 	[Serialize] private bool spawnFinished;
 	[Serialize] private bool shownCounterPanel;
@@ -42,10 +43,11 @@ public class SAM_Mission_2 : IgMissionScript
 		if(e.victim.parms.clas == IgUnit.Class.Hostage)
 			return;
 		
-		// The break starts once no living Team2 unit of the cop squad is left; wasBreak is set
-		// only when the break finishes, so further deaths can start it again.
-		if(!wasBreak && !CheckCops()) // если нет ни одного бронетраспортёра копов
+		// The break starts once no living Team2 unit of the cop squad is left; breakStarted is set
+		// when it starts, so further deaths do not start it again.
+		if(!wasBreak && !breakStarted && !CheckCops()) // если нет ни одного бронетраспортёра копов
 		{
+			breakStarted = true;
 			RadicalRoutine.Create(PrisonBreak()).Run(); // бежать-бежать!
 		}
 
