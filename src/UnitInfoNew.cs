@@ -3433,9 +3433,9 @@ public class UnitInfoNew : MonoBehaviour
 		{
 			for (int i = 0; i < skill.onKill.Length; i++)
 			{
-				// The onKill loop adds rows when proverka fails, which is the opposite of the
+				// The onKill loop adds rows when proverka passes, the same as the
 				// onAttack loop above.
-				if (!proverka(skill.onKill[i].id))
+				if (proverka(skill.onKill[i].id))
 				{
 					if (real)
 					{
@@ -3911,7 +3911,7 @@ public class UnitInfoNew : MonoBehaviour
 		if (evnt is BrideRiaEvent.UnitResurrected)
 		{
 			BrideRiaEvent.UnitResurrected qwe = (BrideRiaEvent.UnitResurrected)evnt;
-			if (qwe.unit == unit.statId)
+			if (unit != null && qwe.unit == unit.statId)
 			{
 				if (noMoney)
 					nomoneyMessage.Hide();
