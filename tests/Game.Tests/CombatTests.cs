@@ -49,6 +49,26 @@ public class CombatTests
 		}
 	}
 
+	// J7: a tap on the head of an enemy that stands, as the camera sees it, in front of another enemy targets the
+	// front one, whose body the ray meets first.
+	[Fact]
+	public void PlayerTurn_ATapOnAnEnemyInFrontOfAnotherTargetsTheFrontOne()
+	{
+		using (new GameWorld())
+		{
+			var level = SpawnedLevel(new IgCoord(0, 0), new IgCoord(3, 1));
+			Marker(false, "bad", new IgCoord(2, 2));
+			// The units' bodies as the model gives them: a capsule two units tall.
+			((GameObject)Resources.Load("Prefabs/Body")).AddComponent<CapsuleCollider>().center = new Vector3(0f, 1f, 0f);
+			level.Begin(IgMissionDifficulty.NORMAL);
+			GameWorld.Frames(() => IgInput.i.IsEnabled, 60);
+			var front = IgUnit.units.Single(u => u.coord == new IgCoord(3, 1));
+			var point = BrideRia.i.mainCamera.WorldToScreenPoint(front.position + Vector3.up * 1.75f);
+			((System.Action<Vector2>)GameWorld.Get(IgInput.i, "onTap"))(point);
+			Assert.True(front == IgCombat.i.targetEnemy);
+		}
+	}
+
 	/// <summary>Two taps on the cell, as IgInput raises them: a tap, then a double tap.</summary>
 	internal static void TapTwice(int row, int col)
 	{
