@@ -69,6 +69,22 @@ public class CombatTests
 		}
 	}
 
+	// J7: a team with its first place empty and two player markers: the two units whose places have no marker of
+	// their own are spawned on the two markers, one each.
+	[Fact]
+	public void TeamUnitsWithoutTheirOwnMarkerTakeOneFreeMarkerEach()
+	{
+		using (new GameWorld())
+		{
+			var m = SpawnedLevel(new IgCoord(0, 0), new IgCoord(7, 0));
+			Marker(true, "CHA_Sniper_1", new IgCoord(0, 2));
+			IgMissionLoader.Parameters.team = new[] { null, new IgUnitDesc { statId = "CHA_Sniper_1" }, new IgUnitDesc { statId = "CHA_Sniper_1" } };
+			m.Begin(IgMissionDifficulty.NORMAL);
+			var cells = IgUnit.units.Where(u => u.side == IgUnit.Side.Team1).Select(u => u.coord.col).OrderBy(c => c);
+			Assert.Equal(new[] { 0, 2 }, cells);
+		}
+	}
+
 	/// <summary>Two taps on the cell, as IgInput raises them: a tap, then a double tap.</summary>
 	internal static void TapTwice(int row, int col)
 	{
