@@ -277,6 +277,31 @@ public class MenuTests
 		}
 	}
 
+	[Fact]
+	public void DailyAdviceComesBackAfterAMessageBox()
+	{
+		using (new GameWorld())
+		{
+			Missions();
+			int money = Profile.money;
+			IgMessageBoxDialog box = MenuKit.MessageBox();
+			IgDemoMainMenu_Logic menu = MenuKit.MainMenu();
+			IgMainMenuAdvice advice = MenuKit.Advice();
+			advice.StandartShow();
+
+			// The exit question over the tips, answered no: the tips hide while it is open, then show again.
+			MenuKit.Press(menu.exitButton);
+			GameWorld.Frames(20);
+			Assert.True(box.IsShow);
+			MenuKit.Press(box.dialogButons[0].yesBtn);
+			GameWorld.Frames(60);
+			Assert.False(box.IsShow);
+
+			MenuKit.Press(advice.ballon[0].GetComponentsInChildren<IgGUIInputHelper>(true)[0]);
+			Assert.Equal(money + 500, Profile.money);
+		}
+	}
+
 	// ---- J32 ----
 
 	[Theory]
