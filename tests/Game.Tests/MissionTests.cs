@@ -148,6 +148,30 @@ public class MissionTests : IDisposable
 		}
 	}
 
+	// J10: the pause menu opened while a completed task is still being struck out; after resuming, the next task comes out.
+	[Fact]
+	public void PauseMenuDuringATaskStrikeLetsTheNextTaskOut()
+	{
+		using (new GameWorld())
+		{
+			MissionScene m = new MissionScene();
+			m.Unit(100, 100);
+			m.Begin(IgMissionDifficulty.NORMAL);
+			// The task text with its localizer and renderer, as the panel's prefab has them.
+			IgTaskPanelUI panel = m.ui.TaskPanel;
+			panel.textLoc = panel.text.gameObject.AddComponent<IgLocalized>();
+			panel.text.gameObject.AddComponent<MeshRenderer>();
+			m.ui.SetNewTask(IgLocTag.GUI_DIALOG_YES, null);
+			Assert.True(GameWorld.Frames(() => panel.isPulledOut, 300));
+			m.ui.SetTaskComplete();
+			m.ui.OnMenu();
+			MissionScene.Tap(m.menu.resumeButton);
+
+			m.ui.SetNewTask(IgLocTag.GUI_DIALOG_NO, null);
+			Assert.True(GameWorld.Frames(() => panel.isPulledOut && panel.text.Text == "No", 600));
+		}
+	}
+
 	// J10: surrender stops combat as a surrender, takes the surrender penalty and shows the end screen.
 	[Fact]
 	public void PauseMenuSurrenderEndsTheMissionWithThePenalty()
