@@ -305,6 +305,45 @@ public class EconomyTests
 	}
 
 	[Fact]
+	public void TheSecondarySkillTabListsTheSkillsOnKillEffect()
+	{
+		using (new GameWorld())
+		{
+			IgDatabase db = Db();
+			WithBody(db);
+			// The hero's first secondary skill has an effect on a kill.
+			db.GetStatById(Unit).secondary_skill_a.on_kill = new[] { CombatScene.Skill("sa_kill", IgDatabase.Skill.Target.Enemy) };
+			Profile(0);
+			Make<IgGUIManager>().trash = new GameObject("trash");
+			MenuKit.Screen<IgIconsManager>();
+			MenuKit.Screen<IgMainMenu_Logic_MoneyGemsPanel>();
+			UnitInfoNew info = MenuKit.Screen<UnitInfoNew>(u =>
+			{
+				u.descriptionListText = ListText(u.gameObject);
+				u.prButton = Row();
+			});
+			States(info.isLocked, "empty", "uncap", "upgr");
+			IgInfoArc arc = MenuKit.Screen<IgInfoArc>(a =>
+			{
+				a.infoNew = info;
+				a.slots = new[] { Slot(a.gameObject, 0) };
+			});
+			var picked = new IgTeam_Logic.UnitModel { unit = Make<IgUnit>() };
+			picked.SetUnit(Unit, null);
+			arc.StandartShow(picked.unit, true, true, true, false, true);
+			GameWorld.Frames(60);
+
+			// The unit screen's SA tab (its control named as the screen knows it) lists the skill's on-kill effect.
+			info.tapSA.gameObject.name = "SA";
+			arc.unitButton.Click();
+			GameWorld.Frames(60);
+			info.tapSA.Click();
+			GameWorld.Frames(60);
+			Assert.NotNull(Row(info, "sa_kill"));
+		}
+	}
+
+	[Fact]
 	public void AnUpgradePastTheTableEndChangesNothing()
 	{
 		using (new GameWorld())

@@ -43,12 +43,14 @@ public sealed class GameWorld : IDisposable
 		try { Directory.Delete(dataPath, true); } catch (IOException) { } catch (UnauthorizedAccessException) { }
 	}
 
-	/// <summary>Clears the game's static state: every singleton's instance, the mission's parameters, the unit list, the event achievements' flag.</summary>
+	/// <summary>Clears the game's static state: every singleton's instance, the mission's parameters, the unit list, the event achievements' flag, the hints' dialog lock.</summary>
 	public static void ResetSingletons()
 	{
 		SetStatic(typeof(IgMissionLoader), "parameters", null);
 		IgUnit.units = new IgUnit[0];
 		SetStatic(typeof(IgAchievements.IgEventAchievement), "flag", false);
+		SetStatic(typeof(IgGuideDialog), "lockedDialog", 0);
+		SetStatic(typeof(IgGuideDialog), "needUnlock", false);
 		foreach (Type type in typeof(IgApp).Assembly.GetTypes())
 		{
 			for (Type t = type.BaseType; t != null; t = t.BaseType)
