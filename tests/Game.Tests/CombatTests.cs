@@ -20,7 +20,7 @@ public class CombatTests
 		return new[] { CombatScene.Unit("hero", IgUnit.Side.Team1, 0, 0), CombatScene.Unit("bad", IgUnit.Side.Team2, 4, 4) };
 	}
 
-	// J7: a player turn. The sniper (20 AP, 5 a step) and an enemy, spawned from their markers, in combat; a tap and a
+	// A player turn. The sniper (20 AP, 5 a step) and an enemy, spawned from their markers, in combat; a tap and a
 	// double tap on a cell four steps away, in the enemy's sight, send the sniper there for all its AP; then the
 	// turn passes to the enemy and back.
 	[Fact]
@@ -49,7 +49,7 @@ public class CombatTests
 		}
 	}
 
-	// J7: a tap on the head of an enemy that stands, as the camera sees it, in front of another enemy targets the
+	// A tap on the head of an enemy that stands, as the camera sees it, in front of another enemy targets the
 	// front one, whose body the ray meets first.
 	[Fact]
 	public void PlayerTurn_ATapOnAnEnemyInFrontOfAnotherTargetsTheFrontOne()
@@ -69,7 +69,7 @@ public class CombatTests
 		}
 	}
 
-	// J7: a team with its first place empty and two player markers: the two units whose places have no marker of
+	// A team with its first place empty and two player markers: the two units whose places have no marker of
 	// their own are spawned on the two markers, one each.
 	[Fact]
 	public void TeamUnitsWithoutTheirOwnMarkerTakeOneFreeMarkerEach()
@@ -220,7 +220,7 @@ public class CombatTests
 		}
 	}
 
-	// J6: the mission spawns the enemies of every level; the difficulty picked on the loading screen removes those above it.
+	// The mission spawns the enemies of every level; the difficulty picked on the loading screen removes those above it.
 	[Fact]
 	public void SetDifficulty_RemovesEnemiesSpawnedOnlyForHarderLevels()
 	{

@@ -84,7 +84,7 @@ public class EconomyTests
 		sprite.states = System.Array.ConvertAll(names, n => new TextureAnim { name = n, spriteFrames = new[] { new CSpriteFrame { uvs = new Rect(0, 0, 1, 1) } } });
 	}
 
-	// ---- J16 currency ----
+	// ---- currency ----
 
 	[Fact]
 	public void SavedGemsBecomeCoinsWhenTheProfileLoads()
@@ -140,7 +140,7 @@ public class EconomyTests
 		}
 	}
 
-	// ---- J13 units ----
+	// ---- units ----
 
 	// The unit for sale gets a body that gives it one item slot, and the body's model (with the GUI anchor's).
 	static void WithBody(IgDatabase db)
@@ -386,7 +386,7 @@ public class EconomyTests
 		}
 	}
 
-	// ---- J14 shop ----
+	// ---- shop ----
 
 	// The shop panel with the controls its fields hold, one pack button made from a button prefab, and
 	// the toolkit manager that the no-money message reports to.
@@ -515,7 +515,7 @@ public class EconomyTests
 		}
 	}
 
-	// ---- J15 chests ----
+	// ---- chests ----
 
 	static IgChestStorage Storage(IgDatabase.Loot loot)
 	{

@@ -5,7 +5,7 @@ using UnityEngine;
 using Xunit;
 using Pack = IgDatabase.MissionPack;
 
-/// <summary>Main menu, tutorial offer, mission choice and team (jobs J3, J4, J5, J31, J32).</summary>
+/// <summary>Main menu, tutorial offer, mission choice and team.</summary>
 public class MenuTests
 {
 	// The TUTOR pack (tutor, tutor_a) and the MEX pack (mex1 → mex2 → mex3), linked as IgDatabase.LoadJson links them.
@@ -42,7 +42,7 @@ public class MenuTests
 
 	static IgPlayerProfile Profile { get { return IgSingletonClassic<IgPlayerProfile>.i; } }
 
-	// ---- J3 ----
+	// ---- play button: tutorial offer, start tutorial, skip tutorial ----
 
 	[Fact]
 	public void PlayOnNewProfileOffersTutorialAndSkippingCompletesItAndPointsAtFirstMission()
@@ -110,7 +110,7 @@ public class MenuTests
 		}
 	}
 
-	// ---- J4 ----
+	// ---- choose a mission; buy or unlock a pack ----
 
 	[Fact]
 	public void MissionsUnlockInChainOrder()
@@ -165,7 +165,7 @@ public class MenuTests
 		}
 	}
 
-	// ---- J5 ----
+	// ---- team management and launching the mission ----
 
 	// The missions, and a record for every character the team screen's icon list names.
 	static IgDatabase Roster()
@@ -229,7 +229,7 @@ public class MenuTests
 		}
 	}
 
-	// ---- J31 ----
+	// ---- main-menu extras ----
 
 	[Fact]
 	public void MoneyPanelShowsProfileMoney()
@@ -302,7 +302,7 @@ public class MenuTests
 		}
 	}
 
-	// ---- J32 ----
+	// ---- start a mission scene directly (host/test entry) ----
 
 	[Theory]
 	[InlineData(null, "CHA_Assault_1,CHA_Sniper_1,CHA_Scout_1")]	// an empty profile team gives the default team

@@ -16,7 +16,7 @@ public class MissionTests : IDisposable
 		LevelSerializer.missionName = null;
 	}
 
-	// J9: the game runs the script's hooks, the script moves the camera and hears a game event, and ends the mission in victory.
+	// The game runs the script's hooks, the script moves the camera and hears a game event, and ends the mission in victory.
 	[Fact]
 	public void MissionScriptRunsItsHooksAndEndsTheMissionInVictory()
 	{
@@ -46,7 +46,7 @@ public class MissionTests : IDisposable
 		}
 	}
 
-	// J9: a defeat that lands after a victory request wins; the script's victory ends unconfirmed.
+	// A defeat that lands after a victory request wins; the script's victory ends unconfirmed.
 	[Fact]
 	public void LastAllyDeathAfterAVictoryRequestEndsInDefeat()
 	{
@@ -65,7 +65,7 @@ public class MissionTests : IDisposable
 		}
 	}
 
-	// J9: a unit reaching a waypoint and then stepping on a switch: both reach the script, and the switch ends the mission.
+	// A unit reaching a waypoint and then stepping on a switch: both reach the script, and the switch ends the mission.
 	[Fact]
 	public void WaypointAndSwitchRaiseTheirEventsToTheScript()
 	{
@@ -96,7 +96,7 @@ public class MissionTests : IDisposable
 		}
 	}
 
-	// J12: the player turn start saves the mission (through the store hooks IgApp.Awake sets after the licence
+	// The player turn start saves the mission (through the store hooks IgApp.Awake sets after the licence
 	// gate); after the turn ends and the AI's empty side passes, the next player turn saves again, and it reads back.
 	[Fact]
 	public void PlayerTurnStartSavesTheMission()
@@ -121,7 +121,7 @@ public class MissionTests : IDisposable
 		}
 	}
 
-	// J10: the menu button pauses the game and brings the menu in; its resume button dismisses it and resumes.
+	// The menu button pauses the game and brings the menu in; its resume button dismisses it and resumes.
 	[Fact]
 	public void PauseMenuResumeButtonResumesTheGame()
 	{
@@ -148,7 +148,7 @@ public class MissionTests : IDisposable
 		}
 	}
 
-	// J10: the pause menu opened while a completed task is still being struck out; after resuming, the next task comes out.
+	// The pause menu opened while a completed task is still being struck out; after resuming, the next task comes out.
 	[Fact]
 	public void PauseMenuDuringATaskStrikeLetsTheNextTaskOut()
 	{
@@ -172,7 +172,7 @@ public class MissionTests : IDisposable
 		}
 	}
 
-	// J10: surrender stops combat as a surrender, takes the surrender penalty and shows the end screen.
+	// Surrender stops combat as a surrender, takes the surrender penalty and shows the end screen.
 	[Fact]
 	public void PauseMenuSurrenderEndsTheMissionWithThePenalty()
 	{
@@ -192,7 +192,7 @@ public class MissionTests : IDisposable
 		}
 	}
 
-	// J10: restart and back-to-missions ask first; "no" opens the menu again; "yes" commits the profile, clears the
+	// Restart and back-to-missions ask first; "no" opens the menu again; "yes" commits the profile, clears the
 	// save and, through the loading screen, reloads the mission's level or loads the main menu.
 	[Theory]
 	[InlineData("restartButton", "m1_scene")]
@@ -232,7 +232,7 @@ public class MissionTests : IDisposable
 		}
 	}
 
-	// J11: the stars and the reward by the rules.
+	// The stars and the reward by the rules.
 	[Theory]
 	[InlineData(100, 100, true, 3)]
 	[InlineData(100, 100, false, 2)]
@@ -256,7 +256,7 @@ public class MissionTests : IDisposable
 		}
 	}
 
-	// J11: the last enemy killed drops a chest; it goes to the first free loot slot; with all LOOT_CAP slots taken it is lost.
+	// The last enemy killed drops a chest; it goes to the first free loot slot; with all LOOT_CAP slots taken it is lost.
 	[Theory]
 	[InlineData(1, 1)]
 	[InlineData(3, -1)]

@@ -65,7 +65,7 @@ public class ProgressTests
 			.ToDictionary(p => Uri.UnescapeDataString(p[0]), p => Uri.UnescapeDataString(p[1]))).ToList();
 	}
 
-	// ---- J18 achievements ----
+	// ---- achievements ----
 
 	[Fact]
 	public void KillsInTheStatsCountTowardsAchievementsAndTheFirstKillCompletesOne()
@@ -114,7 +114,7 @@ public class ProgressTests
 		}
 	}
 
-	// ---- J20 challenges ----
+	// ---- challenges ----
 
 	[Fact]
 	public void ThreeChallengesAreDrawnAndAWonMissionWithKillsCompletesThemPayingTheMarkCrossed()
@@ -204,7 +204,7 @@ public class ProgressTests
 		}
 	}
 
-	// ---- J26 statistics and analytics ----
+	// ---- statistics and analytics ----
 
 	[Fact]
 	public void AMissionsEventsAreCountedInTheStatsAndQueuedAsAnalyticsHits()

@@ -10,8 +10,8 @@ using UnityEngine;
 using Xunit;
 
 /// <summary>
-/// Jobs: start (J1), continue a saved mission (J2), auto-save (J12), profile and options (J28),
-/// debug report (J29), exit (J30) and what the cloud save does without Steam (J27).
+/// Jobs: start, continue a saved mission, auto-save, profile and options,
+/// debug report, exit and what the cloud save does without Steam.
 /// </summary>
 public class SaveAndStartTests : IDisposable
 {
@@ -52,7 +52,7 @@ public class SaveAndStartTests : IDisposable
 		button.OnInput(ref ptr);
 	}
 
-	// J1: with no Steam the start ends in the game's own quit at the licence gate.
+	// With no Steam the start ends in the game's own quit at the licence gate.
 	[Fact]
 	public void StartEndsAtTheLicenceGate()
 	{
@@ -71,7 +71,7 @@ public class SaveAndStartTests : IDisposable
 		}
 	}
 
-	// J2: a saved level is offered on start when tries > 0; "main menu" in the dialog clears it.
+	// A saved level is offered on start when tries > 0; "main menu" in the dialog clears it.
 	[Fact]
 	public void SavedMissionIsOfferedAndMainMenuClearsIt()
 	{
@@ -127,7 +127,7 @@ public class SaveAndStartTests : IDisposable
 		}
 	}
 
-	// J2: a mission that the game saved at a player turn start is continued from the start (no tries yet: at
+	// A mission that the game saved at a player turn start is continued from the start (no tries yet: at
 	// once). Once tapped past the loading screen it runs again: combat, not paused, the profile as it was saved,
 	// the units spawned from the template back where they were, and an ended turn goes to the enemy, which acts,
 	// and back.
@@ -195,7 +195,7 @@ public class SaveAndStartTests : IDisposable
 		return m;
 	}
 
-	// J29: the error log goes to the first missing error<n>.log, else replaces the oldest one.
+	// The error log goes to the first missing error<n>.log, else replaces the oldest one.
 	[Theory]
 	[InlineData(-1, 3)]
 	[InlineData(1, 1)]
@@ -222,7 +222,7 @@ public class SaveAndStartTests : IDisposable
 		}
 	}
 
-	// J30: the main menu's exit button asks first; yes quits: the quit is held while DelayedQuit waits on the
+	// The main menu's exit button asks first; yes quits: the quit is held while DelayedQuit waits on the
 	// analytics queue (empty: no session starts behind the gate), then onQuit saves the profile and the loop ends.
 	[Fact]
 	public void QuitSavesTheProfile()
@@ -255,7 +255,7 @@ public class SaveAndStartTests : IDisposable
 		}
 	}
 
-	// J30 with hits queued: while a hit is in flight the quit waits, ending when the request is done (released
+	// The exit with hits queued: while a hit is in flight the quit waits, ending when the request is done (released
 	// after 1 s) or after 5 s of game time; the session-end hit is queued. Offline, IsProcessing is false at once.
 	// The hit in flight is a WWW held on a task the test completes, so nothing goes out on the network.
 	[Theory]
@@ -292,7 +292,7 @@ public class SaveAndStartTests : IDisposable
 		inFlight.SetResult(true);
 	}
 
-	// J27 without Steam: the cloud header keeps the version and time; with no cloud, local data stays.
+	// Without Steam, the cloud header keeps the version and time; with no cloud, local data stays.
 	[Fact]
 	public void CloudHeaderReadsBack()
 	{
@@ -315,7 +315,7 @@ public class SaveAndStartTests : IDisposable
 		}
 	}
 
-	// J28: the profile (through IgPrefs, encrypted) and the options (PlayerPrefs) come back after a restart.
+	// The profile (through IgPrefs, encrypted) and the options (PlayerPrefs) come back after a restart.
 	[Fact]
 	public void ProfileAndOptionsComeBackAfterARestart()
 	{
