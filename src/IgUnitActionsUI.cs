@@ -181,7 +181,7 @@ public class IgUnitActionsUI : MonoBehaviour {
 
 		if (updateAlly || targetCellChanged)
 		{
-			bool right = false;
+			bool leftPanelNeeded = false;
 			leftSkills.Clear();
 			if (activeAlly != null)
 			{
@@ -218,7 +218,7 @@ public class IgUnitActionsUI : MonoBehaviour {
 						}, 
 						SwipeUnitsMain
 					);
-					right = true;
+					leftPanelNeeded = true;
 				}
 				else
 				{
@@ -319,7 +319,7 @@ public class IgUnitActionsUI : MonoBehaviour {
 				}
 
 				if (leftSkills.Count > 0)
-					right = true;
+					leftPanelNeeded = true;
 
 				leftPanelBack.UpdateMesh(leftSkills.Count);
 				for (int j = leftSkills.Count; j < leftSkillButtons.Length; j++)
@@ -328,7 +328,7 @@ public class IgUnitActionsUI : MonoBehaviour {
 
 			// The panel stays up only if the ally button or at least one skill button was shown.
 			// Otherwise it is dismissed at once, never animated out.
-			if (activeAlly == null || !right)
+			if (activeAlly == null || !leftPanelNeeded)
 			{
 				if (leftPanelVisible)
 				{
@@ -350,7 +350,7 @@ public class IgUnitActionsUI : MonoBehaviour {
 
 		if (updateAlly || updateEnemy)
 		{
-			bool left = false;
+			bool rightPanelNeeded = false;
 			rightSkills.Clear();
 			if (activeAlly != null)
 			{
@@ -395,7 +395,7 @@ public class IgUnitActionsUI : MonoBehaviour {
 						},
 						null
 					);
-					left = true;
+					rightPanelNeeded = true;
 				}
 				else if (deadUnit != null)
 				{
@@ -407,7 +407,7 @@ public class IgUnitActionsUI : MonoBehaviour {
 								IgTutorialHacks.TryBlocked();
 						}
                     );
-					left = true;
+					rightPanelNeeded = true;
 				}
 				else
 				{
@@ -419,7 +419,7 @@ public class IgUnitActionsUI : MonoBehaviour {
 								IgTutorialHacks.TryBlocked();
 						}
 					);
-					left = true;
+					rightPanelNeeded = true;
 				}
 
 				if (deadUnit == null && !IgTutorialHacks.hideButtonUnitAttack)
@@ -450,7 +450,7 @@ public class IgUnitActionsUI : MonoBehaviour {
 				}
 
 				if (rightSkills.Count > 0)
-					left = true;
+					rightPanelNeeded = true;
 
 				rightPanelBack.UpdateMesh(rightSkills.Count);
 				for (int j = rightSkills.Count; j < rightSkillButtons.Length; j++)
@@ -477,7 +477,7 @@ public class IgUnitActionsUI : MonoBehaviour {
 				}
 			}
 
-			if (activeAlly == null || !left)
+			if (activeAlly == null || !rightPanelNeeded)
 			{
 				if (rightPanelVisible)
 				{
