@@ -82,8 +82,8 @@ public class IgUnitStateUI : MonoBehaviour
             bool required = false;
             // Changes of 0.01 or less are ignored, so tiny fluctuations in the ratio do not
             // rebuild the mesh every frame.
-            float newHp = Mathf.Abs(hpValue - unit.visualHealthRatio);
-            if (newHp > 0.01f)
+            float deltaHp = Mathf.Abs(hpValue - unit.visualHealthRatio);
+            if (deltaHp > 0.01f)
             {
                 hpValue = unit.visualHealthRatio;
                 required = true;
