@@ -57,16 +57,16 @@ public static class IgBossStuff
             return false;
         }
         // Keeps only cells that are on the grid and hold no drop object.
-        var cellsIndexes = zone.cells.Where(c => IgSingletonMonoBehaviour<IgGrid>.i.FindCellIndexById(c.id) != -1 && IgSingletonMonoBehaviour<IgCombat>.i.FindDropObjectAt(c) == null).ToArray();
+        var freeCells = zone.cells.Where(c => IgSingletonMonoBehaviour<IgGrid>.i.FindCellIndexById(c.id) != -1 && IgSingletonMonoBehaviour<IgCombat>.i.FindDropObjectAt(c) == null).ToArray();
         var cells = new[] { IgCoord.invalid, IgCoord.invalid, IgCoord.invalid };
         var index = 0;
         // Picks up to three distinct random cells; unused slots stay invalid, and the skill is
         // used only if at least one was found.
-        while (cellsIndexes.Length > 0 && index < cells.Length)
+        while (freeCells.Length > 0 && index < cells.Length)
         {
-            var k = IgMath.RandomItem(cellsIndexes);
-            cells[index++] = cellsIndexes[k];
-            IgUtils.ArrayRemoveAt(ref cellsIndexes, k);
+            var k = IgMath.RandomItem(freeCells);
+            cells[index++] = freeCells[k];
+            IgUtils.ArrayRemoveAt(ref freeCells, k);
         }
         if (index > 0)
         {
