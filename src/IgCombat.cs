@@ -1109,8 +1109,8 @@ public class IgCombat : IgSingletonMonoBehaviour<IgCombat> {
                 return zone.Check(target - (source - skill.owner.coord));
             }
         }
-        var mse = ManhattanNearestCell(skill.owner, source, target);
-        return CheckRange(skill.owner, mse, target, skill.range);
+        var src = ManhattanNearestCell(skill.owner, source, target);
+        return CheckRange(skill.owner, src, target, skill.range);
     }
 
     public bool CheckSkillRange(IgSkill skill, IgCoord source, IgUnit target) {
@@ -2872,10 +2872,10 @@ public class IgCombat : IgSingletonMonoBehaviour<IgCombat> {
         var grid = IgSingletonMonoBehaviour<BrideRia>.instance.grid;
 
         int[] path = new int[0];
-        int[] linkPath;
+        int[] cost;
         var found = false;
         if (targetCellIndex != -1) {
-            found = graph.FindPath(unit.position, grid.CalcCellCenterByIndex(targetCellIndex), out path, out linkPath);
+            found = graph.FindPath(unit.position, grid.CalcCellCenterByIndex(targetCellIndex), out path, out cost);
         }
         if (!found) {
             var unitCellIndex = graph.FindNodeIndexAt(unit.position);
