@@ -798,7 +798,7 @@ public class IgCombat : IgSingletonMonoBehaviour<IgCombat> {
             return CantUseSkill.Other;
         }
 
-        var result = (CantUseSkill) 0;
+        var result = CantUseSkill.Ok;
         // check owner AP
         if (_skill.owner.dead && _skill.type != IgSkill.Type.Mortal) {
             result |= CantUseSkill.OwnerIsDead;
@@ -1276,7 +1276,7 @@ public class IgCombat : IgSingletonMonoBehaviour<IgCombat> {
             // A failure is accepted only for return fire where AP is the only reason. In that case
             // an additional return fire is spent and the ReturnFire event records which kind was
             // used.
-            if (cant != 0) {
+            if (cant != CantUseSkill.Ok) {
                 if (!thisIsReturnFire) {
                     return false;
                 }
@@ -1324,7 +1324,7 @@ public class IgCombat : IgSingletonMonoBehaviour<IgCombat> {
             // The skill is used if any one cell passes the checks, but Attack still gets all the
             // cells.
             foreach (var cell in targetCells) {
-                if (CanUseSkill(skill, null, cell) == 0) {
+                if (CanUseSkill(skill, null, cell) == CantUseSkill.Ok) {
                     canUse = true;
                 }
             }
@@ -1388,7 +1388,7 @@ public class IgCombat : IgSingletonMonoBehaviour<IgCombat> {
             foreach (var onAttack in skill.onAttack) {
                 if (onAttack.dropObject != null && onAttack.useOnCell && targetCells != null && targetCells.Length > 0) {
                     for (int i = 0; i < targetCells.Length; i++) {
-                        if (CanUseSkill(onAttack, null, targetCells[i]) == 0) {
+                        if (CanUseSkill(onAttack, null, targetCells[i]) == CantUseSkill.Ok) {
                             UseSkill(onAttack, targetCells[i]);
                         }
                     }
@@ -2959,7 +2959,7 @@ public class IgCombat : IgSingletonMonoBehaviour<IgCombat> {
         }
         var targetCell = skill.zone == IgSkill.Zone.Custom_Single ? attackee.coord : IgCoord.invalid;
         var cant = CanUseSkill(skill, attackee, targetCell);
-        if (cant != 0) {
+        if (cant != CantUseSkill.Ok) {
             if (cant != CantUseSkill.NotEnoughAP) {
                 return false;
             }
