@@ -983,7 +983,7 @@ public class IgCombat : IgSingletonMonoBehaviour<IgCombat> {
                 if (unit.baseArmor < unit.maxArmor) {
                     return false;
                 }
-            } else if (unit.actualArmor < 9) {
+            } else if (unit.actualArmor < IgUnitParams.limitArmor) {
                 return false;
             }
         }
