@@ -802,7 +802,7 @@ class BrideRiaTipsManager : IgSingletonClassic<BrideRiaTipsManager>
     static int CountSomaDefeats()
     {
         return IgSingletonClassic<IgStats>.i.common.missions
-            .Where(m => !m.victory && (int)m.pack == 4)
+            .Where(m => !m.victory && m.pack == (int)IgDatabase.MissionPack.Ident.SOMA)
             .Select(m => m.count)
             .Sum();
     }
