@@ -12,7 +12,7 @@ class BrideRiaTipsManager : IgSingletonClassic<BrideRiaTipsManager>
     public readonly static int CONT = 2;
     public readonly static int EXIT = 4;
     public readonly static int DEFEAT = 8;
-    public readonly static int SURRENDER = 2 | 4 | 16;
+    public readonly static int SURRENDER = CONT | EXIT | 16;
 
     readonly static int EASY = 1 << (int)(IgMissionDifficultyIndex)IgMissionDifficulty.EASY;
     readonly static int NORMAL = 1 << (int)(IgMissionDifficultyIndex)IgMissionDifficulty.NORMAL;
