@@ -1481,7 +1481,7 @@ public class IgInfoArc : MonoBehaviour {
 		/// </summary>
 		public void SetState( IgInfoArc.GUImenu state ) {
 			for( int i=0; i<panels.Length; i++)
-				if( ( (UIPanel)panels[i] ) != null ) {
+				if( panels[i] != null ) {
 				if( id == state )
 					panels[i].BringIn();
 				else
@@ -1492,7 +1492,7 @@ public class IgInfoArc : MonoBehaviour {
 		public void Dismiss()
 		{
 			for( int i = 0; i < panels.Length; i++) {
-				if( ( (UIPanel)panels[i] ) != null ) {
+				if( panels[i] != null ) {
 					panels[i].Dismiss();
 				}
 			}
