@@ -1600,13 +1600,13 @@ public class UnitInfoNew : MonoBehaviour
 		
 		// On the SA/SB tab with no parameter selected, the button stays available while that skill
 		// can still be upgraded. Pressing it then selects the tab.
-		bool qwerty = newType == IgUnitUpgrades.ParamType.None && (_tapState == TAPState.SA || _tapState == TAPState.SB);
-		bool qwertypppp = (_tapState == TAPState.SA && uppHelp.GetParamUpgradeMaxLevel(IgUnitUpgrades.ParamType.SecondaryA) > uppHelp.GetParamUpgradeLevel(IgUnitUpgrades.ParamType.SecondaryA))
+		bool skillTabUpgradable = newType == IgUnitUpgrades.ParamType.None && (_tapState == TAPState.SA || _tapState == TAPState.SB);
+		bool tabSkillBelowMax = (_tapState == TAPState.SA && uppHelp.GetParamUpgradeMaxLevel(IgUnitUpgrades.ParamType.SecondaryA) > uppHelp.GetParamUpgradeLevel(IgUnitUpgrades.ParamType.SecondaryA))
 			|| (_tapState == TAPState.SB && uppHelp.GetParamUpgradeMaxLevel(IgUnitUpgrades.ParamType.SecondaryB) > uppHelp.GetParamUpgradeLevel(IgUnitUpgrades.ParamType.SecondaryB));
-		qwerty = qwerty && qwertypppp;
+		skillTabUpgradable = skillTabUpgradable && tabSkillBelowMax;
 		
 		if (showGameInformation || 
-		    ((newType == IgUnitUpgrades.ParamType.None && (mainCharacter != "UNIT" || (info != null && info.isbuy))) && !qwerty)
+		    ((newType == IgUnitUpgrades.ParamType.None && (mainCharacter != "UNIT" || (info != null && info.isbuy))) && !skillTabUpgradable)
 		   )
 		{
 			StopCoroutine("ShowDialogAboutUpgradeButton");
@@ -1714,9 +1714,9 @@ public class UnitInfoNew : MonoBehaviour
 		if (!showGameInformation && newType == IgUnitUpgrades.ParamType.None &&
 		    (_tapState == TAPState.SA || _tapState == TAPState.SB))
 		{
-			bool sdfsj = (_tapState == TAPState.SA && uppHelp.GetParamUpgradeMaxLevel(IgUnitUpgrades.ParamType.SecondaryA) > uppHelp.GetParamUpgradeLevel(IgUnitUpgrades.ParamType.SecondaryA))
+			bool tabSkillBelowMax = (_tapState == TAPState.SA && uppHelp.GetParamUpgradeMaxLevel(IgUnitUpgrades.ParamType.SecondaryA) > uppHelp.GetParamUpgradeLevel(IgUnitUpgrades.ParamType.SecondaryA))
 				|| (_tapState == TAPState.SB && uppHelp.GetParamUpgradeMaxLevel(IgUnitUpgrades.ParamType.SecondaryB) > uppHelp.GetParamUpgradeLevel(IgUnitUpgrades.ParamType.SecondaryB));
-			if (sdfsj)
+			if (tabSkillBelowMax)
 			{
 				if (doChange)
 				{
