@@ -3910,8 +3910,8 @@ public class UnitInfoNew : MonoBehaviour
 	{
 		if (evnt is BrideRiaEvent.UnitResurrected)
 		{
-			BrideRiaEvent.UnitResurrected qwe = (BrideRiaEvent.UnitResurrected)evnt;
-			if (unit != null && qwe.unit == unit.statId)
+			BrideRiaEvent.UnitResurrected resurrected = (BrideRiaEvent.UnitResurrected)evnt;
+			if (unit != null && resurrected.unit == unit.statId)
 			{
 				if (noMoney)
 					nomoneyMessage.Hide();
