@@ -32,7 +32,7 @@ public class Mines : IgMissionScript
         // the placeholder object is destroyed.
         foreach (Transform it in UnityEngine.Object.FindObjectsOfType(typeof(Transform)))
         {
-            var coord = IgSingletonMonoBehaviour<IgGrid>.i.RemapToCoord(((Transform)it).position);
+            var coord = IgSingletonMonoBehaviour<IgGrid>.i.RemapToCoord(it.position);
             IgSkill upgrade;
             if (objSkills.TryGetValue(it.name.ToLower(), out upgrade))
             {
