@@ -11,19 +11,19 @@ public class IgLagTimer : IDisposable
 	/// </summary>
 	private const float reportLag = 0.2f;
 
-	private float timeout;
+	private float startTime;
 
 	/// <summary>
 	/// Meant for a using block: the time is taken here and checked in Dispose.
 	/// </summary>
 	public IgLagTimer()
 	{
-		timeout = Time.realtimeSinceStartup;
+		startTime = Time.realtimeSinceStartup;
 	}
 
 	public void Dispose()
 	{
-		float t = Time.realtimeSinceStartup - timeout;
+		float t = Time.realtimeSinceStartup - startTime;
 		if (t > reportLag)
 		{
 			Debug.LogWarning(string.Format("Lag {0} s", t));
