@@ -1339,7 +1339,7 @@ public class BrideRia : IgSingletonMonoBehaviour<BrideRia>
     public void OnUnitDie(IgUnit unit, IgSkill skill, IgUnit.DieReason reason)
     {
         IgUnit      killer  = skill != null ? skill.owner : null;
-        bool        towel   = unit.IsGunlayerTarget();
+        bool        gunlayerTarget = unit.IsGunlayerTarget();
 
         // Skill effects are removed first, so the movement graph rebuilt below no longer sees
         // blocking caused by this unit's effects.
@@ -1400,7 +1400,7 @@ public class BrideRia : IgSingletonMonoBehaviour<BrideRia>
             mission         = missionParams != null ? missionParams.mission : null,
             skill           = skill,
             distance        = killer != null ? unit.coord.ManhattanDistance(killer.coord) : int.MaxValue,
-            isGunlayerTarget= towel,
+            isGunlayerTarget= gunlayerTarget,
             reason          = reason
         });
     }
