@@ -2106,8 +2106,7 @@ public class BrideRia : IgSingletonMonoBehaviour<BrideRia>
     public static int GetContinueGameTries()
     {
         if (PlayerPrefs.GetInt(failLoadGameProperty, 0) == 1) return -1;
-        int result = PlayerPrefs.GetInt(tryLoadGameProperty, 0);
-        return result;
+        return PlayerPrefs.GetInt(tryLoadGameProperty, 0);
     }
 
     /// <summary>
