@@ -7,7 +7,7 @@ public class IgUnitAnimator: MonoBehaviour
 {
 	private const float allyDeathAnimationSpeed = 0.5f;
 	public const float runCrossFade = 0.1f;
-	public IgLocker disableSpecialIdle = (IgLocker) new IgLocker();
+	public IgLocker disableSpecialIdle = new IgLocker();
 	/// <summary>
 	/// Aim angles whose sine is below sin(75°) (about 0.966) count as partial and are blended; at
 	/// or above it the unit aims fully to one side.
