@@ -62,8 +62,7 @@ public class IgCurrencyConverter
 	}
 
 	/// <summary>
-	/// The literals in the methods below repeat these rates rather than reading the fields, so
-	/// changing a field alone does not change any price.
+	/// Coins per gem for each kind of price; the methods below multiply gem amounts by them.
 	/// </summary>
 	public static readonly int convertion_unitcap = 7500;
 
@@ -153,7 +152,7 @@ public class IgCurrencyConverter
 		Price price = new Price();
 		int cap_unlock_gems_step = IgSingletonClassic<IgDatabase>.instance.GetGeneralVariables().cap_unlock_gems_step;
 		price.curr = IgCurrency.Money;
-		price.price = cap_unlock_gems_step * capLevel * 7500;
+		price.price = cap_unlock_gems_step * capLevel * convertion_unitcap;
 		return price;
 	}
 
@@ -172,7 +171,7 @@ public class IgCurrencyConverter
 		}
 		int num = statById.price;
 		price.curr = IgCurrency.Money;
-		price.price = num * 10000;
+		price.price = num * convertion_unitbuy;
 		return price;
 	}
 
@@ -192,7 +191,7 @@ public class IgCurrencyConverter
 		int num = pack.price_buy;
 		price.curr = IgCurrency.Money;
 		// For example, price_buy 2 gives 30000 coins.
-		price.price = num * 15000;
+		price.price = num * convertion_mispbuy;
 		return price;
 	}
 
@@ -233,7 +232,7 @@ public class IgCurrencyConverter
 		switch (ammo.price_type)
 		{
 		case IgCurrency.Gems:
-			price.price = ammo.price * 7500;
+			price.price = ammo.price * convertion_ammobuy;
 			break;
 		default:
 			price.price = ammo.price;
@@ -277,7 +276,7 @@ public class IgCurrencyConverter
 		case IgCurrency.Gems:
 			// The discount is in the same unit as price_type, so gem discounts are scaled by the
 			// same 7500 rate.
-			price.price -= num * 7500;
+			price.price -= num * convertion_ammobuy;
 			break;
 		default:
 			price.price -= num;
@@ -298,7 +297,7 @@ public class IgCurrencyConverter
 		{
 		case IgCurrency.Gems:
 			// For example, 3 gems becomes 60000 coins.
-			price.price = open_price * 20000;
+			price.price = open_price * convertion_opchest;
 			break;
 		default:
 			price.price = open_price;
@@ -330,9 +329,9 @@ public class IgCurrencyConverter
 		switch (chestId)
 		{
 		default:
-			return 32000 * IgSingletonClassic<IgDatabase>.instance.GetGeneralVariables().chest_green_gems;
+			return convertion_geminch_green * IgSingletonClassic<IgDatabase>.instance.GetGeneralVariables().chest_green_gems;
 		case "chest_gold":
-			return 15000 * IgSingletonClassic<IgDatabase>.instance.GetGeneralVariables().chest_gold_gems;
+			return convertion_geminch_gold * IgSingletonClassic<IgDatabase>.instance.GetGeneralVariables().chest_gold_gems;
 		}
 	}
 
@@ -436,7 +435,7 @@ public class IgCurrencyConverter
 	{
 		Price price = new Price();
 		price.curr = IgCurrency.Money;
-		price.price = 7500 * chalMark.gems;
+		price.price = convertion_challengemark * chalMark.gems;
 		return price;
 	}
 
@@ -444,7 +443,7 @@ public class IgCurrencyConverter
 	{
 		Price price = new Price();
 		price.curr = IgCurrency.Money;
-		price.price = rub * 7500;
+		price.price = rub * convertion_sharemark;
 		return price;
 	}
 }
