@@ -938,12 +938,12 @@ public class IgExpression
                 UnaryOp uOp;
                 // A leading "+" or "-" that is not a bracket is read as a unary sign applied to
                 // the following operand, which itself may again be signed or bracketed.
-                int jasUnOpId = ProcessUnaryOperator( tokens, i, endId, out uOp );
+                int afterUnOpId = ProcessUnaryOperator( tokens, i, endId, out uOp );
 
                 if ( uOp == null)
                     throw new System.InvalidOperationException( String.Format( "Unknown operator {0}", tokens[ i ].val ) );
 
-                i = jasUnOpId;
+                i = afterUnOpId;
 
                 Expr opd = ProcessExpressionOperand( tokens, i, endId, out afterId );
 
