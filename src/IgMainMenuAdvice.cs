@@ -221,30 +221,30 @@ public partial class IgMainMenuAdvice : MonoBehaviour
 		// tip gets an entry.
 		if(adviceTap.Count == maxAdvice)
 		{
-			int databasenumber = -1;
+			int nextUntapped = -1;
 			for(int i=numberTag+1;i<maxAdvice;i++)
 			{
 				if(adviceTap[i] == false)
 				{
-					databasenumber = i;
+					nextUntapped = i;
 					break;
 				}
 			}
 			
-			if(databasenumber == -1)
+			if(nextUntapped == -1)
 			{
 				for(int i=0;i<numberTag;i++)
 				{
 					if(adviceTap[i] == false)
 					{
-						databasenumber = i;
+						nextUntapped = i;
 						break;
 					}
 				}
 			}
 			
-			if(databasenumber != -1)
-				numberTag = databasenumber;
+			if(nextUntapped != -1)
+				numberTag = nextUntapped;
 		}
 		else
 			numberTag = (numberTag + 1) % maxAdvice;
