@@ -1061,11 +1061,11 @@ public class IgSceneUI : IgSingletonMonoBehaviour< IgSceneUI >
 		if( index < 0 )
 			return;
 
-		var newPath = allyPath;
+		var oldPath = allyPath;
 		// Length is the commands after the entered one; entering the last command yields an empty
 		// array, not null.
 		allyPath = new DrawCommand[ allyPath.Length - index - 1 ];
-		Array.Copy( newPath, index + 1, allyPath, 0, allyPath.Length );
+		Array.Copy( oldPath, index + 1, allyPath, 0, allyPath.Length );
 		UpdateMesh();
 	}
 
