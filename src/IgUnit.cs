@@ -1226,21 +1226,21 @@ public class IgUnit : MonoBehaviour,
 		if (visualActionPointsChange != null && !visualActionPointsChange.Update(Time.deltaTime))
 			visualActionPointsChange = null;
 
-		IgCoord car;
+		IgCoord currentCoord;
 		if (CheckPosition == null)
 		{
-			car = new IgCoord(IgSingletonMonoBehaviour<IgGrid>.instance.RemapToCellId(position));
+			currentCoord = new IgCoord(IgSingletonMonoBehaviour<IgGrid>.instance.RemapToCellId(position));
 			// Without CheckPosition, the cell is only checked against the position. A jump of more
 			// than one cell is logged, and coord itself is not changed here.
-			if (car != coord && checkPositionChanged && car.ManhattanDistance(coord) > 1)
+			if (currentCoord != coord && checkPositionChanged && currentCoord.ManhattanDistance(coord) > 1)
 			{
-				Debug.LogError(string.Format("coords too different {0} : {1} and {2}", name, coord.ToString(), car.ToString()));
+				Debug.LogError(string.Format("coords too different {0} : {1} and {2}", name, coord.ToString(), currentCoord.ToString()));
 			}
 		}
 		else
 		{
-			car = CheckPosition();
-			coord = car;
+			currentCoord = CheckPosition();
+			coord = currentCoord;
 		}
 		// generate BrideRiaEvent.UnitInCell
 		if (prevCoord != coord)
@@ -1510,11 +1510,11 @@ public class IgUnit : MonoBehaviour,
             return;
 
         Vector3[] nodes;
-		int[] ca;
-        IgSingletonMonoBehaviour<BrideRia>.instance.graph.OptimizeMovePath(path, out nodes, out ca);
+		int[] nodeIds;
+        IgSingletonMonoBehaviour<BrideRia>.instance.graph.OptimizeMovePath(path, out nodes, out nodeIds);
 
         taskQueue.AddTask(new IgAiTaskFaceTo(this, IgMath.DirectionToYaw(nodes[1] - position), true));
-        taskQueue.AddTask(new IgAiTaskFollowPath(this, nodes, ca, 0.8f, dontSpendAP));
+        taskQueue.AddTask(new IgAiTaskFollowPath(this, nodes, nodeIds, 0.8f, dontSpendAP));
         followPathCanceled = false;
     }
 
@@ -1806,16 +1806,16 @@ public class IgUnit : MonoBehaviour,
 
         var pos = position + Vector3.up * (1.3f + UnityEngine.Random.Range(-0.15f, 0.15f));
         var dir = IgMath.YawToDirection(IgMath.DirectionToYaw(damageDir) + UnityEngine.Random.Range(-30f, 30f));
-        var negSpine = IgUtils.FindTransform("bip_spine_1", transform);
+        var spine = IgUtils.FindTransform("bip_spine_1", transform);
         
-        if(negSpine)
+        if(spine)
         {
-            var dot = Mathf.Abs(Vector3.Dot(negSpine.forward, dir));
+            var dot = Mathf.Abs(Vector3.Dot(spine.forward, dir));
             // A hit along the spine's facing (dot 1) lands 0.2 from the spine, and a side hit (dot
             // 0) lands 0.5 from it.
             var al = Mathf.Lerp(0.5f, 0.2f, dot);
-            pos.x = negSpine.position.x;
-            pos.z = negSpine.position.z;
+            pos.x = spine.position.x;
+            pos.z = spine.position.z;
             pos = pos + al * dir;
         }
         else
