@@ -1428,15 +1428,15 @@ public class IgUnit : MonoBehaviour,
 		var gunlayerSkill = skillEffect.skill.parent;
 
 		var target = IgSingletonMonoBehaviour<IgCombat>.i.FindGunlayerTarget(this);
-		bool isCurrentTargetValid = false;
-		// True in this method means the gunlayer effect is removed: there is no target, the target
-		// is dead or allied, or it is out of range or out of sight.
+		bool removeEffect = false;
+		// The gunlayer effect is removed when there is no target, the target is dead or allied, or
+		// it is out of range or out of sight.
 		if (target == null)
-			isCurrentTargetValid = true;
+			removeEffect = true;
 		else if (!target.visualAlive || target.side == this.side)
-			isCurrentTargetValid = true;
+			removeEffect = true;
 		else if (!IgSingletonMonoBehaviour<IgCombat>.i.CheckSkillRange(gunlayerSkill, this.coord, target.coord))
-			isCurrentTargetValid = true;
+			removeEffect = true;
 		else
 		{
 			var originalNodeLockDelegate = IgSingletonMonoBehaviour<BrideRia>.i.visibility.GetNodeLockDelegate();
@@ -1447,10 +1447,10 @@ public class IgUnit : MonoBehaviour,
 				return gunlayerSkill.targetIgnoreSmoke ? false : originalNodeLockDelegate(id);
 			}))
 				if (!gunlayerSkill.ignoreVisibility && !IgCombat.CheckVisibility(this, target.coord))
-					isCurrentTargetValid = true;
+					removeEffect = true;
 		}
 
-		if (isCurrentTargetValid)
+		if (removeEffect)
 			IgSingletonMonoBehaviour<IgCombat>.i.RemoveSkillEffectFromUnit(skillEffect, this);
 	}
 
