@@ -2418,7 +2418,7 @@ public class IgUnit : MonoBehaviour,
 		{
 			// Extra armour from a negative pierce is capped so stateArmor never exceeds 9. For
 			// example, pierce -3 on armour 7 adds only 2.
-			s.armorAdd = Mathf.Min(-skillEffect.skill.pierce, 9 - stateArmor);
+			s.armorAdd = Mathf.Min(-skillEffect.skill.pierce, IgUnitParams.limitArmor - stateArmor);
 			stateArmor += s.armorAdd;
 		}
 
@@ -2472,7 +2472,7 @@ public class IgUnit : MonoBehaviour,
 
 		// Capped at the same limit of 9. For example, amount 4 on armour 8 adds 1, and armour
 		// already at 9 adds 0 and returns early.
-		var val = Mathf.Min(amount, 9 - stateArmor);
+		var val = Mathf.Min(amount, IgUnitParams.limitArmor - stateArmor);
 		if (val == 0)
 			return 0;
 		
@@ -2539,7 +2539,7 @@ public class IgUnit : MonoBehaviour,
 	
     public void CheckArmor()
     {
-        if(stateArmor > 9) 
+        if(stateArmor > IgUnitParams.limitArmor) 
 			Debug.LogError("Too high armor " + stateArmor + " unit " + name);
         int add = GetAdditinalArmor();
 		if (add < 0)
