@@ -190,8 +190,7 @@ public class IgUnit : MonoBehaviour,
 		}
 		set
 		{
-			var v = Mathf.Clamp(value, 0, maxHealth);
-			visualHealthValue = v;
+			visualHealthValue = Mathf.Clamp(value, 0, maxHealth);
 		}
 	}
 
