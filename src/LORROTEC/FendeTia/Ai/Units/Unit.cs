@@ -460,8 +460,7 @@ namespace LORROTEC.FendeTia.AI.Units {
           );
         }
       }
-      bool result = IgCombat.instance.UseSkill(skill, _unit, false);
-      return result;
+      return IgCombat.instance.UseSkill(skill, _unit, false);
     }
 
     public bool IsBusy() {
