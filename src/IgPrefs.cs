@@ -234,8 +234,7 @@ public partial class IgPrefs : IgSingletonMonoBehaviourAuto<IgPrefs>
 
             using (StreamReader sr = File.OpenText(path))
             {
-                var val = sr.ReadLine();
-                return val;
+                return sr.ReadLine();
             }
         }
     }
@@ -248,10 +247,9 @@ public partial class IgPrefs : IgSingletonMonoBehaviourAuto<IgPrefs>
     {
         // The "X2" format only keeps the header at 22 characters while the version is 255 or less;
         // a bigger number would shift the timestamp and payload.
-        string _resultdata = magic
+        return magic
             + version.ToString("X2")
             + _timestamp.ToBinary().ToString("X16");
-        return _resultdata;
     }
 
     /// <summary>
