@@ -90,9 +90,9 @@ public class IgAutoSpawn : MonoBehaviour
 
             var excludes = IgSingletonMonoBehaviour<BrideRia>.instance.enemyLimits.Clone() as int[];
 
-            var lealefts = IgCombat.SelectSpawnEnemies(aspars, (IgMissionDifficultyIndex)IgMissionDifficultyLim.max, excludes, false);
+            var selectedSpawns = IgCombat.SelectSpawnEnemies(aspars, (IgMissionDifficultyIndex)IgMissionDifficultyLim.max, excludes, false);
 
-            return lealefts.Count == 0;
+            return selectedSpawns.Count == 0;
         }
     }
     /// <summary>
@@ -119,9 +119,9 @@ public class IgAutoSpawn : MonoBehaviour
 
                 var excludes = IgSingletonMonoBehaviour<BrideRia>.instance.enemyLimits.Clone() as int[];
 
-                var lealefts = IgCombat.SelectSpawnEnemies(aspars, (IgMissionDifficultyIndex)IgMissionDifficulty.HARD, excludes, false);
+                var selectedSpawns = IgCombat.SelectSpawnEnemies(aspars, (IgMissionDifficultyIndex)IgMissionDifficulty.HARD, excludes, false);
 
-                if (lealefts.Count == 0)
+                if (selectedSpawns.Count == 0)
                 {
                     // Side effect: a spawner that can no longer be chosen at HARD has its count
                     // cleared for good, until SetBase restores it.
@@ -278,20 +278,20 @@ public class IgAutoSpawn : MonoBehaviour
             }
 
             var spawns = asp.spawns;
-            foreach (var sdas in spawns)
+            foreach (var spawn in spawns)
             {
                 // A spawn entry becomes eligible once the turn reaches its delay, and stays
                 // eligible until its spawnCount has been used up.
-                if (sdas.spawnDelay > turn)
+                if (spawn.spawnDelay > turn)
                 {
                     continue;
                 }
 
-                for (var i = 0; i < sdas.spawnCount; i++)
+                for (var i = 0; i < spawn.spawnCount; i++)
                 {
-                    var spars = new IgSpawn.SpawnParameters(sdas.spawnParameters);
+                    var spars = new IgSpawn.SpawnParameters(spawn.spawnParameters);
                     spars.parentAutoSpawn = asp;
-                    spars.parentAutoSpawnParameters = sdas;
+                    spars.parentAutoSpawnParameters = spawn;
                     spars._side = IgUnit.Side.Team2;
                     spars._name = asp.gameObject.name;
                     spars._angle = asp.gameObject.transform.eulerAngles.y;
@@ -308,17 +308,17 @@ public class IgAutoSpawn : MonoBehaviour
 
         // Works on a copy so that selecting candidates does not use up the live enemy limits;
         // those drop only in SpentEnemyCount.
-        var excludesasy = IgSingletonMonoBehaviour<BrideRia>.instance.enemyLimits.Clone() as int[];
-        var leaftlefts = IgCombat.SelectSpawnEnemies(aspars, (IgMissionDifficultyIndex)IgMissionDifficultyLim.max, excludesasy, false);
-        if (leaftlefts == null || aspars.Count == 0)
+        var limits = IgSingletonMonoBehaviour<BrideRia>.instance.enemyLimits.Clone() as int[];
+        var selectedSpawns = IgCombat.SelectSpawnEnemies(aspars, (IgMissionDifficultyIndex)IgMissionDifficultyLim.max, limits, false);
+        if (selectedSpawns == null || aspars.Count == 0)
         {
             return null;
         }
 
-        var psps = new PreparedSpawn[leaftlefts.Count];
+        var psps = new PreparedSpawn[selectedSpawns.Count];
         for (var i = 0; i < psps.Length; i++)
         {
-            var sp = leaftlefts[i];
+            var sp = selectedSpawns[i];
             sp._position = sp.parentAutoSpawn.gameObject.transform.position;
 
             psps[i] = new PreparedSpawn();
