@@ -73,8 +73,8 @@ namespace LORROTEC.FendeTia.Ai.Units.Behaviours
                 }
             }
 
-            var path = new IUnit[0];
-            var cases = new int[0];
+            var candidates = new IUnit[0];
+            var pathLengths = new int[0];
             for (var i = 0; i < units.Length; i++)
             {
                 var isAlly = IgDatabase.IsUnitAlly(units[i].IgUnit.statId);
@@ -89,20 +89,20 @@ namespace LORROTEC.FendeTia.Ai.Units.Behaviours
                     var details = pb.BuildPathToFirePosition(unit, units[i]);
                     if (details != null)
                     {
-                        IgUtils.ArrayAppend(ref path, units[i]);
-                        IgUtils.ArrayAppend(ref cases, details.path.Length);
+                        IgUtils.ArrayAppend(ref candidates, units[i]);
+                        IgUtils.ArrayAppend(ref pathLengths, details.path.Length);
                     }
                 }
             }
-            if (path.Length == 0)
+            if (candidates.Length == 0)
             {
                 unit.AttackUnit = null;
                 return null;
             }
 
-            var shortest = IgUtils.ArrayMinIndex(cases, (x, y) => (x - y));
-            unit.AttackUnit = path[shortest].IgUnit;
-            return path[shortest];
+            var shortest = IgUtils.ArrayMinIndex(pathLengths, (x, y) => (x - y));
+            unit.AttackUnit = candidates[shortest].IgUnit;
+            return candidates[shortest];
         }
 
         private IEnumerable<IUnit> FindTargets()
