@@ -82,19 +82,19 @@ namespace LORROTEC.FendeTia.Ai
        
                 // Camera aims at the mean of the target positions; for cells at x=0 and x=4 it
                 // looks at x=2.
-                var sin = list.Aggregate((a, b) => a + b) / list.Count;
+                var center = list.Aggregate((a, b) => a + b) / list.Count;
                 IgCamera.State state = IgSingletonMonoBehaviour<IgCamera>.i.state;
 				// Zoom below 0.5 only pans; otherwise the pan and a zoom to 0.5 run together over
 				// the same duration.
 				if (state.zoom < 0.5f) {
 					//just look at area
 					IgSingletonMonoBehaviour<IgCamera>.instance.StopThreads().AddThread(
-                    new IgCameraLookAt(sin, 2)
+                    new IgCameraLookAt(center, 2)
                     );
 				} else {
 					//look and zoom at once
 					IgSingletonMonoBehaviour<IgCamera>.instance.StopThreads().AddThread(
-						new IgCameraLookAt(sin, 2)
+						new IgCameraLookAt(center, 2)
 						& new IgCameraZoom(0.5f, 2)
 						);
 				}
