@@ -166,46 +166,46 @@ public class IgGUISelection : IgSingletonMonoBehaviour<IgGUISelection>
 				// control.
 				position.z = sr.RenderCamera.gameObject.transform.position.z + 0.2f + sr.RenderCamera.nearClipPlane;
 				parent.gameObject.transform.position = position;
-				Vector3 one = Vector3.one;
+				Vector3 cornerScale = Vector3.one;
 				if (inv == SelectionInversion.ONX || inv == SelectionInversion.ONXY)
 				{
-					one.x = -1f;
+					cornerScale.x = -1f;
 				}
 				if (inv == SelectionInversion.ONY || inv == SelectionInversion.ONXY)
 				{
-					one.y = -1f;
+					cornerScale.y = -1f;
 				}
-				int num = 0;
-				int num2 = 1;
-				int num3 = 2;
-				int num4 = 3;
+				int lowerLeft = 0;
+				int upperLeft = 1;
+				int upperRight = 2;
+				int lowerRight = 3;
 				// Flipping swaps which corner object sits where, so a mirrored corner graphic
 				// still faces outward; e.g. ONX puts corner 3 at the min-x/min-y spot.
 				if (inv == SelectionInversion.ONX)
 				{
-					num = 3;
-					num2 = 2;
-					num3 = 1;
-					num4 = 0;
+					lowerLeft = 3;
+					upperLeft = 2;
+					upperRight = 1;
+					lowerRight = 0;
 				}
 				if (inv == SelectionInversion.ONY)
 				{
-					num = 1;
-					num2 = 0;
-					num3 = 3;
-					num4 = 2;
+					lowerLeft = 1;
+					upperLeft = 0;
+					upperRight = 3;
+					lowerRight = 2;
 				}
 				if (inv == SelectionInversion.ONXY)
 				{
-					num = 2;
-					num2 = 3;
-					num3 = 0;
-					num4 = 1;
+					lowerLeft = 2;
+					upperLeft = 3;
+					upperRight = 0;
+					lowerRight = 1;
 				}
-				corners[num].transform.position = position + new Vector3(Mathf.Min(topLeft.x, bottomRight.x), Mathf.Min(topLeft.y, bottomRight.y));
-				corners[num2].transform.position = position + new Vector3(Mathf.Min(topLeft.x, bottomRight.x), Mathf.Max(topLeft.y, bottomRight.y));
-				corners[num3].transform.position = position + new Vector3(Mathf.Max(topLeft.x, bottomRight.x), Mathf.Max(topLeft.y, bottomRight.y));
-				corners[num4].transform.position = position + new Vector3(Mathf.Max(topLeft.x, bottomRight.x), Mathf.Min(topLeft.y, bottomRight.y));
+				corners[lowerLeft].transform.position = position + new Vector3(Mathf.Min(topLeft.x, bottomRight.x), Mathf.Min(topLeft.y, bottomRight.y));
+				corners[upperLeft].transform.position = position + new Vector3(Mathf.Min(topLeft.x, bottomRight.x), Mathf.Max(topLeft.y, bottomRight.y));
+				corners[upperRight].transform.position = position + new Vector3(Mathf.Max(topLeft.x, bottomRight.x), Mathf.Max(topLeft.y, bottomRight.y));
+				corners[lowerRight].transform.position = position + new Vector3(Mathf.Max(topLeft.x, bottomRight.x), Mathf.Min(topLeft.y, bottomRight.y));
 				IgUtils.ForeachChildrenRecursively(parent, delegate(GameObject obj)
 				{
 					obj.layer = sr.gameObject.layer;
@@ -213,7 +213,7 @@ public class IgGUISelection : IgSingletonMonoBehaviour<IgGUISelection>
 				IgGUIManager.SetRenderCamera(parent, sr.RenderCamera);
 				for (int i = 0; i < corners.Length; i++)
 				{
-					corners[i].transform.localScale = one;
+					corners[i].transform.localScale = cornerScale;
 				}
 				parent.gameObject.transform.rotation = rotation;
 				// The frame stays hidden unless the control is wider than minWidth and taller than
