@@ -75,7 +75,7 @@ public class IgCursorManager: IgSingletonMonoBehaviourAuto<IgCursorManager> {
 		camera.orthographic = true;
 		// Half of a 768-unit virtual screen height, so cursor prefabs are sized in those units.
 		camera.orthographicSize = 768.0f /2;
-		camera.aspect = (float)camera.GetScreenWidth() / (float)camera.GetScreenHeight();
+		camera.aspect = camera.GetScreenWidth() / camera.GetScreenHeight();
 		camera.cullingMask = 1 << layerMask;
 		camera.clearFlags = CameraClearFlags.Nothing;
 		camera.near = 0;
@@ -108,8 +108,8 @@ public class IgCursorManager: IgSingletonMonoBehaviourAuto<IgCursorManager> {
 		float cameraWidth = camera.orthographicSize * camera.aspect;
 		float cameraHeight = camera.orthographicSize;
 
-		float screenWidth = (float)camera.GetScreenWidth();
-		float screenHeight = (float)camera.GetScreenHeight();
+		float screenWidth = camera.GetScreenWidth();
+		float screenHeight = camera.GetScreenHeight();
 		
  		// X maps linearly without clamping, so a pointer off the sides puts the cursor off view; Y
  		// is clamped to the camera's height.
