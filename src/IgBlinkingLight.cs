@@ -26,13 +26,13 @@ public class IgBlinkingLight : MonoBehaviour {
 	void CreateMesh() {
 		meshRenderer = renderer ;
 		if(meshRenderer == null) {
-			meshRenderer = gameObject.AddComponent<MeshRenderer>() as Renderer ;
+			meshRenderer = gameObject.AddComponent<MeshRenderer>() ;
 		}
 		meshRenderer.sharedMaterial = material ;
 
-		meshFilter = GetComponent<MeshFilter>() as MeshFilter ;
+		meshFilter = GetComponent<MeshFilter>() ;
 		if(meshFilter == null) {
-			meshFilter = gameObject.AddComponent<MeshFilter>() as MeshFilter ;
+			meshFilter = gameObject.AddComponent<MeshFilter>() ;
 		}
 
 		if(!meshFilter.sharedMesh) {
