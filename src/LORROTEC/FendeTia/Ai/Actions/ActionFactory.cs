@@ -24,32 +24,27 @@ namespace LORROTEC.FendeTia.Ai.Actions
         /// </summary>
         public IAiAction CreateAttackTargetAction(IUnit unit, IUnit target, IgSkill.Type skilType)
         {
-            IAiAction action = new AttackTargetAction(unit, target, skilType);
-            return action;
+            return new AttackTargetAction(unit, target, skilType);
         }
 
         public IAiAction CreatePrimaryAttackAction(IUnit unit, IgCoord target)
         {
-            IAiAction action = new AttackLocationAction(unit, target, IgSkill.Type.Primary);
-            return action;
+            return new AttackLocationAction(unit, target, IgSkill.Type.Primary);
         }
 
         public IAiAction CreateAttackAction(IUnit unit, IgCoord target, IgSkill.Type skillType)
         {
-            IAiAction action = new AttackLocationAction(unit, target, skillType);
-            return action;
+            return new AttackLocationAction(unit, target, skillType);
         }
 
         public IAiAction CreateAttackAction(IUnit unit, IgCoord[] targets, IgSkill.Type skillType)
         {
-            IAiAction action = new AttackAreaAction(unit, targets, skillType);
-            return action;
+            return new AttackAreaAction(unit, targets, skillType);
         }
 
         public IAiAction CreateUseSkillAction(IUnit unit, IgSkill skill)
         {
-            IAiAction action = new UseSkillAction(unit, skill);
-            return action;
+            return new UseSkillAction(unit, skill);
         }
 
         public IAiAction CreateBuryDeadsAction(IUnit unit, IgCoord[] targets)
