@@ -62,9 +62,9 @@ public class IgUnitUpgrades
     /// </summary>
     public Stat [] stats ;
 
-    public Stat health{ get{ return stats[0];  } }
-    public Stat ap    { get{ return stats[1];  } }
-    public Stat armor { get{ return stats[2];  } }
+    public Stat health{ get{ return stats[(int)ParamType.Health];  } }
+    public Stat ap    { get{ return stats[(int)ParamType.Ap];  } }
+    public Stat armor { get{ return stats[(int)ParamType.Armor];  } }
 
     public Skill[] skills ;
 
