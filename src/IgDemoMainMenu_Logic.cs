@@ -759,7 +759,7 @@ public class IgDemoMainMenu_Logic : MonoBehaviour
             {
                 // && binds tighter than ||: a place counts when the pack is TUTOR or unset and the
                 // place belongs to MEX, or when the place's pack equals the active pack.
-                if ((activePack == IgDatabase.MissionPack.Ident.TUTOR || activePack == 0) && unitPlaces[i].packProp == IgDatabase.MissionPack.Ident.MEX || activePack == unitPlaces[i].packProp)
+                if ((activePack == IgDatabase.MissionPack.Ident.TUTOR || activePack == IgDatabase.MissionPack.Ident.NONE) && unitPlaces[i].packProp == IgDatabase.MissionPack.Ident.MEX || activePack == unitPlaces[i].packProp)
                     maxProb += unitPlaces[i].probability;
             }
         }
@@ -784,7 +784,7 @@ public class IgDemoMainMenu_Logic : MonoBehaviour
         {
             if (unitPlaces[i].Enable)
             {
-                if (allUnits || ((activePack == IgDatabase.MissionPack.Ident.TUTOR || activePack == 0) && unitPlaces[i].packProp == IgDatabase.MissionPack.Ident.MEX || activePack == unitPlaces[i].packProp))
+                if (allUnits || ((activePack == IgDatabase.MissionPack.Ident.TUTOR || activePack == IgDatabase.MissionPack.Ident.NONE) && unitPlaces[i].packProp == IgDatabase.MissionPack.Ident.MEX || activePack == unitPlaces[i].packProp))
                     num -= unitPlaces[i].probability;
             }
             // This check runs for every index, even ones that are disabled or filtered out, so
@@ -802,7 +802,7 @@ public class IgDemoMainMenu_Logic : MonoBehaviour
         maxProb = 0;
         for (int i = 0; i < placePanels.Length; i++)
         {
-            if ((activePack == IgDatabase.MissionPack.Ident.TUTOR || activePack == 0) && placePanels[i].packProp == IgDatabase.MissionPack.Ident.MEX || activePack == placePanels[i].packProp)
+            if ((activePack == IgDatabase.MissionPack.Ident.TUTOR || activePack == IgDatabase.MissionPack.Ident.NONE) && placePanels[i].packProp == IgDatabase.MissionPack.Ident.MEX || activePack == placePanels[i].packProp)
                 maxProb += placePanels[i].probability;
         }
         // No panel set matches the active pack, so the first set is used.
@@ -817,7 +817,7 @@ public class IgDemoMainMenu_Logic : MonoBehaviour
         num = UnityEngine.Random.Range(0, maxProb);
         for (int i = 0; i < placePanels.Length; i++)
         {
-            if ((activePack == IgDatabase.MissionPack.Ident.TUTOR || activePack == 0) && placePanels[i].packProp == IgDatabase.MissionPack.Ident.MEX || activePack == placePanels[i].packProp)
+            if ((activePack == IgDatabase.MissionPack.Ident.TUTOR || activePack == IgDatabase.MissionPack.Ident.NONE) && placePanels[i].packProp == IgDatabase.MissionPack.Ident.MEX || activePack == placePanels[i].packProp)
                 num -= placePanels[i].probability;
             if (num <= 0)
             {
