@@ -555,7 +555,7 @@ public class IgDemoMainMenu_Logic : MonoBehaviour
         param.mission = mission;
         // The team is replaced with the three slots defined by the tutorial mission before it
         // loads.
-        IgSingletonClassic<IgPlayerProfile>.instance.team = new string[3];
+        IgSingletonClassic<IgPlayerProfile>.instance.team = new string[IgPlayerProfile.MAX_TEAM_SIZE];
         IgSingletonClassic<IgPlayerProfile>.instance.team[0] = param.mission.team_0;
         IgSingletonClassic<IgPlayerProfile>.instance.team[1] = param.mission.team_1;
         IgSingletonClassic<IgPlayerProfile>.instance.team[2] = param.mission.team_2;
