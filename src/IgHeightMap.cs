@@ -56,8 +56,8 @@ public class IgHeightMap {
 
 		for (int i = cropMin.row; i <= cropMax.row; ++i) {
 			for (int j = cropMin.col; j <= cropMax.col; ++j) {
-				int j1 = (i - oldMinRow) * oldCols + (j - oldMinCol);
-				this.heights[CoordToIndex(i, j)] = oldHeights[j1];
+				int oldIndex = (i - oldMinRow) * oldCols + (j - oldMinCol);
+				this.heights[CoordToIndex(i, j)] = oldHeights[oldIndex];
 			}
 		}
 
