@@ -977,9 +977,9 @@ public abstract class IgMissionScript : MonoBehaviour
         }
         else
         {
-            int notLcosLen = detailsNotLocks.stepsAvailable = detailsNotLocks.path.Length - 1;
-            int lcosLen = details.stepsAvailable = details.path.Length - 1;
-            if (notLcosLen + checkLen > lcosLen)
+            int notLocksLen = detailsNotLocks.stepsAvailable = detailsNotLocks.path.Length - 1;
+            int locksLen = details.stepsAvailable = details.path.Length - 1;
+            if (notLocksLen + checkLen > locksLen)
             {
                 d = details;
             }
