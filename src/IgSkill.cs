@@ -345,7 +345,7 @@ public class IgSkill
 	{
 		get
 		{
-			return this.duration > 0 || this.duration == -1 || this.duration == -2 || this.duration == -3;
+			return this.duration > 0 || this.duration == DurationInfinite || this.duration == DurationPrimary || this.duration == DurationRanger;
 		}
 	}
 
@@ -353,7 +353,7 @@ public class IgSkill
 	{
 		get
 		{
-			return this.duration == -2;
+			return this.duration == DurationPrimary;
 		}
 	}
 	
@@ -372,7 +372,7 @@ public class IgSkill
 	{
 		get
 		{
-			return this.duration == -3;
+			return this.duration == DurationRanger;
 		}
 	}
 
