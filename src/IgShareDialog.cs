@@ -587,8 +587,7 @@ public class IgShareDialog : IgSingletonMonoBehaviour<IgShareDialog>
 		try {
 			// Encodes as PNG; any failure is logged and yields null, and a null texture also gives
 			// null.
-			byte [] jpg = texture.EncodeToPNG();			
-			return jpg;
+			return texture.EncodeToPNG();
 		}
 		catch(Exception e) {
 			Debug.LogError(e.Message);
