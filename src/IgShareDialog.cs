@@ -685,20 +685,19 @@ public class IgShareDialog : IgSingletonMonoBehaviour<IgShareDialog>
 	private void AddSharePoint(SocialType st) {
 			int sh = IgSingletonClassic<IgPlayerProfile>.instance.AddSharingPoints(1);
 			List<IgDatabase.AwardMark> list = IgSingletonClassic<IgDatabase>.instance.sharingMarks;
-			bool foundReward = true;
+			bool payCoins = true;
 			for(int i = 0; i < list.Count; i++) {
 					if(list[i].progress == sh) {
 							IgSingletonClassic<IgPlayerProfile>.instance.AddGems(list[i].gems);
 							IgCurrencyConverter.Price rew = IgCurrencyConverter.GetShareSpecialReward(list[i].gems);
 							IgCurrencyConverter.AddCurrency(rew);
 							this.PlayShareEffect(st, rew);
-							// Despite its name, foundReward being true means no mark matched, and
-							// coins are paid.
-							foundReward = false; 
+							// A matching mark is paid instead of the coins.
+							payCoins = false; 
 							break;
 					}
 			}
-			if(foundReward) {
+			if(payCoins) {
 					int money = IgSingletonClassic<IgDatabase>.instance.GetGeneralVariables().sharing_coins;
 					IgSingletonClassic<IgPlayerProfile>.instance.AddMoney(money);
 					IgCurrencyConverter.Price rew = new IgCurrencyConverter.Price();
