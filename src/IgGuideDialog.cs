@@ -958,8 +958,7 @@ public static class IgGuideDialog {
             arrow = CreateArrowAnimated(place, "GuideArrowChallengesMove");
         }
 
-        IgLocalizationTag t = challTip1c;
-        yield return ShowDialogDown(t, 0.5f);
+        yield return ShowDialogDown(challTip1c, 0.5f);
 
         IgUtils.SafeDestroy(ref arrow);
     }
@@ -986,8 +985,7 @@ public static class IgGuideDialog {
             arrow = CreateArrowAnimated(bar.gameObject, "GuideArrowChallengeButtonsMove");
         }
 
-        IgLocalizationTag t = challTip1c;
-        yield return ShowDialogDown(t, 1.0f);
+        yield return ShowDialogDown(challTip1c, 1.0f);
 
         IgUtils.SafeDestroy(ref arrow);
         
@@ -1241,8 +1239,7 @@ public static class IgGuideDialog {
             IgUtils.SafeDestroy(ref arrows[i]);
         }
 
-        IgLocalizationTag t = tipPers10c;
-        yield return ShowDialogCenter(t, DialogDefaultTime);
+        yield return ShowDialogCenter(tipPers10c, DialogDefaultTime);
         UnLock();
     }
 
