@@ -222,8 +222,8 @@ public class IgUnitUpgradeHelper
     public int GetSecondaryUpgradeLevel( string id )
     {
         // FindSkill never returns null, so an unknown id reads as level 0 and gets a record.
-        IgUnitUpgrades.Skill fo =  upgrades.FindSkill( id );
-        return fo.level;
+        IgUnitUpgrades.Skill skill =  upgrades.FindSkill( id );
+        return skill.level;
     }
 
     /// <summary>
@@ -259,17 +259,17 @@ public class IgUnitUpgradeHelper
             }
 
 
-            int indent = 0;
+            int capSum = 0;
             CapInfo res = new CapInfo();
             // -1 marks that no row has reached the cap yet.
             res.nextcap = -1;
 
             for ( int i = 0; i < list.Count; i ++)
             {
-                indent += list[i].cap;
+                capSum += list[i].cap;
                 // The check runs before lastcap is updated, so the row that hits the cap is never
                 // recorded as lastcap.
-                if( indent >= upgrades.UnitUpgradeCap)
+                if( capSum >= upgrades.UnitUpgradeCap)
                 {
                     res.nextcap = i;
                     break;
@@ -301,15 +301,15 @@ public class IgUnitUpgradeHelper
                 case IgUnitUpgrades.ParamType.Damage:     list = damage_skill.skillupgrades; break;
             }
             
-            int indent = 0;
+            int capSum = 0;
             CapInfo res = new CapInfo();
             // Same walk as for primary stats, over the skill table.
             res.nextcap = -1;
 
             for ( int i = 0; i < list.Count; i ++)
             {
-                indent += list[i].cap;
-                if( indent >= upgrades.UnitUpgradeCap)
+                capSum += list[i].cap;
+                if( capSum >= upgrades.UnitUpgradeCap)
                 {
                     res.nextcap = i;
                     break;
