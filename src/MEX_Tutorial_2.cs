@@ -1464,7 +1464,7 @@ public class MEX_Tutorial_2 : IgTutorialScript
             victimsCount++;
             // Whether a chest is still given here decides which kill takes the rest of the money.
             var chest = !string.IsNullOrEmpty(lootChest);
-            IgLoot lootMoney = null;
+            IgLoot loot = null;
             // && binds tighter than ||. With a chest, kill victims-1 takes the rest; without one,
             // kill victims does. For example, victims=7, lootMoney=9000, per victim 1000: with a
             // chest, kills 1-5 pay 1000 each, kill 6 pays 9000-1000*5=4000 and kill 7 gives the
@@ -1472,24 +1472,24 @@ public class MEX_Tutorial_2 : IgTutorialScript
             // money adds up to 9000.
             if (chest && victimsCount == victims - 1 || !chest && victimsCount == victims)
             {
-                lootMoney = new IgLootMoney(this.lootMoney - lootMoneyPerVictim * (victimsCount - 1));
+                loot = new IgLootMoney(this.lootMoney - lootMoneyPerVictim * (victimsCount - 1));
             }
             else if (chest && victimsCount == victims)
             {
-                lootMoney = new IgLootChest(IgDatabase.i.GetLootByIndex(lootChest));
+                loot = new IgLootChest(IgDatabase.i.GetLootByIndex(lootChest));
             }
             else if (victimsCount <= victims)
             {
-                lootMoney = new IgLootMoney(lootMoneyPerVictim);
+                loot = new IgLootMoney(lootMoneyPerVictim);
             }
             else
             {
                 int lootMoneyValue = BrideRia.i.LootRandomValue(e.victim.parms.lootBase);
-                lootMoney = new IgLootMoney(lootMoneyValue);
+                loot = new IgLootMoney(lootMoneyValue);
                 addLootMoney += lootMoneyValue;
             }
 
-            e.victim.loot = lootMoney;
+            e.victim.loot = loot;
         }
         else
         {
