@@ -231,15 +231,15 @@ public class IgZone : MonoBehaviour
 
         // Holds (col, row). Example: cells (0,0), (0,2), (1,1) average to col 1, row 0.33, and the
         // nearest of them is (1,1).
-        Vector2 averageAspect = new Vector2(sumCol, sumRow) / _cells.Length;
+        Vector2 center = new Vector2(sumCol, sumRow) / _cells.Length;
 
         IgCoord bestCrd = _cells[0];
-        var bestCrdDist = (bestCrd.AsVector2() - averageAspect).sqrMagnitude;
+        var bestCrdDist = (bestCrd.AsVector2() - center).sqrMagnitude;
 
         for (int i = 1; i < _cells.Length; i++)
         {
             var crd = _cells[i];
-            var dist = (crd.AsVector2() - averageAspect).sqrMagnitude;
+            var dist = (crd.AsVector2() - center).sqrMagnitude;
             if (dist < bestCrdDist)
             {
                 bestCrdDist = dist;
