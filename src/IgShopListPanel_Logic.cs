@@ -165,14 +165,14 @@ public class IgShopListPanel_Logic : MonoBehaviour
         int lidx = Array.FindIndex(listStates, (obj) => { return obj.state == ShopListState.LOOT; });
         if (lidx != -1)
         {
-            var loreo = listStates[lidx];
-            if (loreo.panel != null)
-                loreo.panel.DismissImmediate();
+            var lootState = listStates[lidx];
+            if (lootState.panel != null)
+                lootState.panel.DismissImmediate();
 
-            if (loreo.tabButton != null)
-                IgUtils.ArrayRemove(ref panels, loreo.tabButton.gameObject.GetComponentIfExist<UIPanel>());
+            if (lootState.tabButton != null)
+                IgUtils.ArrayRemove(ref panels, lootState.tabButton.gameObject.GetComponentIfExist<UIPanel>());
             // This line runs even when tabButton is null, which the check just above allows for.
-            IgSingletonMonoBehaviour<IgGUIManager>.i.DestroyGameObject(loreo.tabButton.gameObject, 1f);
+            IgSingletonMonoBehaviour<IgGUIManager>.i.DestroyGameObject(lootState.tabButton.gameObject, 1f);
 
 
             IgUtils.ArrayRemoveAt(ref listStates, lidx);
