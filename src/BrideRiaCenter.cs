@@ -166,15 +166,15 @@ public class BrideRiaCenter : IgSingletonMonoBehaviourAuto<BrideRiaCenter>, IgSo
 			{
 				continue;
 			}
-			string text = IgSingletonClassic<IgAchievementsManager>.i.GetId(i);
-			IAchievement achievement2 = Social.CreateAchievement();
-			achievement2.id = groupid + text;
-			Achievement achievement3 = new Achievement();
-			achievement3.ach = achievement2;
-			achievement3.idx = i;
+			string id = IgSingletonClassic<IgAchievementsManager>.i.GetId(i);
+			IAchievement socialAchievement = Social.CreateAchievement();
+			socialAchievement.id = groupid + id;
+			Achievement entry = new Achievement();
+			entry.ach = socialAchievement;
+			entry.idx = i;
 			// MinValue marks an achievement as never reported.
-			achievement3.reportTime = DateTimeOffset.MinValue;
-			Achievement achievement4 = achievement3;
+			entry.reportTime = DateTimeOffset.MinValue;
+			Achievement achievement4 = entry;
 			achievements[num++] = achievement4;
 		}
 		Array.Resize(ref achievements, num);
