@@ -174,8 +174,7 @@ public class BrideRiaCenter : IgSingletonMonoBehaviourAuto<BrideRiaCenter>, IgSo
 			entry.idx = i;
 			// MinValue marks an achievement as never reported.
 			entry.reportTime = DateTimeOffset.MinValue;
-			Achievement achievement4 = entry;
-			achievements[num++] = achievement4;
+			achievements[num++] = entry;
 		}
 		Array.Resize(ref achievements, num);
 	}
