@@ -674,13 +674,13 @@ public class IgCombatUI : IgSingletonMonoBehaviour<IgCombatUI>
         IgSingletonClassic<IgAchievementsManager>.i.ForeachUnshown(AchievementNotification);
         IgSingletonClassic<IgChallengesManager>.i.onChallengeComplete += ChallengeNotification;
 
-        float f2 = camera.orthographicSize * camera.aspect;
+        float halfWidth = camera.orthographicSize * camera.aspect;
         // The offset is half the width beyond a 4:3 area. For orthographic size 5 at 16:9 it is
         // 8.89 - 6.67 = 2.22, which pushes the tutorial side pieces to the screen edges.
-        float f4 = camera.orthographicSize * 1.33333f;
-        float f5 = f2 - f4;
-        this.TutorialLeft.transform.localPosition = new Vector3(-f5, 0.0f, 0.0f);
-        this.TutorialRight.transform.localPosition = new Vector3(f5, 0.0f, this.TutorialRight.transform.localPosition.z);
+        float halfWidth4by3 = camera.orthographicSize * 1.33333f;
+        float sideOffset = halfWidth - halfWidth4by3;
+        this.TutorialLeft.transform.localPosition = new Vector3(-sideOffset, 0.0f, 0.0f);
+        this.TutorialRight.transform.localPosition = new Vector3(sideOffset, 0.0f, this.TutorialRight.transform.localPosition.z);
         IgSingletonMonoBehaviourAuto<IgCursorManager>.i.SetCursor(IgCursor.Default);
         IgDebug.Timer("combat_ui").Checkpoint("Start End");
     }
