@@ -552,10 +552,10 @@ public class IgGrid : IgSingletonMonoBehaviour<IgGrid> {
     /// unchanged and false is returned.
     /// </summary>
     public bool AlignPoint(ref Vector3 pt) {
-        int idx = this.RemapToCellId(pt);
-        int cellIndex = this.FindCellIndexById(idx);
+        int cellId = this.RemapToCellId(pt);
+        int cellIndex = this.FindCellIndexById(cellId);
         if (cellIndex != -1) {
-            pt = CalcCellCenter(idx);
+            pt = CalcCellCenter(cellId);
             pt.y = this[cellIndex].height;
             return true;
         }
