@@ -181,8 +181,7 @@ public class IgMissions_Logic: MonoBehaviour
 			nam= IgGUIManager.GetComponent<SpriteText> ( obj, "_name" );
 			mod= obj.GetComponentsInChildren<IgAutoSetupIcon> ( true )[0];
 			hideeffect= obj.GetComponentsInChildren<UIPanel> ( true )[0];
-			var item= obj.GetComponent<UIListItemContainer> ();
-			return item;
+			return obj.GetComponent<UIListItemContainer> ();
 		}
 
 		public void SetInfo ( string i )
