@@ -835,7 +835,7 @@ public class IgMissions_Logic: MonoBehaviour
 		// Tutorial missions always replace the profile team with the three members defined by the
 		// mission.
 		if (par.mission.pack.ident == IgDatabase.MissionPack.Ident.TUTOR) {
-			IgSingletonClassic<IgPlayerProfile>.instance.team= new string[3];
+			IgSingletonClassic<IgPlayerProfile>.instance.team= new string[IgPlayerProfile.MAX_TEAM_SIZE];
 			IgSingletonClassic<IgPlayerProfile>.instance.team[0]= par.mission.team_0;
 			IgSingletonClassic<IgPlayerProfile>.instance.team[1]= par.mission.team_1;
 			IgSingletonClassic<IgPlayerProfile>.instance.team[2]= par.mission.team_2;
@@ -850,7 +850,7 @@ public class IgMissions_Logic: MonoBehaviour
 			IgMissionLoader.LoadMission ( par );
 		} else {
 			if (IgSingletonClassic<IgPlayerProfile>.instance.IsTeamEmpty ()) {
-				IgSingletonClassic<IgPlayerProfile>.instance.team= new string[3];
+				IgSingletonClassic<IgPlayerProfile>.instance.team= new string[IgPlayerProfile.MAX_TEAM_SIZE];
 				IgSingletonClassic<IgPlayerProfile>.instance.team[1]= "CHA_Assault_1";
 				IgSingletonClassic<IgPlayerProfile>.instance.team[2]= "CHA_Sniper_1";
 				IgSingletonClassic<IgPlayerProfile>.instance.team[0]= "CHA_Grenade_1";
