@@ -69,7 +69,7 @@ public class IgOptionsSlider: MonoBehaviour
 		if (slider_place == null || slider_prefab == null || slider_knob_prefab == null) {
 			return;}
 
-		GameObject go = (GameObject) Radical.AddChild (slider_place, slider_prefab.transform);
+		GameObject go = Radical.AddChild (slider_place, slider_prefab.transform);
 		UISlider[] commp = go.GetComponentsInChildren<UISlider> (true);
 		if(commp == null || commp.Length == 0) {
 			return;}
