@@ -21,7 +21,7 @@ namespace LORROTEC.FendeTia.Ai.Units.Behaviours
         {
             // Only valid while the unit's role is a PatrolMemberRole; any other role makes this
             // cast throw.
-            get { return ((Roles.PatrolMemberRole)(object)UnitAi.Role).Leader; }
+            get { return ((Roles.PatrolMemberRole)UnitAi.Role).Leader; }
         }
 
         public override IAiAction SelectAction()
