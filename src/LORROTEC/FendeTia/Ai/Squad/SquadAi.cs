@@ -276,9 +276,9 @@ namespace LORROTEC.FendeTia.Ai.Squad {
                     updateTargets.Add(unitAi.Unit);
                 }
             }
-            List<IUnit> targetsInFog = targets.Where(t => t.IsInSmoke() == false).ToList();
-            if (targetsInFog.Count > 0) {
-                targets = targetsInFog;
+            List<IUnit> targetsOutOfSmoke = targets.Where(t => t.IsInSmoke() == false).ToList();
+            if (targetsOutOfSmoke.Count > 0) {
+                targets = targetsOutOfSmoke;
             }
             return targets;
         }
