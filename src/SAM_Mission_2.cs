@@ -164,15 +164,15 @@ public class SAM_Mission_2 : IgMissionScript
 
 		// Percent share of the carried-over losses per back spawn; with 7 losses the running
 		// totals are 2, 4 and 7, giving counts 2, 2 and 3.
-		int[] errand = { 30, 30, 40 };
-		int errandReal = 0;
+		int[] sharePercents = { 30, 30, 40 };
+		int sharePercentTotal = 0;
 		int spawned = 0;
-		for(int i = 0; i < errand.Length; ++i)
+		for(int i = 0; i < sharePercents.Length; ++i)
 		{
-			errandReal += errand[i];
+			sharePercentTotal += sharePercents[i];
 			// Integer division rounds down, and the last total is 100 percent, so the counts
 			// always add up to exactly lostUnits.
-			int spawnNeed = errandReal * lostUnits / 100;
+			int spawnNeed = sharePercentTotal * lostUnits / 100;
 			spawnBack.spawns[i].spawnCount = spawnNeed - spawned;
 			spawnBack.spawns[i].spawnParameters._ignoreSpawnLimit = true;
 			spawned = spawnNeed;
