@@ -28,7 +28,7 @@ public class IgGUIManager : IgSingletonMonoBehaviour<IgGUIManager>
 	/// </summary>
 	public void SetSpriteScale(SpriteRoot sr)
 	{
-		float num = (float)sr.width;
+		float num = sr.width;
 		float orthographicSize = sr.RenderCamera.orthographicSize;
 		float num2 = 2f * orthographicSize * (float)Screen.width / (num * (float)Screen.height);
 		sr.gameObject.transform.localScale = new Vector3(num2, num2, 1f);
