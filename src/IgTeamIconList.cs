@@ -155,7 +155,7 @@ public class IgTeamIconList : MonoBehaviour
 			w = back.width;
 			h = back.height;
 			icon.SetColor(IgSingletonMonoBehaviour<IgIconsManager>.instance.CharacterGradientColor(IgSingletonClassic<IgDatabase>.instance.GetStatById(stringId).clas));
-			iconPanel = obj.GetComponentsInChildren<UIPanel>(true)[0] as UIPanel;
+			iconPanel = obj.GetComponentsInChildren<UIPanel>(true)[0];
 			border.AddInputDelegate(ClickFunction);
 			border.AddInputDelegate(DragInputFunction);
 			border.NotDetargetOnLockInputImpl(true);
@@ -257,7 +257,7 @@ public class IgTeamIconList : MonoBehaviour
 				IgIconsTools.SetupIconHFlip(icon, unitIcon);
 			}
 			icon.SetColor(IgSingletonMonoBehaviour<IgIconsManager>.instance.CharacterGradientColor(IgSingletonClassic<IgDatabase>.instance.GetStatById(stringId).clas));
-			iconPanel = obj.GetComponentsInChildren<UIPanel>(true)[0] as UIPanel;
+			iconPanel = obj.GetComponentsInChildren<UIPanel>(true)[0];
 			border.AddInputDelegate(ClickFunction);
 			modtext.Text = String.Empty;
 			clippingSR = obj.GetComponentsInChildren<SpriteRoot>(true);
