@@ -177,8 +177,7 @@ namespace LORROTEC.FendeTia.Ai.Units
                     if (_shotCount == 0)
                     {
                         ++_shotCount;
-                        var action = BurstFire();
-                        return action;
+                        return BurstFire();
                     }
                     ChangePrimarySide();
                     break;
@@ -186,8 +185,7 @@ namespace LORROTEC.FendeTia.Ai.Units
                     if (_shotCount == 0)
                     {
                         ++_shotCount;
-                        var action = BurstFire();
-                        return action;
+                        return BurstFire();
                     }
                     SelectSingleShotTargets();
                     // Clears the burst zone, so BurstFire returns null until a side is picked
