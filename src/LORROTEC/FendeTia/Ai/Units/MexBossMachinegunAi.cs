@@ -281,10 +281,10 @@ namespace LORROTEC.FendeTia.Ai.Units
             {
                 // Removing the picked cell from both lists keeps cells and scores aligned by
                 // index.
-                var test = IgMath.RandomItem(scores);
-                result[index++] = freeCells[test];
-                freeCells.RemoveAt(test);
-                scores.RemoveAt(test);
+                var pick = IgMath.RandomItem(scores);
+                result[index++] = freeCells[pick];
+                freeCells.RemoveAt(pick);
+                scores.RemoveAt(pick);
             }
             return result;
         }
