@@ -530,7 +530,7 @@ namespace LORROTEC.FendeTia.Ai.Units
 
             float sumMetric = 0;
 
-            int dif = (int)AiSettings.Instance.Difficulty;
+            IgMissionDifficulty dif = AiSettings.Instance.Difficulty;
             // mapk is the largest maxMoveCost among the enemies. The comparer is negated, so the
             // minimum index gives the maximum.
             int mapk = enemies[IgUtils.ArrayMinIndex(enemies, (IgUnit x, IgUnit y) => -(x.parms.maxMoveCost - y.parms.maxMoveCost))].parms.maxMoveCost;
@@ -565,9 +565,9 @@ namespace LORROTEC.FendeTia.Ai.Units
                         // On higher difficulty, some enemies count for less, which makes them draw
                         // the charge more. On difficulty 1, snipers count half. Otherwise, the
                         // fastest movers count a quarter.
-                        if (dif > 0)
+                        if (dif > IgMissionDifficulty.EASY)
                         {
-                            if (dif <= 1 && enemies[j].parms.clas == IgUnit.Class.Sniper)
+                            if (dif <= IgMissionDifficulty.NORMAL && enemies[j].parms.clas == IgUnit.Class.Sniper)
                                 tmind /= 2;
                             else if (enemies[j].parms.maxMoveCost == mapk)
                                 tmind /= 4;
@@ -701,7 +701,7 @@ namespace LORROTEC.FendeTia.Ai.Units
             boss.parms.primary.raw.zone = IgSkill.Zone.Custom;
 
             // heavy
-            if ((int)AiSettings.Instance.Difficulty >= 2)
+            if (AiSettings.Instance.Difficulty >= IgMissionDifficulty.HARD)
                 return;
 
             var runNodes = IgAiTaskSpecialMove.GetRunNodes(Unit.Position, MovePoints[0], panzer_run.targetRadius);
@@ -860,11 +860,11 @@ namespace LORROTEC.FendeTia.Ai.Units
             if (availableTargets == null || availableTargets.Length == 0)
                 return null;
 
-            if ((int)AiSettings.Instance.Difficulty > 0)
+            if (AiSettings.Instance.Difficulty > IgMissionDifficulty.EASY)
             {
                 bool f = false;
 
-                if ((int)AiSettings.Instance.Difficulty > 1)
+                if (AiSettings.Instance.Difficulty > IgMissionDifficulty.NORMAL)
                 {
                     // check combatclass
                     if (Array.FindIndex(availableTargets, (arg) => { return arg.IgUnit.parms.HasCloseAttack(); }) != -1)
@@ -880,7 +880,7 @@ namespace LORROTEC.FendeTia.Ai.Units
                     }
                 }
 
-                if (!f || (int)AiSettings.Instance.Difficulty <= 1)
+                if (!f || AiSettings.Instance.Difficulty <= IgMissionDifficulty.NORMAL)
                 {
                     // check combatclass
                     if (Array.FindIndex(availableTargets, (arg) => { return arg.IgUnit.parms.clas == IgUnit.Class.Sniper; }) != -1)
