@@ -476,8 +476,8 @@ namespace LORROTEC.FendeTia.Ai.Units
             IgCoord startPoint = new IgCoord(IgSingletonMonoBehaviour<IgGrid>.instance.RemapToCellId(start));
 
             var lockDelegate = IgSingletonMonoBehaviour<BrideRia>.i.graph.GetNodeLockDelegate();
-            // The lock delegate is swapped for the scan and must be restored on line 421. Any
-            // exception between the two lines would leave the graph without locks.
+            // The lock delegate is swapped for the scan and must be restored after the loop. Any
+            // exception between the two calls would leave the graph without locks.
             IgSingletonMonoBehaviour<BrideRia>.instance.graph.SetNodeLockDelegate(x => false);
             foreach (IgCoord c in cells)
             {
