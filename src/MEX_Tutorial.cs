@@ -901,9 +901,9 @@ public class MEX_Tutorial : IgTutorialScript
             {
                 // The arrows mark the melee cells around Teddy. Cells that are off the grid are
                 // left out.
-                IgCoord[]   gona    = IgSingletonMonoBehaviour<IgCombat>.i.CloseAttackCells(teddy.coord);
+                IgCoord[]   closeCells = IgSingletonMonoBehaviour<IgCombat>.i.CloseAttackCells(teddy.coord);
                 IgGrid      grid    = IgSingletonMonoBehaviour<BrideRia>.instance.grid;
-                foreach (IgCoord cell in gona)
+                foreach (IgCoord cell in closeCells)
                 {
                     int         idx;
                     if((idx = grid.FindCellIndexById(cell.id) )  != -1)
