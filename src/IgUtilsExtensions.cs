@@ -104,10 +104,10 @@ public static class IgUtilsExtensions
 	{
 		if (obj != null)
 		{
-			Transform foo = obj.transform.Find(name);
-			if (foo != null)
+			Transform child = obj.transform.Find(name);
+			if (child != null)
 			{
-				return foo.gameObject;
+				return child.gameObject;
 			}
 		}
 
