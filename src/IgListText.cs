@@ -198,10 +198,10 @@ public class IgListText : MonoBehaviour
 		{
 			if(i == colorInserts[colcount])
 			{
-				string guardBegin = lines[lcount];
-				string begin = (chcount > 0) ? guardBegin.Substring(0, chcount) : string.Empty;
+				string line = lines[lcount];
+				string begin = (chcount > 0) ? line.Substring(0, chcount) : string.Empty;
 				string color = ColorToColorTag(colors[colcount]);
-				string end = (chcount < guardBegin.Length) ? guardBegin.Substring(chcount, guardBegin.Length - chcount) : string.Empty;
+				string end = (chcount < line.Length) ? line.Substring(chcount, line.Length - chcount) : string.Empty;
 				lines[lcount] = begin + color + end;
 				chcount += 9; //[#ffffff] - plus the lenght of color
 				colcount++;
