@@ -270,13 +270,9 @@ public class IgTwitterManager : IgSingletonMonoBehaviourAuto<IgTwitterManager>, 
             return;
         }
 
-        int nPin;
-
-        // The PIN is sent as typed, less surrounding spaces, so leading zeros are kept, e.g. "0123" stays "0123".
-        int.TryParse(spin, out nPin);
-
         SetWaiting(true);
 
+        // The PIN is sent as typed, less surrounding spaces, so leading zeros are kept, e.g. "0123" stays "0123".
         StartCoroutine(Twitter.API.GetAccessToken(CONSUMER_KEY, CONSUMER_SECRET, twitterResponse.Token,
             spin.Trim(), (bool success, Twitter.AccessTokenResponse response) =>
             {
