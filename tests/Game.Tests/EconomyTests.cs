@@ -187,6 +187,21 @@ public class EconomyTests
 		return Engine.Prefab(row);
 	}
 
+	/// <summary>The unit screen with the panels and managers it uses.</summary>
+	static UnitInfoNew UnitScreen()
+	{
+		Make<IgGUIManager>().trash = new GameObject("trash");
+		MenuKit.Screen<IgIconsManager>();
+		MenuKit.Screen<IgMainMenu_Logic_MoneyGemsPanel>();
+		UnitInfoNew info = MenuKit.Screen<UnitInfoNew>(u =>
+		{
+			u.descriptionListText = ListText(u.gameObject);
+			u.prButton = Row();
+		});
+		States(info.isLocked, "empty", "uncap", "upgr");
+		return info;
+	}
+
 	// The row of the named characteristic in the unit screen's list.
 	static IgGUIInputHelper Row(UnitInfoNew info, string name)
 	{
@@ -230,15 +245,7 @@ public class EconomyTests
 			foreach (IgPlayerProfile.TutorialHint hint in System.Enum.GetValues(typeof(IgPlayerProfile.TutorialHint)))
 				p.SetHint(hint);
 			p.AddShopItem("i_medikit_1");
-			Make<IgGUIManager>().trash = new GameObject("trash");
-			MenuKit.Screen<IgIconsManager>();
-			MenuKit.Screen<IgMainMenu_Logic_MoneyGemsPanel>();
-			UnitInfoNew info = MenuKit.Screen<UnitInfoNew>(u =>
-			{
-				u.descriptionListText = ListText(u.gameObject);
-				u.prButton = Row();
-			});
-			States(info.isLocked, "empty", "uncap", "upgr");
+			UnitInfoNew info = UnitScreen();
 			// The confirmation shade switches off when dismissed.
 			info.fullPanel.deactivateAllOnDismiss = true;
 			info.fullPanel.DismissImmediate();
@@ -314,15 +321,7 @@ public class EconomyTests
 			// The hero's first secondary skill has an effect on a kill.
 			db.GetStatById(Unit).secondary_skill_a.on_kill = new[] { CombatScene.Skill("sa_kill", IgDatabase.Skill.Target.Enemy) };
 			Profile(0);
-			Make<IgGUIManager>().trash = new GameObject("trash");
-			MenuKit.Screen<IgIconsManager>();
-			MenuKit.Screen<IgMainMenu_Logic_MoneyGemsPanel>();
-			UnitInfoNew info = MenuKit.Screen<UnitInfoNew>(u =>
-			{
-				u.descriptionListText = ListText(u.gameObject);
-				u.prButton = Row();
-			});
-			States(info.isLocked, "empty", "uncap", "upgr");
+			UnitInfoNew info = UnitScreen();
 			IgInfoArc arc = MenuKit.Screen<IgInfoArc>(a =>
 			{
 				a.infoNew = info;
