@@ -1740,9 +1740,9 @@ public class IgPlayerProfile : IgSingletonClassic<IgPlayerProfile>, IgModTagged
 
             if (mission.diffs == null)
             {
-                // A first victory seeds diffs with every difficulty from min to max, so after one
-                // win all difficulties count as won.
-                mission.diffs = new System.Int32[((int)IgMissionDifficultyLim.max - (int)IgMissionDifficultyLim.min + 1)];
+                // A first victory seeds diffs with every difficulty from min up to the highest won,
+                // as the bundle-version-110 patch does for older saves.
+                mission.diffs = new System.Int32[((int)mission.difficulty - (int)IgMissionDifficultyLim.min + 1)];
                 for (int i = 0; i < mission.diffs.Length; ++i)
                 {
                     mission.diffs[i] = (int)IgMissionDifficultyLim.min + i;

@@ -130,6 +130,10 @@ public class MenuTests
 			Profile.SetMissionCompleted("mex1", IgMissionDifficulty.EASY);
 			Assert.True(Profile.IsMissionAvailable("mex2"));
 			Assert.False(Profile.IsMissionAvailable("mex3"));
+			// The loading screen marks the difficulties won: the one played and those below it.
+			Assert.True(Profile.IsMissionDifficultyVictoried("mex1", IgMissionDifficulty.CASUAL));
+			Assert.True(Profile.IsMissionDifficultyVictoried("mex1", IgMissionDifficulty.EASY));
+			Assert.False(Profile.IsMissionDifficultyVictoried("mex1", IgMissionDifficulty.NORMAL));
 		}
 	}
 
