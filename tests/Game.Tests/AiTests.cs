@@ -17,6 +17,11 @@ public class AiTests
 	/// </summary>
 	static IgUnit[] Field(IgMissionDifficulty difficulty, IgCoord hero, int enemyRow, IgDatabase.Stat[] enemies, params int[] enemyCols)
 	{
+		return Field(difficulty, new[] { hero }, enemyRow, enemies, enemyCols);
+	}
+
+	static IgUnit[] Field(IgMissionDifficulty difficulty, IgCoord[] heroes, int enemyRow, IgDatabase.Stat[] enemies, params int[] enemyCols)
+	{
 		IgUnit.units = new IgUnit[0];
 		var stats = new System.Collections.Generic.List<IgDatabase.Stat>(enemies) { Stat("hero", IgUnit.Class.Assault, 10) };
 		var skills = stats.ConvertAll(s => s.primary_skill).ToArray();
@@ -27,10 +32,11 @@ public class AiTests
 		// The scene's overlays (range meshes, outlines), idle here: their Start loads art.
 		new GameObject("SceneUI").AddComponent<IgSceneUI>().enabled = false;
 		new GameObject("Outline").AddComponent<IgCameraOutline>();
-		var units = new IgUnit[enemyCols.Length + 1];
-		units[0] = CombatScene.Unit("hero", IgUnit.Side.Team1, hero.row, hero.col);
+		var units = new IgUnit[heroes.Length + enemyCols.Length];
+		for (int i = 0; i < heroes.Length; i++)
+			units[i] = CombatScene.Unit("hero", IgUnit.Side.Team1, heroes[i].row, heroes[i].col);
 		for (int i = 0; i < enemyCols.Length; i++)
-			units[i + 1] = CombatScene.Unit(enemies[i].id, IgUnit.Side.Team2, enemyRow, enemyCols[i]);
+			units[heroes.Length + i] = CombatScene.Unit(enemies[i].id, IgUnit.Side.Team2, enemyRow, enemyCols[i]);
 		// The bodies' resources as IgUnitResources.Create leaves them, less the models.
 		foreach (var u in units)
 		{
@@ -66,6 +72,25 @@ public class AiTests
 			// Two steps (10 AP) to range 2, then two shots of 3 (8 AP).
 			Assert.Equal(new IgCoord(2, 4), units[1].coord);
 			Assert.Equal(4, units[0].health);
+		}
+	}
+
+	// Two heroes in reach: one armoured (the gun can't hurt it) with its AP spent, one bare. Easy shoots at the one
+	// with the fewest AP left, Normal at the one with the least armour.
+	[Theory]
+	[InlineData(IgMissionDifficulty.EASY, false)]
+	[InlineData(IgMissionDifficulty.NORMAL, true)]
+	public void TargetPriority_DecidesWhichHeroTheEnemyShoots(IgMissionDifficulty difficulty, bool unarmouredShot)
+	{
+		using (new GameWorld())
+		{
+			var units = Field(difficulty, new[] { new IgCoord(0, 1), new IgCoord(0, 3) }, 4, new[] { Stat("bad", IgUnit.Class.Assault, 10) }, 2);
+			units[1].stateArmor = 1;
+			units[1].SetupActionPoints(0);
+			StartEnemyTurn();
+			Assert.True(GameWorld.Frames(() => IgCombat.i.side == IgUnit.Side.Team1, 3000));
+			Assert.Equal(unarmouredShot, units[0].health < 10);
+			Assert.True(units[2].ap < 10);
 		}
 	}
 

@@ -355,7 +355,7 @@ namespace LORROTEC.FendeTia.Ai.Units
 		private LORROTEC.FendeTia.AI.Units.IUnit CheckPriority(AttackPriority[] attackPriority, out IgCoord firepos)
 		{
 			var aiD = AiSettings.Instance.Difficulty;
-			if (aiD <= IgMissionDifficulty.NORMAL)
+			if (aiD <= IgMissionDifficulty.EASY)
 			{
 				// Comparisons are applied in order as tie-breakers. Lower ap is tried first, then
 				// fewer steps. One of the equally best entries is picked at random.
@@ -368,7 +368,7 @@ namespace LORROTEC.FendeTia.Ai.Units
 				firepos = attackPriority [fr].coord;
 				return _units.GetUnitByIgUnit (attackPriority [fr].target);
 
-			} else if (aiD <= IgMissionDifficulty.EASY)
+			} else if (aiD <= IgMissionDifficulty.NORMAL)
 			{
 				var minIndexes = attackPriority.ArrayMinIndexes (new  Comparison<AttackPriority>[] 
 					{
