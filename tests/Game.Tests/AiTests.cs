@@ -12,7 +12,7 @@ public class AiTests
 	}
 
 	/// <summary>
-	/// An 8x5 field in combat with the hero (Team1) and the enemies (Team2, in the row and columns given), the AI set up
+	/// An 8x5 field in combat with the heroes (Team1) and the enemies (Team2, in the row and columns given), the AI set up
 	/// as BrideRia's PreInitMission does (IgAi.OnStart) on the difficulty given.
 	/// </summary>
 	static IgUnit[] Field(IgMissionDifficulty difficulty, IgCoord hero, int enemyRow, IgDatabase.Stat[] enemies, params int[] enemyCols)
