@@ -176,7 +176,7 @@ public class IgAiTaskSpecialMove : IgAiTask
 
 	/// <summary>
 	/// Checks at most one node per call, even when several lie behind pos. The last node is checked
-	/// on every call once lastCheck reaches it.
+	/// on the first call after lastCheck reaches it.
 	/// </summary>
 	void UpdateRunZone (Vector3 pos)
 	{
@@ -188,8 +188,8 @@ public class IgAiTaskSpecialMove : IgAiTask
 		var t = Vector2.Dot (dir, n);
 		
 		// Advances when the next node's t is less than 0.05 ahead of the projected position;
-		// lastCheck never goes past the final index.
-		if ((lastCheck + 1 == runNodes.Length) ||
+		// lastCheck never goes past the final index, which is processed once.
+		if ((lastCheck + 1 == runNodes.Length && !runNodes [lastCheck].check) ||
 			(lastCheck + 1 < runNodes.Length && runNodes [lastCheck + 1].t < t + 0.05f)) {
 			
 			runNodes [lastCheck].check = true;
