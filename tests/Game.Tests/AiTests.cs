@@ -90,6 +90,7 @@ public class AiTests
 			StartEnemyTurn();
 			Assert.True(GameWorld.Frames(() => IgCombat.i.side == IgUnit.Side.Team1, 3000));
 			Assert.Equal(unarmouredShot, units[0].health < 10);
+			// Below the 10 AP its two steps leave: it fired, at whichever hero.
 			Assert.True(units[2].ap < 10);
 		}
 	}
